@@ -1,0 +1,11 @@
+namespace UpdaterApp.GUI.ViewModel
+{
+    /// <summary>
+    /// Enum to hold different window types
+    /// </summary>
+    public enum E_WindowType
+    {
+        MainWindow,
+        UpdateWindow
+    }
+}

@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+
+namespace DataProtocol.Protocol.ProtocolInterface
+{
+    /// <summary>
+    /// Interface to define kanoka ram moinitoring communication
+    /// </summary>
+    public interface IProtocolRamMonitorNordavia : IProtocol
+    {
+        E_RESULT ProtocolEEpromWrite(uint addr, byte data);
+
+        /// <summary>
+        /// Across this interface, retryTimeout defaults to 1 wherever it appears.
+        /// </summary>
+        E_RESULT ProtocolEEPROMWriteInitCommand(int retryTimeout = 1);
+        INIT_STATUS ProtocolEEPROMInitCompletionCommand(int retryTimeout = 1);
+        E_RESULT ProtocolEEPROMWriteUCommand(int timeout);
+        E_RESULT ProtocolEEPROMWriteLongACommand(int retryTimeout = 1);
+        E_RESULT ProtocolEEPROMWriteShortACommand(int retryTimeout = 1);
+        /// <summary>
+        /// Reads are split into a _Send call that issues the request and a _Result call that
+        /// collects the reply and its data.
+        /// </summary>
+        E_RESULT Read16bCommand_Send(uint addr);
+        E_RESULT Read16bCommand_Result(out byte[] Data, int retryTimeout = 1);
+        E_RESULT Read1bCommand_Send(uint addr);
+        E_RESULT Read1bCommand_Result(out byte[] Data, int retryTimeout = 1);
+        E_RESULT ProtocolRamWrite(int addr, byte[] data);
+        E_RESULT ReadRAMCommand_Send(int addr);
+        E_RESULT ReadRAMCommand_Result(out byte[] Data, int retryTimeout = 1);
+        E_RESULT CheckRamWriteAck(int retryTimeout = 1);
+        E_RESULT ProtocolRamWrite32bit(int addr, byte[] data);
+        E_RESULT ReadRAMCommand_Send32bit(int addr);
+        E_RESULT ReadRAMCommand_Result32bit(out byte[] Data, int retryTimeout = 1);
+        E_RESULT CheckRamWriteAck32bit(int retryTimeout = 1);
+        E_RESULT CheckWriteEepromAck(int retryTimeout = 1);
+        RCClock ReadRealTimeClock();
+
+        void WriteRealTimeClock(RCClock clockValue);
+        E_RESULT ProtocolFlashErase_Send(FLASH_BANK flashBank);
+        E_RESULT ProtocolFlashErase_Result(int retryTimeout = 1);
+        /// <summary>
+        /// blockSize defaults to 4 in both the request and the result call.
+        /// </summary>
+        E_RESULT ProtocolFlashRead_Send(uint addr, FLASH_BANK flashBank, uint blockSize = 4);
+        E_RESULT ProtocolFlashRead_Result(out byte[] Data, uint blockSize = 4, int retryTimeout = 1);
+        E_RESULT ProtocolFlashWrite_Send(uint addr, byte[] data, FLASH_BANK flashBank);
+        E_RESULT ProtocolFlashWrite_Result(int retryTimeout = 1);
+        E_RESULT ProtocolFlashCRCRead_Send(FLASH_BANK flashBank);
+        E_RESULT ProtocolFlashCRCRead_Result(out byte[] CRC, int retryTimeout = 1);
+
+        E_RESULT NVMWrite(uint addr, byte[] data);
+        E_RESULT CheckNVMWriteAck(int retryTimeout = 1);
+        E_RESULT NVMRead_Request(uint addr, byte dataSize);
+        E_RESULT NVMRead_Response(byte dataSize, out byte[] data, int retryTimeout = 1);
+
+        E_RESULT NVMInitCommand_Request(ENVMRegion region, int retryTimeout = 1);
+        /// <summary>
+        /// Reports a status for each ENVMRegion instead of a single value.
+        /// </summary>
+        Dictionary<ENVMRegion, INIT_STATUS> NVMInitCommand_Response(int retryTimeout = 1);
+        E_RESULT NVMWriteCRCCommand(int retryTimeout = 1);
+        /// <summary>
+        /// Reports through CRC_STATUS instead of E_RESULT, and returns the CRC bytes as output.
+        /// </summary>
+        CRC_STATUS NVMReadCRCCommand(uint startAddress, uint eEndAddress, out byte[] CRC, int retryTimeout = 1);
+    }
+}

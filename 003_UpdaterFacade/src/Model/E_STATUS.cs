@@ -1,0 +1,8 @@
+namespace UpdaterFacade.Model
+{
+    public enum E_STATUS
+    {
+        COUNT_DOWN = 0,
+        UNKNOWN
+    }
+}

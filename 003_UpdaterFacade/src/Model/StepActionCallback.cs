@@ -1,0 +1,4 @@
+namespace UpdaterFacade.Model
+{
+    public delegate void StepActionCallback();
+}

@@ -1,0 +1,10 @@
+namespace UpdaterFacade.Model
+{
+    public enum SuspendSWVariant
+    {
+        UCommand,
+        LongACommand,
+        ShortACommand,
+        None
+    }
+}

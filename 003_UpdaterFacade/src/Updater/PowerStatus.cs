@@ -1,0 +1,8 @@
+namespace UpdaterFacade.Updater
+{
+    public enum PowerStatus
+    {
+        ON,
+        OFF
+    }
+}
