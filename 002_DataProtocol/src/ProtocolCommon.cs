@@ -12,7 +12,8 @@ namespace DataProtocol
         NORMAL,
         ABNORMAL_END,
         BUSY,
-        FALSE
+        FALSE,
+        OK = NORMAL
     }
 
     /// <summary>
@@ -49,6 +50,7 @@ namespace DataProtocol
         FLASH_FAILED,                      // No Data was written to the flash
         FLASH_PARSE_ERROR,            // Program memory data error
         INCORRECT_CHECKSUM,     // Program file checksum error
+        FALSE_CHECKSUM,         // Checksum of a received frame is wrong
     }
 
     /// <summary>
@@ -96,7 +98,8 @@ namespace DataProtocol
         /// Passed to IProtocolPGG12B068.WriteOCommand to choose the direction of the transfer.
         /// </summary>
         Read,       // Read data
-        Write       // Write data
+        Write,      // Write data
+        CHECKER     // Checker mode of the O command
     }
     #endregion
 
