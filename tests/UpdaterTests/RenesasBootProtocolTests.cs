@@ -1,0 +1,160 @@
+using System;
+using System.IO;
+using System.Linq;
+using DataProtocol;
+using DataProtocol.Communication;
+using DataProtocol.Exceptions;
+using DataProtocol.Protocol;
+using DataProtocol.Updater;
+using Stubs.Controllers;
+using Xunit;
+
+namespace UpdaterTests
+{
+    public class RenesasBootProtocolTests
+    {
+        private static readonly CLogger Logger = new CLogger(m => { }, false);
+
+        private static CProtocolRenesasM16 M16(RenesasM16Controller m16c)
+        {
+            var protocol = new CProtocolRenesasM16(new CSerialPort("COM1", Logger, m16c), Logger);
+            protocol.OpenCommunicationAndSyncBaudrate();
+            return protocol;
+        }
+
+        /// <summary>The updater's open in programming mode, up to the main kernel.</summary>
+        private static CProtocolRenesasSH7046 BootSH7046(RenesasSH7046Controller sh)
+        {
+            foreach (var kernel in new[] { "MICROKERNEL", "MAINKERNEL", "WRITEPROGRAM" })
+            {
+                byte[] image = Enumerable.Range(0, kernel.Length * 30).Select(i => (byte)(i * kernel[0])).ToArray();
+                File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, kernel + ".bin"), image);
+            }
+            var protocol = new CProtocolRenesasSH7046(new CSerialPort("COM2", Logger, sh), Logger);
+            protocol.OpenCommunicationAndSyncBaudrate(9600);
+            protocol.LoadMicroKernel();
+            protocol.SelectDevice(new byte[] { 0x30, 0x34, 0x30, 0x37 });
+            protocol.SelectClockMode(CProtocolRenesasSH7046.E_ClockMode.Mode3);
+            Assert.True(protocol.ChangeBaudRate(115200));
+            protocol.LoadMainKernel();
+            return protocol;
+        }
+
+        [Fact]
+        public void M16ErasesWritesAndChecksAsTheUpdaterDrivesIt()
+        {
+            var m16c = new RenesasM16Controller(0xF0000, 0x1000, 0x800);
+            m16c.Flash[0x123] = 0x5A;
+            var protocol = M16(m16c);
+            var map = new MemoryMap(0xF0000, 0xF01FF, 256, true, MemoryType.CodeFlash);
+            var pages = map.GetPages();
+            byte[] data = Enumerable.Range(0, 512).Select(i => (byte)(i * 7)).ToArray();
+            pages[0].Write(0xF0000, data.Take(256).ToList());
+            pages[1].Write(0xF0100, data.Skip(256).ToList());
+
+            protocol.EnsureIDMatched();
+            Assert.False(protocol.CheckBlank(pages[0].Start, pages[1].End));
+            Assert.False(protocol.CheckBlockLockStatus(pages[1].End));
+            pages.ForEach(p => protocol.BlockErase(p.End));
+            Assert.True(protocol.CheckBlank(pages[0].Start, pages[1].End));
+            protocol.EnsureCpuReady();
+            pages.ForEach(p => protocol.WritePage(p));
+
+            // The CRC that CUpdaterRenesasM16.UpdateChecksum computes over these two pages.
+            Assert.Equal(0xA396, protocol.GetChecksum(map));
+            Assert.Equal(data.Skip(256), protocol.ReadBlock(0xF0180));
+            Assert.Equal(data, m16c.Flash.Take(512));
+            protocol.CloseCommunication();
+        }
+
+        [Fact]
+        public void M16StatusErrorsAndBusyThrow()
+        {
+            var wrongId = new RenesasM16Controller { IdCode = new byte[] { 1, 2, 3, 4, 5, 6, 7 } };
+            Assert.Equal("ID mismatched", Assert.Throws<DUAException>(() => M16(wrongId).EnsureIDMatched()).Message);
+
+            var m16c = new RenesasM16Controller(0xF0000, 0x1000, 0x800);
+            m16c.LockedBlocks.Add(0xF0800);
+            var protocol = M16(m16c);
+            protocol.EnsureIDMatched();
+            Assert.True(protocol.CheckBlockLockStatus(0xF08FF));
+            Assert.Equal("Erase Error", Assert.Throws<DUAException>(() => protocol.BlockErase(0xF08FF)).Message);
+
+            var page = new MemoryMap(0xF0000, 0xF00FF, 256, true, MemoryType.CodeFlash).GetPages()[0];
+            page.Write(0xF0000, new byte[] { 0x0F }.ToList());
+            protocol.WritePage(page);
+            page.Write(0xF0000, new byte[] { 0xF0 }.ToList());
+            Assert.Equal("Program Error", Assert.Throws<DUAException>(() => protocol.WritePage(page)).Message);
+
+            m16c.BusyReads = 9;
+            protocol.BlockErase(0xF00FF);
+            m16c.BusyReads = 10;
+            Assert.Equal("CPU is Busy", Assert.Throws<DUAException>(() => protocol.BlockErase(0xF00FF)).Message);
+        }
+
+        [Fact]
+        public void SH7046BootsWritesAndSumsAsTheUpdaterDrivesIt()
+        {
+            var sh = new RenesasSH7046Controller(0x400);
+            sh.Flash[0x10] = 0x00;
+            var protocol = BootSH7046(sh);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MICROKERNEL.bin")), sh.MicroKernel);
+
+            protocol.EnsureBootStatusVerified();
+            protocol.EnsureDeviceBlank();
+            protocol.EnsureBootStatusVerified();
+            protocol.EnterProgrammingMode();
+            protocol.LoadWriteProgram();
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WRITEPROGRAM.bin")), sh.WriteProgram);
+
+            var map = new MemoryMap(0, 0x3FF, 128, false, MemoryType.CodeFlash);
+            var pages = map.GetPages();
+            pages[1].Write(0x80, Enumerable.Range(0, 128).Select(i => (byte)i).ToList());
+            pages[3].Write(0x1C0, new byte[] { 0x12, 0x34 }.ToList());
+            foreach (var page in pages.Where(p => !p.IsEmpty()))
+            {
+                protocol.WriteData(page);
+            }
+            protocol.FinishWrite();
+
+            // The sum that CUpdaterSoftwareRenesasSH7046 expects, most significant byte first.
+            uint sum = (uint)pages.Sum(p => p.Data.Sum(b => b));
+            Assert.Equal(BitConverter.GetBytes(sum).Reverse(), protocol.GetDeviceCheckSum());
+            Assert.Equal(pages.SelectMany(p => p.Data), sh.Flash);
+            protocol.CleanUp();
+        }
+
+        [Fact]
+        public void SH7046ErrorBusyAndBadSumAnswersThrow()
+        {
+            var other = new RenesasSH7046Controller(0x400) { DeviceCode = new byte[] { 0x30, 0x30, 0x30, 0x31 } };
+            Assert.Equal("Error response Device code mismatch error", Assert.Throws<DUAGetResponseException>(() => BootSH7046(other)).Message);
+
+            var sh = new RenesasSH7046Controller(0x400) { EraseInquiries = 1 };
+            var protocol = BootSH7046(sh);
+            Assert.Throws<DUAException>(() => protocol.EnsureBootStatusVerified());
+            protocol.EnsureBootStatusVerified();
+
+            sh.Flash[0x3FF] = 0x7F;
+            Assert.Equal("Device is not erased", Assert.Throws<DUAException>(() => protocol.EnsureDeviceBlank()).Message);
+
+            sh.Noise = true;
+            Assert.Equal("Failed to get the checksum from the device", Assert.Throws<DUAGetResponseException>(() => protocol.GetDeviceCheckSum()).Message);
+        }
+
+        [Fact]
+        public void SilentControllersAreReported()
+        {
+            var m16 = M16(new RenesasM16Controller { Silent = true });
+            Assert.Throws<DUAGetResponseException>(() => m16.EnsureIDMatched());
+            Assert.False(m16.CheckBlank(0xF0000, 0xF00FF));
+            Assert.Throws<DUACanNotReadResponseException>(() => m16.GetChecksum(new MemoryMap(0xF0000, 0xF00FF, 256, true, MemoryType.CodeFlash)));
+
+            var sh = new RenesasSH7046Controller(0x400);
+            Assert.Throws<DUAGetResponseException>(() => new CProtocolRenesasSH7046(new CSerialPort("COM2", Logger, new RenesasSH7046Controller { Silent = true }), Logger).OpenCommunicationAndSyncBaudrate(9600));
+            var protocol = BootSH7046(sh);
+            sh.Silent = true;
+            Assert.Throws<DUAGetResponseException>(() => protocol.GetDeviceCheckSum());
+        }
+    }
+}
