@@ -20,6 +20,8 @@ namespace Stubs.Controllers
         private byte status1 = READY;
         private byte idStatus;
         private int busyLeft;
+        /// <summary>Size of an erase block; blocks are aligned to FlashStart.</summary>
+        private readonly int blockSize;
 
         /// <summary>Address of Flash[0].</summary>
         public uint FlashStart { get; }
@@ -27,8 +29,6 @@ namespace Stubs.Controllers
         /// <summary>The program flash; erased bytes are 0xFF.</summary>
         public byte[] Flash { get; }
 
-        /// <summary>Size of an erase block; blocks are aligned to FlashStart.</summary>
-        public int BlockSize { get; }
 
         /// <summary>The ID code stored at 0x0FFFDF; the ID check command compares against it.</summary>
         public byte[] IdCode { get; set; } = Enumerable.Repeat((byte)0xFF, 7).ToArray();
@@ -42,7 +42,7 @@ namespace Stubs.Controllers
         public RenesasM16Controller(uint flashStart = 0xF0000, int flashSize = 0x10000, int blockSize = 0x1000)
         {
             FlashStart = flashStart;
-            BlockSize = blockSize;
+            this.blockSize = blockSize;
             Flash = Enumerable.Repeat((byte)0xFF, flashSize).ToArray();
         }
 
@@ -161,7 +161,7 @@ namespace Stubs.Controllers
             }
             else
             {
-                for (uint i = block - FlashStart; i < block - FlashStart + BlockSize && i < Flash.Length; i++)
+                for (uint i = block - FlashStart; i < block - FlashStart + blockSize && i < Flash.Length; i++)
                 {
                     Flash[i] = 0xFF;
                 }
@@ -214,7 +214,7 @@ namespace Stubs.Controllers
 
         private uint BlockOf(uint address)
         {
-            return address < FlashStart ? address : FlashStart + (address - FlashStart) / (uint)BlockSize * (uint)BlockSize;
+            return address < FlashStart ? address : FlashStart + (address - FlashStart) / (uint)blockSize * (uint)blockSize;
         }
 
         private byte At(uint address)
