@@ -18,7 +18,8 @@ namespace Stubs.Controllers
         private const byte UCommand = 0x21;
 
         // INIT_STATUS and CRC_STATUS values as the protocol class casts them from the reply byte.
-        private const byte StatusNormal = 0, StatusBusy = 1, StatusComplete = 2, StatusAbnormalEnd = 3;
+        private const byte StatusNormal = 0, StatusBusy = 1, StatusComplete = 2;
+        private const byte CrcNormal = 0, CrcAbnormalEnd = 1, CrcBusy = 2;
 
         private int eepromInitPolls = -1;
         private int nvmInitPolls;
@@ -238,16 +239,16 @@ namespace Stubs.Controllers
                     if (nvmCrcPolls > 0)
                     {
                         nvmCrcPolls--;
-                        Reply(FlashCmd, 0x08, StatusBusy, 0, 0);
+                        Reply(FlashCmd, 0x08, CrcBusy, 0, 0);
                     }
                     else if (nvmCrcPolls < 0 || start > end || end >= Nvm.Length)
                     {
-                        Reply(FlashCmd, 0x08, StatusAbnormalEnd, 0, 0);
+                        Reply(FlashCmd, 0x08, CrcAbnormalEnd, 0, 0);
                     }
                     else
                     {
                         ushort crc = PGG12B068Controller.Crc16Xmodem(Nvm.Skip((int)start).Take((int)(end - start + 1)));
-                        Reply(FlashCmd, 0x08, StatusNormal, (byte)crc, (byte)(crc >> 8));
+                        Reply(FlashCmd, 0x08, CrcNormal, (byte)crc, (byte)(crc >> 8));
                     }
                     break;
             }
