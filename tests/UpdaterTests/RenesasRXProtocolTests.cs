@@ -119,5 +119,99 @@ namespace UpdaterTests
             var silent = new RenesasRXController("7003", 0xFFFF0000, 0x1000, 4) { Silent = true };
             Assert.Throws<DUAGetResponseException>(() => new CProtocolRenesasRX(new CSerialPort("COM2", logger, silent), logger).OpenCommunicationAndSyncBaudrate());
         }
+    
+
+        private class NoisyRX66T : RenesasRX66TController
+        {
+            public Func<byte[], byte[]> Line = d => d;
+            public NoisyRX66T() : base(0xFFFF0000, 0x10000, 0x00100000, 0x800) { }
+            protected override void Reply(params byte[] data) { base.Reply(Line(data)); }
+        }
+
+        private CProtocolRenesasRX66T OpenRX66T(RenesasRX66TController device)
+        {
+            var rx = new CProtocolRenesasRX66T(new CSerialPort("COM1", logger, device), logger);
+            rx.OpenCommunicationAndSyncBaudrate();
+            Assert.Equal(24, rx.GetDeviceType().Length);
+            rx.SetEndianNotation();
+            rx.SetClockFrequencies(16, 7.5f, 3.75f);
+            rx.SetBaudRate(38400);
+            return rx;
+        }
+
+        [Fact]
+        public void Rx66tErasesWritesChecksumsAndReadsTheFlash()
+        {
+            var device = new RenesasRX66TController(0xFFFF0000, 0x10000, 0x00100000, 0x800);
+            device.CodeFlash[5] = 0;
+            device.DataFlash[7] = 0;
+            var rx = OpenRX66T(device);
+            Assert.Equal(38400, device.BaudRate);
+            Assert.False(rx.IsIDAuthenticationModeEnabled());
+            Assert.False(rx.CheckLockStatus());
+            Assert.Equal(19, rx.GetFlashMemoryConfiguration().Length);
+            Assert.Equal(9, rx.GetTMAreas().Length);
+
+            Assert.False(rx.IsBlank(0xFFFF0000, 0xFFFFFFFF));
+            rx.EraseData();
+            Assert.True(rx.IsBlank(0xFFFF0000, 0xFFFFFFFF));
+            Assert.True(rx.IsBlank(0x00100000, 0x001007FF));
+
+            var page = FilledPage(0xFFFFFF00, i => (byte)i);
+            rx.WritePage(page);
+            rx.WritePage(FilledPage(0x00100000, i => 0x11));
+            var option = new Page(0xFE7F5D00, 0xFE7F5D0F, 0, false, MemoryType.OptionSettings);
+            option.Write(0xFE7F5D00, Enumerable.Repeat((byte)0x5A, 16).ToList());
+            rx.WriteOptionSettings(option);
+
+            Assert.Equal(0xFFu * (0x10000 - 256) + 255 * 128, rx.GetChecksum());
+            Assert.Equal(page.Data, rx.ReadBlock(0xFFFFFF00));
+            Assert.Equal(device.CodeFlash.Take(3000), rx.ReadBlock(0xFFFF0000, 0xFFFF0BB7));
+            Assert.Equal(0x11, device.DataFlash[0]);
+            Assert.Equal(0x5A, device.OptionSettings[15]);
+            rx.CloseCommunication();
+        }
+
+        [Fact]
+        public void Rx66tRejectionsRaiseOrReturnWhatTheUpdaterChecks()
+        {
+            var device = new RenesasRX66TController(0xFFFF0000, 0x10000, 0x00100000, 0x800)
+            {
+                IdAuthentication = true,
+                Id = Enumerable.Repeat((byte)0x42, 16).ToArray()
+            };
+            var rx = OpenRX66T(device);
+            Assert.Equal(0xD4, Assert.Throws<DUARX66TGetResponseException>(() => rx.SetBaudRate(1000000)).ErrorCode);
+            Assert.True(rx.IsIDAuthenticationModeEnabled());
+            Assert.Throws<DUARX66TGetResponseException>(() => rx.EraseData());
+            Assert.False(rx.SetSerialProgrammingID());
+            device.Id = Enumerable.Repeat((byte)0xFF, 16).ToArray();
+            Assert.True(rx.SetSerialProgrammingID());
+
+            device.Locked = true;
+            Assert.Throws<LockStatusException>(() => rx.EraseData());
+            device.Locked = false;
+            rx.EraseData();
+            rx.WritePage(FilledPage(0xFFFF0000, i => 0));
+            Assert.Equal(0xE2, Assert.Throws<DUARX66TGetResponseException>(() => rx.WritePage(FilledPage(0xFFFF0000, i => 1))).ErrorCode);
+            Assert.Equal(0xD0, Assert.Throws<DUARX66TGetResponseException>(() => rx.ReadBlock(0xFFFE0000)).ErrorCode);
+        }
+
+        [Fact]
+        public void Rx66tFaultyAnswersRaise()
+        {
+            var device = new NoisyRX66T();
+            var rx = OpenRX66T(device);
+
+            device.Line = d => d.Take(d.Length - 1).ToArray();
+            Assert.Throws<DUACanNotReadResponseException>(() => rx.GetChecksum());
+            device.Line = d => d.Select((b, i) => i == d.Length - 2 ? (byte)(b ^ 1) : b).ToArray();
+            Assert.Throws<DUAGetResponseException>(() => rx.GetChecksum());
+            device.Line = d => d.Select((b, i) => i == d.Length - 1 ? (byte)0x04 : b).ToArray();
+            Assert.Throws<DUAGetUnknownResponseException>(() => rx.IsBlank(0xFFFF0000, 0xFFFF00FF));
+
+            var silent = new RenesasRX66TController(0xFFFF0000, 0x100, 0x00100000, 0x100) { Silent = true };
+            Assert.Throws<DUAGetResponseException>(() => new CProtocolRenesasRX66T(new CSerialPort("COM2", logger, silent), logger).OpenCommunicationAndSyncBaudrate());
+        }
     }
 }
