@@ -51,6 +51,7 @@ namespace DataProtocol
         FLASH_PARSE_ERROR,            // Program memory data error
         INCORRECT_CHECKSUM,     // Program file checksum error
         FALSE_CHECKSUM,         // Checksum of a received frame is wrong
+        FILETYPE_NOT_SUPPORTED, // Data file has an extension no reader supports
     }
 
     /// <summary>
@@ -86,7 +87,9 @@ namespace DataProtocol
         BUSY,           // NVM access proceeding
         COMPLETE,       // Copy of data from NVM to RAM Buffer is completed
         ABNORMAL_END,   // NVM2RAM block transfer failure
-        FALSE
+        FALSE,
+        NOT_ENOUGH_SPACE = 5,   // EEPROM initialization has no room to run
+        EEPROM_UNINIT = 6       // EEPROM region not initialized (NVM init response)
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using DataProtocol;
 using UpdaterFacade.Database;
 using DataProtocol.Exceptions;
 using System;

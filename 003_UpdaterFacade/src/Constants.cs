@@ -3,8 +3,6 @@ using UpdaterFacade.Database;
 
 namespace UpdaterFacade
 {
-    public delegate void cbLogMsg(string msg);
-
     /// <summary>
     /// Enumerates the available modes in eeprom
     /// </summary>
@@ -50,14 +48,6 @@ namespace UpdaterFacade
         Update = 1,
         VerifyOnly = 2,
         Download = 3
-    }
-
-    public static class Constants
-    {
-        /// <summary>
-        /// Value of an erased byte, used as the blank fill.
-        /// </summary>
-        public const byte BLANK = 0xFF;
     }
 
     /// <summary>

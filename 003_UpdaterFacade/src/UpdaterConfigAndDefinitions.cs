@@ -5,38 +5,6 @@ using UpdaterFacade.Database;
 namespace UpdaterFacade
 {
     /// <summary>
-    /// Enumeration of the supported debug level
-    /// </summary>
-    public enum E_DEBUG_LEVEL
-    {
-        INFO  = 0,
-        DEBUG = 1
-    };
-
-    /// <summary>
-    /// Enumeration of return values
-    /// </summary>
-    public enum E_RESULT
-    {
-        /// <summary>
-        /// FALSE is the first value, 0, so a default E_RESULT is FALSE and not OK.
-        /// </summary>
-        FALSE,
-        NO_MOTOROLA_FORMAT,
-        SREC_PARSE_ERROR,
-        NO_SUCH_FILE,
-        TIMEOUT,
-        OK,
-        BUSY,
-        COMPAT_FAILED,
-        NO_DATA_WRITTEN,
-        END_OF_LIST,
-        FLASH_FAILED,
-        FLASH_PARSE_ERROR,
-        FILETYPE_NOT_SUPPORTED,
-    }
-
-    /// <summary>
     /// Enumeration of supported protocol types.
     /// </summary>
     public enum EProtocolType

@@ -539,6 +539,33 @@ namespace DataProtocol.Resource {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Prepare download.
+        /// </summary>
+        public static string CON_PrepDownload {
+            get {
+                return ResourceManager.GetString("CON_PrepDownload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Problem in Prepare download.
+        /// </summary>
+        public static string CON_PrepDownloadError {
+            get {
+                return ResourceManager.GetString("CON_PrepDownloadError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Prepare download completed.
+        /// </summary>
+        public static string CON_PrepDownloadSuccess {
+            get {
+                return ResourceManager.GetString("CON_PrepDownloadSuccess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Prepare verify.
         /// </summary>
         public static string CON_PrepVerify {
@@ -769,6 +796,24 @@ namespace DataProtocol.Resource {
         public static string CP_UnknownError {
             get {
                 return ResourceManager.GetString("CP_UnknownError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Verifying with the byte sum checksum.
+        /// </summary>
+        public static string CP_VerifyingChecksum {
+            get {
+                return ResourceManager.GetString("CP_VerifyingChecksum", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Verifying with the CRC-16 checksum.
+        /// </summary>
+        public static string CP_VerifyingCRC16Checksum {
+            get {
+                return ResourceManager.GetString("CP_VerifyingCRC16Checksum", resourceCulture);
             }
         }
         
@@ -3567,6 +3612,24 @@ namespace DataProtocol.Resource {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Reading the flash CRC failed.
+        /// </summary>
+        public static string UPERM_FlashCRCFailed {
+            get {
+                return ResourceManager.GetString("UPERM_FlashCRCFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Erasing the flash failed.
+        /// </summary>
+        public static string UPERM_FlashEraseFailed {
+            get {
+                return ResourceManager.GetString("UPERM_FlashEraseFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Reading EEPROM from Memory Failed in Memory Map:.
         /// </summary>
         public static string UPERM_ReadFailed {
@@ -3980,6 +4043,15 @@ namespace DataProtocol.Resource {
         public static string UPR_RenesasReadWriteEnabled {
             get {
                 return ResourceManager.GetString("UPR_RenesasReadWriteEnabled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Renesas RX66T updater ready for Write and Erase operation.
+        /// </summary>
+        public static string UPR_RenesasRX66TUpdaterReady {
+            get {
+                return ResourceManager.GetString("UPR_RenesasRX66TUpdaterReady", resourceCulture);
             }
         }
         

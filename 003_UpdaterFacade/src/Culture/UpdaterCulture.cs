@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Resources;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterFacade.Culture
 {

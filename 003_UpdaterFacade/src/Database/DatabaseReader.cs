@@ -1,6 +1,5 @@
 using DataProtocol;
 using DataProtocol.Exceptions;
-using DataProtocol.Helper;
 using DataProtocol.Updater;
 using System;
 using System.Collections.Generic;

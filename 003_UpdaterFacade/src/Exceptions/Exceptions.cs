@@ -1,10 +1,11 @@
+using DataProtocol;
 using DataProtocol.Exceptions;
 using System;
 using UpdaterFacade;
 using UpdaterFacade.Updater;
 
 
-namespace Exceptions
+namespace UpdaterFacade.Exceptions
 {
 
     /// <summary>

@@ -1,5 +1,6 @@
 #region
 
+using DataProtocol;
 using System.Collections.Generic;
 using UpdaterFacade.Database;
 using UpdaterFacade.Exceptions;
@@ -634,7 +635,7 @@ namespace UpdaterFacade.Factory
                     throw new AbortException(updaterObj);
                 }
 
-                logger.Log(this, "CON_FlashEraseSuccess", E_DEBUG_LEVEL.INFO);
+                logger.Log(this, "CON_FlashEraseSucces", E_DEBUG_LEVEL.INFO);
             }
         }
     }

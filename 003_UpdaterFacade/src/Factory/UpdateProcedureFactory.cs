@@ -1,3 +1,4 @@
+using DataProtocol;
 using DataProtocol.Communication;
 using DataProtocol.Exceptions;
 using DataProtocol.Logger;
@@ -10,14 +11,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
-using UpdaterFacade.DBReader;
 using UpdaterFacade.Exceptions;
 using UpdaterFacade.Model;
 using UpdaterFacade.Parser;
 using UpdaterFacade.Resource;
 using UpdaterFacade.Updater;
-using Strings = UpdaterFacade.Resource.Strings;
+using Strings = DataProtocol.Resource.Strings;
 
 namespace UpdaterFacade.Factory
 {
@@ -91,7 +90,7 @@ namespace UpdaterFacade.Factory
                     }
                     else
                     {
-                        throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_EEPROM_File.ToString());
+                        throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_EEPROM_File.ToString());
                     }
                 }
             }
@@ -129,7 +128,7 @@ namespace UpdaterFacade.Factory
                     }
                     else
                     {
-                        throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_FLASH_File.ToString());
+                        throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_FLASH_File.ToString());
                     }
 
                 }
@@ -167,7 +166,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                     }
                     else
                     {
-                        throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_NVM_File.ToString());
+                        throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_NVM_File.ToString());
                     }
                 }
             }
@@ -286,17 +285,17 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             // is allowed and just skips that memory kind.
             if (!File.Exists(verifyFilePath) && !string.IsNullOrWhiteSpace(verifyFilePath))
             {
-                throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_EEPROM_File.ToString());
+                throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_EEPROM_File.ToString());
 
             }
             if (!File.Exists(verifyFlashFilePath) && !string.IsNullOrWhiteSpace(verifyFlashFilePath))
             {
-                throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_FLASH_File.ToString());
+                throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_FLASH_File.ToString());
 
             }
             if (!File.Exists(verifyNVMFilePath) && !string.IsNullOrWhiteSpace(verifyNVMFilePath))
             {
-                throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_NVM_File.ToString());
+                throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.VERIFY_NVM_File.ToString());
 
             }
 
@@ -460,23 +459,23 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                 case EProtocolType.Renesas:
                     updater = new CUpdaterRenesasM16(
                    new CProtocolRenesasM16(commObj, logger.GetLogger()),
-                   new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data);
+                   new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterRenesasM16.ExclusionFilter)), logger, data);
                     break;
                 case EProtocolType.Toshiba:
                     updater = new CUpdaterToshiba(
                          new CProtocolToshiba(commObj, logger.GetLogger()),
 
-                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data, -16187392, 1024);
+                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterToshiba.ExclusionFilter)), logger, data, -16187392, 1024);
                     break;
 
                 case EProtocolType.ToshibaTX03:
                     updater = new CUpdaterToshiba(
                          new CProtocolToshibaTX03(commObj, logger.GetLogger()),
 
-                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data, 1065353216, 512);
+                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterToshiba.ExclusionFilter)), logger, data, 1065353216, 512);
                     break;
                 case EProtocolType.PGG12B068_APP:
-                    updater = new CUpdaterSoftwarePGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.ROM, TARGET.UI_UCOM), new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, "PGG_Firmware")), logger, data);
+                    updater = new CUpdaterSoftwarePGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.FIRMWARE, TARGET.MAIN_REMOTE_CONTROLLER), new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, "PGG_Firmware")), logger, data);
                     break;
 
                 case EProtocolType.EEpromIndoor_UCMD:
@@ -508,17 +507,17 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                 // The only protocol that sets powerOffOn, which marks that this update needs the
                 // device power-cycled.
                 case EProtocolType.PGG12B068_EEPROM_REBOOT:
-                    updater = new CUpdaterEepromPGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.EEPROM, TARGET.UI_UCOM), new CProtocolRamMonitorNordavia(commObj, logger.GetLogger()), commObj, logger, data, writer);
+                    updater = new CUpdaterEepromPGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.EEPROM, TARGET.MAIN_REMOTE_CONTROLLER), new CProtocolRamMonitorNordavia(commObj, logger.GetLogger()), commObj, logger, data, writer);
                     GlobalObjects.powerOffOn = true;
                     break;
                 case EProtocolType.PGG12B068_EEPROM:
-                    updater = new CUpdaterEepromPGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.EEPROM, TARGET.UI_UCOM), new CProtocolRamMonitorNordavia(commObj, logger.GetLogger()), commObj, logger, data, writer);
+                    updater = new CUpdaterEepromPGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.EEPROM, TARGET.MAIN_REMOTE_CONTROLLER), new CProtocolRamMonitorNordavia(commObj, logger.GetLogger()), commObj, logger, data, writer);
                     break;
 
                 case EProtocolType.Renesas_SH7046:
                     updater = new CUpdaterSoftwareRenesasSH7046(
                         new CProtocolRenesasSH7046(commObj, logger.GetLogger()),
-                        new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data);
+                        new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, null)), logger, data);
                     break;
                 case EProtocolType.Renesas_RX_1250_8_4:
                     // The string and the three numbers are per-variant settings for the RX
@@ -526,25 +525,25 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                     renesasParameter = new RenesasRXParameter("7003", 12.5f, 8, 4);
                     updater = new CUpdaterRenesasRX(
                         new CProtocolRenesasRX(commObj, logger.GetLogger()),
-                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data, renesasParameter);
+                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterRenesasRX.ExclusionFilter)), logger, data, renesasParameter);
                     break;
                 case EProtocolType.Renesas_RX_3200_1_1:
                     renesasParameter = new RenesasRXParameter("7808", 32f, 1, 1);
                     updater = new CUpdaterRenesasRX(
                         new CProtocolRenesasRX(commObj, logger.GetLogger()),
-                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data, renesasParameter);
+                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterRenesasRX.ExclusionFilter)), logger, data, renesasParameter);
                     break;
 
                 case EProtocolType.Renesas_RX_634:
                     renesasParameter = new RenesasRXParameter("8c0C", 15.97f, 1, 1);
                     updater = new CUpdaterRenesasRX(
                         new CProtocolRenesasRX(commObj, logger.GetLogger()),
-                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data, renesasParameter);
+                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterRenesasRX.ExclusionFilter)), logger, data, renesasParameter);
                     break;
                 case EProtocolType.Renesas_RX_66T:
                     updater = new CUpdaterRenesasRX66T(
                         new CProtocolRenesasRX66T(commObj, logger.GetLogger()),
-                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU)), logger, data, new RenesasRX66TParameter(16, 7.5f, 3.75f));
+                    new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterRenesasRX66T.ExclusionFilter)), logger, data, new RenesasRX66TParameter(16, 7.5f, 3.75f));
                     break;
 
                 case EProtocolType.Flash:
@@ -574,7 +573,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             // as read and are caught by the parse check.
             if (file.GetData(out data) == E_RESULT.NO_SUCH_FILE)
             {
-                throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.SW_File.ToString());
+                throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.SW_File.ToString());
             }
             IParser parser = GetParser(protocolType);
             if (parser.Parse(data, out CParsedData parsedSoftwareData) != E_RESULT.OK)
@@ -697,7 +696,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             E_RESULT fileRetrieved = resource.GetData(out file, parserType);
             if (fileRetrieved == E_RESULT.NO_SUCH_FILE)
             {
-                throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.EEPROM_File.ToString());
+                throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.EEPROM_File.ToString());
             }
             else if (fileRetrieved == E_RESULT.FILETYPE_NOT_SUPPORTED)
             {
@@ -723,7 +722,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             E_RESULT fileRetrieved = resource.GetData(out file, parserType);
             if (fileRetrieved == E_RESULT.NO_SUCH_FILE)
             {
-                throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.FLASH_File.ToString());
+                throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.FLASH_File.ToString());
             }
             if (parser.Parse(file, out parsedFlashData) != E_RESULT.OK)
             {
@@ -746,7 +745,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             E_RESULT fileRetrieved = resource.GetData(out file, parserType);
             if (fileRetrieved == E_RESULT.NO_SUCH_FILE)
             {
-                    throw new FileNotFoundException(UpdaterFacade.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.NVM_File.ToString());
+                    throw new FileNotFoundException(DataProtocol.Resource.Strings.ENG_FileNotFound, E_ExceptionFiles.NVM_File.ToString());
             }
             if (parser.Parse(file, out parsedNVMData) != E_RESULT.OK)
             {

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using UpdaterFacade.Exceptions;
 using UpdaterFacade.Model;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterFacade.Updater;
 
 namespace UpdaterFacade.Factory {

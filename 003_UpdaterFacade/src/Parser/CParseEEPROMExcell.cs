@@ -1,3 +1,4 @@
+using DataProtocol;
 using System;
 using System.Collections.Generic;
 using System.Linq;

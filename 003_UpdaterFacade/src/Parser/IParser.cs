@@ -1,4 +1,4 @@
-using DataProtocol.Helper;
+using DataProtocol;
 
 namespace UpdaterFacade.Parser
 {

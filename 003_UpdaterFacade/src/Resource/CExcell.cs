@@ -1,3 +1,5 @@
+using DataProtocol;
+using DataProtocol.Resource;
 using UpdaterFacade.Database;
 using UpdaterFacade.Exceptions;
 using System;

@@ -1,3 +1,4 @@
+using DataProtocol;
 using UpdaterFacade.Database;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using DataProtocol.Helper;
+using DataProtocol;
 using System;
 using System.Collections.Generic;
 using UpdaterFacade.Database;

@@ -123,7 +123,7 @@ namespace UpdaterFacade.Updater
         protected abstract void DriverTearDownCommunication();
 
         // write a block of data to the device
-        protected abstract void DriverWrite(Parser.Block dataBlock);
+        protected abstract void DriverWrite(DataProtocol.Parser.Block dataBlock);
 
         // read the next chunk of data provided by the driver
         protected abstract Byte[] DriverRead();
@@ -246,9 +246,9 @@ namespace UpdaterFacade.Updater
                 {
                     try
                     {
-                        WaitForPowerStatus(UpdaterFacade.Model.PowerStatus.OFF, powerOffTimeout);
-                        EnforcePowerStatus(UpdaterFacade.Model.PowerStatus.OFF, enforcePowerCycleDelay);
-                        WaitForPowerStatus(UpdaterFacade.Model.PowerStatus.ON, powerOnTimeout);
+                        WaitForPowerStatus(PowerStatus.OFF, powerOffTimeout);
+                        EnforcePowerStatus(PowerStatus.OFF, enforcePowerCycleDelay);
+                        WaitForPowerStatus(PowerStatus.ON, powerOnTimeout);
                         // The unit software is suspended right after power-on and before the
                         // on-delay is enforced. If the on-delay fails, it is suspended again after
                         // waiting.
@@ -259,7 +259,7 @@ namespace UpdaterFacade.Updater
                         }
                         catch (Exceptions.DUAPowerDelayException)
                         {
-                            WaitForPowerStatus(UpdaterFacade.Model.PowerStatus.ON, powerOnTimeout);
+                            WaitForPowerStatus(PowerStatus.ON, powerOnTimeout);
                             DriverSuspendSoftware();
                             EnforcePowerStatus(PowerStatus.ON, EnforceOnDelay);
                         }
@@ -320,7 +320,7 @@ namespace UpdaterFacade.Updater
             }
             catch (Exceptions.DUAPowerDelayException)
             {
-                WaitForPowerStatus(UpdaterFacade.Model.PowerStatus.ON, powerOnTimeout);
+                WaitForPowerStatus(PowerStatus.ON, powerOnTimeout);
                 EnforcePowerStatus(PowerStatus.ON, EnforceOnDelay);
             }
             return E_RESULT.OK;
@@ -365,14 +365,14 @@ namespace UpdaterFacade.Updater
                 // watches for the unit dropping out.
                 if (powerStatus == PowerStatus.OFF)
                 {
-                    logger.Log(this, string.Format(UpdaterFacade.Resource.Strings.UPE_EnforcePowerOff, minDelay), E_DEBUG_LEVEL.INFO);
+                    logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOff, minDelay), E_DEBUG_LEVEL.INFO);
                     //during above time, also interface should be not available
                     result = WaitForAliveStatus(true, minDelay);
                 }
                 //If device should on enforce the on status for a minimum delay
                 else
                 {
-                    logger.Log(this, string.Format(UpdaterFacade.Resource.Strings.UPE_EnforcePowerOn, minDelay), E_DEBUG_LEVEL.INFO);
+                    logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOn, minDelay), E_DEBUG_LEVEL.INFO);
                     //during above time, interface should be available
                     result = WaitForAliveStatus(false, minDelay);
                 }
@@ -383,11 +383,11 @@ namespace UpdaterFacade.Updater
                 {
                     if (powerStatus == PowerStatus.OFF)
                     {
-                        logger.Log(this, string.Format(UpdaterFacade.Resource.Strings.UPE_EnforcePowerOffError, minDelay), true);
+                        logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOffError, minDelay), true);
                     }
                     else
                     {
-                        logger.Log(this, string.Format(UpdaterFacade.Resource.Strings.UPE_EnforcePowerOnError, minDelay), true);
+                        logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOnError, minDelay), true);
                     }
                     // Callers catch this type to repeat the power step.
                     throw (new Exceptions.DUAPowerDelayException(""));
@@ -449,16 +449,16 @@ namespace UpdaterFacade.Updater
             {
                 // Groups the parsed data into contiguous runs. Each run is opened once, and
                 // DriverOpen returns the maximum block size per write.
-                Parser.BlockGenerator blockGenerator = new Parser.BlockGenerator(this.Data.Data);
+                DataProtocol.Parser.BlockGenerator blockGenerator = new DataProtocol.Parser.BlockGenerator(this.Data.Data);
                 while (blockGenerator.HasMoreData)
                 {
                     UInt32 address = blockGenerator.PeekNextAddress();
-                    int count = DriverOpen(address, Mode.MODE_WRITE); // may depend on implementation
+                    int count = DriverOpen(address, Mode.Write); // may depend on implementation
                     // The inner loop continues only while the next byte directly follows the last
                     // one. A gap ends the run, and the address is reopened at the next start.
                     do
                     {
-                        Parser.Block block = blockGenerator.GetNext(count);
+                        DataProtocol.Parser.Block block = blockGenerator.GetNext(count);
                         logger.Log(this, "UPE_ProgrammingEepromBlock", block.Data.Length.ToString(), "0x" + block.StartAddress.ToString("X6"));
                         DriverWrite(block);
                     } while (blockGenerator.HasMoreContiguousData);
@@ -526,7 +526,7 @@ namespace UpdaterFacade.Updater
             {
                 // The close after the verify runs only on success or on NotSupportedException.
                 // Other exceptions skip it and propagate to VerifyUpdate.
-                DriverOpen(dataBlock.Item1, Mode.MODE_READ);
+                DriverOpen(dataBlock.Item1, Mode.Read);
                 result = DriverVerify(dataBlock.Item1, dataBlock.Item2.ToArray());
                 DriverClose();
             }
@@ -563,7 +563,7 @@ namespace UpdaterFacade.Updater
                         logger.Log(this, "UPE_DataMismatch", "0x" + address.ToString("X6"), E_DEBUG_LEVEL.INFO);
                     }
                 }
-                catch (Exceptions.DUASpecialValueException)
+                catch (DataProtocol.Exceptions.DUASpecialValueException)
                 {
                     mismatchAddresses.Add(address);
                 }
@@ -634,7 +634,7 @@ namespace UpdaterFacade.Updater
         {
             data = null;
             logger.Log(this, "UPE_ReadingAddress", "0x" + address.ToString("X6"));
-            DriverOpen(address, Mode.MODE_READ);
+            DriverOpen(address, Mode.Read);
             data = DriverRead();
             DriverClose();
 
@@ -708,7 +708,7 @@ namespace UpdaterFacade.Updater
                                 mismatchAddresses.Add(address);
                             }
                         }
-                        catch (Exceptions.DUASpecialValueException)
+                        catch (DataProtocol.Exceptions.DUASpecialValueException)
                         {
                             //In case of a special value we mark the hardware as not compatible
                             mismatchAddresses.Add(address);
@@ -755,7 +755,7 @@ namespace UpdaterFacade.Updater
                             temp1.Add(b);
                             b1.Add(new Tuple<UInt32, List<object>>(position.address, temp1));
                         }
-                        catch (Exceptions.DUASpecialValueException e)
+                        catch (DataProtocol.Exceptions.DUASpecialValueException e)
                         {
                             List<object> temp1 = new List<object>();
                             if (e.Message.Contains("CL")) { temp1.Add("CL"); }
@@ -839,7 +839,7 @@ namespace UpdaterFacade.Updater
                 fileName = "IDUnknown";
             }
 
-            logger.Log(this, UpdaterFacade.Resource.Strings.UPT_Download_SW_ID,fileName, E_DEBUG_LEVEL.INFO);
+            logger.Log(this, DataProtocol.Resource.Strings.UPT_Download_SW_ID,fileName, E_DEBUG_LEVEL.INFO);
           
             // The verification maps are written only if the data was written successfully.
             E_RESULT writeresults = Writer.WriteData(this.downloadedData,fileName);

@@ -76,7 +76,7 @@ namespace UpdaterFacade.Updater
                 NextReadAddress = NextReadAddress + 1;
                 return data;
             }
-            catch (Exceptions.DUASpecialValueException e)
+            catch (DataProtocol.Exceptions.DUASpecialValueException e)
             {
                 // Special values are logged and rethrown unchanged so callers can record CL or NG,
                 // or a mismatch.

@@ -209,7 +209,7 @@ namespace UpdaterFacade.Updater
                 {
                     return E_RESULT.OK;
                 }
-                else if (ret == c_COMMAND_RESULT.ERROR_MEMORY || ret == c_COMMAND_RESULT.BUSY)
+                else if (ret == c_COMMAND_RESULT.MISMATCH || ret == c_COMMAND_RESULT.BUSY)
                 {
                     return E_RESULT.FALSE;
                 }

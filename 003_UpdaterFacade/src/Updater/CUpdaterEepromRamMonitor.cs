@@ -5,6 +5,7 @@ using DataProtocol.Parser;
 using DataProtocol.Protocol;
 using DataProtocol.Protocol.ProtocolInterface;
 using System.Linq;
+using UpdaterFacade.Model;
 
 namespace UpdaterFacade.Updater
 {
@@ -45,6 +46,60 @@ namespace UpdaterFacade.Updater
 
         readonly int readSize;
         readonly int suspendSWTimeout;
+
+        /// <summary>
+        /// Maps the parameter's variants onto the read command, the address scaling and the
+        /// suspend command; the suspend timeout is the one each suspend command defaults to.
+        /// </summary>
+        public CUpdaterEepromRamMonitor(IProtocolRamMonitorNordavia protocol, Logger logger, CParsedData data, NordaviaParameter parameter, Resource.IResource writer = null)
+            : base(logger, logInterval, data, writer)
+        {
+            Protocol = protocol;
+            EnforceOnDelay = enforcePowerCycleDelay;
+            WriteDelay = writeDelay;
+            InitDelay = initDelay;
+
+            if (parameter.AddressModifier == AddressModifierVariant.AddrMultBy2)
+            {
+                addressModifier = MultiplyAddressBy2;
+            }
+            else
+            {
+                addressModifier = MultiplyAddressBy1;
+            }
+
+            if (parameter.ReadCommand == ReadCommandVariant.Read16Byte)
+            {
+                readSize = (int)ReadCommandVariant.Read16Byte;
+                readCommandSend = protocol.Read16bCommand_Send;
+                readCommandResult = protocol.Read16bCommand_Result;
+            }
+            else
+            {
+                readSize = (int)ReadCommandVariant.Read1Byte;
+                readCommandSend = protocol.Read1bCommand_Send;
+                readCommandResult = protocol.Read1bCommand_Result;
+            }
+
+            suspendSWTimeout = 1;
+            switch (parameter.SuspendSW)
+            {
+                case SuspendSWVariant.UCommand:
+                    suspendSWForWrite = SuspendSWWithUCmd;
+                    suspendSWTimeout = 140;
+                    break;
+                case SuspendSWVariant.LongACommand:
+                    suspendSWForWrite = SuspendSWWithLongACmd;
+                    break;
+                case SuspendSWVariant.ShortACommand:
+                    suspendSWForWrite = SuspendSWWithShortACmd;
+                    break;
+                default:
+                    suspendSWForWrite = NoSuspendSW;
+                    break;
+            }
+            suspendSWForRead = suspendSWForWrite;
+        }
 
         /// <summary>
         /// Setups the communication between the serach target and the Updater.
@@ -93,13 +148,13 @@ namespace UpdaterFacade.Updater
                 if (ret != E_RESULT.OK && cycle < maxWritingRetry)
                 {
                     
-                    this.logger.Log(this, Resource.Strings.UPT_WritingAckRetry, E_DEBUG_LEVEL.INFO);
+                    this.logger.Log(this, DataProtocol.Resource.Strings.UPT_WritingAckRetry, E_DEBUG_LEVEL.INFO);
                     // Pause between retries: writingRetryDelay (5) × logInterval, logging one dot
                     // per step.
                     for (int i = 0; i < writingRetryDelay; ++i)
                     {
                         this.logger.Log(this, ".", E_DEBUG_LEVEL.INFO, false);
-                        System.Threading.Thread.Sleep(this.logInterval);
+                        System.Threading.Thread.Sleep(logInterval);
                     }
                 }
             }
@@ -130,11 +185,11 @@ namespace UpdaterFacade.Updater
                 // Reads use a fixed limit of 5 attempts rather than maxReadingRetry.
                 if (ret != E_RESULT.OK && cycle < 5)
                 {
-                    this.logger.Log(this, Resource.Strings.UPT_ReadingResultRetry, E_DEBUG_LEVEL.INFO);
+                    this.logger.Log(this, DataProtocol.Resource.Strings.UPT_ReadingResultRetry, E_DEBUG_LEVEL.INFO);
                     for (int i = 0; i < 5; ++i)
                     {
                         this.logger.Log(this, ".", E_DEBUG_LEVEL.INFO, false);
-                        System.Threading.Thread.Sleep(this.logInterval);
+                        System.Threading.Thread.Sleep(logInterval);
                     }
                 }
             }
@@ -154,13 +209,13 @@ namespace UpdaterFacade.Updater
         {
             this.NextReadAddress = address;
 
-            if (mode == Mode.READ_MODE)
+            if (mode == Mode.Read)
             {
                 // Read mode uses readSize and write mode uses writeSize. Any other mode returns 0
                 // blocks.
                 return readSize;
             }
-            else if(mode == Mode.WRITE_MODE)
+            else if(mode == Mode.Write)
             {
                 return writeSize;
             }
@@ -184,26 +239,26 @@ namespace UpdaterFacade.Updater
             // The first poll passes 1, and later polls pass logInterval.
             INIT_STATUS ret = Protocol.ProtocolEEPROMInitCompletionCommand(1);
 
-            if (ret == INIT_STATUS.INIT_PROGRESS || ret == INIT_STATUS.INIT_COMPLETE)
+            if (ret == INIT_STATUS.BUSY || ret == INIT_STATUS.COMPLETE)
             {
                 logger.Log(this, "UPE_WaitInitEepromComplete", E_DEBUG_LEVEL.INFO);
                 // Polls at most 40 more times while the device reports progress. Anything other
                 // than COMPLETE after that is a failure.
-                for (int i = 0; ret == INIT_STATUS.INIT_PROGRESS && i < 40; ++i)
+                for (int i = 0; ret == INIT_STATUS.BUSY && i < 40; ++i)
                 {
                     ret = Protocol.ProtocolEEPROMInitCompletionCommand(logInterval);
                     logger.Log(this, "UPE_WaitInitEepromComplete", E_DEBUG_LEVEL.INFO);
                 }
 
-                if (ret != INIT_STATUS.INIT_COMPLETE)
+                if (ret != INIT_STATUS.COMPLETE)
                 {
                     throw new DUAException("Initializing EEPROM failed");
                 }
             }
-            else if (ret == INIT_STATUS.INIT_ERROR || ret == INIT_STATUS.NO_RESPONSE)
+            else if (ret == INIT_STATUS.ABNORMAL_END || ret == INIT_STATUS.FALSE)
             {
                 logger.Log(this, "UPE_WaitInitEepromComplete",  E_DEBUG_LEVEL.INFO);
-                this.DelayWithRegularLogInfo(initDelay, this.logInterval);
+                this.DelayWithRegularLogInfo(initDelay, logInterval);
             }
             else if (ret == INIT_STATUS.NOT_ENOUGH_SPACE)
             {

@@ -10,6 +10,7 @@ using UpdaterFacade.Helper;
 using UpdaterFacade.Model;
 using UpdaterFacade.Exceptions;
 using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterFacade.Updater
 {
@@ -135,7 +136,7 @@ namespace UpdaterFacade.Updater
         // type mode allows to open a write session with destinct flashes
         protected abstract int DriverOpen(UInt32 address, Mode mode);
 
-        protected abstract void DriverWrite(Parser.Block dataBlock);
+        protected abstract void DriverWrite(DataProtocol.Parser.Block dataBlock);
 
         protected abstract void DriverErase();
 
@@ -399,17 +400,17 @@ namespace UpdaterFacade.Updater
             {
                 try
                 {
-                    Parser.BlockGenerator blockGenerator = new Parser.BlockGenerator(Data1);
+                    DataProtocol.Parser.BlockGenerator blockGenerator = new DataProtocol.Parser.BlockGenerator(Data1);
                     while (blockGenerator.HasMoreData)
                     {
                         UInt32 address = blockGenerator.PeekNextAddress();
                         // One driver session per contiguous run; addressShift tells the generator
                         // how the protocol shifts block addresses.
-                        int addressShift = DriverOpen(address, Mode.WRITE);
+                        int addressShift = DriverOpen(address, Mode.Write);
 
                         do
                         {
-                            Parser.Block noWriteDataBlock = blockGenerator.GetNext(addressShift);
+                            DataProtocol.Parser.Block noWriteDataBlock = blockGenerator.GetNext(addressShift);
                             logger.Log(this, "UPF_ProgrammingFLASHBlock",
                                 noWriteDataBlock.Data.Length.ToString(),
                                 "0x" + noWriteDataBlock.StartAddress.ToString("X6"));
@@ -638,7 +639,7 @@ namespace UpdaterFacade.Updater
             data = null;
             logger.Log(this, "UPF_ReadingFlashAddress", "0x" + address.ToString("X6"));
 
-            DriverOpen(address / blockSize, Mode.READ);
+            DriverOpen(address / blockSize, Mode.Read);
             data = DriverRead();
 
             data = data.Skip((int)addressOffset).ToArray();

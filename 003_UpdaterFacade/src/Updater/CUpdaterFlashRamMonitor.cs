@@ -5,6 +5,7 @@ using DataProtocol;
 using DataProtocol.Protocol.ProtocolInterface;
 using DataProtocol.Exceptions;
 using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterFacade.Updater
 {
@@ -167,7 +168,7 @@ namespace UpdaterFacade.Updater
         /// Takes only one 4-byte, 4-aligned block and sends its word index. Send errors are not
         /// retried; a bad acknowledge is retried up to 5 times with 5 s between tries.
         /// </summary>
-        protected override void DriverWrite(Parser.Block dataBlock)
+        protected override void DriverWrite(DataProtocol.Parser.Block dataBlock)
         {
             if (dataBlock.Data.Count() != blockSize)
             {
@@ -249,11 +250,11 @@ namespace UpdaterFacade.Updater
         protected override int DriverOpen(UInt32 address, Mode mode)
         {
             NextReadAddress = address;
-            if (mode == Mode.READ)
+            if (mode == Mode.Read)
             {
                 return readSize;
             }
-            else if (mode == Mode.WRITE)
+            else if (mode == Mode.Write)
             {
                 return writeSize;
             }

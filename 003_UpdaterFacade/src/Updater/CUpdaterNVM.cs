@@ -94,7 +94,7 @@ namespace UpdaterFacade.Updater
         {
         }
 
-        protected abstract Model.E_RESULT DriverSetupCommunication();
+        protected abstract E_RESULT DriverSetupCommunication();
 
         protected abstract void DriverTearDownCommunication();
 
@@ -102,7 +102,7 @@ namespace UpdaterFacade.Updater
 
         protected abstract byte[] DriverRead();
 
-        protected virtual Model.E_RESULT DriverVerify(uint address, byte[] data)
+        protected virtual E_RESULT DriverVerify(uint address, byte[] data)
         {
             throw new NotSupportedException();
         }
@@ -123,10 +123,10 @@ namespace UpdaterFacade.Updater
 
         protected abstract bool IsAlive();
 
-        protected abstract Model.E_RESULT ReadInfo(ref UInt16 readInfoData);
-        protected abstract Model.E_RESULT ReadInfoExt(ref UInt32 readInfoData);
+        protected abstract E_RESULT ReadInfo(ref UInt16 readInfoData);
+        protected abstract E_RESULT ReadInfoExt(ref UInt32 readInfoData);
 
-        protected virtual Model.E_RESULT GetSWVersion(out Byte[] Data)
+        protected virtual E_RESULT GetSWVersion(out Byte[] Data)
         {
             throw new NotSupportedException();
         }
@@ -146,7 +146,7 @@ namespace UpdaterFacade.Updater
         /// Exceptions from setup are logged and returned as FALSE, so callers only check the
         /// result.
         /// </summary>
-        public Model.E_RESULT Init()
+        public E_RESULT Init()
         {
             try
             {
@@ -155,18 +155,18 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message);
-                return Model.E_RESULT.FALSE;
+                return E_RESULT.FALSE;
             }
         }
 
-        public virtual Model.E_RESULT PrepareCommunication()
+        public virtual E_RESULT PrepareCommunication()
         {
-            return Model.E_RESULT.OK;
+            return E_RESULT.OK;
         }
 
-        public Model.E_RESULT PrepareWrite()
+        public E_RESULT PrepareWrite()
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
 
             try
             {
@@ -175,14 +175,14 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
             return res;
         }
 
-        public Model.E_RESULT PrepareVerify()
+        public E_RESULT PrepareVerify()
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
 
             try
             {
@@ -224,15 +224,15 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             return res;
         }
 
-        public Model.E_RESULT PrepareDownload()
+        public E_RESULT PrepareDownload()
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
 
             try
             {
@@ -242,13 +242,13 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             return res;
         }
 
-        public Model.E_RESULT DetectReadCable()
+        public E_RESULT DetectReadCable()
         {
             // This first wait runs outside any try. Its DUATimeOutException reaches the caller
             // instead of becoming FALSE, and the method otherwise returns only OK.
@@ -264,7 +264,7 @@ namespace UpdaterFacade.Updater
                 EnforcePowerStatus(PowerStatus.ON, EnforceOnDelay);
             }
 
-            return Model.E_RESULT.OK;
+            return E_RESULT.OK;
         }
 
         protected void WaitForPowerStatus(PowerStatus powerStatus, int timeout)
@@ -281,7 +281,7 @@ namespace UpdaterFacade.Updater
                 logger.Log(this, "UPE_WaitPowerOff", E_DEBUG_LEVEL.INFO);
                 result = WaitForAliveStatus(false, timeout); // alive = false = power off
             }
-            if (result != Model.E_RESULT.OK)
+            if (result != E_RESULT.OK)
             {
                 logger.Log(this, "UPE_TimeOut", E_DEBUG_LEVEL.INFO);
                 throw new Exceptions.DUATimeOutException(this, "Waiting for the device until the power was " + powerStatus.ToString() + " failed.");
@@ -300,17 +300,17 @@ namespace UpdaterFacade.Updater
                 // COUNT_DOWN stays set while WaitForAliveStatus runs, so the status updates
                 // published during the wait show a countdown.
                 StatusType = Model.E_STATUS.COUNT_DOWN;
-                Model.E_RESULT res;
+                E_RESULT res;
                 if (powerStatus == PowerStatus.OFF)
                 {
-                    logger.Log(this, string.Format(Resource.Strings.UPE_EnforcePowerOff, minDelay), E_DEBUG_LEVEL.INFO);
+                    logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOff, minDelay), E_DEBUG_LEVEL.INFO);
                     // To enforce OFF, this waits for the device to become alive. A successful wait
                     // therefore means the device came back on during the minimum delay.
                     res = WaitForAliveStatus(true, minDelay);
                 }
                 else
                 {
-                    logger.Log(this, string.Format(Resource.Strings.UPE_EnforcePowerOn, minDelay), E_DEBUG_LEVEL.INFO);
+                    logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOn, minDelay), E_DEBUG_LEVEL.INFO);
                     // To enforce ON, the device must stay off for the whole delay. Seeing it go
                     // off before the timeout counts as a violation.
                     res = WaitForAliveStatus(false, minDelay); // alive = false = power off
@@ -319,24 +319,24 @@ namespace UpdaterFacade.Updater
                 StatusType = Model.E_STATUS.UNKNOWN;
                 Status = new Model.UpdaterStatus(StatusType, 0);
                 // when board is still on, the wait should have failed
-                if (res == Model.E_RESULT.OK)
+                if (res == E_RESULT.OK)
                 {
                     if (powerStatus == PowerStatus.OFF)
                     {
                         // dua is to be switched off but reports otherwise -> error
-                        logger.Log(this, string.Format(Resource.Strings.UPE_EnforcePowerOffError, minDelay), true);
+                        logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOffError, minDelay), true);
                     }
                     else
                     {
                         // dua is to be switched on but reports otherwise -> error
-                        logger.Log(this, string.Format(Resource.Strings.UPE_EnforcePowerOnError, minDelay), true);
+                        logger.Log(this, string.Format(DataProtocol.Resource.Strings.UPE_EnforcePowerOnError, minDelay), true);
                     }
                     throw new Exceptions.DUAPowerDelayException("");
                 }
             }
         }
 
-        protected Model.E_RESULT WaitForAliveStatus(bool alive, int timeout)
+        protected E_RESULT WaitForAliveStatus(bool alive, int timeout)
         {
             bool finish = false;
 
@@ -365,7 +365,7 @@ namespace UpdaterFacade.Updater
                 if (alive == IsAlive())
                 {
                     // alive check
-                    return Model.E_RESULT.OK;
+                    return E_RESULT.OK;
                 }
 
                 timer.Stop();
@@ -382,12 +382,12 @@ namespace UpdaterFacade.Updater
                 enterTimeout -= Math.Max(isAliveInterval, (int)timeTaken.TotalMilliseconds);
             }
 
-            return Model.E_RESULT.FALSE;
+            return E_RESULT.FALSE;
         }
 
-        public Model.E_RESULT WriteUpdate(bool withDelay = true)
+        public E_RESULT WriteUpdate(bool withDelay = true)
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
             try
             {
                 BlockGenerator blockGenerator = new BlockGenerator(Data.Data);
@@ -397,7 +397,7 @@ namespace UpdaterFacade.Updater
                 while (blockGenerator.HasMoreData)
                 {
                     uint nexAddr = blockGenerator.PeekNextAddress();
-                    int blockSize = DriverOpen(nexAddr, Mode.WRITE);
+                    int blockSize = DriverOpen(nexAddr, Mode.Write);
                     do
                     {
                         Block block = blockGenerator.GetNext(blockSize);
@@ -410,12 +410,12 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             // The settle delay runs only after a successful write, and the caller can skip it by
             // passing withDelay false.
-            if (res == Model.E_RESULT.OK && withDelay)
+            if (res == E_RESULT.OK && withDelay)
             {
                 DelayWithRegularLogInfo(WriteDelay, logInterval);
             }
@@ -423,9 +423,9 @@ namespace UpdaterFacade.Updater
             return res;
         }
 
-        public Model.E_RESULT VerifyUpdate()
+        public E_RESULT VerifyUpdate()
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
             List<uint> mismatchAddresses = new List<uint>();
 
             List<Tuple<uint, List<byte>>> verificationBlocks = Data.GetDataToVerify();
@@ -437,7 +437,7 @@ namespace UpdaterFacade.Updater
                     logger.Log(this, "UPE_VerifyingEepromBlock", verificationBlock.Item2.Count.ToString(), "0x" + verificationBlock.Item1.ToString("X6"));
                     // The driver's checksum command is tried first. Byte-by-byte readback is used
                     // only when that command is unsupported or reports a mismatch.
-                    if (VerifyUpdateWithDriverChecksumCommand(verificationBlock) != Model.E_RESULT.OK)
+                    if (VerifyUpdateWithDriverChecksumCommand(verificationBlock) != E_RESULT.OK)
                     {
                         VerifyUpdateViaReadback(verificationBlock, mismatchAddresses);
                     }
@@ -450,14 +450,14 @@ namespace UpdaterFacade.Updater
                     foreach (var address in mismatchAddresses)
                     {
                         logger.Log(this, "UPE_DataMismatch", "0x" + address.ToString("X6"));
-                        res = Model.E_RESULT.FALSE;
+                        res = E_RESULT.FALSE;
                     }
                 }
             }
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             return res;
@@ -468,19 +468,19 @@ namespace UpdaterFacade.Updater
         /// caller falls back to readback. Any other exception propagates after DriverOpen, and
         /// DriverClose is not called in that case.
         /// </summary>
-        private Model.E_RESULT VerifyUpdateWithDriverChecksumCommand(Tuple<uint, List<byte>> dataBlock)
+        private E_RESULT VerifyUpdateWithDriverChecksumCommand(Tuple<uint, List<byte>> dataBlock)
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
             try
             {
-                DriverOpen(dataBlock.Item1, Mode.READ);
+                DriverOpen(dataBlock.Item1, Mode.Read);
                 res = DriverVerify(dataBlock.Item1, dataBlock.Item2.ToArray());
                 DriverClose();
             }
             catch (NotSupportedException)
             {
                 // Command not supported by driver
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
                 DriverClose();
             }
 
@@ -492,13 +492,13 @@ namespace UpdaterFacade.Updater
         /// mismatchAddresses. The returned result is always OK, so callers look at the list
         /// instead.
         /// </summary>
-        private Model.E_RESULT VerifyUpdateViaReadback(Tuple<uint, List<byte>> referenceBlock, List<uint> mismatchAddresses)
+        private E_RESULT VerifyUpdateViaReadback(Tuple<uint, List<byte>> referenceBlock, List<uint> mismatchAddresses)
         {
             // SmartBuffer pulls data through getBuffer. Each fetch opens the driver at the
             // requested address, reads, and closes it again.
             SmartBuffer buffer = new SmartBuffer(getBuffer);
 
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
             uint address = referenceBlock.Item1;
             foreach (var value in referenceBlock.Item2)
             {
@@ -526,7 +526,7 @@ namespace UpdaterFacade.Updater
             return res;
         }
 
-        public Model.E_RESULT InitMemory()
+        public E_RESULT InitMemory()
         {
             try
             {
@@ -536,14 +536,14 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                return Model.E_RESULT.FALSE;
+                return E_RESULT.FALSE;
             }
-            return Model.E_RESULT.OK;
+            return E_RESULT.OK;
         }
 
-        public Model.E_RESULT BackupMemory()
+        public E_RESULT BackupMemory()
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
             SmartBuffer buffer = new SmartBuffer(getBuffer);
             try
             {
@@ -562,7 +562,7 @@ namespace UpdaterFacade.Updater
                         }
                         catch (DUASpecialValueException)
                         {
-                            res = Model.E_RESULT.FALSE;
+                            res = E_RESULT.FALSE;
                         }
                     }
                 }
@@ -570,7 +570,7 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
             return res;
         }
@@ -579,19 +579,19 @@ namespace UpdaterFacade.Updater
         {
             data = null;
             logger.Log(this, "UPE_ReadingAddress", "0x" + address.ToString("X6"));
-            this.DriverOpen(address, Mode.READ);
+            this.DriverOpen(address, Mode.Read);
             data = DriverRead();
             this.DriverClose();
-            return Model.E_RESULT.OK;
+            return E_RESULT.OK;
         }
 
         /// <summary>
         /// Both steps always run. A failed close does not stop the communication teardown, and
         /// either failure makes the result FALSE.
         /// </summary>
-        public Model.E_RESULT CleanUp()
+        public E_RESULT CleanUp()
         {
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
             try
             {
                 DriverClose();
@@ -599,7 +599,7 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.ToString(), E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             try
@@ -609,18 +609,18 @@ namespace UpdaterFacade.Updater
             catch (Exception ex)
             {
                 logger.Log(this, ex.ToString(), E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             return res;
         }
 
-        public Model.E_RESULT CheckCompatibility()
+        public E_RESULT CheckCompatibility()
         {
             SmartBuffer buffer = new SmartBuffer(getBuffer);
             CParsedData parsedData = new CParsedData(new List<Tuple<uint, List<byte>>>());
             List<uint> mismatchAddresses = new List<uint>();
-            Model.E_RESULT res = Model.E_RESULT.OK;
+            E_RESULT res = E_RESULT.OK;
 
             uint address;
             try
@@ -670,20 +670,20 @@ namespace UpdaterFacade.Updater
                     foreach (var addr in mismatchAddresses)
                     {
                         logger.Log(this, "UPE_DataMismatch", "0x" + addr.ToString("X6"), E_DEBUG_LEVEL.DEBUG);
-                        res = Model.E_RESULT.COMPAT_FAILED;
+                        res = E_RESULT.COMPAT_FAILED;
                     }
                 }
             }
             catch (Exception ex)
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
-                res = Model.E_RESULT.FALSE;
+                res = E_RESULT.FALSE;
             }
 
             return res;
         }
 
-        public Model.E_RESULT DownloadData()
+        public E_RESULT DownloadData()
         {
             List<Tuple<uint, List<object>>> downloadedInfo = new List<Tuple<uint, List<object>>>();
             SmartBuffer buffer = new SmartBuffer(getBuffer);
@@ -724,11 +724,11 @@ namespace UpdaterFacade.Updater
             }
 
             downloadedData = downloadedInfo;
-            if(WriteToFile() != Model.E_RESULT.OK)
+            if(WriteToFile() != E_RESULT.OK)
             {
-                return Model.E_RESULT.FALSE;
+                return E_RESULT.FALSE;
             }
-            return Model.E_RESULT.OK;
+            return E_RESULT.OK;
         }
 
         public SmartBuffer GetSmartBuffer()
@@ -736,7 +736,7 @@ namespace UpdaterFacade.Updater
             return new SmartBuffer(getBuffer);
         }
 
-        public Model.E_RESULT ReadSWVersion(out Byte[] Data)
+        public E_RESULT ReadSWVersion(out Byte[] Data)
         {
             return GetSWVersion(out Data);
         }
@@ -768,7 +768,7 @@ namespace UpdaterFacade.Updater
             Status = new Model.UpdaterStatus(StatusType, null);
         }
 
-        private Model.E_RESULT WriteToFile()
+        private E_RESULT WriteToFile()
         {
             ushort res = 0;
             uint logres = 0x0;
@@ -776,11 +776,11 @@ namespace UpdaterFacade.Updater
             string filename = "";
             // The extended 32-bit ID is preferred, with the 16-bit one as fallback. For example,
             // 0x1A2B gives the file name "ID1A2B".
-            if (ReadInfoExt(ref logres) == Model.E_RESULT.OK)
+            if (ReadInfoExt(ref logres) == E_RESULT.OK)
             {
                 filename = "ID" + string.Format("{0:X}", logres);
             }
-            else if(ReadInfo(ref res) == Model.E_RESULT.OK)
+            else if(ReadInfo(ref res) == E_RESULT.OK)
             {
                 filename = "ID" + string.Format("{0:X}",res);
             }
@@ -789,12 +789,12 @@ namespace UpdaterFacade.Updater
                 filename = "IDUnknown";
             }
 
-            logger.Log(this, UpdaterFacade.Resource.Strings.UPT_Download_SW_ID, filename, E_DEBUG_LEVEL.INFO);
+            logger.Log(this, DataProtocol.Resource.Strings.UPT_Download_SW_ID, filename, E_DEBUG_LEVEL.INFO);
             // Writer defaults to null in the constructor, so downloading requires a writer to have
             // been supplied. The verification maps are written only after the data was written
             // successfully.
             var ress = Writer.WriteData(downloadedData, filename);
-            if(ress == Model.E_RESULT.OK)
+            if(ress == E_RESULT.OK)
             {
                 ress = Writer.WriteMap(Data.VerificationMaps);
             }

@@ -11,7 +11,7 @@ using DataProtocol.Exceptions;
 
 using UpdaterFacade.Model;
 using UpdaterFacade.Helper;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterFacade.Updater;
 
 /************************************************************************
@@ -48,6 +48,51 @@ namespace UpdaterFacade.Updater
         private const int initDelay = 40000; // 40sec
         private const int writeDelay = 25000; // 25sec
 
+        /// <summary>
+        /// Maps the parameter's variants onto the read size, the address scaling and the suspend
+        /// command, as the EEPROM RAM-monitor updater does; reads go through the NVM read command.
+        /// </summary>
+        public CUpdaterNVMRamMonitor(IProtocolRamMonitorNordavia protocol, Logger logger, CParsedData data, NordaviaParameter parameter, UpdaterFacade.Resource.IResource writer = null)
+            : base(logger, logInterval, data, writer)
+        {
+            Protocol = protocol;
+            EnforceOnDelay = enforcePowerCycleDelay;
+            WriteDelay = writeDelay;
+            InitDelay = initDelay;
+
+            readSize = parameter.ReadCommand;
+            readCommandSend = protocol.NVMRead_Request;
+            readCommandResult = protocol.NVMRead_Response;
+
+            if (parameter.AddressModifier == AddressModifierVariant.AddrMultBy2)
+            {
+                addressModifier = MultiplyAddressBy2;
+            }
+            else
+            {
+                addressModifier = MultiplyAddressBy1;
+            }
+
+            suspendSWTimeout = 1;
+            switch (parameter.SuspendSW)
+            {
+                case SuspendSWVariant.UCommand:
+                    suspendSWForWrite = SuspendSWWithUCmd;
+                    suspendSWTimeout = 140;
+                    break;
+                case SuspendSWVariant.LongACommand:
+                    suspendSWForWrite = SuspendSWWithLongACmd;
+                    break;
+                case SuspendSWVariant.ShortACommand:
+                    suspendSWForWrite = SuspendSWWithShortACmd;
+                    break;
+                default:
+                    suspendSWForWrite = NoSuspendSW;
+                    break;
+            }
+            suspendSWForRead = suspendSWForWrite;
+        }
+
         protected IProtocolRamMonitorNordavia Protocol { get; set; }
         protected uint NextReadAddress { get; set; }
 
@@ -55,7 +100,7 @@ namespace UpdaterFacade.Updater
         {
             E_RESULT result = Protocol.ProtocolInit();
             // Only NG throws here. Any other non-OK result is passed back to the caller.
-            if (result == E_RESULT.NG)
+            if (result == E_RESULT.FALSE)
             {
                 throw new DUAException("ProtocolInit failed");
             }
@@ -65,7 +110,7 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverTearDownCommunication()
         {
-            if (Protocol.CleanUp() == E_RESULT.NG)
+            if (Protocol.CleanUp() == E_RESULT.FALSE)
             {
                 throw new DUAException("Protocol cleanup failed");
             }
@@ -189,9 +234,9 @@ namespace UpdaterFacade.Updater
             NextReadAddress = address;
             switch (mode)
             {
-                case Mode.MODE_READ:
+                case Mode.Read:
                     return (int)readSize;
-                case Mode.MODE_WRITE:
+                case Mode.Write:
                     return writeSize;
             }
 
@@ -210,8 +255,8 @@ namespace UpdaterFacade.Updater
         /// </summary>
         protected override void DriverInitMemory()
         {
-            if (Protocol.NVMInitCommand_Request(ENVMRegion.ALL_STATUS, 1) ==
-                E_RESULT.NG)
+            if (Protocol.NVMInitCommand_Request(ENVMRegion.ALL, 1) ==
+                E_RESULT.FALSE)
             {
                 throw new DUAException("Initializing NVM failed");
             }
@@ -221,24 +266,24 @@ namespace UpdaterFacade.Updater
             Dictionary<ENVMRegion, INIT_STATUS> initStatus =
                 Protocol.NVMInitCommand_Response(1);
 
-            if (initStatus.Where(s => s.Value == INIT_STATUS.UNKNOWN).Count() > 0)
+            if (initStatus.Where(s => s.Value == INIT_STATUS.FALSE).Count() > 0)
             {
                 throw new DUAException("Initializing EEPROM failed");
             }
-            else if (initStatus.Where(s => (s.Value == INIT_STATUS.EEPROM_UNINIT || s.Value == INIT_STATUS.EEPROM_ABNORMALITY)).Count() > 0)
+            else if (initStatus.Where(s => (s.Value == INIT_STATUS.EEPROM_UNINIT || s.Value == INIT_STATUS.ABNORMAL_END)).Count() > 0)
             {
                 logger.Log(this, "UPE_WaitInitEepromComplete", E_DEBUG_LEVEL.INFO);
                 DelayWithRegularLogInfo(initDelay, logInterval);
                 return;
             }
-            else if (initStatus.Where(s => s.Value == INIT_STATUS.NVM_INITING ||
+            else if (initStatus.Where(s => s.Value == INIT_STATUS.BUSY ||
                 s.Value == INIT_STATUS.NORMAL).Count() > 0)
             {
                 logger.Log(this, "UPE_WaitInitNVMComplete", E_DEBUG_LEVEL.INFO);
                 int count = 0;
                 // Polls at most 40 times, one logInterval apart. The check after the loop decides
                 // success, so a region still initializing at the limit fails there.
-                while (initStatus.Where(s => s.Value == INIT_STATUS.NVM_INITING).Count() > 0 &&
+                while (initStatus.Where(s => s.Value == INIT_STATUS.BUSY).Count() > 0 &&
                     count < 40)
                 {
                     Thread.Sleep(logInterval);

@@ -115,10 +115,10 @@ namespace UpdaterFacade.Updater
 			try
 			{
 				// Pages of any other memory type are skipped without an error.
-				if (p.Type == DataProtocol.Updater.MemoryType.MEMORY_TYPE_PROGRAMM
-					|| p.Type == DataProtocol.Updater.MemoryType.MEMORY_TYPE_EEPROM)
+				if (p.Type == DataProtocol.Updater.MemoryType.CodeFlash
+					|| p.Type == DataProtocol.Updater.MemoryType.DataFlash)
 					this.protocol.WritePage(p);
-				else if (p.Type == DataProtocol.Updater.MemoryType.MEMORY_TYPE_OPTION_SETTING)
+				else if (p.Type == DataProtocol.Updater.MemoryType.OptionSettings)
 					this.protocol.WriteOptionSettings(p);
 			}
 			catch

@@ -112,7 +112,7 @@ namespace UpdaterFacade.Updater
 
                 // Blank detection and the skip check each open and close the driver themselves, so
                 // programming mode is only entered after both have finished.
-                DriverOpen(Mode.PROGRAMMING);
+                DriverOpen(Mode.Write);
 
                 // Erase is skipped on a blank device; driver families whose erase does nothing
                 // rely on their own open sequence instead.
@@ -166,7 +166,7 @@ namespace UpdaterFacade.Updater
                     // The whole span is treated as TYPE_FLASH from the first page start to the
                     // last page end, whatever the pages' own types are.
                     var memtype = new MemoryMap(MemoryMap.GetPages().First().Start, MemoryMap.GetPages().Last().End,
-                        PageSize, false, MemoryType.TYPE_FLASH);
+                        PageSize, false, MemoryType.CodeFlash);
 
                     var pageGen = new PageGenerator(Data.Data, memtype, RemappingOffset);
                     int idx = 0;
@@ -211,7 +211,7 @@ namespace UpdaterFacade.Updater
         {
             E_RESULT result = E_RESULT.OK;
 
-            DriverOpen(Mode.VERIFY);
+            DriverOpen(Mode.Read);
             try
             {
                 result = VerifyDriverChecksum(Data.Data);
@@ -227,7 +227,7 @@ namespace UpdaterFacade.Updater
                 var _data = Data.Data.ToList();
 
                 var pages = MemoryMap.GetPages()
-                    .Where(p => p.Type == MemoryType.TYPE_OPTIONSETTING_MEM)
+                    .Where(p => p.Type == MemoryType.OptionSettings)
                     .OrderBy(p => p.Start)
                     .ToList();
 
@@ -245,7 +245,7 @@ namespace UpdaterFacade.Updater
 
                 // The compared range spans the first to last TYPE_FLASH page; Erase and Type are
                 // taken from the last page overall, not from a flash page.
-                var pageGen = new PageGenerator(_data, new MemoryMap(MemoryMap.GetPages().Where(p => p.Type == MemoryType.TYPE_FLASH).First().Start, MemoryMap.GetPages().Where(p => p.Type == MemoryType.TYPE_FLASH).Last().End, PageSize, MemoryMap.GetPages().Last().Erase, MemoryMap.GetPages().Last().Type), RemappingOffset);
+                var pageGen = new PageGenerator(_data, new MemoryMap(MemoryMap.GetPages().Where(p => p.Type == MemoryType.CodeFlash).First().Start, MemoryMap.GetPages().Where(p => p.Type == MemoryType.CodeFlash).Last().End, PageSize, MemoryMap.GetPages().Last().Erase, MemoryMap.GetPages().Last().Type), RemappingOffset);
                 while ((page = pageGen.GetNext(false)) != null)
                 {
                     Logger.Log(this, "UPR_ReadingFlash", page.Start.ToString("X4"), E_DEBUG_LEVEL.INFO);
@@ -273,7 +273,7 @@ namespace UpdaterFacade.Updater
         /// </summary>
         private bool CheckIfMemoryBlank()
         {
-            DriverOpen(Mode.VERIFY);
+            DriverOpen(Mode.Read);
             bool isBlank;
             try
             {
@@ -297,7 +297,7 @@ namespace UpdaterFacade.Updater
         {
             E_RESULT result = E_RESULT.FALSE;
 
-            DriverOpen(Mode.VERIFY);
+            DriverOpen(Mode.Read);
             try
             {
                 result = VerifyDriverChecksum(Data.Data);
@@ -332,7 +332,7 @@ namespace UpdaterFacade.Updater
 
             Page page;
             var pages = MemoryMap.GetPages()
-                .Where(p => p.Type == MemoryType.TYPE_FLASH)
+                .Where(p => p.Type == MemoryType.CodeFlash)
                 .OrderBy(p => p.Start)
                 .ToList();
 
@@ -340,7 +340,7 @@ namespace UpdaterFacade.Updater
             var _data = _Data.ToList();
 
             var optionSettingMem = MemoryMap.GetPages()
-                .Where(p => p.Type == MemoryType.TYPE_OPTIONSETTING_MEM)
+                .Where(p => p.Type == MemoryType.OptionSettings)
                 .OrderBy(p => p.Start)
                 .ToList();
 
@@ -354,7 +354,7 @@ namespace UpdaterFacade.Updater
 
             // Checksum covers the padded pages from the generator, so fill bytes count as well as
             // the parsed data.
-            var pageGenerator = new PageGenerator(_data, new MemoryMap(pages.First().Start, pages.Last().End, PageSize, false, MemoryType.TYPE_FLASH), RemappingOffset);
+            var pageGenerator = new PageGenerator(_data, new MemoryMap(pages.First().Start, pages.Last().End, PageSize, false, MemoryType.CodeFlash), RemappingOffset);
 
             while ((page = pageGenerator.GetNext(false)) != null)
             {

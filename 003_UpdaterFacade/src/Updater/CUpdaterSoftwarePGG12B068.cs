@@ -38,8 +38,8 @@ namespace UpdaterFacade.Updater
             CPGGHelper.PGGSetUpCommunication(this, protocol, Logger);
 
             UInt16 N;
-            if (protocol.WriteOCommand(MemoryMap.GetPages().First().Start, out N, Mode.PROGRAMMING) !=
-                E_RESULT.FUNCTION_FINISHED)
+            if (protocol.WriteOCommand(MemoryMap.GetPages().First().Start, out N, Mode.Write) !=
+                E_RESULT.OK)
             {
                 Logger.Log(this, "UPPGG_OCommandFailed", E_DEBUG_LEVEL.INFO);
                 throw new DUAException("WriteOCommand did not succeed.");
@@ -128,7 +128,7 @@ namespace UpdaterFacade.Updater
             {
                 case S_COMMAND_RESULT.OK:
                     return true;
-                case S_COMMAND_RESULT.CHECKSUM_ERROR:
+                case S_COMMAND_RESULT.MISMATCH:
                     Logger.Log(this, "UPPGG_ChecksumMismatch", E_DEBUG_LEVEL.INFO);
                     return false;
             }
@@ -150,7 +150,7 @@ namespace UpdaterFacade.Updater
                 Logger.Log(this, "UPPGG_CCommandFailed", E_DEBUG_LEVEL.INFO);
             }
 
-            if (protocol.Cleanup() != E_RESULT.FUNCTION_FINISHED)
+            if (protocol.Cleanup() != E_RESULT.OK)
             {
                 Logger.Log(this, "UPPGG_ProtocolCleanupFailed");
                 throw new DUAException("Cleanup on the protocol did not succeed.");

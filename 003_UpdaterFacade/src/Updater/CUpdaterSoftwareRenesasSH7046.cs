@@ -36,12 +36,12 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverOpen(Mode mode)
         {
-            if (mode == Mode.PROGRAMMING)
+            if (mode == Mode.Write)
             {
                 List<Action> functionCalls = new List<Action>();
                 functionCalls.Add(() => { protocolRenesasSH.LoadMicroKernel(); });
                 functionCalls.Add(() => { protocolRenesasSH.SelectDevice(deviceCode); });
-                functionCalls.Add(() => { protocolRenesasSH.SelectClockMode(CProtocolRenesasSH7046.E_ClockMode._24MHz); });
+                functionCalls.Add(() => { protocolRenesasSH.SelectClockMode(CProtocolRenesasSH7046.E_ClockMode.Mode3); });
                 functionCalls.Add(() => { this.AdjustToHigherBaudrate(); });
                 functionCalls.Add(() => { protocolRenesasSH.LoadMainKernel(); });
                 functionCalls.Add(() => { protocolRenesasSH.EnsureBootStatusVerified(); });

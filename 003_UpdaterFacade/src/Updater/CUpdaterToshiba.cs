@@ -110,7 +110,7 @@ namespace UpdaterFacade.Updater
         protected override void DriverOpen(Mode mode)
         {
             // open driver for flashing mode only
-            if (!this.isRamCodeLoaded && (mode == Mode.FlashMode))
+            if (!this.isRamCodeLoaded && (mode == Mode.Write))
             {
                 // The order matters here: the chip is erased, the RAM helper is loaded, and then
                 // the blank check runs before any page is written.
@@ -123,6 +123,14 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverClose()
         {
+        }
+
+        /// <summary>
+        /// The Toshiba boot protocol has no memory read, as with the PGG12B068 and SH7046 updaters.
+        /// </summary>
+        protected override byte[] DriverRead(uint startAddress)
+        {
+            throw new NotSupportedException();
         }
 
         protected override void DriverTearDownCommunication()

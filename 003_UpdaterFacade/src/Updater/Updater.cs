@@ -1,10 +1,8 @@
 using DataProtocol;
-using DataProtocol.UI;
 using DataProtocol.Updater;
 using System;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using System.Windows.Media.Media3D;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Resource;
 using DP = DataProtocol.Updater;
@@ -42,6 +40,13 @@ namespace UpdaterFacade.Updater
         E_RESULT CleanUp();
     }
 
+
+    /// <summary>
+    /// Software (firmware) updater: the base sequence alone.
+    /// </summary>
+    public interface IUpdaterSoftware : IUpdater
+    {
+    }
 
     /// <summary>
     /// EEPROM updater adds preparation, backup, compatibility and download steps around the base
