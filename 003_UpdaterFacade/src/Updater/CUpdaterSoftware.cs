@@ -4,7 +4,6 @@ using System.Linq;
 using DataProtocol;
 using DataProtocol.Exceptions;
 using DataProtocol.Updater;
-using Logger = DataProtocol.Logger;
 using DataProtocol.Parser;
 
 namespace UpdaterFacade.Updater

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using DataProtocol;
 using DataProtocol.Exceptions;
-using Logger = DataProtocol.Logger;
 using DataProtocol.Parser;
 using DataProtocol.Protocol.ProtocolInterface;
 
