@@ -81,7 +81,7 @@ namespace DataProtocol
     public enum INIT_STATUS
     {
         /// <summary>
-        /// As in CRC_STATUS, FALSE comes last, so the default value is NORMAL.
+        /// NORMAL is 0, so the default value is NORMAL; FALSE stands for no answer.
         /// </summary>
         NORMAL,         // NVM2RAM block transfer successful
         BUSY,           // NVM access proceeding
