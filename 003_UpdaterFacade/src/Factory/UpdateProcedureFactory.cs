@@ -780,6 +780,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                 case EProtocolType.EEpromMiniVRV:
                 case EProtocolType.EEpromIndoor_ACMD:
                 case EProtocolType.PGG12B068_EEPROM:
+                case EProtocolType.PGG12B068_EEPROM_REBOOT:
                 case EProtocolType.NVM:
                     parserType = EParserType.DAT;
                     break;
@@ -820,6 +821,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                 protocol == EProtocolType.EEpromIndoor_UCMD ||
                 protocol == EProtocolType.EEpromIndoor_ACMD ||
                 protocol == EProtocolType.PGG12B068_EEPROM ||
+                protocol == EProtocolType.PGG12B068_EEPROM_REBOOT ||
                 protocol == EProtocolType.EEpromMiniVRV ||
                 protocol == EProtocolType.NVM)
             {
