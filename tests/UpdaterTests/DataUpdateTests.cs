@@ -13,6 +13,8 @@ using UpdaterFacade.Model;
 using UpdaterFacade.Updater;
 using Xunit;
 using ClosedXML.Excel;
+using Mono.Data.Sqlite;
+using UpdaterFacade.Database;
 using Status = UpdaterFacade.Model.UpdateStep.UpdateStepStatus;
 
 namespace UpdaterTests
@@ -39,12 +41,60 @@ namespace UpdaterTests
             public Exception Error;
         }
 
+        /// <summary>The updater database: schema.sql and the rows the procedures below need, built
+        /// once (DatabaseReader keeps one connection for the program).</summary>
+        private static readonly Lazy<string> Database = new Lazy<string>(() =>
+        {
+            string path = TempFile(".db");
+            string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_UpdaterFacade/Database/schema.sql");
+            var text = string.Join("\n", File.ReadAllLines(schema).Where(l => !l.StartsWith("--")));
+            var rows = new List<object[]>
+            {
+                new object[] { "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "CPU1", "BankB", 0, 0x40 },
+                new object[] { "INSERT INTO softwareIDs (SoftwareID, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?)", "OLD", "E1", "F1", "N1" },
+                // E1 to E2: C moves from 0x20 to 0x30 (backed up and restored), K stays at 0x40 (kept on
+                // the unit), ID at 0x10 is compared first.
+                new object[] { "INSERT INTO eeprom_MemoryMap VALUES ('E1', 'Eeprom', 'C', 32, 2, 255, 0, 0), ('E1', 'Eeprom', 'K', 64, 1, 255, 0, 0), " +
+                    "('E2', 'Eeprom', 'C', 48, 2, 255, 0, 0), ('E2', 'Eeprom', 'K', 64, 1, 255, 0, 0), ('E2', 'Eeprom', 'ID', 16, 1, 255, 1, 0), " +
+                    "('F1', 'Flash', 'W', 8, 4, 255, 0, 0), ('N1', 'NVM', 'N', 4, 2, 255, 0, 0)" },
+                new object[] { "INSERT INTO updateProcedures (ProcedureKey, EepromMapID) VALUES (1, 'E2'), (2, 'E1')" },
+                new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', ?), (2, 'Eeprom', 'DAT', ?)",
+                    EepromText(new Dictionary<int, byte[]> { { 0x10, new byte[] { 0xAA } }, { 0x30, new byte[] { 0, 0 } }, { 0x40, new byte[] { 0 } }, { 0x60, new byte[] { 0x12, 0x34 } } }),
+                    EepromText(new Dictionary<int, byte[]> { { 0x40, new byte[] { 0 } } }) },
+            };
+            using (var db = new SqliteConnection("Data Source=" + path + ";Version=3;"))
+            {
+                db.Open();
+                foreach (var row in text.Split(';').Where(t => t.Trim().Length > 0).Select(t => new object[] { t }).Concat(rows))
+                {
+                    using (var command = new SqliteCommand((string)row[0], db))
+                    {
+                        foreach (object value in row.Skip(1))
+                        {
+                            command.Parameters.Add(new SqliteParameter { Value = value });
+                        }
+                        command.ExecuteNonQuery();
+                    }
+                }
+            }
+            return path;
+        });
+
         private static Job Load(ControllerPort unit, UpdateProcedure procedure, Func<UpdateProcedureFactory, UpdaterHolder> load,
             Action<UpdaterHolder> choose = null)
         {
             lock (ProgramLock)
             {
                 GlobalObjects.comObjectSelector = new ControllerComObjectSelector(unit);
+                if (GlobalObjects.dbReader == null)
+                {
+                    GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
+                }
+                // A new program run: the step flags StepActionRepository keeps for the run start cleared.
+                foreach (var flag in typeof(StepActionRepository).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+                {
+                    flag.SetValue(null, false);
+                }
                 var job = new Job { Unit = unit, Procedure = procedure, Holder = load(new UpdateProcedureFactory()) };
                 choose?.Invoke(job.Holder);
                 job.Steps = new UpdateStepFactory(Log).GetListOfUpdateStep(job.Holder, procedure);
@@ -271,6 +321,73 @@ namespace UpdaterTests
             AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
             Assert.Equal(new byte[] { 0x11, 0x22, 0xFF }, new[] { unit.Eeprom[0x303130], unit.Eeprom[0x303131], unit.Eeprom[0x303132] });
             Assert.Equal(0xA5, unit.Eeprom[0x313030]);
+        }
+    
+        [Fact]
+        public void FlashInAChosenBankAndNvmThroughTheRamMonitorFromWorkbooks()
+        {
+            // Flash rows are (address, hex value); the bank's other words are read first and kept.
+            string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 4.0, "01" }, new object[] { 5.0, "02" },
+                new object[] { 6.0, "03" }, new object[] { 7.0, "04" });
+            string nvmBook = Workbook(new object[] { "Address", "Value" }, new object[] { 16.0, "C1" }, new object[] { 17.0, "C2" });
+            var flashUnit = new RamMonitorNordaviaController();
+            flashUnit.Flash[1][0x20] = 0x42;
+            var nvmUnit = new RamMonitorNordaviaController();
+            nvmUnit.Nvm[0x100] = 0x00;
+            var flash = Procedure(E_UpdateType.FLASH_Only, flash: EProtocolType.Flash);
+            var nvm = Procedure(E_UpdateType.NVM_ONLY, nvm: EProtocolType.NVM);
+            Job flashJob, nvmJob;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: true);
+                flashJob = Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB),
+                    holder => holder.ChosenFlashBank = FlashBank.BankB);
+                nvmJob = Load(nvmUnit, nvm, f => f.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, nvmBook));
+            }
+            Run(flashJob, nvmJob);
+
+            AssertRan(flashJob, EUpdateStep.FLASH_DETECTPOWER, EUpdateStep.FLASH_UPDATE, EUpdateStep.FLASH_INITVERIFY, EUpdateStep.FLASH_VERIFY);
+            AssertRan(nvmJob, EUpdateStep.NVM_DETECTPOWER, EUpdateStep.NVM_UPDATE, EUpdateStep.NVM_VERIFY);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, flashUnit.Flash[1].Skip(4).Take(4));
+            Assert.Equal(0x42, flashUnit.Flash[1][0x20]);
+            Assert.All(flashUnit.Flash[0], b => Assert.Equal(0xFF, b));
+            Assert.Equal(new byte[] { 0xC1, 0xC2 }, nvmUnit.Nvm.Skip(16).Take(2));
+            Assert.Equal(0xFF, nvmUnit.Nvm[0x100]);
+        }
+
+        /// <summary>Procedures from the database as the procedures page starts them: backup mode, the
+        /// compatibility check first.</summary>
+        private static Job FromDatabase(ControllerPort unit, int key)
+        {
+            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2, key: key);
+            lock (ProgramLock)
+            {
+                CustomModeVars.active = false;
+                GlobalObjects.BackupMode = true;
+                GlobalObjects.forcedMode = false;
+                GlobalObjects.eepromInitialization = false;
+                return Load(unit, procedure, f => f.loadProcedureDataFromDatabase(procedure, Log, "OLD"));
+            }
+        }
+
+        [Fact]
+        public void DatabaseProcedureChecksCompatibilityBacksUpAndRestoresSettingsOrFindsNoDataToWrite()
+        {
+            var unit = new RamMonitorNordaviaController();
+            unit.Eeprom[0x10] = 0xAA;
+            unit.Eeprom[0x20] = 0x5B;
+            unit.Eeprom[0x21] = 0x5C;
+            unit.Eeprom[0x40] = 0x77;
+            var idle = new RamMonitorNordaviaController();
+            Job update = FromDatabase(unit, 1), nothing = FromDatabase(idle, 2);
+            Run(update, nothing);
+
+            AssertRan(update, EUpdateStep.EEPROM_COMPAT, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(new byte[] { 0xAA, 0x5B, 0x5C, 0x77, 0x12, 0x34 }, new[] { 0x10, 0x30, 0x31, 0x40, 0x60, 0x61 }.Select(a => unit.Eeprom[a]));
+            // All that procedure 2 holds is kept on the unit: no data written, the rest skipped.
+            Assert.Equal(new[] { Status.Finished, Status.Finished, Status.NoDataWritten, Status.Skipped, Status.Skipped },
+                nothing.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
+            Assert.All(idle.Eeprom, b => Assert.Equal(0xFF, b));
         }
     }
 }
