@@ -389,5 +389,116 @@ namespace UpdaterTests
                 nothing.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
             Assert.All(idle.Eeprom, b => Assert.Equal(0xFF, b));
         }
+    
+        [Fact]
+        public void EepromWithFlashWritesBothInOneStepAndVerifiesBoth()
+        {
+            string eeprom = TempFile(".dat", EepromText(EepromRuns));
+            string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 8.0, "0A" }, new object[] { 9.0, "0B" },
+                new object[] { 10.0, "0C" }, new object[] { 11.0, "0D" });
+            var unit = new RamMonitorNordaviaController();
+            var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash);
+            Job job;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, eeprom, null, flashBook),
+                    holder => holder.ChosenFlashBank = FlashBank.BankB);
+            }
+            Run(job);
+
+            AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_FLASH_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_FLASH_VERIFY);
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
+            Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
+        }
+
+        [Fact]
+        public void VerifyOnlyPassesOnAMatchingUnitAndAbortsOnAMismatch()
+        {
+            string file = TempFile(".dat", EepromText(EepromRuns));
+            var jobs = new[] { 0x44, 0x45 }.Select(last =>
+            {
+                var unit = new RamMonitorNordaviaController();
+                new byte[] { 0x11, 0x22, 0x33, (byte)last }.CopyTo(unit.Eeprom, 0x10);
+                new byte[] { 0xA5, 0x5A }.CopyTo(unit.Eeprom, 0x100);
+                var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2);
+                lock (ProgramLock)
+                {
+                    EngineeringPage(init: false);
+                    return Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file),
+                        holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
+                }
+            }).ToArray();
+            Run(jobs);
+
+            Assert.Equal(new[] { EUpdateStep.USER_INFO, EUpdateStep.EEPROM_VERIFY, EUpdateStep.USER_INTERV }, jobs[0].Steps.Select(s => s.UpdateStepType).ToArray());
+            Assert.Equal(new[] { Status.Finished, Status.Failure }, jobs.Select(j => j.Steps[1].Status).ToArray());
+            Assert.Equal(Status.Pending, jobs[1].Steps[2].Status);
+            // The error handler closed the line; nothing was written.
+            Assert.False(jobs[1].Unit.IsOpen);
+            Assert.Equal(0x45, ((RamMonitorNordaviaController)jobs[1].Unit).Eeprom[0x13]);
+        }
+
+        [Fact]
+        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAlone()
+        {
+            string file = TempFile(".dat", EepromText(EepromRuns));
+            var silent = new RamMonitorNordaviaController { Silent = true };
+            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2);
+            Job timeOut;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                timeOut = Load(silent, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file),
+                    holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
+            }
+            var other = new RamMonitorNordaviaController();
+            other.Eeprom[0x10] = 0xAB;
+            Job incompatible = FromDatabase(other, 1);
+            Run(timeOut, incompatible);
+
+            Assert.Equal(Status.Failure, timeOut.Steps[1].Status);
+            Assert.False(silent.IsOpen);
+            Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, incompatible.Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
+            Assert.False(other.IsOpen);
+            Assert.Equal(0xFF, other.Eeprom[0x60]);
+        }
+
+        private static string[] SheetValues(string path, string sheet)
+        {
+            using (var book = new XLWorkbook(path))
+            {
+                return book.Worksheet(sheet).RowsUsed().Skip(1).Select(r => r.Cell(2).GetString()).ToArray();
+            }
+        }
+
+        [Fact]
+        public void DownloadOfEepromFlashAndNvmFillsWorkbooks()
+        {
+            var unit = new RamMonitorNordaviaController();
+            new byte[] { 0x5B, 0x5C }.CopyTo(unit.Eeprom, 0x20);
+            unit.Eeprom[0x40] = 0x77;
+            new byte[] { 1, 2, 3, 4 }.CopyTo(unit.Flash[1], 8);
+            var nvmUnit = new RamMonitorNordaviaController();
+            new byte[] { 0xD1, 0xD2 }.CopyTo(nvmUnit.Nvm, 4);
+            string eepromOut = TempFile(".xlsx"), flashOut = TempFile(".xlsx"), nvmOut = TempFile(".xlsx");
+            var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash, EProtocolType.NVM);
+            Job both, nvm;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
+                    holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
+                nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", null, false, null, false, nvmOut, true),
+                    holder => holder.ChosenNVMMode = NVMMode.Download);
+            }
+            Run(both, nvm);
+
+            AssertRan(both, EUpdateStep.EEPROM_DOWNLOAD, EUpdateStep.FLASH_DOWNLOAD);
+            AssertRan(nvm, EUpdateStep.NVM_DOWNLOAD);
+            Assert.Equal(new[] { "5B", "5C", "77" }, SheetValues(eepromOut, "SW_ID10203"));
+            Assert.Equal(new[] { "01", "02", "03", "04" }, SheetValues(flashOut, "SW_ID10203"));
+            Assert.Equal(new[] { "D1", "D2" }, SheetValues(nvmOut, "SW_ID10203"));
+        }
     }
 }

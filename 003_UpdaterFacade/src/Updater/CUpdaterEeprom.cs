@@ -747,21 +747,24 @@ namespace UpdaterFacade.Updater
             {
                 foreach (MemoryValue position in this.Data.AddressesToBeDownloaded)
                 {
+                    for (uint address = position.address; address < position.address + position.size; address++)
+                    {
                         try
                         {
                             Byte b;
-                            source.getValue(position.address, out b);
+                            source.getValue(address, out b);
                             List<object> temp1 = new List<object>();
                             temp1.Add(b);
-                            b1.Add(new Tuple<UInt32, List<object>>(position.address, temp1));
+                            b1.Add(new Tuple<UInt32, List<object>>(address, temp1));
                         }
                         catch (DataProtocol.Exceptions.DUASpecialValueException e)
                         {
                             List<object> temp1 = new List<object>();
                             if (e.Message.Contains("CL")) { temp1.Add("CL"); }
                             else if (e.Message.Contains("NG")) { temp1.Add("NG"); }
-                            b1.Add(new Tuple<UInt32, List<object>>(position.address, temp1));
+                            b1.Add(new Tuple<UInt32, List<object>>(address, temp1));
                         }
+                    }
                 }
             }
             catch
