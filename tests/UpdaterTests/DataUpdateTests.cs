@@ -51,6 +51,7 @@ namespace UpdaterTests
             var rows = new List<object[]>
             {
                 new object[] { "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "CPU1", "BankB", 0, 0x40 },
+                new object[] { "INSERT INTO ProductMemoryMap VALUES ('M16', 983040, 987135, 1, 'CodeFlash', NULL), ('M16', 987136, 991231, 1, 'CodeFlash', NULL)" },
                 new object[] { "INSERT INTO softwareIDs (SoftwareID, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?)", "OLD", "E1", "F1", "N1" },
                 // E1 to E2: C moves from 0x20 to 0x30 (backed up and restored), K stays at 0x40 (kept on
                 // the unit), ID at 0x10 is compared first.
@@ -499,6 +500,28 @@ namespace UpdaterTests
             Assert.Equal(new[] { "5B", "5C", "77" }, SheetValues(eepromOut, "SW_ID10203"));
             Assert.Equal(new[] { "01", "02", "03", "04" }, SheetValues(flashOut, "SW_ID10203"));
             Assert.Equal(new[] { "D1", "D2" }, SheetValues(nvmOut, "SW_ID10203"));
+        }
+    
+        [Fact]
+        public void SoftwareThroughTheBootLoaderThenEepromThroughTheRamMonitor()
+        {
+            // One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).
+            byte[] program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
+            string eeprom = TempFile(".dat", EepromText(EepromRuns));
+            var unit = new BootAndRamMonitorController(new RenesasM16Controller());
+            var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
+            Job job;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, srec, eeprom));
+            }
+            Run(job);
+
+            AssertRan(job, EUpdateStep.SW_UPDATEVERIFY, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(program, ((RenesasM16Controller)unit.Boot).Flash.Take(16));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Monitor.Eeprom.Skip(0x10).Take(4));
         }
     }
 }
