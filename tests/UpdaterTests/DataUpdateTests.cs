@@ -25,14 +25,14 @@ namespace UpdaterTests
     /// (10 s power checks, 25 s write settling, the guided power cycle) make these slow, so the
     /// variants of one kind run side by side.
     /// </summary>
-    public class DataUpdateTests
+    public abstract class DataUpdateSteps
     {
-        private static readonly object ProgramLock = new object();
-        private static readonly Logger Log = new Logger(new CLogger(m => { }, false));
+        protected static readonly object ProgramLock = new object();
+        protected static readonly Logger Log = new Logger(new CLogger(m => { }, false));
 
         /// <summary>One update window run: the procedure loaded and its steps built (one at a time, as
         /// they share the program's globals), then each step's actions in order.</summary>
-        private class Job
+        protected class Job
         {
             public ControllerPort Unit;
             public UpdaterHolder Holder;
@@ -43,7 +43,7 @@ namespace UpdaterTests
 
         /// <summary>The updater database: schema.sql and the rows the procedures below need, built
         /// once (DatabaseReader keeps one connection for the program).</summary>
-        private static readonly Lazy<string> Database = new Lazy<string>(() =>
+        protected static readonly Lazy<string> Database = new Lazy<string>(() =>
         {
             string path = TempFile(".db");
             string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_UpdaterFacade/Database/schema.sql");
@@ -81,7 +81,7 @@ namespace UpdaterTests
             return path;
         });
 
-        private static Job Load(ControllerPort unit, UpdateProcedure procedure, Func<UpdateProcedureFactory, UpdaterHolder> load,
+        protected static Job Load(ControllerPort unit, UpdateProcedure procedure, Func<UpdateProcedureFactory, UpdaterHolder> load,
             Action<UpdaterHolder> choose = null)
         {
             lock (ProgramLock)
@@ -90,11 +90,6 @@ namespace UpdaterTests
                 if (GlobalObjects.dbReader == null)
                 {
                     GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
-                }
-                // A new program run: the step flags StepActionRepository keeps for the run start cleared.
-                foreach (var flag in typeof(StepActionRepository).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
-                {
-                    flag.SetValue(null, false);
                 }
                 var job = new Job { Unit = unit, Procedure = procedure, Holder = load(new UpdateProcedureFactory()) };
                 choose?.Invoke(job.Holder);
@@ -106,7 +101,7 @@ namespace UpdaterTests
         /// <summary>Runs the jobs' steps, each job on its own thread, as UpdateWindowViewModel goes
         /// through them: skipped steps are passed over, a failing step calls its error handler and
         /// ends the run, NoDataWritten skips what HandleNoDataWritten marks.</summary>
-        private static void Run(params Job[] jobs)
+        protected static void Run(params Job[] jobs)
         {
             var threads = jobs.Select(job => new Thread(() =>
             {
@@ -120,7 +115,7 @@ namespace UpdaterTests
             }
         }
 
-        private static void RunSteps(Job job)
+        protected static void RunSteps(Job job)
         {
             var steps = job.Steps;
             for (int i = 0; i < steps.Count; i++)
@@ -161,7 +156,7 @@ namespace UpdaterTests
 
         /// <summary>Two seconds into the step the technician switches the unit off for 12.5 s (the
         /// updater enforces 10 s off).</summary>
-        private static void PowerCycle(ControllerPort unit)
+        protected static void PowerCycle(ControllerPort unit)
         {
             new Thread(() =>
             {
@@ -172,12 +167,12 @@ namespace UpdaterTests
             }).Start();
         }
 
-        private static void AssertRan(Job job, params EUpdateStep[] types)
+        protected static void AssertRan(Job job, params EUpdateStep[] types)
         {
             Assert.Equal(types, job.Steps.Where(s => s.Status == Status.Finished && s.StepActions.Count > 0).Select(s => s.UpdateStepType).ToArray());
         }
 
-        private static UpdateProcedure Procedure(E_UpdateType type, EProtocolType eeprom = EProtocolType.None, EProtocolType flash = EProtocolType.None,
+        protected static UpdateProcedure Procedure(E_UpdateType type, EProtocolType eeprom = EProtocolType.None, EProtocolType flash = EProtocolType.None,
             EProtocolType nvm = EProtocolType.None, EProtocolType sw = EProtocolType.None, int key = 0, string cpu = "CPU1", bool powerOffOn = false)
         {
             return new UpdateProcedure("P" + key, key, 0, 0, "SW" + key, "", "", "", "", "", false, cpu, true, type, sw, eeprom, flash, nvm,
@@ -185,13 +180,13 @@ namespace UpdaterTests
         }
 
         /// <summary>EEPROM text as the DAT/DUI parsers read it: one line per run, "AAAA,DD,...".</summary>
-        private static string EepromText(IDictionary<int, byte[]> runs)
+        protected static string EepromText(IDictionary<int, byte[]> runs)
         {
             return "[start of data]\r\n" + string.Join("\r\n", runs.Select(r => r.Key.ToString("X4") + "," +
                 string.Join(",", r.Value.Select(b => b.ToString("X2"))))) + "\r\n[end of data]\r\n";
         }
 
-        private static string TempFile(string ext, string text = null)
+        protected static string TempFile(string ext, string text = null)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ext);
             if (text != null)
@@ -202,7 +197,7 @@ namespace UpdaterTests
         }
 
         /// <summary>A one-sheet workbook, first row the column names.</summary>
-        private static string Workbook(params object[][] rows)
+        protected static string Workbook(params object[][] rows)
         {
             string path = TempFile(".xlsx");
             using (var book = new XLWorkbook())
@@ -220,7 +215,7 @@ namespace UpdaterTests
             return path;
         }
 
-        private static void EngineeringPage(bool init)
+        protected static void EngineeringPage(bool init)
         {
             CustomModeVars.active = true;
             GlobalObjects.forcedMode = false;
@@ -229,12 +224,40 @@ namespace UpdaterTests
             GlobalObjects.nvmInitialization = init;
         }
 
-        private static readonly Dictionary<int, byte[]> EepromRuns = new Dictionary<int, byte[]>
+        protected static readonly Dictionary<int, byte[]> EepromRuns = new Dictionary<int, byte[]>
         {
             { 0x0010, new byte[] { 0x11, 0x22, 0x33, 0x44 } },
             { 0x0100, new byte[] { 0xA5, 0x5A } },
         };
 
+        /// <summary>Procedures from the database as the procedures page starts them: backup mode, the
+        /// compatibility check first.</summary>
+        protected static Job FromDatabase(ControllerPort unit, int key)
+        {
+            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2, key: key);
+            lock (ProgramLock)
+            {
+                CustomModeVars.active = false;
+                GlobalObjects.BackupMode = true;
+                GlobalObjects.forcedMode = false;
+                GlobalObjects.eepromInitialization = false;
+                return Load(unit, procedure, f => f.loadProcedureDataFromDatabase(procedure, Log, "OLD"));
+            }
+        }
+
+        protected static string[] SheetValues(string path, string sheet)
+        {
+            using (var book = new XLWorkbook(path))
+            {
+                return book.Worksheet(sheet).RowsUsed().Skip(1).Select(r => r.Cell(2).GetString()).ToArray();
+            }
+        }
+    }
+
+    /// <summary>The EEPROM kinds, downloads and error paths; they run beside the class below (the updaters
+    /// mostly wait), and touch none of the step flags its tests rely on.</summary>
+    public class DataUpdateTests : DataUpdateSteps
+    {
         [Fact]
         public void RamMonitorEepromVariantsFromFilesWriteInitAndVerify()
         {
@@ -272,7 +295,7 @@ namespace UpdaterTests
                     ((int)unit.Eeprom[0x400], unit.Suspended, unit.CheckerMode, unit.LongA));
             }
         }
-    
+
         [Fact]
         public void PGG12B068EepromWritesAndVerifiesAndItsRebootVariantInitsAndVerifiesAfterPowerOffOn()
         {
@@ -323,7 +346,88 @@ namespace UpdaterTests
             Assert.Equal(new byte[] { 0x11, 0x22, 0xFF }, new[] { unit.Eeprom[0x303130], unit.Eeprom[0x303131], unit.Eeprom[0x303132] });
             Assert.Equal(0xA5, unit.Eeprom[0x313030]);
         }
-    
+
+        [Fact]
+        public void SoftwareThroughTheBootLoaderThenEepromThroughTheRamMonitor()
+        {
+            // One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).
+            byte[] program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
+            string eeprom = TempFile(".dat", EepromText(EepromRuns));
+            var unit = new BootAndRamMonitorController(new RenesasM16Controller());
+            var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
+            Job job;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, srec, eeprom));
+            }
+            Run(job);
+
+            AssertRan(job, EUpdateStep.SW_UPDATEVERIFY, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(program, ((RenesasM16Controller)unit.Boot).Flash.Take(16));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Monitor.Eeprom.Skip(0x10).Take(4));
+        }
+
+        [Fact]
+        public void DownloadOfEepromFlashAndNvmFillsWorkbooks()
+        {
+            var unit = new RamMonitorNordaviaController();
+            new byte[] { 0x5B, 0x5C }.CopyTo(unit.Eeprom, 0x20);
+            unit.Eeprom[0x40] = 0x77;
+            new byte[] { 1, 2, 3, 4 }.CopyTo(unit.Flash[1], 8);
+            var nvmUnit = new RamMonitorNordaviaController();
+            new byte[] { 0xD1, 0xD2 }.CopyTo(nvmUnit.Nvm, 4);
+            string eepromOut = TempFile(".xlsx"), flashOut = TempFile(".xlsx"), nvmOut = TempFile(".xlsx");
+            var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash, EProtocolType.NVM);
+            Job both, nvm;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
+                    holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
+                nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", null, false, null, false, nvmOut, true),
+                    holder => holder.ChosenNVMMode = NVMMode.Download);
+            }
+            Run(both, nvm);
+
+            AssertRan(both, EUpdateStep.EEPROM_DOWNLOAD, EUpdateStep.FLASH_DOWNLOAD);
+            AssertRan(nvm, EUpdateStep.NVM_DOWNLOAD);
+            Assert.Equal(new[] { "5B", "5C", "77" }, SheetValues(eepromOut, "SW_ID10203"));
+            Assert.Equal(new[] { "01", "02", "03", "04" }, SheetValues(flashOut, "SW_ID10203"));
+            Assert.Equal(new[] { "D1", "D2" }, SheetValues(nvmOut, "SW_ID10203"));
+        }
+
+        [Fact]
+        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAlone()
+        {
+            string file = TempFile(".dat", EepromText(EepromRuns));
+            var silent = new RamMonitorNordaviaController { Silent = true };
+            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2);
+            Job timeOut;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                timeOut = Load(silent, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file),
+                    holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
+            }
+            var other = new RamMonitorNordaviaController();
+            other.Eeprom[0x10] = 0xAB;
+            Job incompatible = FromDatabase(other, 1);
+            Run(timeOut, incompatible);
+
+            Assert.Equal(Status.Failure, timeOut.Steps[1].Status);
+            Assert.False(silent.IsOpen);
+            Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, incompatible.Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
+            Assert.False(other.IsOpen);
+            Assert.Equal(0xFF, other.Eeprom[0x60]);
+        }
+    }
+
+    /// <summary>Flash, the "no data written" branch and verify-only, one after another: their steps
+    /// share the static flags of StepActionRepository.</summary>
+    public class FlashAndDatabaseUpdateTests : DataUpdateSteps
+    {
         [Fact]
         public void FlashInAChosenBankAndNvmThroughTheRamMonitorFromWorkbooks()
         {
@@ -356,41 +460,6 @@ namespace UpdaterTests
             Assert.Equal(0xFF, nvmUnit.Nvm[0x100]);
         }
 
-        /// <summary>Procedures from the database as the procedures page starts them: backup mode, the
-        /// compatibility check first.</summary>
-        private static Job FromDatabase(ControllerPort unit, int key)
-        {
-            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2, key: key);
-            lock (ProgramLock)
-            {
-                CustomModeVars.active = false;
-                GlobalObjects.BackupMode = true;
-                GlobalObjects.forcedMode = false;
-                GlobalObjects.eepromInitialization = false;
-                return Load(unit, procedure, f => f.loadProcedureDataFromDatabase(procedure, Log, "OLD"));
-            }
-        }
-
-        [Fact]
-        public void DatabaseProcedureChecksCompatibilityBacksUpAndRestoresSettingsOrFindsNoDataToWrite()
-        {
-            var unit = new RamMonitorNordaviaController();
-            unit.Eeprom[0x10] = 0xAA;
-            unit.Eeprom[0x20] = 0x5B;
-            unit.Eeprom[0x21] = 0x5C;
-            unit.Eeprom[0x40] = 0x77;
-            var idle = new RamMonitorNordaviaController();
-            Job update = FromDatabase(unit, 1), nothing = FromDatabase(idle, 2);
-            Run(update, nothing);
-
-            AssertRan(update, EUpdateStep.EEPROM_COMPAT, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
-            Assert.Equal(new byte[] { 0xAA, 0x5B, 0x5C, 0x77, 0x12, 0x34 }, new[] { 0x10, 0x30, 0x31, 0x40, 0x60, 0x61 }.Select(a => unit.Eeprom[a]));
-            // All that procedure 2 holds is kept on the unit: no data written, the rest skipped.
-            Assert.Equal(new[] { Status.Finished, Status.Finished, Status.NoDataWritten, Status.Skipped, Status.Skipped },
-                nothing.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
-            Assert.All(idle.Eeprom, b => Assert.Equal(0xFF, b));
-        }
-    
         [Fact]
         public void EepromWithFlashWritesBothInOneStepAndVerifiesBoth()
         {
@@ -411,6 +480,32 @@ namespace UpdaterTests
             AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_FLASH_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_FLASH_VERIFY);
             Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
             Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
+        }
+
+        [Fact]
+        public void DatabaseProcedureChecksCompatibilityBacksUpAndRestoresSettingsOrFindsNoDataToWrite()
+        {
+            var unit = new RamMonitorNordaviaController();
+            unit.Eeprom[0x10] = 0xAA;
+            unit.Eeprom[0x20] = 0x5B;
+            unit.Eeprom[0x21] = 0x5C;
+            unit.Eeprom[0x40] = 0x77;
+            var idle = new RamMonitorNordaviaController();
+            // A new program run: the step flags that StepActionRepository keeps for a run start cleared
+            // (an earlier flash run here leaves "flash needed" set, and no EEPROM data would then be written).
+            foreach (var flag in typeof(StepActionRepository).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+            {
+                flag.SetValue(null, false);
+            }
+            Job update = FromDatabase(unit, 1), nothing = FromDatabase(idle, 2);
+            Run(update, nothing);
+
+            AssertRan(update, EUpdateStep.EEPROM_COMPAT, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(new byte[] { 0xAA, 0x5B, 0x5C, 0x77, 0x12, 0x34 }, new[] { 0x10, 0x30, 0x31, 0x40, 0x60, 0x61 }.Select(a => unit.Eeprom[a]));
+            // All that procedure 2 holds is kept on the unit: no data written, the rest skipped.
+            Assert.Equal(new[] { Status.Finished, Status.Finished, Status.NoDataWritten, Status.Skipped, Status.Skipped },
+                nothing.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
+            Assert.All(idle.Eeprom, b => Assert.Equal(0xFF, b));
         }
 
         [Fact]
@@ -438,90 +533,6 @@ namespace UpdaterTests
             // The error handler closed the line; nothing was written.
             Assert.False(jobs[1].Unit.IsOpen);
             Assert.Equal(0x45, ((RamMonitorNordaviaController)jobs[1].Unit).Eeprom[0x13]);
-        }
-
-        [Fact]
-        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAlone()
-        {
-            string file = TempFile(".dat", EepromText(EepromRuns));
-            var silent = new RamMonitorNordaviaController { Silent = true };
-            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2);
-            Job timeOut;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: false);
-                timeOut = Load(silent, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file),
-                    holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
-            }
-            var other = new RamMonitorNordaviaController();
-            other.Eeprom[0x10] = 0xAB;
-            Job incompatible = FromDatabase(other, 1);
-            Run(timeOut, incompatible);
-
-            Assert.Equal(Status.Failure, timeOut.Steps[1].Status);
-            Assert.False(silent.IsOpen);
-            Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, incompatible.Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
-            Assert.False(other.IsOpen);
-            Assert.Equal(0xFF, other.Eeprom[0x60]);
-        }
-
-        private static string[] SheetValues(string path, string sheet)
-        {
-            using (var book = new XLWorkbook(path))
-            {
-                return book.Worksheet(sheet).RowsUsed().Skip(1).Select(r => r.Cell(2).GetString()).ToArray();
-            }
-        }
-
-        [Fact]
-        public void DownloadOfEepromFlashAndNvmFillsWorkbooks()
-        {
-            var unit = new RamMonitorNordaviaController();
-            new byte[] { 0x5B, 0x5C }.CopyTo(unit.Eeprom, 0x20);
-            unit.Eeprom[0x40] = 0x77;
-            new byte[] { 1, 2, 3, 4 }.CopyTo(unit.Flash[1], 8);
-            var nvmUnit = new RamMonitorNordaviaController();
-            new byte[] { 0xD1, 0xD2 }.CopyTo(nvmUnit.Nvm, 4);
-            string eepromOut = TempFile(".xlsx"), flashOut = TempFile(".xlsx"), nvmOut = TempFile(".xlsx");
-            var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash, EProtocolType.NVM);
-            Job both, nvm;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: false);
-                both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
-                    holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
-                nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", null, false, null, false, nvmOut, true),
-                    holder => holder.ChosenNVMMode = NVMMode.Download);
-            }
-            Run(both, nvm);
-
-            AssertRan(both, EUpdateStep.EEPROM_DOWNLOAD, EUpdateStep.FLASH_DOWNLOAD);
-            AssertRan(nvm, EUpdateStep.NVM_DOWNLOAD);
-            Assert.Equal(new[] { "5B", "5C", "77" }, SheetValues(eepromOut, "SW_ID10203"));
-            Assert.Equal(new[] { "01", "02", "03", "04" }, SheetValues(flashOut, "SW_ID10203"));
-            Assert.Equal(new[] { "D1", "D2" }, SheetValues(nvmOut, "SW_ID10203"));
-        }
-    
-        [Fact]
-        public void SoftwareThroughTheBootLoaderThenEepromThroughTheRamMonitor()
-        {
-            // One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).
-            byte[] program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
-            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
-            string eeprom = TempFile(".dat", EepromText(EepromRuns));
-            var unit = new BootAndRamMonitorController(new RenesasM16Controller());
-            var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
-            Job job;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: false);
-                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, srec, eeprom));
-            }
-            Run(job);
-
-            AssertRan(job, EUpdateStep.SW_UPDATEVERIFY, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
-            Assert.Equal(program, ((RenesasM16Controller)unit.Boot).Flash.Take(16));
-            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Monitor.Eeprom.Skip(0x10).Take(4));
         }
     }
 }
