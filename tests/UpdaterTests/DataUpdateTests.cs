@@ -154,7 +154,7 @@ namespace UpdaterTests
             }
         }
 
-        /// <summary>Two seconds into the step the technician switches the unit off for 12.5 s (the
+        /// <summary>Two seconds into the step the technician switches the unit off for 13 s (the
         /// updater enforces 10 s off).</summary>
         protected static void PowerCycle(ControllerPort unit)
         {
@@ -162,7 +162,7 @@ namespace UpdaterTests
             {
                 Thread.Sleep(2000);
                 unit.Silent = true;
-                Thread.Sleep(12500);
+                Thread.Sleep(13000);
                 unit.Silent = false;
             }).Start();
         }
@@ -186,9 +186,22 @@ namespace UpdaterTests
                 string.Join(",", r.Value.Select(b => b.ToString("X2"))))) + "\r\n[end of data]\r\n";
         }
 
+        /// <summary>The tests' files, in one folder that goes when the test run ends.</summary>
+        private static readonly Lazy<string> TempFolder = new Lazy<string>(() =>
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            EventHandler delete = (sender, e) =>
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            };
+            AppDomain.CurrentDomain.DomainUnload += delete;
+            AppDomain.CurrentDomain.ProcessExit += delete;
+            return folder;
+        });
+
         protected static string TempFile(string ext, string text = null)
         {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ext);
+            string path = Path.Combine(TempFolder.Value, Guid.NewGuid().ToString("N") + ext);
             if (text != null)
             {
                 File.WriteAllText(path, text);
@@ -297,36 +310,6 @@ namespace UpdaterTests
         }
 
         [Fact]
-        public void PGG12B068EepromWritesAndVerifiesAndItsRebootVariantInitsAndVerifiesAfterPowerOffOn()
-        {
-            string file = TempFile(".dat", EepromText(EepromRuns));
-            var jobs = new[] { EProtocolType.PGG12B068_EEPROM, EProtocolType.PGG12B068_EEPROM_REBOOT }.Select(protocol =>
-            {
-                var unit = new PGG12B068UnitController();
-                unit.Eeprom[0x400] = 0x00;
-                bool reboot = protocol == EProtocolType.PGG12B068_EEPROM_REBOOT;
-                var procedure = Procedure(E_UpdateType.EEPROM_Only, protocol, powerOffOn: reboot);
-                lock (ProgramLock)
-                {
-                    EngineeringPage(init: reboot);
-                    return Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file));
-                }
-            }).ToArray();
-            Run(jobs);
-
-            AssertRan(jobs[0], EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_VERIFY);
-            AssertRan(jobs[1], EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_VERIFY, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
-            foreach (var job in jobs)
-            {
-                var unit = (PGG12B068UnitController)job.Unit;
-                Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
-                Assert.Equal(new byte[] { 0xA5, 0x5A }, unit.Eeprom.Skip(0x100).Take(2));
-                Assert.True(unit.Pgg.CheckerMode);
-            }
-            Assert.Equal((0x00, 0xFF), (unit0: ((PGG12B068UnitController)jobs[0].Unit).Eeprom[0x400], unit1: ((PGG12B068UnitController)jobs[1].Unit).Eeprom[0x400]));
-        }
-
-        [Fact]
         public void OutdoorEepromFromWorkbookWritesInitsAndVerifies()
         {
             // Outdoor addresses are three characters, each one address byte: "010" is 0x303130.
@@ -424,10 +407,40 @@ namespace UpdaterTests
         }
     }
 
-    /// <summary>Flash, the "no data written" branch and verify-only, one after another: their steps
-    /// share the static flags of StepActionRepository.</summary>
+    /// <summary>Flash, the "no data written" branch and verify-only (and PGG12B068, for balance), one after
+    /// another: their steps share the static flags of StepActionRepository.</summary>
     public class FlashAndDatabaseUpdateTests : DataUpdateSteps
     {
+        [Fact]
+        public void PGG12B068EepromWritesAndVerifiesAndItsRebootVariantInitsAndVerifiesAfterPowerOffOn()
+        {
+            string file = TempFile(".dat", EepromText(EepromRuns));
+            var jobs = new[] { EProtocolType.PGG12B068_EEPROM, EProtocolType.PGG12B068_EEPROM_REBOOT }.Select(protocol =>
+            {
+                var unit = new PGG12B068UnitController();
+                unit.Eeprom[0x400] = 0x00;
+                bool reboot = protocol == EProtocolType.PGG12B068_EEPROM_REBOOT;
+                var procedure = Procedure(E_UpdateType.EEPROM_Only, protocol, powerOffOn: reboot);
+                lock (ProgramLock)
+                {
+                    EngineeringPage(init: reboot);
+                    return Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file));
+                }
+            }).ToArray();
+            Run(jobs);
+
+            AssertRan(jobs[0], EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_VERIFY);
+            AssertRan(jobs[1], EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_VERIFY, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            foreach (var job in jobs)
+            {
+                var unit = (PGG12B068UnitController)job.Unit;
+                Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
+                Assert.Equal(new byte[] { 0xA5, 0x5A }, unit.Eeprom.Skip(0x100).Take(2));
+                Assert.True(unit.Pgg.CheckerMode);
+            }
+            Assert.Equal((0x00, 0xFF), (unit0: ((PGG12B068UnitController)jobs[0].Unit).Eeprom[0x400], unit1: ((PGG12B068UnitController)jobs[1].Unit).Eeprom[0x400]));
+        }
+
         [Fact]
         public void FlashInAChosenBankAndNvmThroughTheRamMonitorFromWorkbooks()
         {
