@@ -353,7 +353,7 @@ namespace UpdaterTests
         }
 
         [Fact]
-        public void DownloadOfEepromFlashAndNvmFillsWorkbooks()
+        public void DownloadOfEepromAndFlashFromTheDatabaseAndOfNvmFromFilesFillsWorkbooks()
         {
             var unit = new RamMonitorNordaviaController();
             new byte[] { 0x5B, 0x5C }.CopyTo(unit.Eeprom, 0x20);
@@ -369,7 +369,9 @@ namespace UpdaterTests
                 EngineeringPage(init: false);
                 both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
                     holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
-                nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", null, false, null, false, nvmOut, true),
+                // NVM from the engineering page's files: the verify workbook names what to read.
+                string verify = Workbook(new object[] { "Constant", "Address", "Size" }, new object[] { "N", 4.0, 2.0 });
+                nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromFiles(procedure, Log, null, null, null, null, verify, nvmOut),
                     holder => holder.ChosenNVMMode = NVMMode.Download);
             }
             Run(both, nvm);
