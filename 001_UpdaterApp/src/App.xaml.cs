@@ -8,7 +8,7 @@ using UpdaterApp.GUI.View;
 using UpdaterApp.GUI.ViewModel;
 using UpdaterFacade;
 using UpdaterFacade.Database;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp
 {
@@ -29,7 +29,7 @@ namespace UpdaterApp
 
             // ArgsParser expects the program itself at index 0 and "engineering" at index 1.
             ArgsParser argsParser = new ArgsParser(Environment.GetCommandLineArgs());
-            Logger logger = new Logger();
+            Logger logger = new Logger(new DataProtocol.CLogger());
             CStateMachine stateMachine = new CStateMachine(logger);
 
             string databasePath = argsParser.database ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DefaultDatabaseFile);

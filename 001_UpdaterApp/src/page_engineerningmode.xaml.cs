@@ -4,18 +4,9 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using UpdaterFacade;
-using UpdaterFacade.Dom;
-using UpdaterApp.Gui.ViewModel.Pages;
-using UpdaterApp.Gui.ViewModel.Statemachine;
-using UpdaterApp.Gui.ViewModel.Setting;
-using UpdaterApp.Gui.ViewModel.Hardware;
+using Resource = DataProtocol.Resource;
 using System.Windows.Threading;
-using UpdaterFacade.Dataconverter;
-using UpdaterFacade.Log;
-using UpdaterFacade.Setting;
-using UpdaterApp.Gui.ViewModel.Pages.Extension;
 using Microsoft.Win32;
-using UpdaterApp.Gui.ViewModel.Datahandling;
 #endregion
 
 

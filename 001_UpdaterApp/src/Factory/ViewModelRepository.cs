@@ -6,7 +6,7 @@ using UpdaterApp.Helper;
 using UpdaterFacade;
 using UpdaterFacade.Factory;
 using UpdaterFacade.Helper;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp.Factory
 {

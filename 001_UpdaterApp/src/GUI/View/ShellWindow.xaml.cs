@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp.GUI.View
 {

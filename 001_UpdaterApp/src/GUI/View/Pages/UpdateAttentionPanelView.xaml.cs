@@ -1,5 +1,5 @@
 using System.Windows;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp.GUI.View.Pages
 {

@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Data;
 using UpdaterFacade.Helper;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp.GUI.View.Windows
 {

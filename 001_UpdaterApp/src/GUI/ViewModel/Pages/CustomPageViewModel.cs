@@ -6,13 +6,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
-using UpdaterApp.Exceptions;
+using UpdaterFacade.Exceptions;
 using UpdaterApp.Helper;
 using UpdaterFacade;
 using UpdaterFacade.Factory;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Model;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterFacade.Updater;
 
 namespace UpdaterApp.GUI.ViewModel.Pages
@@ -205,10 +205,10 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             // Item order matters: indices 0 to 2 stand for modes 1 to 3. The argument lookups, the
             // enum casts in ValidateFieldContent and the label switches all rely on this.
             // Assigning new list instances raises PropertyChanged, so bound combo boxes reload.
-            EepromActionList = new List<string>() { UpdaterFacade.Resource.Strings.ENG_EepromMode1, UpdaterFacade.Resource.Strings.ENG_EepromMode2, UpdaterFacade.Resource.Strings.ENG_EepromMode3 };
-            FlashActionList = new List<string>() { UpdaterFacade.Resource.Strings.ENG_FLASHMode1, UpdaterFacade.Resource.Strings.ENG_FLASHMode2, UpdaterFacade.Resource.Strings.ENG_FLASHMode3 };
-            NVMActionList = new List<string>() { UpdaterFacade.Resource.Strings.ENG_NVMMode1, UpdaterFacade.Resource.Strings.ENG_NVMMode2, UpdaterFacade.Resource.Strings.ENG_NVMMode3 };
-            MainTitle = UpdaterFacade.Resource.Strings.ENG_EngineeringModeTitle;
+            EepromActionList = new List<string>() { DataProtocol.Resource.Strings.ENG_EepromMode1, DataProtocol.Resource.Strings.ENG_EepromMode2, DataProtocol.Resource.Strings.ENG_EepromMode3 };
+            FlashActionList = new List<string>() { DataProtocol.Resource.Strings.ENG_FLASHMode1, DataProtocol.Resource.Strings.ENG_FLASHMode2, DataProtocol.Resource.Strings.ENG_FLASHMode3 };
+            NVMActionList = new List<string>() { DataProtocol.Resource.Strings.ENG_NVMMode1, DataProtocol.Resource.Strings.ENG_NVMMode2, DataProtocol.Resource.Strings.ENG_NVMMode3 };
+            MainTitle = DataProtocol.Resource.Strings.ENG_EngineeringModeTitle;
             DisableFallThroughText = Strings.GUI_DisableFallThroughCbText;
             // The labels depend on the current mode indices, so they are refreshed with the new
             // texts.
@@ -1153,13 +1153,13 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             // Index 2 is the third mode, download, which gets download wording on both labels.
             if (this.SelectedIndexEepromMode + 1 == 3)
             {
-                EepromFileLabelText = UpdaterFacade.Resource.Strings.ENG_EepromFileTextDownload;
-                EepromVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_EepromVerifyMapDownload;
+                EepromFileLabelText = DataProtocol.Resource.Strings.ENG_EepromFileTextDownload;
+                EepromVerifyLabelText = DataProtocol.Resource.Strings.ENG_EepromVerifyMapDownload;
             }
             else
             {
-                EepromFileLabelText = UpdaterFacade.Resource.Strings.ENG_EepromFileText;
-                EepromVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_EepromVerifyMap;
+                EepromFileLabelText = DataProtocol.Resource.Strings.ENG_EepromFileText;
+                EepromVerifyLabelText = DataProtocol.Resource.Strings.ENG_EepromVerifyMap;
             }
         }
 
@@ -1270,13 +1270,13 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         {
             if (this.SelectedIndexFlashMode + 1 == 3)
             {
-                FlashFileLabelText = UpdaterFacade.Resource.Strings.ENG_FLASHFileTextDownload;
-                FlashVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_FLASHVerifyMapDownload;
+                FlashFileLabelText = DataProtocol.Resource.Strings.ENG_FLASHFileTextDownload;
+                FlashVerifyLabelText = DataProtocol.Resource.Strings.ENG_FLASHVerifyMapDownload;
             }
             else
             {
-                FlashFileLabelText = UpdaterFacade.Resource.Strings.ENG_FLASHFileText;
-                FlashVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_FLASHVerifyMap;
+                FlashFileLabelText = DataProtocol.Resource.Strings.ENG_FLASHFileText;
+                FlashVerifyLabelText = DataProtocol.Resource.Strings.ENG_FLASHVerifyMap;
             }
         }
 
@@ -1311,13 +1311,13 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         {
             if (this.SelectedIndexNVMMode + 1 == 3)
             {
-                NVMFileLabelText = UpdaterFacade.Resource.Strings.ENG_NVMFileTextDownload;
-                NVMVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_NVMVerifyMapDownload;
+                NVMFileLabelText = DataProtocol.Resource.Strings.ENG_NVMFileTextDownload;
+                NVMVerifyLabelText = DataProtocol.Resource.Strings.ENG_NVMVerifyMapDownload;
             }
             else
             {
-                NVMFileLabelText = UpdaterFacade.Resource.Strings.ENG_NVMFileText;
-                NVMVerifyLabelText = UpdaterFacade.Resource.Strings.ENG_NVMVerifyMap;
+                NVMFileLabelText = DataProtocol.Resource.Strings.ENG_NVMFileText;
+                NVMVerifyLabelText = DataProtocol.Resource.Strings.ENG_NVMVerifyMap;
             }
         }
 
@@ -2032,19 +2032,19 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 // FileName is matched against the E_ExceptionFiles names below to pick the box
                 // that gets the message.
                 fileWithIssues = ((FileNotFoundException)ex).FileName;
-                errorText = UpdaterFacade.Resource.Strings.ENG_FileNotFound;
+                errorText = DataProtocol.Resource.Strings.ENG_FileNotFound;
             }
 
             else if (ex is ParseFileException)
             {
                 fileWithIssues = ((ParseFileException)ex).FileName;
-                errorText = UpdaterFacade.Resource.Strings.CON_ParseFileError;
+                errorText = DataProtocol.Resource.Strings.CON_ParseFileError;
             }
             else if (ex is ProcedureNotExistsException)
             {
                 // These exceptions leave fileWithIssues empty, so no box-specific text is set
                 // below.
-                GeneralErrorText = UpdaterFacade.Resource.Strings.GUI_ConfiguratorWrongCombination;
+                GeneralErrorText = DataProtocol.Resource.Strings.GUI_ConfiguratorWrongCombination;
             }
             else if (ex is CPUIncorrectException || ex is EEPProtocolIncorrectException || ex is ModeIncorrectException ||
                 ex is FlashBankIncorrectException)

@@ -5,7 +5,7 @@ using UpdaterFacade;
 using UpdaterFacade.Culture;
 using UpdaterFacade.Factory;
 using UpdaterFacade.Model;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterFacade.Updater;
 
 namespace UpdaterApp.GUI.ViewModel.Pages

@@ -4,7 +4,7 @@ using UpdaterApp.Helper;
 using UpdaterFacade;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Model;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp.GUI.ViewModel.Pages
 {
@@ -43,7 +43,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             IsAComPortSelected = false;
             // Starts in the no-port state and leaves it only when the selector later raises a
             // ComPort change, whatever port it already holds.
-            ErrorText = UpdaterFacade.Resource.Strings.GUI_NoCOMPortSelectedWarning;
+            ErrorText = DataProtocol.Resource.Strings.GUI_NoCOMPortSelectedWarning;
             comSelector = GlobalObjects.comObjectSelector.getComSelector();
             comSelector.PropertyChanged += comSelector_PropertyChanged;
             Translate();
@@ -65,7 +65,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 if(String.IsNullOrEmpty(comSelector.ComPort))
                 {
                     IsAComPortSelected = false;
-                    ErrorText = UpdaterFacade.Resource.Strings.GUI_NoCOMPortSelectedWarning;
+                    ErrorText = DataProtocol.Resource.Strings.GUI_NoCOMPortSelectedWarning;
                 }
                 else
                 {

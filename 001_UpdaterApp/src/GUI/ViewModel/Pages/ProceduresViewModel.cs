@@ -8,7 +8,7 @@ using UpdaterFacade;
 using UpdaterFacade.Factory;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Model;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterFacade.Updater;
 
 namespace UpdaterApp.GUI.ViewModel.Pages

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using UpdaterApp.Helper;
 using UpdaterFacade;
 using UpdaterFacade.Helper;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 
 namespace UpdaterApp.GUI.ViewModel.Pages
 {

@@ -4,10 +4,11 @@ using System.Diagnostics;
 using System.Windows.Input;
 using UpdaterApp.Helper;
 using UpdaterFacade;
-using Exceptions;
+using DataProtocol;
+using UpdaterFacade.Exceptions;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Model;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterFacade.Updater;
 
 namespace UpdaterApp.GUI.ViewModel.Pages
@@ -333,8 +334,6 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             {
                 // These steps get the special view but still run their actions on the worker.
                 case EUpdateStep.EEPROM_INITVERIFY:
-                case EUpdateStep.EEPROM_WRITE:
-                case EUpdateStep.EEPROM_READ_VERIFY:
                 case EUpdateStep.NVM_DETECTPOWER:
                     this.StepType = E_StepType.UISpecial;
                     StartUpdate();
@@ -432,7 +431,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 UpdaterStatus rptUpdaterStatusType = (UpdaterStatus)userStatus;
                 switch (rptUpdaterStatusType.StatusType)
                 {
-                    case UpdaterStatus.Status.SECOND_WAIT:
+                    case E_STATUS.COUNT_DOWN:
                         // Info must be a boxed int, or the unboxing throws InvalidCastException.
                         // For example, Info 30 shows StatusWaitingSeconds formatted with 30.
                         int seconds = (int)rptUpdaterStatusType.Info;

@@ -10,6 +10,7 @@ using UpdaterApp.Factory;
 using UpdaterApp.Helper;
 using UpdaterApp.GUI.ViewModel.Pages;
 using UpdaterFacade;
+using Resource = DataProtocol.Resource;
 using UpdaterFacade.Factory;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Updater;
