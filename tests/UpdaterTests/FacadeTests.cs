@@ -491,7 +491,7 @@ namespace UpdaterTests
         {
             Assert.Equal(new[] { Usb3 }, Selections(true, Com1, Ports(Com1, Usb3, Usb7)));
             Assert.Equal(new[] { Usb7, Usb3, null }, Selections(true, null,
-                Ports(Com1, Usb7), Ports(Usb3, Usb7), Ports(Com1, Usb3), Ports(Com1)));
+                Ports(Com1, Usb7), Ports(Usb3, Usb7), Ports(Usb7), Ports(Com1, Usb3), Ports(Com1)));
         }
 
         [Fact]
