@@ -15,6 +15,9 @@ using UpdaterApp.Helper;
 using UpdaterFacade;
 using Xunit;
 
+// The tests share the facade's static GlobalObjects and the registry settings: run them one class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace UpdaterTests
 {
     /// <summary>
