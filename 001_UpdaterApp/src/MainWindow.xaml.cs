@@ -1,4 +1,3 @@
-using CustomControlLibrary;
 using UpdaterApp.GUI.ViewModel.Windows;
 using System;
 using System.Diagnostics;
@@ -9,9 +8,7 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using UpdaterFacade.Helper;
 using UpdaterFacade.Resource;
-using UpdaterApp.GUI.ViewModel.UserControls;
 using UpdaterApp.Helper;
-using UpdaterApp.GUI.View.UserControls;
 using System.Windows.Threading;
 using UpdaterFacade;
 

@@ -4,18 +4,9 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using UpdaterFacade;
-using UpdaterFacade.Dom;
-using UpdaterApp.Gui.ViewModel.Pages;
-using UpdaterApp.Gui.ViewModel.Statemachine;
-using UpdaterApp.Gui.ViewModel.Setting;
-using UpdaterApp.Gui.ViewModel.Hardware;
 using System.Windows.Threading;
-using UpdaterFacade.Dataconverter;
-using UpdaterFacade.Log;
-using UpdaterFacade.Setting;
-using UpdaterApp.Gui.ViewModel.Pages.Extension;
 using Microsoft.Win32;
-using UpdaterApp.Gui.ViewModel.Datahandling;
+using Resource = UpdaterFacade.Resource;
 #endregion
 
 
@@ -31,7 +22,6 @@ namespace UpdaterApp
             // InitializeComponent must run first, because the named controls that Translate writes
             // to are null until it has.
             InitializeComponent();
-            GUI_NextButton.IsEnabled = false;
             Translate();
         }
 
@@ -96,53 +86,53 @@ namespace UpdaterApp
         /// </summary>
         private void ENG_UpdateFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_SWFileErrorText.Text = "";
+            ENG_SWFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ENG_EepromFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_EepromFileErrorText.Text = "";
+            ENG_EepromFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ENG_FlashFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_FlashFileErrorText.Text = "";
+            ENG_FlashFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ENG_NVMFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_NVMFileErrorText.Text = "";
+            ENG_NVMFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ENG_VerifyFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_VerifyFileErrorText.Text = "";
+            ENG_VerifyFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ENG_VerifyFlashFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_VerifyFlashFileErrorText.Text = "";
+            ENG_VerifyFlashFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ENG_VerifyNVMFileBox_Changed(object Sender, TextChangedEventArgs e)
         {
-            ENG_VerifyNVMFileErrorText.Text = "";
+            ENG_VerifyNVMFileErrorText.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         /// <summary>
         /// This follows the same pattern for the export file name in the overlay: clear the error
-        /// line, then push the text to FileName.
+        /// line, then push the text to InputFileNameText.
         /// </summary>
         private void FileNameChanged(object Sender, TextChangedEventArgs e)
         {
-            ErrorMessage.Text = "";
+            ErrorMessage.SetCurrentValue(TextBlock.TextProperty, "");
             ((TextBox)Sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
@@ -181,12 +171,6 @@ namespace UpdaterApp
             ENG_EepromModeText.Text = Resource.Strings.ENG_EepromModeText;
             ENG_FlashModeText.Text = Resource.Strings.ENG_FlashModeText;
             ENG_NVMModeText.Text = Resource.Strings.ENG_NVMModeText;
-            ENG_EepromFileText.Text = Resource.Strings.ENG_EepromFileText;
-            ENG_EepromVerifyMap.Text = Resource.Strings.ENG_EepromVerifyMap;
-            ENG_FlashFileText.Text = Resource.Strings.ENG_FLASHFileText;
-            ENG_FlashVerifyMap.Text = Resource.Strings.ENG_FLASHVerifyMap;
-            ENG_NVMFileText.Text = Resource.Strings.ENG_NVMFileText;
-            ENG_NVMVerifyMap.Text = Resource.Strings.ENG_NVMVerifyMap;
 
             ENG_EepromFlashTabItem.Content = Resource.Strings.ENG_EepromFlashTabItem;
             ENG_NVMTabItem.Content = Resource.Strings.ENG_NVMTabItem;
@@ -198,15 +182,6 @@ namespace UpdaterApp
             ENG_SelectNVMFileButton.Content = Resource.Strings.ENG_BrowseFileButton;
             ENG_SelectVerifyNVMFileButton.Content = Resource.Strings.ENG_BrowseFileButton;
 
-            // Every error line starts out showing file-not-found. Each box's TextChanged handler
-            // clears only its own line.
-            ENG_SWFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
-            ENG_EepromFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
-            ENG_VerifyFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
-            ENG_FlashFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
-            ENG_VerifyFlashFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
-            ENG_NVMFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
-            ENG_VerifyNVMFileErrorText.Text = Resource.Strings.ENG_FileNotFound;
             ENG_cpu_type.Text = Resource.Strings.ENG_cpu_type;
             ENG_Software.Text = Resource.Strings.ENG_Software;
             ENG_Eeprom.Text = Resource.Strings.ENG_Eeprom;
@@ -221,7 +196,6 @@ namespace UpdaterApp
 
             GUI_NextButton.Content = Resource.Strings.GUI_NextButton; ;
             GUI_MainMenuButton.Content = Resource.Strings.GUI_MenuButton;
-            GUI_DisableFallThroughcb.Content = Resource.Strings.GUI_DisableFallThroughCbText;
             PGGSoftware.Content = Resource.Strings.GUI_PGG;
 
             FileNameTitle.Text = Resource.Strings.GUI_InputFileName;
