@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using UpdaterFacade.Helper;
-using UpdaterFacade.Resource;
+using DataProtocol.Resource;
 using UpdaterApp.Helper;
 using System.Windows.Threading;
 using UpdaterFacade;

@@ -4,9 +4,9 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using UpdaterFacade;
+using Resource = DataProtocol.Resource;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Resource = UpdaterFacade.Resource;
 #endregion
 
 

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Globalization;
 using UpdaterFacade;
-using Resource = UpdaterFacade.Resource;
+using Resource = DataProtocol.Resource;
 using System.Collections.Generic;
 using System.Windows.Threading;
 using System.Resources;

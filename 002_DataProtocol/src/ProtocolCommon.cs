@@ -51,6 +51,7 @@ namespace DataProtocol
         FLASH_PARSE_ERROR,            // Program memory data error
         INCORRECT_CHECKSUM,     // Program file checksum error
         FALSE_CHECKSUM,         // Checksum of a received frame is wrong
+        FILETYPE_NOT_SUPPORTED, // Data file has an extension no reader supports
     }
 
     /// <summary>
@@ -80,13 +81,15 @@ namespace DataProtocol
     public enum INIT_STATUS
     {
         /// <summary>
-        /// As in CRC_STATUS, FALSE comes last, so the default value is NORMAL.
+        /// NORMAL is 0, so the default value is NORMAL; FALSE stands for no answer.
         /// </summary>
         NORMAL,         // NVM2RAM block transfer successful
         BUSY,           // NVM access proceeding
         COMPLETE,       // Copy of data from NVM to RAM Buffer is completed
         ABNORMAL_END,   // NVM2RAM block transfer failure
-        FALSE
+        FALSE,
+        NOT_ENOUGH_SPACE = 5,   // EEPROM initialization has no room to run
+        EEPROM_UNINIT = 6       // EEPROM region not initialized (NVM init response)
     }
 
     /// <summary>
