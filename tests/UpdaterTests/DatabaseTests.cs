@@ -185,8 +185,17 @@ namespace UpdaterTests
             Assert.Equal(new object[] { 0x10u, 0x10u, 1 }, new object[] { compared.OldAddress, compared.NewAddress, compared.NewSize });
             MemoryValue skipped = Assert.Single(reader.getAddressesNotToVerify("E2", EDataMode.Eeprom));
             Assert.Equal(new[] { 0x24u, 2u }, new[] { skipped.address, skipped.size });
+        }
+
+        [Fact]
+        public void ReadsTheAddressesToBackUpOrDownload()
+        {
             MemoryValue flash = Assert.Single(reader.getAllFlashAddressesByProcedureKey(7));
             Assert.Equal(new[] { 0x8000u, 0x40u }, new[] { flash.address, flash.size });
+            MemoryValue bank = Assert.Single(reader.getAllFlashAddressesByCPUAndBank("R5F563", FlashBank.BankA));
+            Assert.Equal(new[] { 0x108000u, 0x8000u }, new[] { bank.address, bank.size });
+            Assert.Equal(new[] { 0x10u, 1u, 0x20u, 2u }, reader.getAllEepromAddressesFromSoftwareID("1000000000000000001").SelectMany(v => new[] { v.address, v.size }));
+            Assert.Empty(reader.getAllFlashAddressesFromSoftwareID("1000000000000000001"));
         }
 
         [Fact]
