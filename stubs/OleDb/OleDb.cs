@@ -4,7 +4,8 @@
 // the .xlsx/.xls file as a workbook through ClosedXML and understands the statements the facade
 // sends to sheets: SELECT * FROM [sheet$], CREATE TABLE [sheet] (...), INSERT INTO [sheet$] (...)
 // VALUES(?, ...); a first row of column names (HDR=YES), cell values as double, string or DBNull
-// (a column of numbers and texts reads as texts). Any other data source is the updater database:
+// (a column of numbers and texts reads as texts). A file named .xls is read and written in the
+// .xlsx format, which is all ClosedXML knows. Any other data source is the updater database:
 // an SQLite file (made from 003_UpdaterFacade/Database/schema.sql) that gets the SQL and its ?
 // parameters through Mono.Data.Sqlite; the database password is not checked.
 using ClosedXML.Excel;
