@@ -26,6 +26,62 @@ namespace DataProtocol.Protocol
       return (byte)(0-checksum);
     }
 
+    /// <summary>
+    /// The Renesas RX boot programs' start: opens the port at 9600 bps 8N1 and sends 0x00 until the
+    /// boot program answers 0x00 (at most 30 times), then confirms with 0x55, which the device
+    /// acknowledges with the given byte.
+    /// </summary>
+    public static void OpenAndSyncBootProgram( ICommunication communicationObj, CLogger logger, object who, byte syncConfirmed )
+    {
+      if( !communicationObj.IsOpen() && communicationObj.Open() != E_RESULT.OK )
+      {
+        throw new DUAException( "Opening communication failed" );
+      }
+
+      communicationObj.Settings = new CSerialPortSettings( 9600, 8, System.IO.Ports.StopBits.One, System.IO.Ports.Parity.None, System.IO.Ports.Handshake.None );
+      logger.Log( who, "UPR_EnablingReadWrite", E_DEBUG_LEVEL.DEBUG );
+
+      byte[] rxBytes = new byte[1];
+      bool synced = false;
+      for( int i = 0; i < 30 && !synced; i++ )
+      {
+        WriteBytes( communicationObj, new byte[] { 0x00 }, 0 );
+        communicationObj.SuppressLogMessage = true;
+        synced = communicationObj.Read( rxBytes ) == E_RESULT.OK && rxBytes[0] == 0x00;
+        communicationObj.SuppressLogMessage = false;
+      }
+
+      if( !synced )
+      {
+        throw new DUAGetResponseException( "Cannot sync the baudrate" );
+      }
+
+      WriteBytes( communicationObj, new byte[] { 0x55 }, 0 );
+      if( ReadNumberOfBytes( communicationObj, 1 )[0] != syncConfirmed )
+      {
+        throw new DUAGetResponseException( "Bit rate adjustment not confirmed" );
+      }
+    }
+
+    /// <summary>
+    /// Closes an open port, throwing when it stays open.
+    /// </summary>
+    public static void CloseCommunication( ICommunication communicationObj )
+    {
+      if( communicationObj.IsOpen() && communicationObj.Close() != E_RESULT.OK )
+      {
+        throw new DUAException( "Failed to tear down the communication" );
+      }
+    }
+
+    /// <summary>
+    /// The big-endian 32-bit value at offset.
+    /// </summary>
+    public static UInt32 ToUInt32( byte[] data, int offset )
+    {
+      return (UInt32)( ( data[offset] << 24 ) | ( data[offset + 1] << 16 ) | ( data[offset + 2] << 8 ) | data[offset + 3] );
+    }
+
     public static byte[] BuildCommand( byte command, byte[] data )
     {
       // The length byte is data.Length truncated to 8 bits, so a payload of 256 bytes or more is

@@ -48,7 +48,6 @@ namespace DataProtocol.Protocol
 
         private const byte ACK = 0x06;
         private const byte COMMAND_ERROR = 0x80;
-        private const byte SYNC_CONFIRM = 0x55;
         private const byte SYNC_CONFIRMED = 0xE6;
         private const byte ID_PROTECTION_DISABLED = 0x26;
         private const byte ID_PROTECTION_ENABLED = 0x16;
@@ -56,8 +55,6 @@ namespace DataProtocol.Protocol
         private const byte LOCK_BIT_ERASED = 0x40;
         private const byte USER_AREA = 0x01;
         private const byte ERROR_ADDRESS = 0x2A;
-        private const int INITIAL_BAUDRATE = 9600;
-        private const int SYNC_MAX_TRY = 30;
         private const int PAGE_SIZE = 256;
         private const UInt32 END_OF_PROGRAMMING = 0xFFFFFFFF;
         private const byte END_OF_ERASURE = 0xFF;
@@ -71,40 +68,9 @@ namespace DataProtocol.Protocol
             this.logger = logger;
         }
 
-        /// <summary>
-        /// Opens the port at 9600 bps and sends 0x00 until the boot program answers 0x00 (at most
-        /// 30 times), then confirms with 0x55, which the device acknowledges with 0xE6.
-        /// </summary>
         public void OpenCommunicationAndSyncBaudrate()
         {
-            if (!communicationObj.IsOpen() && communicationObj.Open() != E_RESULT.OK)
-            {
-                throw new DUAException("Opening communication failed");
-            }
-
-            communicationObj.Settings = new CSerialPortSettings(INITIAL_BAUDRATE, 8, StopBits.One, Parity.None, Handshake.None);
-            logger.Log(this, "UPR_EnablingReadWrite", E_DEBUG_LEVEL.DEBUG);
-
-            byte[] rxBytes = new byte[1];
-            bool synced = false;
-            for (int i = 0; i < SYNC_MAX_TRY && !synced; i++)
-            {
-                CProtocolHelper.WriteBytes(communicationObj, new byte[] { 0x00 }, 0);
-                communicationObj.SuppressLogMessage = true;
-                synced = communicationObj.Read(rxBytes) == E_RESULT.OK && rxBytes[0] == 0x00;
-                communicationObj.SuppressLogMessage = false;
-            }
-
-            if (!synced)
-            {
-                throw new DUAGetResponseException("Cannot sync the baudrate");
-            }
-
-            CProtocolHelper.WriteBytes(communicationObj, new byte[] { SYNC_CONFIRM }, 0);
-            if (CProtocolHelper.ReadNumberOfBytes(communicationObj, 1)[0] != SYNC_CONFIRMED)
-            {
-                throw new DUAGetResponseException("Bit rate adjustment not confirmed");
-            }
+            CProtocolHelper.OpenAndSyncBootProgram(communicationObj, logger, this, SYNC_CONFIRMED);
         }
 
         public void SelectDevice(string deviceCode)
@@ -165,7 +131,7 @@ namespace DataProtocol.Protocol
             var blocks = new Dictionary<Tuple<UInt32, UInt32>, int>();
             for (int i = 0; i < data[0]; i++)
             {
-                blocks[Tuple.Create(ToUInt32(data, 1 + i * 8), ToUInt32(data, 5 + i * 8))] = i;
+                blocks[Tuple.Create(CProtocolHelper.ToUInt32(data, 1 + i * 8), CProtocolHelper.ToUInt32(data, 5 + i * 8))] = i;
             }
 
             return blocks;
@@ -312,7 +278,7 @@ namespace DataProtocol.Protocol
                 throw new DUAIncorrectSizeResponseException("Checksum has " + data.Length + " bytes");
             }
 
-            UInt32 checksum = ToUInt32(data, 0);
+            UInt32 checksum = CProtocolHelper.ToUInt32(data, 0);
             logger.Log(this, "UPR_CpuCrc", checksum.ToString("X8"), E_DEBUG_LEVEL.DEBUG);
             return checksum;
         }
@@ -346,21 +312,13 @@ namespace DataProtocol.Protocol
 
         public void CloseCommunication()
         {
-            if (communicationObj.IsOpen() && communicationObj.Close() != E_RESULT.OK)
-            {
-                throw new DUAException("Failed to tear down the communication");
-            }
+            CProtocolHelper.CloseCommunication(communicationObj);
         }
 
         private static byte[] BuildProgrammingCommand(UInt32 address, byte[] data)
         {
             byte[] pack = new byte[] { (byte)E_COMMANDS.PROGRAMMING }.Concat(CProtocolHelper.IntTo4Bytes(address)).Concat(data).ToArray();
             return pack.Concat(new byte[] { CProtocolHelper.CalculateChecksum(pack) }).ToArray();
-        }
-
-        private static UInt32 ToUInt32(byte[] data, int offset)
-        {
-            return (UInt32)((data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3]);
         }
 
         private void SendCommand(byte[] command)

@@ -60,14 +60,11 @@ namespace DataProtocol.Protocol
         private const byte SOD = 0x81;
         private const byte ETX = 0x03;
         private const byte ETB = 0x17;
-        private const byte SYNC_CONFIRM = 0x55;
         private const byte SYNC_CONFIRMED = 0xC1;
         private const byte LITTLE_ENDIAN = 0x01;
         private const byte USER_AREA = 0x00;
         private const byte ENABLED = 0x00;
         private const byte DISABLED = 0xFF;
-        private const int INITIAL_BAUDRATE = 9600;
-        private const int SYNC_MAX_TRY = 30;
         private const int PAGE_SIZE = 256;
         private const int MAX_PACKET_DATA = 1024;
         private const int DEVICE_TYPE_SIZE = 24;
@@ -87,40 +84,9 @@ namespace DataProtocol.Protocol
             this.logger = logger;
         }
 
-        /// <summary>
-        /// Opens the port at 9600 bps and sends 0x00 until the boot program answers 0x00 (at most
-        /// 30 times), then confirms with 0x55, which the device acknowledges with 0xC1.
-        /// </summary>
         public void OpenCommunicationAndSyncBaudrate()
         {
-            if (!communicationObj.IsOpen() && communicationObj.Open() != E_RESULT.OK)
-            {
-                throw new DUAException("Opening communication failed");
-            }
-
-            communicationObj.Settings = new CSerialPortSettings(INITIAL_BAUDRATE, 8, StopBits.One, Parity.None, Handshake.None);
-            logger.Log(this, "UPR_EnablingReadWrite", E_DEBUG_LEVEL.DEBUG);
-
-            byte[] rxBytes = new byte[1];
-            bool synced = false;
-            for (int i = 0; i < SYNC_MAX_TRY && !synced; i++)
-            {
-                CProtocolHelper.WriteBytes(communicationObj, new byte[] { 0x00 }, 0);
-                communicationObj.SuppressLogMessage = true;
-                synced = communicationObj.Read(rxBytes) == E_RESULT.OK && rxBytes[0] == 0x00;
-                communicationObj.SuppressLogMessage = false;
-            }
-
-            if (!synced)
-            {
-                throw new DUAGetResponseException("Cannot sync the baudrate");
-            }
-
-            CProtocolHelper.WriteBytes(communicationObj, new byte[] { SYNC_CONFIRM }, 0);
-            if (CProtocolHelper.ReadNumberOfBytes(communicationObj, 1)[0] != SYNC_CONFIRMED)
-            {
-                throw new DUAGetResponseException("Bit rate adjustment not confirmed");
-            }
+            CProtocolHelper.OpenAndSyncBootProgram(communicationObj, logger, this, SYNC_CONFIRMED);
         }
 
         /// <summary>
@@ -150,9 +116,9 @@ namespace DataProtocol.Protocol
             byte[] clocks = Inquire(E_COMMANDS.FREQUENCY_SETTING,
                 CProtocolHelper.IntTo4Bytes(input).Concat(CProtocolHelper.IntTo4Bytes(system)).ToArray(), 8);
 
-            if (ToUInt32(clocks, 0) != system || ToUInt32(clocks, 4) != peripheral)
+            if (CProtocolHelper.ToUInt32(clocks, 0) != system || CProtocolHelper.ToUInt32(clocks, 4) != peripheral)
             {
-                throw new DUAGetResponseException("Device runs at " + ToUInt32(clocks, 0) + " / " + ToUInt32(clocks, 4) + " Hz");
+                throw new DUAGetResponseException("Device runs at " + CProtocolHelper.ToUInt32(clocks, 0) + " / " + CProtocolHelper.ToUInt32(clocks, 4) + " Hz");
             }
         }
 
@@ -208,7 +174,7 @@ namespace DataProtocol.Protocol
             }
 
             areas = Enumerable.Range(0, data[0])
-                .Select(i => Tuple.Create(data[1 + i * 9], ToUInt32(data, 2 + i * 9), ToUInt32(data, 6 + i * 9)))
+                .Select(i => Tuple.Create(data[1 + i * 9], CProtocolHelper.ToUInt32(data, 2 + i * 9), CProtocolHelper.ToUInt32(data, 6 + i * 9)))
                 .ToList();
             return data;
         }
@@ -291,7 +257,7 @@ namespace DataProtocol.Protocol
             UInt32 checksum = 0;
             foreach (var area in Areas().Where(a => a.Item1 == USER_AREA))
             {
-                checksum += ToUInt32(Inquire(E_COMMANDS.CHECKSUM, Range(area.Item2, area.Item3), 4), 0);
+                checksum += CProtocolHelper.ToUInt32(Inquire(E_COMMANDS.CHECKSUM, Range(area.Item2, area.Item3), 4), 0);
             }
 
             logger.Log(this, "UPR_CpuCrc", checksum.ToString("X8"), E_DEBUG_LEVEL.DEBUG);
@@ -342,10 +308,7 @@ namespace DataProtocol.Protocol
 
         public void CloseCommunication()
         {
-            if (communicationObj.IsOpen() && communicationObj.Close() != E_RESULT.OK)
-            {
-                throw new DUAException("Failed to tear down the communication");
-            }
+            CProtocolHelper.CloseCommunication(communicationObj);
         }
 
         private List<Tuple<byte, UInt32, UInt32>> Areas()
@@ -361,11 +324,6 @@ namespace DataProtocol.Protocol
         private static byte[] Range(UInt32 startAddress, UInt32 endAddress)
         {
             return CProtocolHelper.IntTo4Bytes(startAddress).Concat(CProtocolHelper.IntTo4Bytes(endAddress)).ToArray();
-        }
-
-        private static UInt32 ToUInt32(byte[] data, int offset)
-        {
-            return (UInt32)((data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3]);
         }
 
         private void Send(byte[] frame)
