@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DataProtocol;
+using Mono.Data.Sqlite;
+using Stubs.Controllers;
+using UpdaterFacade;
+using UpdaterFacade.Database;
+using UpdaterFacade.Factory;
+using UpdaterFacade.Model;
+using UpdaterFacade.Updater;
+using Xunit;
+
+namespace UpdaterTests
+{
+    /// <summary>
+    /// Software procedures from the engineering page: S-record file, UpdaterHolder, steps, and each
+    /// step's actions run as the update window runs them, against a controller stand-in.
+    /// </summary>
+    [Collection("GlobalObjects")]
+    public class SoftwareUpdateTests
+    {
+        private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>The database with the processor's program memory, one row per region.</summary>
+        private static void Database(string cpu, params (uint Start, uint End, string Type)[] regions)
+        {
+            string schema = Dir;
+            while (!File.Exists(Path.Combine(schema, "003_UpdaterFacade/Database/schema.sql"))) schema = Path.GetDirectoryName(schema.TrimEnd('/'));
+            string path = Path.Combine(Dir, "software.db");
+            File.Delete(path);
+            using (var db = new SqliteConnection("Data Source=" + path))
+            {
+                db.Open();
+                var sql = db.CreateCommand();
+                sql.CommandText = File.ReadAllText(Path.Combine(schema, "003_UpdaterFacade/Database/schema.sql"));
+                sql.ExecuteNonQuery();
+                foreach (var region in regions)
+                {
+                    sql = db.CreateCommand();
+                    sql.CommandText = "INSERT INTO ProductMemoryMap VALUES (@c, @s, @e, 1, @t, NULL)";
+                    sql.Parameters.AddWithValue("@c", cpu);
+                    sql.Parameters.AddWithValue("@s", (long)region.Start);
+                    sql.Parameters.AddWithValue("@e", (long)region.End);
+                    sql.Parameters.AddWithValue("@t", region.Type);
+                    sql.ExecuteNonQuery();
+                }
+            }
+            GlobalObjects.dbReader = new DatabaseReader(path, "");
+        }
+
+        /// <summary>An S-record file of S3 lines of 32 bytes holding data at address.</summary>
+        private static string SRecords(uint address, byte[] data)
+        {
+            var text = new StringBuilder();
+            for (int i = 0; i < data.Length; i += 32)
+            {
+                byte[] line = BitConverter.GetBytes(address + (uint)i).Reverse().Concat(data.Skip(i).Take(32)).ToArray();
+                byte[] record = new[] { (byte)(line.Length + 1) }.Concat(line).ToArray();
+                text.AppendLine("S3" + BitConverter.ToString(record).Replace("-", "") + ((byte)~record.Sum(b => b)).ToString("X2"));
+            }
+            string path = Path.Combine(Dir, "software.mot");
+            File.WriteAllText(path, text + "S70500000000FA\r\n");
+            return path;
+        }
+
+        /// <summary>Runs every step's actions in order as the update window does.</summary>
+        private static void RunSteps(UpdaterHolder holder, UpdateProcedure procedure, Logger logger)
+        {
+            foreach (UpdateStep step in new UpdateStepFactory(logger).GetListOfUpdateStep(holder, procedure))
+            {
+                try
+                {
+                    step.StepActions.ForEach(action => action.Invoke());
+                }
+                catch (Exception)
+                {
+                    step.ErrorActionHandler.Invoke();
+                    throw;
+                }
+            }
+        }
+
+        private static void WriteRamCode(uint toshibaLoaderAddress)
+        {
+            foreach (var kernel in new[] { "MICROKERNEL", "MAINKERNEL", "WRITEPROGRAM" })
+            {
+                File.WriteAllBytes(Path.Combine(Dir, kernel + ".bin"), Enumerable.Range(0, 64).Select(i => (byte)(i + kernel[1])).ToArray());
+            }
+            byte[] loader = { (byte)(toshibaLoaderAddress >> 24), (byte)(toshibaLoaderAddress >> 16), (byte)(toshibaLoaderAddress >> 8), (byte)toshibaLoaderAddress, 0, 3, 1, 2, 3 };
+            File.WriteAllBytes(Path.Combine(Dir, "ToshibaRamLoader.bin"), loader);
+        }
+
+        [Theory]
+        [InlineData(EProtocolType.Renesas)]
+        [InlineData(EProtocolType.Renesas_SH7046)]
+        [InlineData(EProtocolType.Renesas_RX_1250_8_4)]
+        [InlineData(EProtocolType.Renesas_RX_3200_1_1)]
+        [InlineData(EProtocolType.Renesas_RX_634)]
+        [InlineData(EProtocolType.Renesas_RX_66T)]
+        [InlineData(EProtocolType.Toshiba)]
+        [InlineData(EProtocolType.ToshibaTX03)]
+        [InlineData(EProtocolType.PGG12B068_APP)]
+        public void SoftwareFileEndsInTheControllersFlash(EProtocolType kind)
+        {
+            // The controller, its flash image and address, the regions of the processor's map,
+            // and how far the S-record addresses stand from the flash addresses.
+            ControllerPort controller;
+            byte[] flash;
+            uint start;
+            long fileOffset = 0;
+            uint loader = 0;
+            (uint, uint, string)[] regions;
+            switch (kind)
+            {
+                case EProtocolType.Renesas:
+                    var m16 = new RenesasM16Controller(0xF0000, 0x1000, 0x800);
+                    (controller, flash, start) = (m16, m16.Flash, m16.FlashStart);
+                    regions = new[] { (0xF0000u, 0xF07FFu, "CodeFlash"), (0xF0800u, 0xF0FFFu, "CodeFlash") };
+                    break;
+                case EProtocolType.Renesas_SH7046:
+                    var sh = new RenesasSH7046Controller(0x1000);
+                    (controller, flash, start) = (sh, sh.Flash, 0u);
+                    regions = new[] { (0u, 0xFFFu, "CodeFlash") };
+                    break;
+                case EProtocolType.Renesas_RX_66T:
+                    var rx66t = new RenesasRX66TController(0xFFFF0000, 0x10000, 0x00100000, 0x800);
+                    (controller, flash, start) = (rx66t, rx66t.CodeFlash, rx66t.CodeFlashStart);
+                    regions = new[] { (0xFFFF0000u, 0xFFFFFFFFu, "CodeFlash") };
+                    break;
+                case EProtocolType.Toshiba:
+                case EProtocolType.ToshibaTX03:
+                    var toshiba = kind == EProtocolType.Toshiba ? new ToshibaController(0, 0x1000, 0x1000, 0x400) : ToshibaController.TX03(0x1000, 0x400);
+                    (controller, flash, start) = (toshiba, toshiba.Flash, toshiba.FlashStart);
+                    regions = new[] { (start, start + 0xFFF, "CodeFlash") };
+                    fileOffset = kind == EProtocolType.Toshiba ? 0xF70000 : -0x3F800000;
+                    loader = toshiba.RamStart + 0x10;
+                    break;
+                case EProtocolType.PGG12B068_APP:
+                    var pgg = new PGG12B068Controller();
+                    (controller, flash, start) = (pgg, pgg.ProgramMemory, 0u);
+                    regions = new[] { (0x4000u, 0x7FFFu, "CodeFlash") };
+                    break;
+                default:
+                    string code = kind == EProtocolType.Renesas_RX_1250_8_4 ? "7003" : kind == EProtocolType.Renesas_RX_3200_1_1 ? "7808" : "8c0C";
+                    var rx = new RenesasRXController(code, 0xFFFF0000, 0x1000, 4);
+                    (controller, flash, start) = (rx, rx.Memory, rx.Start);
+                    regions = Enumerable.Range(0, 4).Select(i => (0xFFFF0000u + (uint)i * 0x1000, 0xFFFF0FFFu + (uint)i * 0x1000, "CodeFlash")).ToArray();
+                    break;
+            }
+            WriteRamCode(loader);
+            Database("CPU", regions);
+            GlobalObjects.comObjectSelector = new ControllerComObjectSelector(controller);
+            CustomModeVars.active = true;
+            GlobalObjects.forcedMode = false;
+            var logger = new Logger(new CLogger(m => { }, false));
+
+            // The old software fills the map; the new one must replace it, the rest erased.
+            int from = (int)(regions[0].Item1 - start), length = (int)(regions.Last().Item2 - regions[0].Item1 + 1);
+            Array.Clear(flash, from, length);
+            byte[] program = Enumerable.Range(0, 700).Select(i => (byte)(i * 13 + 1)).ToArray();
+            byte[] expected = Enumerable.Repeat((byte)0xFF, length).ToArray();
+            program.CopyTo(expected, 0x10);
+            var procedure = new UpdateProcedure("SW", 0, 0, 0, "***", "***", "***", "***", "***", "", false, "CPU", false,
+                E_UpdateType.SW_Only, kind, EProtocolType.None, EProtocolType.None, EProtocolType.None, kind == EProtocolType.PGG12B068_APP, false, "", false);
+            var holder = new UpdateProcedureFactory().loadProcedureDataFromFiles(procedure, logger, SRecords((uint)(regions[0].Item1 + 0x10 + fileOffset), program));
+            RunSteps(holder, procedure, logger);
+
+            Assert.Equal(expected, flash.Skip(from).Take(length));
+        }
+    }
+}
