@@ -24,7 +24,7 @@ namespace UpdaterTests
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>The database with the processor's program memory, one row per region.</summary>
-        private static void Database(string cpu, params (uint Start, uint End, string Type)[] regions)
+        private static void Database(string cpu, (uint Start, uint End, string Type)[] regions, string moreSql = null, string firmware = null)
         {
             string schema = Dir;
             while (!File.Exists(Path.Combine(schema, "003_UpdaterFacade/Database/schema.sql"))) schema = Path.GetDirectoryName(schema.TrimEnd('/'));
@@ -46,11 +46,18 @@ namespace UpdaterTests
                     sql.Parameters.AddWithValue("@t", region.Type);
                     sql.ExecuteNonQuery();
                 }
+                if (moreSql != null)
+                {
+                    sql = db.CreateCommand();
+                    sql.CommandText = moreSql;
+                    sql.Parameters.AddWithValue("@fw", firmware);
+                    sql.ExecuteNonQuery();
+                }
             }
             GlobalObjects.dbReader = new DatabaseReader(path, "");
         }
 
-        /// <summary>An S-record file of S3 lines of 32 bytes holding data at address.</summary>
+        /// <summary>S-records, S3 lines of 32 bytes, holding data at address.</summary>
         private static string SRecords(uint address, byte[] data)
         {
             var text = new StringBuilder();
@@ -60,9 +67,7 @@ namespace UpdaterTests
                 byte[] record = new[] { (byte)(line.Length + 1) }.Concat(line).ToArray();
                 text.AppendLine("S3" + BitConverter.ToString(record).Replace("-", "") + ((byte)~record.Sum(b => b)).ToString("X2"));
             }
-            string path = Path.Combine(Dir, "software.mot");
-            File.WriteAllText(path, text + "S70500000000FA\r\n");
-            return path;
+            return text + "S70500000000FA\r\n";
         }
 
         /// <summary>Runs every step's actions in order as the update window does.</summary>
@@ -164,10 +169,40 @@ namespace UpdaterTests
             program.CopyTo(expected, 0x10);
             var procedure = new UpdateProcedure("SW", 0, 0, 0, "***", "***", "***", "***", "***", "", false, "CPU", false,
                 E_UpdateType.SW_Only, kind, EProtocolType.None, EProtocolType.None, EProtocolType.None, kind == EProtocolType.PGG12B068_APP, false, "", false);
-            var holder = new UpdateProcedureFactory().loadProcedureDataFromFiles(procedure, logger, SRecords((uint)(regions[0].Item1 + 0x10 + fileOffset), program));
+            string file = Path.Combine(Dir, "software.mot");
+            File.WriteAllText(file, SRecords((uint)(regions[0].Item1 + 0x10 + fileOffset), program));
+            var holder = new UpdateProcedureFactory().loadProcedureDataFromFiles(procedure, logger, file);
             RunSteps(holder, procedure, logger);
 
             Assert.Equal(expected, flash.Skip(from).Take(length));
+        }
+
+        /// <summary>
+        /// A configurator procedure of the database, chosen on the procedure page for a unit with
+        /// older software: its firmware comes from the database, written and verified.
+        /// </summary>
+        [Fact]
+        public void SoftwareOfADatabaseProcedureEndsInTheControllersFlash()
+        {
+            var pgg = new PGG12B068Controller();
+            byte[] program = Enumerable.Range(0, 300).Select(i => (byte)(i * 7 + 3)).ToArray();
+            Database("CPU", new[] { (0x4000u, 0x7FFFu, "CodeFlash") },
+                "INSERT INTO softwareIDs (SoftwareID, ProductID) VALUES ('OLD', 'P');" +
+                "INSERT INTO firmware VALUES (1, 'NEW', 'fw', @fw);" +
+                "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', '[STARTOFDATA]0000,12,34[ENDOFDATA]');" +
+                "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, CPUType, UpdateType, SWProtocol, EEPROMProtocol, ConfiguratorProtocol, IsProtected) " +
+                "VALUES (1, 'NEW', 'P', 'CPU', 'SW_Only', 'PGG12B068_APP', 'PGG12B068_EEPROM', 1, 0)",
+                SRecords(0x4000, program));
+            GlobalObjects.comObjectSelector = new ControllerComObjectSelector(pgg);
+            CustomModeVars.active = false;
+            GlobalObjects.forcedMode = false;
+            GlobalObjects.BackupMode = true;
+            var logger = new Logger(new CLogger(m => { }, false));
+
+            UpdateProcedure procedure = GlobalObjects.dbReader.GetFilteredProcedures("OLD", null, false).Single();
+            RunSteps(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger);
+
+            Assert.Equal(program, pgg.ProgramMemory.Skip(0x4000).Take(program.Length));
         }
     }
 }
