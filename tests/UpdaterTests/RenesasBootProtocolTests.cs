@@ -11,6 +11,7 @@ using Xunit;
 
 namespace UpdaterTests
 {
+    [Collection("GlobalObjects")]
     public class RenesasBootProtocolTests
     {
         private static readonly CLogger Logger = new CLogger(m => { }, false);

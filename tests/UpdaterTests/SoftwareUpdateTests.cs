@@ -7,6 +7,7 @@ using Mono.Data.Sqlite;
 using Stubs.Controllers;
 using UpdaterFacade;
 using UpdaterFacade.Database;
+using UpdaterFacade.Exceptions;
 using UpdaterFacade.Factory;
 using UpdaterFacade.Model;
 using UpdaterFacade.Updater;
@@ -16,7 +17,8 @@ namespace UpdaterTests
 {
     /// <summary>
     /// Software procedures from the engineering page: S-record file, UpdaterHolder, steps, and each
-    /// step's actions run as the update window runs them, against a controller stand-in.
+    /// step's actions run as the update window runs them, against a controller stand-in. The
+    /// collection keeps apart the tests that set GlobalObjects or write the RAM-code files.
     /// </summary>
     [Collection("GlobalObjects")]
     public class SoftwareUpdateTests
@@ -203,6 +205,10 @@ namespace UpdaterTests
             RunSteps(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger);
 
             Assert.Equal(program, pgg.ProgramMemory.Skip(0x4000).Take(program.Length));
+
+            // Once more: the unit's sum already matches, so the write is left out and the step
+            // ends as "no data written".
+            Assert.Throws<NoSWUpdateNeededException>(() => RunSteps(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger));
         }
     }
 }

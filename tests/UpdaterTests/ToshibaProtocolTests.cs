@@ -15,6 +15,7 @@ using Xunit;
 
 namespace UpdaterTests
 {
+    [Collection("GlobalObjects")]
     public class ToshibaProtocolTests
     {
         private readonly CLogger logger = new CLogger(m => { }, false);
