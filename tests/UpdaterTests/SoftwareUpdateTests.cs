@@ -26,7 +26,7 @@ namespace UpdaterTests
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>The database with the processor's program memory, one row per region.</summary>
-        private static void Database(string cpu, (uint Start, uint End, string Type)[] regions, string moreSql = null, string firmware = null)
+        private static void Database(string cpu, (uint Start, uint End)[] regions, string moreSql = null, string firmware = null)
         {
             string schema = Dir;
             while (!File.Exists(Path.Combine(schema, "003_UpdaterFacade/Database/schema.sql"))) schema = Path.GetDirectoryName(schema.TrimEnd('/'));
@@ -41,11 +41,10 @@ namespace UpdaterTests
                 foreach (var region in regions)
                 {
                     sql = db.CreateCommand();
-                    sql.CommandText = "INSERT INTO ProductMemoryMap VALUES (@c, @s, @e, 1, @t, NULL)";
+                    sql.CommandText = "INSERT INTO ProductMemoryMap VALUES (@c, @s, @e, 1, 'CodeFlash', NULL)";
                     sql.Parameters.AddWithValue("@c", cpu);
                     sql.Parameters.AddWithValue("@s", (long)region.Start);
                     sql.Parameters.AddWithValue("@e", (long)region.End);
-                    sql.Parameters.AddWithValue("@t", region.Type);
                     sql.ExecuteNonQuery();
                 }
                 if (moreSql != null)
@@ -118,42 +117,42 @@ namespace UpdaterTests
             uint start;
             long fileOffset = 0;
             uint loader = 0;
-            (uint, uint, string)[] regions;
+            (uint, uint)[] regions;
             switch (kind)
             {
                 case EProtocolType.Renesas:
                     var m16 = new RenesasM16Controller(0xF0000, 0x1000, 0x800);
                     (controller, flash, start) = (m16, m16.Flash, m16.FlashStart);
-                    regions = new[] { (0xF0000u, 0xF07FFu, "CodeFlash"), (0xF0800u, 0xF0FFFu, "CodeFlash") };
+                    regions = new[] { (0xF0000u, 0xF07FFu), (0xF0800u, 0xF0FFFu) };
                     break;
                 case EProtocolType.Renesas_SH7046:
                     var sh = new RenesasSH7046Controller(0x1000);
                     (controller, flash, start) = (sh, sh.Flash, 0u);
-                    regions = new[] { (0u, 0xFFFu, "CodeFlash") };
+                    regions = new[] { (0u, 0xFFFu) };
                     break;
                 case EProtocolType.Renesas_RX_66T:
                     var rx66t = new RenesasRX66TController(0xFFFF0000, 0x10000, 0x00100000, 0x800);
                     (controller, flash, start) = (rx66t, rx66t.CodeFlash, rx66t.CodeFlashStart);
-                    regions = new[] { (0xFFFF0000u, 0xFFFFFFFFu, "CodeFlash") };
+                    regions = new[] { (0xFFFF0000u, 0xFFFFFFFFu) };
                     break;
                 case EProtocolType.Toshiba:
                 case EProtocolType.ToshibaTX03:
                     var toshiba = kind == EProtocolType.Toshiba ? new ToshibaController(0, 0x1000, 0x1000, 0x400) : ToshibaController.TX03(0x1000, 0x400);
                     (controller, flash, start) = (toshiba, toshiba.Flash, toshiba.FlashStart);
-                    regions = new[] { (start, start + 0xFFF, "CodeFlash") };
+                    regions = new[] { (start, start + 0xFFF) };
                     fileOffset = kind == EProtocolType.Toshiba ? 0xF70000 : -0x3F800000;
                     loader = toshiba.RamStart + 0x10;
                     break;
                 case EProtocolType.PGG12B068_APP:
                     var pgg = new PGG12B068Controller();
                     (controller, flash, start) = (pgg, pgg.ProgramMemory, 0u);
-                    regions = new[] { (0x4000u, 0x7FFFu, "CodeFlash") };
+                    regions = new[] { (0x4000u, 0x7FFFu) };
                     break;
                 default:
                     string code = kind == EProtocolType.Renesas_RX_1250_8_4 ? "7003" : kind == EProtocolType.Renesas_RX_3200_1_1 ? "7808" : "8c0C";
                     var rx = new RenesasRXController(code, 0xFFFF0000, 0x1000, 4);
                     (controller, flash, start) = (rx, rx.Memory, rx.Start);
-                    regions = Enumerable.Range(0, 4).Select(i => (0xFFFF0000u + (uint)i * 0x1000, 0xFFFF0FFFu + (uint)i * 0x1000, "CodeFlash")).ToArray();
+                    regions = Enumerable.Range(0, 4).Select(i => (0xFFFF0000u + (uint)i * 0x1000, 0xFFFF0FFFu + (uint)i * 0x1000)).ToArray();
                     break;
             }
             WriteRamCode(loader);
@@ -188,7 +187,7 @@ namespace UpdaterTests
         {
             var pgg = new PGG12B068Controller();
             byte[] program = Enumerable.Range(0, 300).Select(i => (byte)(i * 7 + 3)).ToArray();
-            Database("CPU", new[] { (0x4000u, 0x7FFFu, "CodeFlash") },
+            Database("CPU", new[] { (0x4000u, 0x7FFFu) },
                 "INSERT INTO softwareIDs (SoftwareID, ProductID) VALUES ('OLD', 'P');" +
                 "INSERT INTO firmware VALUES (1, 'NEW', 'fw', @fw);" +
                 "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', '[STARTOFDATA]0000,12,34[ENDOFDATA]');" +
