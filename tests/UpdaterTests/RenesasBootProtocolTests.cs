@@ -11,7 +11,7 @@ using Xunit;
 
 namespace UpdaterTests
 {
-    [Collection("GlobalObjects")]
+    [Collection("Settings")]
     public class RenesasBootProtocolTests
     {
         private static readonly CLogger Logger = new CLogger(m => { }, false);

@@ -17,10 +17,10 @@ namespace UpdaterTests
 {
     /// <summary>
     /// Software procedures from the engineering page: S-record file, UpdaterHolder, steps, and each
-    /// step's actions run as the update window runs them, against a controller stand-in. The
-    /// collection keeps apart the tests that set GlobalObjects or write the RAM-code files.
+    /// step's actions run as the update window runs them, against a controller stand-in. They run
+    /// apart from the other tests that set the program's globals or write its RAM-code files.
     /// </summary>
-    [Collection("GlobalObjects")]
+    [Collection("Settings")]
     public class SoftwareUpdateTests
     {
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;

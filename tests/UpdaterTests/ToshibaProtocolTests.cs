@@ -15,7 +15,7 @@ using Xunit;
 
 namespace UpdaterTests
 {
-    [Collection("GlobalObjects")]
+    [Collection("Settings")]
     public class ToshibaProtocolTests
     {
         private readonly CLogger logger = new CLogger(m => { }, false);
