@@ -16,9 +16,10 @@ using Xunit;
 namespace UpdaterTests
 {
     /// <summary>
-    /// Software procedures from the engineering page: S-record file, UpdaterHolder, steps, and each
-    /// step's actions run as the update window runs them, against a controller stand-in. They run
-    /// apart from the other tests that set the program's globals or write its RAM-code files.
+    /// Software procedures, from the engineering page's S-record file or from the database, made
+    /// into an UpdaterHolder and steps, each step's actions run as the update window runs them,
+    /// against a controller stand-in. They run apart from the other tests that set the program's
+    /// globals or write its RAM-code files.
     /// </summary>
     [Collection("Settings")]
     public class SoftwareUpdateTests
