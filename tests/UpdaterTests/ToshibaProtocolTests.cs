@@ -15,6 +15,7 @@ using Xunit;
 
 namespace UpdaterTests
 {
+    [Collection("Settings")]
     public class ToshibaProtocolTests
     {
         private readonly CLogger logger = new CLogger(m => { }, false);
