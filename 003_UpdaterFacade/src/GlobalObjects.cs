@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DataProtocol;
 using UpdaterFacade.Database;
+using UpdaterFacade.Model;
 
 namespace UpdaterFacade
 {
@@ -44,14 +45,26 @@ namespace UpdaterFacade
         public static readonly Dictionary<string, EProtocolType> protocolMapping = CreateProtocolMapping();
 
         /// <summary>
-        /// The EEPROM protocol number ("EEP_n") of each procedure index, as the procedures are
-        /// loaded; an unknown index throws KeyNotFoundException.
+        /// The EEPROM protocol number (the n of "EEP_n") of the database procedure with this index;
+        /// an unknown procedure throws KeyNotFoundException.
         /// </summary>
-        public static readonly Dictionary<int, int> procedureEEPProtocol = new Dictionary<int, int>();
-
-        public static int Get_EEP_Protocol_ID(int procedureIndex)
+        public static int Get_EEP_Protocol_ID(int procedure)
         {
-            return procedureEEPProtocol[procedureIndex];
+            foreach (UpdateProcedure updateProcedure in dbReader.GetForcedProcedures("", true))
+            {
+                if (updateProcedure.ProcedureIndex == procedure)
+                {
+                    foreach (KeyValuePair<string, EProtocolType> protocol in protocolMapping)
+                    {
+                        if (protocol.Key.StartsWith("EEP_") && protocol.Value == updateProcedure.EEPROMProtocol)
+                        {
+                            return int.Parse(protocol.Key.Substring(4));
+                        }
+                    }
+                    return 0;
+                }
+            }
+            throw new KeyNotFoundException("No procedure " + procedure);
         }
 
         private static Dictionary<string, EProtocolType> CreateProtocolMapping()

@@ -145,6 +145,15 @@ namespace UpdaterTests
         }
 
         [Fact]
+        public void TheEepromProtocolNumberOfAProcedureFollowsTheProtocolMapping()
+        {
+            GlobalObjects.dbReader = reader;
+            Assert.Equal(EProtocolType.PGG12B068_EEPROM, GlobalObjects.protocolMapping["EEP_" + GlobalObjects.Get_EEP_Protocol_ID(7)]);
+            Assert.Equal(0, GlobalObjects.Get_EEP_Protocol_ID(9));
+            Assert.Throws<KeyNotFoundException>(() => GlobalObjects.Get_EEP_Protocol_ID(8));
+        }
+
+        [Fact]
         public void ReadsTheFilesOfAProcedure()
         {
             Assert.StartsWith("S006", reader.getFirmwareFromProcedureKey(7));
