@@ -11,6 +11,7 @@ using Xunit;
 
 namespace UpdaterTests
 {
+    [Collection("Settings")]
     public class RenesasBootProtocolTests
     {
         private static readonly CLogger Logger = new CLogger(m => { }, false);
