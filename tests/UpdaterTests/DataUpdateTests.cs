@@ -22,28 +22,29 @@ namespace UpdaterTests
     /// <summary>
     /// EEPROM, flash and NVM procedures from files and from the database, turned into steps and run
     /// as the update window runs them, against the controller stand-ins. The updaters' own waits
-    /// (10 s power checks, 25 s write settling, the guided power cycle) make these slow, so the
-    /// variants of one kind run side by side.
+    /// (10 s power checks, 25 s write settling, the guided power cycle) make each run take up to a
+    /// minute, so all runs go at once, on first use.
     /// </summary>
-    public abstract class DataUpdateSteps
+    public class DataUpdateTests
     {
-        protected static readonly object ProgramLock = new object();
-        protected static readonly Logger Log = new Logger(new CLogger(m => { }, false));
+        private static readonly object ProgramLock = new object();
+        private static readonly Logger Log = new Logger(new CLogger(m => { }, false));
 
         /// <summary>One update window run: the procedure loaded and its steps built (one at a time, as
         /// they share the program's globals), then each step's actions in order.</summary>
-        protected class Job
+        private class Job
         {
             public ControllerPort Unit;
             public UpdaterHolder Holder;
             public UpdateProcedure Procedure;
             public ObservableCollection<UpdateStep> Steps;
             public Exception Error;
+            public string[] Files;
         }
 
         /// <summary>The updater database: schema.sql and the rows the procedures below need, built
         /// once (DatabaseReader keeps one connection for the program).</summary>
-        protected static readonly Lazy<string> Database = new Lazy<string>(() =>
+        private static readonly Lazy<string> Database = new Lazy<string>(() =>
         {
             string path = TempFile(".db");
             string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_UpdaterFacade/Database/schema.sql");
@@ -81,16 +82,13 @@ namespace UpdaterTests
             return path;
         });
 
-        protected static Job Load(ControllerPort unit, UpdateProcedure procedure, Func<UpdateProcedureFactory, UpdaterHolder> load,
+        private static Job Load(ControllerPort unit, UpdateProcedure procedure, Func<UpdateProcedureFactory, UpdaterHolder> load,
             Action<UpdaterHolder> choose = null)
         {
             lock (ProgramLock)
             {
                 GlobalObjects.comObjectSelector = new ControllerComObjectSelector(unit);
-                if (GlobalObjects.dbReader == null)
-                {
-                    GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
-                }
+                GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
                 var job = new Job { Unit = unit, Procedure = procedure, Holder = load(new UpdateProcedureFactory()) };
                 choose?.Invoke(job.Holder);
                 job.Steps = new UpdateStepFactory(Log).GetListOfUpdateStep(job.Holder, procedure);
@@ -101,7 +99,7 @@ namespace UpdaterTests
         /// <summary>Runs the jobs' steps, each job on its own thread, as UpdateWindowViewModel goes
         /// through them: skipped steps are passed over, a failing step calls its error handler and
         /// ends the run, NoDataWritten skips what HandleNoDataWritten marks.</summary>
-        protected static void Run(params Job[] jobs)
+        private static void Run(params Job[] jobs)
         {
             var threads = jobs.Select(job => new Thread(() =>
             {
@@ -109,13 +107,9 @@ namespace UpdaterTests
             })).ToList();
             threads.ForEach(t => t.Start());
             threads.ForEach(t => t.Join());
-            foreach (Job job in jobs)
-            {
-                Assert.Null(job.Error);
-            }
         }
 
-        protected static void RunSteps(Job job)
+        private static void RunSteps(Job job)
         {
             var steps = job.Steps;
             for (int i = 0; i < steps.Count; i++)
@@ -156,7 +150,7 @@ namespace UpdaterTests
 
         /// <summary>Two seconds into the step the technician switches the unit off for 13 s (the
         /// updater enforces 10 s off).</summary>
-        protected static void PowerCycle(ControllerPort unit)
+        private static void PowerCycle(ControllerPort unit)
         {
             new Thread(() =>
             {
@@ -167,12 +161,13 @@ namespace UpdaterTests
             }).Start();
         }
 
-        protected static void AssertRan(Job job, params EUpdateStep[] types)
+        private static void AssertRan(Job job, params EUpdateStep[] types)
         {
+            Assert.Null(job.Error);
             Assert.Equal(types, job.Steps.Where(s => s.Status == Status.Finished && s.StepActions.Count > 0).Select(s => s.UpdateStepType).ToArray());
         }
 
-        protected static UpdateProcedure Procedure(E_UpdateType type, EProtocolType eeprom = EProtocolType.None, EProtocolType flash = EProtocolType.None,
+        private static UpdateProcedure Procedure(E_UpdateType type, EProtocolType eeprom = EProtocolType.None, EProtocolType flash = EProtocolType.None,
             EProtocolType nvm = EProtocolType.None, EProtocolType sw = EProtocolType.None, int key = 0, string cpu = "CPU1", bool powerOffOn = false)
         {
             return new UpdateProcedure("P" + key, key, 0, 0, "SW" + key, "", "", "", "", "", false, cpu, true, type, sw, eeprom, flash, nvm,
@@ -180,7 +175,7 @@ namespace UpdaterTests
         }
 
         /// <summary>EEPROM text as the DAT/DUI parsers read it: one line per run, "AAAA,DD,...".</summary>
-        protected static string EepromText(IDictionary<int, byte[]> runs)
+        private static string EepromText(IDictionary<int, byte[]> runs)
         {
             return "[start of data]\r\n" + string.Join("\r\n", runs.Select(r => r.Key.ToString("X4") + "," +
                 string.Join(",", r.Value.Select(b => b.ToString("X2"))))) + "\r\n[end of data]\r\n";
@@ -199,7 +194,7 @@ namespace UpdaterTests
             return folder;
         });
 
-        protected static string TempFile(string ext, string text = null)
+        private static string TempFile(string ext, string text = null)
         {
             string path = Path.Combine(TempFolder.Value, Guid.NewGuid().ToString("N") + ext);
             if (text != null)
@@ -210,7 +205,7 @@ namespace UpdaterTests
         }
 
         /// <summary>A one-sheet workbook, first row the column names.</summary>
-        protected static string Workbook(params object[][] rows)
+        private static string Workbook(params object[][] rows)
         {
             string path = TempFile(".xlsx");
             using (var book = new XLWorkbook())
@@ -228,7 +223,7 @@ namespace UpdaterTests
             return path;
         }
 
-        protected static void EngineeringPage(bool init)
+        private static void EngineeringPage(bool init)
         {
             CustomModeVars.active = true;
             GlobalObjects.forcedMode = false;
@@ -237,7 +232,7 @@ namespace UpdaterTests
             GlobalObjects.nvmInitialization = init;
         }
 
-        protected static readonly Dictionary<int, byte[]> EepromRuns = new Dictionary<int, byte[]>
+        private static readonly Dictionary<int, byte[]> EepromRuns = new Dictionary<int, byte[]>
         {
             { 0x0010, new byte[] { 0x11, 0x22, 0x33, 0x44 } },
             { 0x0100, new byte[] { 0xA5, 0x5A } },
@@ -245,7 +240,7 @@ namespace UpdaterTests
 
         /// <summary>Procedures from the database as the procedures page starts them: backup mode, the
         /// compatibility check first.</summary>
-        protected static Job FromDatabase(ControllerPort unit, int key)
+        private static Job FromDatabase(ControllerPort unit, int key)
         {
             var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2, key: key);
             lock (ProgramLock)
@@ -258,39 +253,53 @@ namespace UpdaterTests
             }
         }
 
-        protected static string[] SheetValues(string path, string sheet)
+        private static string[] SheetValues(string path, string sheet)
         {
             using (var book = new XLWorkbook(path))
             {
                 return book.Worksheet(sheet).RowsUsed().Skip(1).Select(r => r.Cell(2).GetString()).ToArray();
             }
         }
-    }
 
-    /// <summary>The EEPROM kinds, downloads and error paths; they run beside the class below (the updaters
-    /// mostly wait), and touch none of the step flags its tests rely on.</summary>
-    public class DataUpdateTests : DataUpdateSteps
-    {
-        [Fact]
-        public void RamMonitorEepromVariantsFromFilesWriteInitAndVerify()
+        /// <summary>The update window runs below, all at once on first use (their waits overlap), each
+        /// test then checking its own; builders share ProgramLock with Load.</summary>
+        private static readonly Lazy<Dictionary<string, Job[]>> Runs = new Lazy<Dictionary<string, Job[]>>(() =>
         {
-            var variants = new[] { EProtocolType.EEpromIndoorType2, EProtocolType.EEpromIndoor_UCMD, EProtocolType.EEpromIndoor_ACMD,
-                EProtocolType.EEpromUIType1, EProtocolType.EEpromMiniVRV };
+            var builders = new Func<Job[]>[] { RamMonitorJobs, PggJobs, OutdoorJobs, FlashAndNvmJobs, EepromFlashJobs, SoftwareEepromJobs,
+                BackupJobs, VerifyOnlyJobs, ErrorJobs, DownloadJobs };
+            var runs = builders.ToDictionary(b => b.Method.Name, b => b());
+            Run(runs.Values.SelectMany(jobs => jobs).ToArray());
+            return runs;
+        });
+
+        private static Job[] Ran(Func<Job[]> builder)
+        {
+            return Runs.Value[builder.Method.Name];
+        }
+
+        private static readonly EProtocolType[] RamMonitorVariants = { EProtocolType.EEpromIndoorType2, EProtocolType.EEpromIndoor_UCMD,
+            EProtocolType.EEpromIndoor_ACMD, EProtocolType.EEpromUIType1, EProtocolType.EEpromMiniVRV };
+
+        private static Job[] RamMonitorJobs()
+        {
             string file = TempFile(".dat", EepromText(EepromRuns));
-            var jobs = variants.Select((protocol, i) =>
+            return RamMonitorVariants.Select((protocol, i) =>
             {
                 var unit = new RamMonitorNordaviaController();
                 unit.Eeprom[0x400] = 0x00;
+                var procedure = Procedure(E_UpdateType.EEPROM_Only, protocol);
                 lock (ProgramLock)
                 {
                     EngineeringPage(init: i == 0);
-                    return Load(unit, Procedure(E_UpdateType.EEPROM_Only, protocol),
-                        f => f.loadProcedureDataFromFiles(Procedure(E_UpdateType.EEPROM_Only, protocol), Log, null, file));
+                    return Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file));
                 }
             }).ToArray();
-            Run(jobs);
+        }
 
-            foreach (var (job, protocol) in jobs.Zip(variants, (j, p) => (j, p)))
+        [Fact]
+        public void RamMonitorEepromVariantsFromFilesWriteInitAndVerify()
+        {
+            foreach (var (job, protocol) in Ran(RamMonitorJobs).Zip(RamMonitorVariants, (j, p) => (j, p)))
             {
                 var unit = (RamMonitorNordaviaController)job.Unit;
                 int scale = protocol == EProtocolType.EEpromMiniVRV ? 2 : 1;
@@ -309,115 +318,10 @@ namespace UpdaterTests
             }
         }
 
-        [Fact]
-        public void OutdoorEepromFromWorkbookWritesInitsAndVerifies()
-        {
-            // Outdoor addresses are three characters, each one address byte: "010" is 0x303130.
-            string book = Workbook(new object[] { "Address", "Value" }, new object[] { "010", "11" }, new object[] { "011", "22" },
-                new object[] { "100", "A5" });
-            var unit = new RamMonitorShigaController { Eeprom = Enumerable.Repeat((byte)0x00, 0x320000).ToArray() };
-            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromOutdoor);
-            Job job;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: true);
-                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, book));
-            }
-            Run(job);
-
-            AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
-            Assert.Equal(new byte[] { 0x11, 0x22, 0xFF }, new[] { unit.Eeprom[0x303130], unit.Eeprom[0x303131], unit.Eeprom[0x303132] });
-            Assert.Equal(0xA5, unit.Eeprom[0x313030]);
-        }
-
-        [Fact]
-        public void SoftwareThroughTheBootLoaderThenEepromThroughTheRamMonitor()
-        {
-            // One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).
-            byte[] program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
-            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
-            string eeprom = TempFile(".dat", EepromText(EepromRuns));
-            var unit = new BootAndRamMonitorController(new RenesasM16Controller());
-            var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
-            Job job;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: false);
-                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, srec, eeprom));
-            }
-            Run(job);
-
-            AssertRan(job, EUpdateStep.SW_UPDATEVERIFY, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
-            Assert.Equal(program, ((RenesasM16Controller)unit.Boot).Flash.Take(16));
-            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Monitor.Eeprom.Skip(0x10).Take(4));
-        }
-
-        [Fact]
-        public void DownloadOfEepromAndFlashFromTheDatabaseAndOfNvmFromFilesFillsWorkbooks()
-        {
-            var unit = new RamMonitorNordaviaController();
-            new byte[] { 0x5B, 0x5C }.CopyTo(unit.Eeprom, 0x20);
-            unit.Eeprom[0x40] = 0x77;
-            new byte[] { 1, 2, 3, 4 }.CopyTo(unit.Flash[1], 8);
-            var nvmUnit = new RamMonitorNordaviaController();
-            new byte[] { 0xD1, 0xD2 }.CopyTo(nvmUnit.Nvm, 4);
-            string eepromOut = TempFile(".xlsx"), flashOut = TempFile(".xlsx"), nvmOut = TempFile(".xlsx");
-            var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash, EProtocolType.NVM);
-            Job both, nvm;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: false);
-                both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
-                    holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
-                // NVM from the engineering page's files: the verify workbook names what to read.
-                string verify = Workbook(new object[] { "Constant", "Address", "Size" }, new object[] { "N", 4.0, 2.0 });
-                nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromFiles(procedure, Log, null, null, null, null, verify, nvmOut),
-                    holder => holder.ChosenNVMMode = NVMMode.Download);
-            }
-            Run(both, nvm);
-
-            AssertRan(both, EUpdateStep.EEPROM_DOWNLOAD, EUpdateStep.FLASH_DOWNLOAD);
-            AssertRan(nvm, EUpdateStep.NVM_DOWNLOAD);
-            Assert.Equal(new[] { "5B", "5C", "77" }, SheetValues(eepromOut, "SW_ID10203"));
-            Assert.Equal(new[] { "01", "02", "03", "04" }, SheetValues(flashOut, "SW_ID10203"));
-            Assert.Equal(new[] { "D1", "D2" }, SheetValues(nvmOut, "SW_ID10203"));
-        }
-
-        [Fact]
-        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAlone()
+        private static Job[] PggJobs()
         {
             string file = TempFile(".dat", EepromText(EepromRuns));
-            var silent = new RamMonitorNordaviaController { Silent = true };
-            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2);
-            Job timeOut;
-            lock (ProgramLock)
-            {
-                EngineeringPage(init: false);
-                timeOut = Load(silent, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file),
-                    holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
-            }
-            var other = new RamMonitorNordaviaController();
-            other.Eeprom[0x10] = 0xAB;
-            Job incompatible = FromDatabase(other, 1);
-            Run(timeOut, incompatible);
-
-            Assert.Equal(Status.Failure, timeOut.Steps[1].Status);
-            Assert.False(silent.IsOpen);
-            Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, incompatible.Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
-            Assert.False(other.IsOpen);
-            Assert.Equal(0xFF, other.Eeprom[0x60]);
-        }
-    }
-
-    /// <summary>Flash, the "no data written" branch and verify-only (and PGG12B068, for balance), one after
-    /// another: their steps share the static flags of StepActionRepository.</summary>
-    public class FlashAndDatabaseUpdateTests : DataUpdateSteps
-    {
-        [Fact]
-        public void PGG12B068EepromWritesAndVerifiesAndItsRebootVariantInitsAndVerifiesAfterPowerOffOn()
-        {
-            string file = TempFile(".dat", EepromText(EepromRuns));
-            var jobs = new[] { EProtocolType.PGG12B068_EEPROM, EProtocolType.PGG12B068_EEPROM_REBOOT }.Select(protocol =>
+            return new[] { EProtocolType.PGG12B068_EEPROM, EProtocolType.PGG12B068_EEPROM_REBOOT }.Select(protocol =>
             {
                 var unit = new PGG12B068UnitController();
                 unit.Eeprom[0x400] = 0x00;
@@ -429,8 +333,12 @@ namespace UpdaterTests
                     return Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file));
                 }
             }).ToArray();
-            Run(jobs);
+        }
 
+        [Fact]
+        public void PGG12B068EepromWritesAndVerifiesAndItsRebootVariantInitsAndVerifiesAfterPowerOffOn()
+        {
+            var jobs = Ran(PggJobs);
             AssertRan(jobs[0], EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_VERIFY);
             AssertRan(jobs[1], EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_VERIFY, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
             foreach (var job in jobs)
@@ -440,11 +348,34 @@ namespace UpdaterTests
                 Assert.Equal(new byte[] { 0xA5, 0x5A }, unit.Eeprom.Skip(0x100).Take(2));
                 Assert.True(unit.Pgg.CheckerMode);
             }
-            Assert.Equal((0x00, 0xFF), (unit0: ((PGG12B068UnitController)jobs[0].Unit).Eeprom[0x400], unit1: ((PGG12B068UnitController)jobs[1].Unit).Eeprom[0x400]));
+            Assert.Equal(new byte[] { 0x00, 0xFF }, jobs.Select(j => ((PGG12B068UnitController)j.Unit).Eeprom[0x400]).ToArray());
+        }
+
+        private static Job[] OutdoorJobs()
+        {
+            // Outdoor addresses are three characters, each one address byte: "010" is 0x303130.
+            string book = Workbook(new object[] { "Address", "Value" }, new object[] { "010", "11" }, new object[] { "011", "22" },
+                new object[] { "100", "A5" });
+            var unit = new RamMonitorShigaController { Eeprom = Enumerable.Repeat((byte)0x00, 0x320000).ToArray() };
+            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromOutdoor);
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: true);
+                return new[] { Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, book)) };
+            }
         }
 
         [Fact]
-        public void FlashInAChosenBankAndNvmThroughTheRamMonitorFromWorkbooks()
+        public void OutdoorEepromFromWorkbookWritesInitsAndVerifies()
+        {
+            Job job = Ran(OutdoorJobs)[0];
+            var unit = (RamMonitorShigaController)job.Unit;
+            AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(new byte[] { 0x11, 0x22, 0xFF }, new[] { unit.Eeprom[0x303130], unit.Eeprom[0x303131], unit.Eeprom[0x303132] });
+            Assert.Equal(0xA5, unit.Eeprom[0x313030]);
+        }
+
+        private static Job[] FlashAndNvmJobs()
         {
             // Flash rows are (address, hex value); the bank's other words are read first and kept.
             string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 4.0, "01" }, new object[] { 5.0, "02" },
@@ -456,18 +387,26 @@ namespace UpdaterTests
             nvmUnit.Nvm[0x100] = 0x00;
             var flash = Procedure(E_UpdateType.FLASH_Only, flash: EProtocolType.Flash);
             var nvm = Procedure(E_UpdateType.NVM_ONLY, nvm: EProtocolType.NVM);
-            Job flashJob, nvmJob;
             lock (ProgramLock)
             {
                 EngineeringPage(init: true);
-                flashJob = Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB),
-                    holder => holder.ChosenFlashBank = FlashBank.BankB);
-                nvmJob = Load(nvmUnit, nvm, f => f.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, nvmBook));
+                return new[]
+                {
+                    Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB),
+                        holder => holder.ChosenFlashBank = FlashBank.BankB),
+                    Load(nvmUnit, nvm, f => f.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, nvmBook)),
+                };
             }
-            Run(flashJob, nvmJob);
+        }
 
-            AssertRan(flashJob, EUpdateStep.FLASH_DETECTPOWER, EUpdateStep.FLASH_UPDATE, EUpdateStep.FLASH_INITVERIFY, EUpdateStep.FLASH_VERIFY);
-            AssertRan(nvmJob, EUpdateStep.NVM_DETECTPOWER, EUpdateStep.NVM_UPDATE, EUpdateStep.NVM_VERIFY);
+        [Fact]
+        public void FlashInAChosenBankAndNvmThroughTheRamMonitorFromWorkbooks()
+        {
+            var jobs = Ran(FlashAndNvmJobs);
+            var flashUnit = (RamMonitorNordaviaController)jobs[0].Unit;
+            var nvmUnit = (RamMonitorNordaviaController)jobs[1].Unit;
+            AssertRan(jobs[0], EUpdateStep.FLASH_DETECTPOWER, EUpdateStep.FLASH_UPDATE, EUpdateStep.FLASH_INITVERIFY, EUpdateStep.FLASH_VERIFY);
+            AssertRan(jobs[1], EUpdateStep.NVM_DETECTPOWER, EUpdateStep.NVM_UPDATE, EUpdateStep.NVM_VERIFY);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, flashUnit.Flash[1].Skip(4).Take(4));
             Assert.Equal(0x42, flashUnit.Flash[1][0x20]);
             Assert.All(flashUnit.Flash[0], b => Assert.Equal(0xFF, b));
@@ -475,59 +414,93 @@ namespace UpdaterTests
             Assert.Equal(0xFF, nvmUnit.Nvm[0x100]);
         }
 
-        [Fact]
-        public void EepromWithFlashWritesBothInOneStepAndVerifiesBoth()
+        private static Job[] EepromFlashJobs()
         {
             string eeprom = TempFile(".dat", EepromText(EepromRuns));
             string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 8.0, "0A" }, new object[] { 9.0, "0B" },
                 new object[] { 10.0, "0C" }, new object[] { 11.0, "0D" });
-            var unit = new RamMonitorNordaviaController();
             var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash);
-            Job job;
             lock (ProgramLock)
             {
                 EngineeringPage(init: false);
-                job = Load(unit, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, eeprom, null, flashBook),
-                    holder => holder.ChosenFlashBank = FlashBank.BankB);
+                return new[] { Load(new RamMonitorNordaviaController(), procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, eeprom, null, flashBook),
+                    holder => holder.ChosenFlashBank = FlashBank.BankB) };
             }
-            Run(job);
+        }
 
+        [Fact]
+        public void EepromWithFlashWritesBothInOneStepAndVerifiesBoth()
+        {
+            Job job = Ran(EepromFlashJobs)[0];
+            var unit = (RamMonitorNordaviaController)job.Unit;
             AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_FLASH_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_FLASH_VERIFY);
             Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
             Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
         }
 
+        /// <summary>One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).</summary>
+        private static readonly byte[] Program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+
+        private static Job[] SoftwareEepromJobs()
+        {
+            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(Program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
+            string eeprom = TempFile(".dat", EepromText(EepromRuns));
+            var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                return new[] { Load(new BootAndRamMonitorController(new RenesasM16Controller()), procedure,
+                    f => f.loadProcedureDataFromFiles(procedure, Log, srec, eeprom)) };
+            }
+        }
+
         [Fact]
-        public void DatabaseProcedureChecksCompatibilityBacksUpAndRestoresSettingsOrFindsNoDataToWrite()
+        public void SoftwareThroughTheBootLoaderThenEepromThroughTheRamMonitor()
+        {
+            Job job = Ran(SoftwareEepromJobs)[0];
+            var unit = (BootAndRamMonitorController)job.Unit;
+            AssertRan(job, EUpdateStep.SW_UPDATEVERIFY, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(Program, ((RenesasM16Controller)unit.Boot).Flash.Take(16));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Monitor.Eeprom.Skip(0x10).Take(4));
+        }
+
+        private static Job[] BackupJobs()
         {
             var unit = new RamMonitorNordaviaController();
             unit.Eeprom[0x10] = 0xAA;
             unit.Eeprom[0x20] = 0x5B;
             unit.Eeprom[0x21] = 0x5C;
             unit.Eeprom[0x40] = 0x77;
-            var idle = new RamMonitorNordaviaController();
-            // A new program run: the step flags that StepActionRepository keeps for a run start cleared
-            // (an earlier flash run here leaves "flash needed" set, and no EEPROM data would then be written).
+            return new[] { FromDatabase(unit, 1) };
+        }
+
+        [Fact]
+        public void DatabaseProcedureChecksCompatibilityBacksUpAndRestoresSettingsOrFindsNoDataToWrite()
+        {
+            Job update = Ran(BackupJobs)[0];
+            var unit = (RamMonitorNordaviaController)update.Unit;
+            AssertRan(update, EUpdateStep.EEPROM_COMPAT, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
+            Assert.Equal(new byte[] { 0xAA, 0x5B, 0x5C, 0x77, 0x12, 0x34 }, new[] { 0x10, 0x30, 0x31, 0x40, 0x60, 0x61 }.Select(a => unit.Eeprom[a]));
+
+            // A new program run, with the step flags that StepActionRepository keeps cleared (a flash
+            // run above leaves "flash needed" set, and then no EEPROM data counts as written).
             foreach (var flag in typeof(StepActionRepository).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
             {
                 flag.SetValue(null, false);
             }
-            Job update = FromDatabase(unit, 1), nothing = FromDatabase(idle, 2);
-            Run(update, nothing);
-
-            AssertRan(update, EUpdateStep.EEPROM_COMPAT, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
-            Assert.Equal(new byte[] { 0xAA, 0x5B, 0x5C, 0x77, 0x12, 0x34 }, new[] { 0x10, 0x30, 0x31, 0x40, 0x60, 0x61 }.Select(a => unit.Eeprom[a]));
+            var idle = new RamMonitorNordaviaController();
+            Job nothing = FromDatabase(idle, 2);
+            Run(nothing);
             // All that procedure 2 holds is kept on the unit: no data written, the rest skipped.
             Assert.Equal(new[] { Status.Finished, Status.Finished, Status.NoDataWritten, Status.Skipped, Status.Skipped },
                 nothing.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
             Assert.All(idle.Eeprom, b => Assert.Equal(0xFF, b));
         }
 
-        [Fact]
-        public void VerifyOnlyPassesOnAMatchingUnitAndAbortsOnAMismatch()
+        private static Job[] VerifyOnlyJobs()
         {
             string file = TempFile(".dat", EepromText(EepromRuns));
-            var jobs = new[] { 0x44, 0x45 }.Select(last =>
+            return new[] { 0x44, 0x45 }.Select(last =>
             {
                 var unit = new RamMonitorNordaviaController();
                 new byte[] { 0x11, 0x22, 0x33, (byte)last }.CopyTo(unit.Eeprom, 0x10);
@@ -540,14 +513,80 @@ namespace UpdaterTests
                         holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
                 }
             }).ToArray();
-            Run(jobs);
+        }
 
+        [Fact]
+        public void VerifyOnlyPassesOnAMatchingUnitAndAbortsOnAMismatch()
+        {
+            var jobs = Ran(VerifyOnlyJobs);
             Assert.Equal(new[] { EUpdateStep.USER_INFO, EUpdateStep.EEPROM_VERIFY, EUpdateStep.USER_INTERV }, jobs[0].Steps.Select(s => s.UpdateStepType).ToArray());
             Assert.Equal(new[] { Status.Finished, Status.Failure }, jobs.Select(j => j.Steps[1].Status).ToArray());
             Assert.Equal(Status.Pending, jobs[1].Steps[2].Status);
             // The error handler closed the line; nothing was written.
             Assert.False(jobs[1].Unit.IsOpen);
             Assert.Equal(0x45, ((RamMonitorNordaviaController)jobs[1].Unit).Eeprom[0x13]);
+        }
+
+        private static Job[] ErrorJobs()
+        {
+            string file = TempFile(".dat", EepromText(EepromRuns));
+            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2);
+            Job timeOut;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                timeOut = Load(new RamMonitorNordaviaController { Silent = true }, procedure, f => f.loadProcedureDataFromFiles(procedure, Log, null, file),
+                    holder => holder.ChosenEepromMode = EepromMode.VerifyOnly);
+            }
+            var other = new RamMonitorNordaviaController();
+            other.Eeprom[0x10] = 0xAB;
+            return new[] { timeOut, FromDatabase(other, 1) };
+        }
+
+        [Fact]
+        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAlone()
+        {
+            var jobs = Ran(ErrorJobs);
+            Assert.Equal(Status.Failure, jobs[0].Steps[1].Status);
+            Assert.False(jobs[0].Unit.IsOpen);
+            Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, jobs[1].Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
+            Assert.False(jobs[1].Unit.IsOpen);
+            Assert.Equal(0xFF, ((RamMonitorNordaviaController)jobs[1].Unit).Eeprom[0x60]);
+        }
+
+        private static Job[] DownloadJobs()
+        {
+            var unit = new RamMonitorNordaviaController();
+            new byte[] { 0x5B, 0x5C }.CopyTo(unit.Eeprom, 0x20);
+            unit.Eeprom[0x40] = 0x77;
+            new byte[] { 1, 2, 3, 4 }.CopyTo(unit.Flash[1], 8);
+            var nvmUnit = new RamMonitorNordaviaController();
+            new byte[] { 0xD1, 0xD2 }.CopyTo(nvmUnit.Nvm, 4);
+            string eepromOut = TempFile(".xlsx"), flashOut = TempFile(".xlsx"), nvmOut = TempFile(".xlsx");
+            var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash, EProtocolType.NVM);
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: false);
+                Job both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
+                    holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
+                // NVM from the engineering page's files: the verify workbook names what to read.
+                string verify = Workbook(new object[] { "Constant", "Address", "Size" }, new object[] { "N", 4.0, 2.0 });
+                Job nvm = Load(nvmUnit, procedure, f => f.loadProcedureForDownloadFromFiles(procedure, Log, null, null, null, null, verify, nvmOut),
+                    holder => holder.ChosenNVMMode = NVMMode.Download);
+                both.Files = new[] { eepromOut, flashOut, nvmOut };
+                return new[] { both, nvm };
+            }
+        }
+
+        [Fact]
+        public void DownloadOfEepromAndFlashFromTheDatabaseAndOfNvmFromFilesFillsWorkbooks()
+        {
+            var jobs = Ran(DownloadJobs);
+            AssertRan(jobs[0], EUpdateStep.EEPROM_DOWNLOAD, EUpdateStep.FLASH_DOWNLOAD);
+            AssertRan(jobs[1], EUpdateStep.NVM_DOWNLOAD);
+            Assert.Equal(new[] { "5B", "5C", "77" }, SheetValues(jobs[0].Files[0], "SW_ID10203"));
+            Assert.Equal(new[] { "01", "02", "03", "04" }, SheetValues(jobs[0].Files[1], "SW_ID10203"));
+            Assert.Equal(new[] { "D1", "D2" }, SheetValues(jobs[0].Files[2], "SW_ID10203"));
         }
     }
 }
