@@ -47,7 +47,12 @@ namespace UpdaterTests
         private static readonly Lazy<string> Database = new Lazy<string>(() =>
         {
             string path = TempFile(".db");
-            string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_UpdaterFacade/Database/schema.sql");
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "003_UpdaterFacade/Database/schema.sql")))
+            {
+                folder = folder.Parent;
+            }
+            string schema = Path.Combine(folder.FullName, "003_UpdaterFacade/Database/schema.sql");
             var text = string.Join("\n", File.ReadAllLines(schema).Where(l => !l.StartsWith("--")));
             var rows = new List<object[]>
             {
