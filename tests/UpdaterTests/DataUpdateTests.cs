@@ -42,8 +42,8 @@ namespace UpdaterTests
             public string[] Files;
         }
 
-        /// <summary>The updater database: schema.sql and the rows the procedures below need, built
-        /// once (DatabaseReader keeps one connection for the program).</summary>
+        /// <summary>The updater database: schema.sql and the rows the procedures below need, built once;
+        /// each load opens it anew, as other tests open theirs (DatabaseReader's connection is static).</summary>
         private static readonly Lazy<string> Database = new Lazy<string>(() =>
         {
             string path = TempFile(".db");
@@ -147,8 +147,12 @@ namespace UpdaterTests
                     {
                         return;
                     }
-                    var list = steps;
-                    new UpdateStepFactory(Log).HandleNoDataWritten(ref list, i + 1);
+                    if (step.UpdateStepType == EUpdateStep.EEPROM_UPDATE || step.UpdateStepType == EUpdateStep.FLASH_UPDATE
+                        || step.UpdateStepType == EUpdateStep.EEPROM_FLASH_UPDATE)
+                    {
+                        var list = steps;
+                        new UpdateStepFactory(Log).HandleNoDataWritten(ref list, i + 1);
+                    }
                 }
             }
         }
