@@ -386,12 +386,15 @@ namespace UpdaterTests
 
         private static Job[] FlashAndNvmJobs()
         {
-            // Flash rows are (address, hex value); the bank's other words are read first and kept.
+            // Flash rows are (address, hex value), ending inside a word; the bank's other bytes are
+            // read first and kept, and old bytes under the new ones are not programmed again.
             string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 4.0, "01" }, new object[] { 5.0, "02" },
-                new object[] { 6.0, "03" }, new object[] { 7.0, "04" });
+                new object[] { 6.0, "03" });
             string nvmBook = Workbook(new object[] { "Address", "Value" }, new object[] { 16.0, "C1" }, new object[] { 17.0, "C2" });
             var flashUnit = new RamMonitorNordaviaController();
             flashUnit.Flash[1][0x20] = 0x42;
+            flashUnit.Flash[1][5] = 0x00;
+            flashUnit.Flash[1][7] = 0x77;
             var nvmUnit = new RamMonitorNordaviaController();
             nvmUnit.Nvm[0x100] = 0x00;
             var flash = Procedure(E_UpdateType.FLASH_Only, flash: EProtocolType.Flash);
@@ -416,7 +419,7 @@ namespace UpdaterTests
             var nvmUnit = (RamMonitorNordaviaController)jobs[1].Unit;
             AssertRan(jobs[0], EUpdateStep.FLASH_DETECTPOWER, EUpdateStep.FLASH_UPDATE, EUpdateStep.FLASH_INITVERIFY, EUpdateStep.FLASH_VERIFY);
             AssertRan(jobs[1], EUpdateStep.NVM_DETECTPOWER, EUpdateStep.NVM_UPDATE, EUpdateStep.NVM_VERIFY);
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, flashUnit.Flash[1].Skip(4).Take(4));
+            Assert.Equal(new byte[] { 1, 2, 3, 0x77 }, flashUnit.Flash[1].Skip(4).Take(4));
             Assert.Equal(0x42, flashUnit.Flash[1][0x20]);
             Assert.All(flashUnit.Flash[0], b => Assert.Equal(0xFF, b));
             Assert.Equal(new byte[] { 0xC1, 0xC2 }, nvmUnit.Nvm.Skip(16).Take(2));

@@ -439,9 +439,16 @@ namespace UpdaterFacade.Database
             return QueryTexts("SELECT FlashBank FROM flashBanks WHERE CPUType = ?", cpu).Select(bank => Enum(bank, FlashBank.None)).ToArray();
         }
 
+        /// <summary>
+        /// The bank as one entry per 4-byte flash word, the blocks CUpdaterFlash backs up, merges
+        /// with the new bytes and writes.
+        /// </summary>
         public List<MemoryValue> getAllFlashAddressesByCPUAndBank(string cpuType, FlashBank flashbank)
         {
-            return MemoryValues(Query("SELECT StartAddress, BankSize FROM flashBanks WHERE CPUType = ? AND FlashBank = ?", cpuType, flashbank.ToString()));
+            const uint flashWordSize = 4;
+            return MemoryValues(Query("SELECT StartAddress, BankSize FROM flashBanks WHERE CPUType = ? AND FlashBank = ?", cpuType, flashbank.ToString()))
+                .SelectMany(bank => Enumerable.Range(0, (int)(bank.size / flashWordSize))
+                    .Select(word => new MemoryValue(bank.address + (uint)word * flashWordSize, flashWordSize))).ToList();
         }
 
         public string[] getAllEepromProtocols()
