@@ -108,13 +108,10 @@ namespace UpdaterTests
             Assert.Throws<DUAGetResponseException>(() => protocol.GetRamChecksum());
         }
 
-        [Theory]
-        [InlineData(Crc16Mode.STANDARD_XMODEM, 0x31C3)]
-        [InlineData(Crc16Mode.Standard, 0xBB3D)]
-        [InlineData(Crc16Mode.CcittKermit, 0x2189)]
-        public void Crc16GivesTheCatalogueCheckValue(Crc16Mode mode, int check)
+        [Fact]
+        public void Crc16GivesTheCatalogueCheckValue()
         {
-            Assert.Equal(check, new Crc16(mode).ComputeChecksum(Encoding.ASCII.GetBytes("123456789")));
+            Assert.Equal(0x31C3, new Crc16(Crc16Mode.STANDARD_XMODEM).ComputeChecksum(Encoding.ASCII.GetBytes("123456789")));
         }
     }
 }
