@@ -116,14 +116,15 @@ namespace UpdaterFacade.Database
         }
 
         /// <summary>
-        /// The procedures of the unit's product when softwareID is given, else those whose models
-        /// contain modelNumber; those of protected software only when asked.
+        /// The procedures of the unit's product when softwareID is given, else (also when the
+        /// scanner found no device) those whose models contain modelNumber; those of protected
+        /// software only when asked.
         /// </summary>
         public List<UpdateProcedure> GetFilteredProcedures(string softwareID, string modelNumber, bool showProtectedProcedures)
         {
             string protection = showProtectedProcedures ? "" : " AND IsProtected = 0";
             List<object[]> rows;
-            if (!string.IsNullOrEmpty(softwareID))
+            if (!string.IsNullOrEmpty(softwareID) && softwareID != SoftwareIDDeterminator.NoDevice)
             {
                 rows = Query("SELECT " + ProcedureColumns + " FROM updateProcedures WHERE ProductID IN " +
                     "(SELECT ProductID FROM softwareIDs WHERE SoftwareID = ?)" + protection + " ORDER BY ProcedureKey", softwareID);

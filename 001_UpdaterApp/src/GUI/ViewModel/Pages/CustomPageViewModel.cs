@@ -85,7 +85,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             catch (ArgumentOutOfRangeException) { changedPropertyList.Add("-flash_bank"); }
 
             try { SelectedValueNVMMode = NVMActionList[(int)argsParser.nvmMode - 1]; }
-            catch (ArgumentOutOfRangeException) { changedPropertyList.Add("-flash_mode"); }
+            catch (ArgumentOutOfRangeException) { changedPropertyList.Add("-nvm_mode"); }
 
             // The CPU is set after the mode arguments. A non-empty CPU resets both mode indices to
             // 0 and locks the mode selectors, so with a CPU the indices end up at 0 whatever the
@@ -1628,7 +1628,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                             NVMFileBoxHavingContent = true;
 
                     }
-                    if (nvmMode == Strings.ENG_EepromMode3)//Download from SW
+                    if (nvmMode == Strings.ENG_NVMMode3)//Download from SW
                     {
                         string softwareID = softwareIdScanner.SoftwareID;
                         if (!string.IsNullOrWhiteSpace(VerifyNVMFileBoxText) || !string.IsNullOrWhiteSpace(GlobalObjects.dbReader.getNVMMapIDFromSoftwareID(softwareID)))
@@ -1647,7 +1647,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 if ((CPUSelected && fileBoxHavingContent && nvmModeX) || (CPUSelected && fileBoxHavingContent && !NVMSelected) || (!CPUSelected && nvmModeX))
                 {
                     CanGoFurther = true;
-                    if (!NVMSelected || nvmMode == Strings.ENG_EepromMode1)
+                    if (!NVMSelected || nvmMode == Strings.ENG_NVMMode1)
                     {
                         CanExport = true;
                     }
@@ -2230,9 +2230,9 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 eepVeriText = " -verifyMap \"" + eepVeriFile + "\"";
             }
 
-            // get flash cpu
+            // get flash cpu and bank (the bank list has no empty entry: index 0 is bank 1)
             if (!String.IsNullOrEmpty(SelectedValueFlashCPU))
-                cpuFlashText = " -cpu_flash " + SelectedValueFlashCPU;
+                cpuFlashText = " -cpu_flash " + SelectedValueFlashCPU + " -flash_bank " + (SelectedIndexFlashBank + 1);
 
             // check flash file
             if (!String.IsNullOrEmpty(flashFile))
