@@ -115,44 +115,5 @@ namespace UpdaterTests
             Assert.True(raised.Wait(10000));
             return scanner.SoftwareID;
         }
-
-        /// <summary>
-        /// The pages that run without WPF, and a plain page named as the engineering page.
-        /// </summary>
-        private class PageRepository : IViewModelRepository
-        {
-            private readonly CStateMachine stateMachine;
-            private readonly SoftwareIDDeterminator scanner;
-
-            public PageRepository(CStateMachine stateMachine, SoftwareIDDeterminator scanner)
-            {
-                this.stateMachine = stateMachine;
-                this.scanner = scanner;
-            }
-
-            public List<StaticUserControlBaseViewModel> GetListOfStaticVM()
-            {
-                return new List<StaticUserControlBaseViewModel> { new MenuPageViewModel(), new TermOfUsePageViewModel(stateMachine), new LanguagePageViewModel(stateMachine), new Pages.CustomPageViewModel() };
-            }
-
-            public List<WindowBaseViewModel> GetListOfWindowVM()
-            {
-                return new List<WindowBaseViewModel> { new MainWindowViewModel(stateMachine, scanner, GlobalObjects.comObjectSelector.getComSelector(), this) };
-            }
-
-            public ObservableCollection<UpdateBaseViewModel> GetListOfUpdateVM() { return null; }
-            public WindowBaseViewModel GetUpdateWindowVM() { return null; }
-            public void TranslateAllVM() { }
-        }
-    }
-}
-
-namespace UpdaterTests.Pages
-{
-    /// <summary>
-    /// The engineering page by its name: the real one asks for a database and message boxes.
-    /// </summary>
-    internal class CustomPageViewModel : UpdaterApp.Helper.StaticUserControlBaseViewModel
-    {
     }
 }

@@ -13,15 +13,20 @@ using UpdaterFacade.Model;
 using UpdaterFacade.Updater;
 using Xunit;
 using ClosedXML.Excel;
-using Mono.Data.Sqlite;
 using UpdaterFacade.Database;
+using DataProtocol.Communication;
+using DataProtocol.Protocol;
+using DataProtocol.Protocol.ProtocolInterface;
+using UpdaterApp.GUI.ViewModel;
+using UpdaterApp.GUI.ViewModel.Pages;
+using UpdaterApp.GUI.ViewModel.Windows;
 using Status = UpdaterFacade.Model.UpdateStep.UpdateStepStatus;
 
 namespace UpdaterTests
 {
     /// <summary>
-    /// EEPROM, flash and NVM procedures from files and from the database, turned into steps and run
-    /// as the update window runs them, against the controller stand-ins. The updaters' own waits
+    /// EEPROM, flash and NVM procedures from files and from the database, run through the program's
+    /// update window against the controller stand-ins. The updaters' own waits
     /// (10 s power checks, 25 s write settling, the guided power cycle) make each run take up to a
     /// minute, so all runs go at once, on first use.
     /// </summary>
@@ -30,15 +35,13 @@ namespace UpdaterTests
         private static readonly object ProgramLock = new object();
         private static readonly Logger Log = new Logger(new CLogger(m => { }, false));
 
-        /// <summary>One update window run: the procedure loaded and its steps built (one at a time, as
-        /// they share the program's globals), then each step's actions in order.</summary>
+        /// <summary>One update window run against a unit, and the shell where the procedures page
+        /// started it.</summary>
         private class Job
         {
             public ControllerPort Unit;
-            public UpdaterHolder Holder;
-            public UpdateProcedure Procedure;
-            public ObservableCollection<UpdateStep> Steps;
-            public Exception Error;
+            public UpdateWindowRun Run;
+            public ShellWindowViewModel Shell;
             public string[] Files;
         }
 
@@ -46,46 +49,27 @@ namespace UpdaterTests
         /// each load opens it anew, as other tests open theirs (DatabaseReader's connection is static).</summary>
         private static readonly Lazy<string> Database = new Lazy<string>(() =>
         {
-            string path = TempFile(".db");
-            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(folder.FullName, "003_UpdaterFacade/Database/schema.sql")))
-            {
-                folder = folder.Parent;
-            }
-            string schema = Path.Combine(folder.FullName, "003_UpdaterFacade/Database/schema.sql");
-            var text = string.Join("\n", File.ReadAllLines(schema).Where(l => !l.StartsWith("--")));
-            var rows = new List<object[]>
-            {
+            return TestDatabase.Create(TempFile(".db"),
                 new object[] { "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "CPU1", "BankB", 0, 0x40 },
                 new object[] { "INSERT INTO ProductMemoryMap VALUES ('M16', 983040, 987135, 1, 'CodeFlash', NULL), ('M16', 987136, 991231, 1, 'CodeFlash', NULL)" },
-                new object[] { "INSERT INTO softwareIDs (SoftwareID, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?)", "OLD", "E1", "F1", "N1" },
+                // The software the stand-ins answer with, and the procedures it enables.
+                new object[] { "INSERT INTO softwareIDs (SoftwareID, ProductID, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?, ?)", UnitID, "PR1", "E1", "F1", "N1" },
                 // E1 to E2: C moves from 0x20 to 0x30 (backed up and restored), K stays at 0x40 (kept on
                 // the unit), ID at 0x10 is compared first.
                 new object[] { "INSERT INTO eeprom_MemoryMap VALUES ('E1', 'Eeprom', 'C', 32, 2, 255, 0, 0), ('E1', 'Eeprom', 'K', 64, 1, 255, 0, 0), " +
                     "('E2', 'Eeprom', 'C', 48, 2, 255, 0, 0), ('E2', 'Eeprom', 'K', 64, 1, 255, 0, 0), ('E2', 'Eeprom', 'ID', 16, 1, 255, 1, 0), " +
                     "('F1', 'Flash', 'W', 8, 4, 255, 0, 0), ('N1', 'NVM', 'N', 4, 2, 255, 0, 0)" },
-                new object[] { "INSERT INTO updateProcedures (ProcedureKey, EepromMapID) VALUES (1, 'E2'), (2, 'E1')" },
+                new object[] { "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, Models, CPUType, UpdateType, EEPROMProtocol, IsProtected, EepromMapID) " +
+                    "VALUES (1, 'SW1', 'PR1', 'VRV 1', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E2'), (2, 'SW2', 'PR1', 'SKY', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E1'), " +
+                    "(3, 'SW3', 'PR2', 'VRV 3', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E1')" },
+                new object[] { "INSERT INTO eeprom_UpdateProcEnable VALUES (?, 1), (?, 2)", UnitID, UnitID },
                 new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', ?), (2, 'Eeprom', 'DAT', ?)",
                     EepromText(new Dictionary<int, byte[]> { { 0x10, new byte[] { 0xAA } }, { 0x30, new byte[] { 0, 0 } }, { 0x40, new byte[] { 0 } }, { 0x60, new byte[] { 0x12, 0x34 } } }),
-                    EepromText(new Dictionary<int, byte[]> { { 0x40, new byte[] { 0 } } }) },
-            };
-            using (var db = new SqliteConnection("Data Source=" + path + ";Version=3;"))
-            {
-                db.Open();
-                foreach (var row in text.Split(';').Where(t => t.Trim().Length > 0).Select(t => new object[] { t }).Concat(rows))
-                {
-                    using (var command = new SqliteCommand((string)row[0], db))
-                    {
-                        foreach (object value in row.Skip(1))
-                        {
-                            command.Parameters.Add(new SqliteParameter { Value = value });
-                        }
-                        command.ExecuteNonQuery();
-                    }
-                }
-            }
-            return path;
+                    EepromText(new Dictionary<int, byte[]> { { 0x40, new byte[] { 0 } } }) });
         });
+
+        /// <summary>The software ID the scanner reads from the RAM-monitor stand-ins.</summary>
+        private const string UnitID = "ID10203";
 
         private static Job Load(ControllerPort unit, UpdateProcedure procedure, Func<UpdateProcedureFactory, UpdaterHolder> load,
             Action<UpdaterHolder> choose = null)
@@ -94,86 +78,30 @@ namespace UpdaterTests
             {
                 GlobalObjects.comObjectSelector = new ControllerComObjectSelector(unit);
                 GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
-                var job = new Job { Unit = unit, Procedure = procedure, Holder = load(new UpdateProcedureFactory()) };
-                choose?.Invoke(job.Holder);
-                job.Steps = new UpdateStepFactory(Log).GetListOfUpdateStep(job.Holder, procedure);
-                return job;
+                UpdaterHolder holder = load(new UpdateProcedureFactory());
+                choose?.Invoke(holder);
+                return new Job { Unit = unit, Run = UpdateWindowRun.Of(holder, procedure, Log, unit) };
             }
         }
 
-        /// <summary>Runs the jobs' steps, each job on its own thread, as UpdateWindowViewModel goes
-        /// through them: skipped steps are passed over, a failing step calls its error handler and
-        /// ends the run, NoDataWritten skips what HandleNoDataWritten marks.</summary>
+        /// <summary>Starts the update windows that are not running yet, all at once, and waits for
+        /// the end of each.</summary>
         private static void Run(params Job[] jobs)
         {
-            var threads = jobs.Select(job => new Thread(() =>
+            foreach (Job job in jobs.Where(job => job.Shell == null))
             {
-                try { RunSteps(job); } catch (Exception e) { job.Error = e; }
-            })).ToList();
-            threads.ForEach(t => t.Start());
-            threads.ForEach(t => t.Join());
-        }
-
-        private static void RunSteps(Job job)
-        {
-            var steps = job.Steps;
-            for (int i = 0; i < steps.Count; i++)
-            {
-                UpdateStep step = steps[i];
-                if (step.Status == Status.Skipped)
-                {
-                    continue;
-                }
-                if (step.UpdateStepType == EUpdateStep.EEPROM_INITVERIFY || step.UpdateStepType == EUpdateStep.FLASH_INITVERIFY)
-                {
-                    PowerCycle(job.Unit);
-                }
-                step.Status = Status.InProgress;
-                try
-                {
-                    foreach (StepActionCallback action in step.StepActions)
-                    {
-                        action.Invoke();
-                    }
-                    step.Status = Status.Finished;
-                }
-                catch (Exception e)
-                {
-                    step.ErrorActionHandler.Invoke();
-                    E_RESULT result = (e as AbortException)?.rsltVal ?? E_RESULT.FALSE;
-                    step.Status = result == E_RESULT.NO_DATA_WRITTEN ? Status.NoDataWritten
-                        : result == E_RESULT.COMPAT_FAILED ? Status.CompatFailure : Status.Failure;
-                    if (step.Status != Status.NoDataWritten)
-                    {
-                        return;
-                    }
-                    if (step.UpdateStepType == EUpdateStep.EEPROM_UPDATE || step.UpdateStepType == EUpdateStep.FLASH_UPDATE
-                        || step.UpdateStepType == EUpdateStep.EEPROM_FLASH_UPDATE)
-                    {
-                        var list = steps;
-                        new UpdateStepFactory(Log).HandleNoDataWritten(ref list, i + 1);
-                    }
-                }
+                job.Run.Start();
             }
-        }
-
-        /// <summary>Two seconds into the step the technician switches the unit off for 13 s (the
-        /// updater enforces 10 s off).</summary>
-        private static void PowerCycle(ControllerPort unit)
-        {
-            new Thread(() =>
+            foreach (Job job in jobs)
             {
-                Thread.Sleep(2000);
-                unit.Silent = true;
-                Thread.Sleep(13000);
-                unit.Silent = false;
-            }).Start();
+                job.Run.WaitForTheEnd();
+            }
         }
 
         private static void AssertRan(Job job, params EUpdateStep[] types)
         {
-            Assert.Null(job.Error);
-            Assert.Equal(types, job.Steps.Where(s => s.Status == Status.Finished && s.StepActions.Count > 0).Select(s => s.UpdateStepType).ToArray());
+            Assert.True(job.Run.Window.IsComplete);
+            Assert.Equal(types, job.Run.Steps.Where(s => s.Status == Status.Finished && s.StepActions.Count > 0).Select(s => s.UpdateStepType).ToArray());
         }
 
         private static UpdateProcedure Procedure(E_UpdateType type, EProtocolType eeprom = EProtocolType.None, EProtocolType flash = EProtocolType.None,
@@ -247,18 +175,47 @@ namespace UpdaterTests
             { 0x0100, new byte[] { 0xA5, 0x5A } },
         };
 
-        /// <summary>Procedures from the database as the procedures page starts them: backup mode, the
-        /// compatibility check first.</summary>
-        private static Job FromDatabase(ControllerPort unit, int key)
+        /// <summary>The scanner as the main window gives it the selected port's protocols.</summary>
+        private static SoftwareIDDeterminator Scanner()
         {
-            var procedure = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromIndoorType2, key: key);
+            ICommunication line = GlobalObjects.comObjectSelector.getCommObject(Log.GetLogger());
+            return new SoftwareIDDeterminator(GlobalObjects.dbReader)
+            {
+                Protocols = new List<IProtocol> { new CProtocolRamMonitorNordavia(line, Log.GetLogger()), new CProtocolRamMonitorShiga(line, Log.GetLogger()) }
+            };
+        }
+
+        private static string Listed(ProceduresViewModel page)
+        {
+            return string.Join(",", (page.ProcedureList ?? new ObservableCollection<UpdateProcedure>()).Select(p => p.ProcedureIndex + (p.Active ? "+" : "-")));
+        }
+
+        /// <summary>A database procedure started as the program starts it: the procedures page's
+        /// scan finds the unit's software, the page lists what it enables, the procedure is chosen
+        /// and Next opens the update window through the shell.</summary>
+        private static Job FromProceduresPage(ControllerPort unit, int key)
+        {
             lock (ProgramLock)
             {
-                CustomModeVars.active = false;
-                GlobalObjects.BackupMode = true;
-                GlobalObjects.forcedMode = false;
-                GlobalObjects.eepromInitialization = false;
-                return Load(unit, procedure, f => f.loadProcedureDataFromDatabase(procedure, Log, "OLD"));
+                GlobalObjects.comObjectSelector = new ControllerComObjectSelector(unit);
+                GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
+                var machine = new CStateMachine(Log);
+                SoftwareIDDeterminator scanner = Scanner();
+                var page = new ProceduresViewModel(machine, scanner);
+                var job = new Job { Unit = unit };
+                job.Shell = new ShellWindowViewModel(machine, new ArgsParser(new[] { "updater" }), new PageRepository(machine, scanner, page));
+                job.Shell.PropertyChanged += (sender, e) =>
+                {
+                    if (job.Shell.CurrentWindowViewModel is UpdateWindowViewModel window)
+                    {
+                        job.Run = new UpdateWindowRun(window, unit);
+                    }
+                };
+                ((MainWindowViewModel)job.Shell.CurrentWindowViewModel).ChangePageCommandWithString.Execute("ProceduresViewModel");
+                Wait.Until(() => Listed(page).Contains(key + "+"));
+                page.SelectedProcedure = page.ProcedureList.Single(p => p.ProcedureIndex == key);
+                page.NextCommand.Execute(null);
+                return job;
             }
         }
 
@@ -483,7 +440,7 @@ namespace UpdaterTests
             unit.Eeprom[0x20] = 0x5B;
             unit.Eeprom[0x21] = 0x5C;
             unit.Eeprom[0x40] = 0x77;
-            return new[] { FromDatabase(unit, 1) };
+            return new[] { FromProceduresPage(unit, 1) };
         }
 
         [Fact]
@@ -493,6 +450,7 @@ namespace UpdaterTests
             var unit = (RamMonitorNordaviaController)update.Unit;
             AssertRan(update, EUpdateStep.EEPROM_COMPAT, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_VERIFY);
             Assert.Equal(new byte[] { 0xAA, 0x5B, 0x5C, 0x77, 0x12, 0x34 }, new[] { 0x10, 0x30, 0x31, 0x40, 0x60, 0x61 }.Select(a => unit.Eeprom[a]));
+            Wait.Until(() => update.Shell.CurrentWindowViewModel is MainWindowViewModel);
 
             // A new program run, with the step flags that StepActionRepository keeps cleared (a flash
             // run above leaves "flash needed" set, and then no EEPROM data counts as written).
@@ -501,12 +459,32 @@ namespace UpdaterTests
                 flag.SetValue(null, false);
             }
             var idle = new RamMonitorNordaviaController();
-            Job nothing = FromDatabase(idle, 2);
+            Job nothing = FromProceduresPage(idle, 2);
             Run(nothing);
             // All that procedure 2 holds is kept on the unit: no data written, the rest skipped.
             Assert.Equal(new[] { Status.Finished, Status.Finished, Status.NoDataWritten, Status.Skipped, Status.Skipped },
-                nothing.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
+                nothing.Run.Steps.Skip(1).Take(5).Select(s => s.Status).ToArray());
             Assert.All(idle.Eeprom, b => Assert.Equal(0xFF, b));
+        }
+
+        [Fact]
+        public void ProceduresPageListsAModelsProceduresWithNoDeviceAndTheDevicesWithOne()
+        {
+            SoftwareIDDeterminator scanner;
+            ProceduresViewModel page;
+            lock (ProgramLock)
+            {
+                GlobalObjects.comObjectSelector = new ControllerComObjectSelector(new RamMonitorNordaviaController());
+                GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
+                scanner = Scanner();
+                page = new ProceduresViewModel(new CStateMachine(Log), scanner);
+                page.ModelFilter = "VRV";
+                // No device: the procedures of the models named so, none enabled.
+                Wait.Until(() => Listed(page) == "1-,3-");
+                // The unit's software: its product's procedures, whatever the model, enabled ones first.
+                scanner.Start();
+                Wait.Until(() => Listed(page) == "1+,2+");
+            }
         }
 
         private static Job[] VerifyOnlyJobs()
@@ -531,9 +509,9 @@ namespace UpdaterTests
         public void VerifyOnlyPassesOnAMatchingUnitAndAbortsOnAMismatch()
         {
             var jobs = Ran(VerifyOnlyJobs);
-            Assert.Equal(new[] { EUpdateStep.USER_INFO, EUpdateStep.EEPROM_VERIFY, EUpdateStep.USER_INTERV }, jobs[0].Steps.Select(s => s.UpdateStepType).ToArray());
-            Assert.Equal(new[] { Status.Finished, Status.Failure }, jobs.Select(j => j.Steps[1].Status).ToArray());
-            Assert.Equal(Status.Pending, jobs[1].Steps[2].Status);
+            Assert.Equal(new[] { EUpdateStep.USER_INFO, EUpdateStep.EEPROM_VERIFY, EUpdateStep.USER_INTERV }, jobs[0].Run.Steps.Select(s => s.UpdateStepType).ToArray());
+            Assert.Equal(new[] { Status.Finished, Status.Failure }, jobs.Select(j => j.Run.Steps[1].Status).ToArray());
+            Assert.Equal(Status.Pending, jobs[1].Run.Steps[2].Status);
             // The error handler closed the line; nothing was written.
             Assert.False(jobs[1].Unit.IsOpen);
             Assert.Equal(0x45, ((RamMonitorNordaviaController)jobs[1].Unit).Eeprom[0x13]);
@@ -552,18 +530,29 @@ namespace UpdaterTests
             }
             var other = new RamMonitorNordaviaController();
             other.Eeprom[0x10] = 0xAB;
-            return new[] { timeOut, FromDatabase(other, 1) };
+            return new[] { timeOut, FromProceduresPage(other, 1) };
         }
 
         [Fact]
-        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAlone()
+        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAloneUntilAbort()
         {
             var jobs = Ran(ErrorJobs);
-            Assert.Equal(Status.Failure, jobs[0].Steps[1].Status);
+            Assert.Equal(Status.Failure, jobs[0].Run.Steps[1].Status);
             Assert.False(jobs[0].Unit.IsOpen);
-            Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, jobs[1].Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
-            Assert.False(jobs[1].Unit.IsOpen);
-            Assert.Equal(0xFF, ((RamMonitorNordaviaController)jobs[1].Unit).Eeprom[0x60]);
+
+            // The compatibility check fails again on Restart; Abort returns to the main window.
+            Job incompatible = jobs[1];
+            foreach (var press in new[] { incompatible.Run.Panel.RestartAction, incompatible.Run.Panel.AbortAction })
+            {
+                Assert.Equal(new[] { Status.CompatFailure, Status.Pending }, incompatible.Run.Steps.Skip(1).Take(2).Select(s => s.Status).ToArray());
+                Assert.True(incompatible.Run.Panel.CanBeRestarted && incompatible.Run.Panel.CanBeAborted && !incompatible.Run.Panel.CanGoFurther);
+                press.Execute(null);
+                incompatible.Run.WaitForTheEnd();
+            }
+            Assert.Equal(Status.Failure, incompatible.Run.Steps[1].Status);
+            Assert.False(incompatible.Run.Window.IsComplete);
+            Wait.Until(() => incompatible.Shell.CurrentWindowViewModel is MainWindowViewModel);
+            Assert.Equal(0xFF, ((RamMonitorNordaviaController)incompatible.Unit).Eeprom[0x60]);
         }
 
         private static Job[] DownloadJobs()
@@ -579,7 +568,7 @@ namespace UpdaterTests
             lock (ProgramLock)
             {
                 EngineeringPage(init: false);
-                Job both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, "OLD", eepromOut, true, flashOut, true, null, false),
+                Job both = Load(unit, procedure, f => f.loadProcedureForDownloadFromDatabase(procedure, Log, UnitID, eepromOut, true, flashOut, true, null, false),
                     holder => { holder.ChosenEepromMode = EepromMode.Download; holder.ChosenFlashBank = FlashBank.BankB; });
                 // NVM from the engineering page's files: the verify workbook names what to read.
                 string verify = Workbook(new object[] { "Constant", "Address", "Size" }, new object[] { "N", 4.0, 2.0 });

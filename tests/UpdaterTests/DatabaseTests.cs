@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using DataProtocol;
 using DataProtocol.Exceptions;
-using Mono.Data.Sqlite;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,80 +27,41 @@ namespace UpdaterTests
         public DatabaseTests()
         {
             Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, "updater.db");
-            using (SqliteConnection connection = new SqliteConnection("Data Source=" + file + ";Version=3;"))
-            {
-                connection.Open();
-                string schema = File.ReadAllText(SchemaFile());
-                foreach (string statement in schema.Split(';'))
-                {
-                    Execute(connection, statement);
-                }
-                Execute(connection, "INSERT INTO dbVersion VALUES (?)", "2.4.1");
-                Execute(connection, "INSERT INTO softwareIDs (SoftwareID, ProductID, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?, ?)",
-                    "1000000000000000001", "UAB1W", "E1", "F1", "N1");
-                string procedure = "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, Models, LedLocation, UpdateType, SWProtocol, " +
-                    "EEPROMProtocol, FlashProtocol, IsProtected, FlashBank, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
-                Execute(connection, procedure, 7, "2000000000000000002", "UAB1W", "CIVIC, JAZZ", "left", "SW_EEPROM", "Renesas", "PGG12B068_EEPROM", null, 0, "BankB", "E2", "F2", "N2");
-                Execute(connection, procedure, 3, "3000000000000000003", "UAB1W", "CIVIC", null, "EEPROM_FLASH", null, "EEpromOutdoor", "Flash", 1, null, "E1", null, null);
-                Execute(connection, procedure, 9, "4000000000000000004", "UXY9W", "ACCORD", null, "SW_Only", "Toshiba", null, null, 0, null, null, null, null);
-                Execute(connection, "INSERT INTO eeprom_UpdateProcEnable VALUES (?, ?)", "1000000000000000001", 7);
-                Execute(connection, "INSERT INTO firmware VALUES (?, ?, ?, ?)", 7, "2000000000000000002", "fw7.mot", "S00600004844521B\nS9030000FC");
-                Execute(connection, "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "Eeprom", "DAT", "eeprom 7 DAT");
-                Execute(connection, "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "Eeprom", "DUI", "eeprom 7 DUI");
-                Execute(connection, "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "Flash", "FLASH", "flash 7");
-                Execute(connection, "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "NVM", "DAT", "nvm 7");
-                string constant = "INSERT INTO eeprom_MemoryMap VALUES (?, ?, ?, ?, ?, ?, ?, ?)";
-                Execute(connection, constant, "E1", "Eeprom", "Volume", 0x10, 1, 0xFF, 0, 0);
-                Execute(connection, constant, "E2", "Eeprom", "Volume", 0x10, 1, 0x0F, 1, 0);
-                Execute(connection, constant, "E1", "Eeprom", "Clock", 0x20, 2, 0xFF, 0, 0);
-                Execute(connection, constant, "E2", "Eeprom", "Clock", 0x24, 2, 0xFF, 0, 1);
-                Execute(connection, constant, "E2", "Eeprom", "Language", 0x30, 1, 0xFF, 0, 0);
-                Execute(connection, constant, "F2", "Eeprom", "Clock", 0x20, 2, 0xFF, 0, 0);
-                Execute(connection, constant, "F2", "Flash", "Calibration", 0x8000, 0x40, 0xFF, 0, 0);
-                Execute(connection, "INSERT INTO protocols VALUES (?, ?, ?)", "EEP", 2, "Outdoor");
-                Execute(connection, "INSERT INTO protocols VALUES (?, ?, ?)", "EEP", 1, "Indoor UCMD");
-                Execute(connection, "INSERT INTO protocols VALUES (?, ?, ?)", "NVM", 1, "NVM");
-                Execute(connection, "INSERT INTO protocols VALUES (?, ?, ?)", "SW", 4, "RX 634");
-                Execute(connection, "INSERT INTO processors VALUES (?, ?, ?)", "R5F563", 4, 1);
-                Execute(connection, "INSERT INTO processors VALUES (?, ?, ?)", "M16C", null, 0);
-                Execute(connection, "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "R5F563", "BankB", 0x100000, 0x8000);
-                Execute(connection, "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "R5F563", "BankA", 0x108000, 0x8000);
-                string region = "INSERT INTO ProductMemoryMap VALUES (?, ?, ?, ?, ?, ?)";
-                Execute(connection, region, "R5F563", unchecked((int)0xFFF80000), unchecked((int)0xFFFFFFFF), 1, "CodeFlash", "PGG_Firmware");
-                Execute(connection, region, "R5F563", 0x100000, 0x107FFF, 1, "DataFlash", null);
-                Execute(connection, region, "M16C", 0xF000, 0xFFFF, 0, "CodeFlash", null);
-            }
+            string procedure = "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, Models, LedLocation, UpdateType, SWProtocol, " +
+                "EEPROMProtocol, FlashProtocol, IsProtected, FlashBank, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
+            string constant = "INSERT INTO eeprom_MemoryMap VALUES (?, ?, ?, ?, ?, ?, ?, ?)";
+            string region = "INSERT INTO ProductMemoryMap VALUES (?, ?, ?, ?, ?, ?)";
+            string file = TestDatabase.Create(Path.Combine(folder, "updater.db"),
+                new object[] { "INSERT INTO dbVersion VALUES (?)", "2.4.1" },
+                new object[] { "INSERT INTO softwareIDs (SoftwareID, ProductID, EepromMapID, FlashMapID, NVMMapID) VALUES (?, ?, ?, ?, ?)", "1000000000000000001", "UAB1W", "E1", "F1", "N1" },
+                new object[] { procedure, 7, "2000000000000000002", "UAB1W", "CIVIC, JAZZ", "left", "SW_EEPROM", "Renesas", "PGG12B068_EEPROM", null, 0, "BankB", "E2", "F2", "N2" },
+                new object[] { procedure, 3, "3000000000000000003", "UAB1W", "CIVIC", null, "EEPROM_FLASH", null, "EEpromOutdoor", "Flash", 1, null, "E1", null, null },
+                new object[] { procedure, 9, "4000000000000000004", "UXY9W", "ACCORD", null, "SW_Only", "Toshiba", null, null, 0, null, null, null, null },
+                new object[] { "INSERT INTO eeprom_UpdateProcEnable VALUES (?, ?)", "1000000000000000001", 7 },
+                new object[] { "INSERT INTO firmware VALUES (?, ?, ?, ?)", 7, "2000000000000000002", "fw7.mot", "S00600004844521B\nS9030000FC" },
+                new object[] { "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "Eeprom", "DAT", "eeprom 7 DAT" },
+                new object[] { "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "Eeprom", "DUI", "eeprom 7 DUI" },
+                new object[] { "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "Flash", "FLASH", "flash 7" },
+                new object[] { "INSERT INTO memoryFiles VALUES (?, ?, ?, ?)", 7, "NVM", "DAT", "nvm 7" },
+                new object[] { constant, "E1", "Eeprom", "Volume", 0x10, 1, 0xFF, 0, 0 },
+                new object[] { constant, "E2", "Eeprom", "Volume", 0x10, 1, 0x0F, 1, 0 },
+                new object[] { constant, "E1", "Eeprom", "Clock", 0x20, 2, 0xFF, 0, 0 },
+                new object[] { constant, "E2", "Eeprom", "Clock", 0x24, 2, 0xFF, 0, 1 },
+                new object[] { constant, "E2", "Eeprom", "Language", 0x30, 1, 0xFF, 0, 0 },
+                new object[] { constant, "F2", "Eeprom", "Clock", 0x20, 2, 0xFF, 0, 0 },
+                new object[] { constant, "F2", "Flash", "Calibration", 0x8000, 0x40, 0xFF, 0, 0 },
+                new object[] { "INSERT INTO protocols VALUES (?, ?, ?)", "EEP", 2, "Outdoor" },
+                new object[] { "INSERT INTO protocols VALUES (?, ?, ?)", "EEP", 1, "Indoor UCMD" },
+                new object[] { "INSERT INTO protocols VALUES (?, ?, ?)", "NVM", 1, "NVM" },
+                new object[] { "INSERT INTO protocols VALUES (?, ?, ?)", "SW", 4, "RX 634" },
+                new object[] { "INSERT INTO processors VALUES (?, ?, ?)", "R5F563", 4, 1 },
+                new object[] { "INSERT INTO processors VALUES (?, ?, ?)", "M16C", null, 0 },
+                new object[] { "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "R5F563", "BankB", 0x100000, 0x8000 },
+                new object[] { "INSERT INTO flashBanks VALUES (?, ?, ?, ?)", "R5F563", "BankA", 0x108000, 0x8000 },
+                new object[] { region, "R5F563", unchecked((int)0xFFF80000), unchecked((int)0xFFFFFFFF), 1, "CodeFlash", "PGG_Firmware" },
+                new object[] { region, "R5F563", 0x100000, 0x107FFF, 1, "DataFlash", null },
+                new object[] { region, "M16C", 0xF000, 0xFFFF, 0, "CodeFlash", null });
             reader = new DatabaseReader(file, "secret");
-        }
-
-        /// <summary>
-        /// Beside the facade's output, or in the repository above the tests.
-        /// </summary>
-        private static string SchemaFile()
-        {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", "schema.sql");
-            for (DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); !File.Exists(path); folder = folder.Parent)
-            {
-                path = Path.Combine(folder.FullName, "003_UpdaterFacade", "Database", "schema.sql");
-            }
-            return path;
-        }
-
-        private static void Execute(SqliteConnection connection, string sql, params object[] values)
-        {
-            if (sql.Split('\n').All(line => line.Trim().Length == 0 || line.TrimStart().StartsWith("--")))
-            {
-                return;
-            }
-            using (SqliteCommand command = new SqliteCommand(sql, connection))
-            {
-                foreach (object value in values)
-                {
-                    command.Parameters.Add(new SqliteParameter { Value = value ?? DBNull.Value });
-                }
-                command.ExecuteNonQuery();
-            }
         }
 
         public void Dispose()
@@ -201,8 +161,10 @@ namespace UpdaterTests
         {
             MemoryValue flash = Assert.Single(reader.getAllFlashAddressesByProcedureKey(7));
             Assert.Equal(new[] { 0x8000u, 0x40u }, new[] { flash.address, flash.size });
-            MemoryValue bank = Assert.Single(reader.getAllFlashAddressesByCPUAndBank("R5F563", FlashBank.BankA));
-            Assert.Equal(new[] { 0x108000u, 0x8000u }, new[] { bank.address, bank.size });
+            // The bank in flash words.
+            List<MemoryValue> bank = reader.getAllFlashAddressesByCPUAndBank("R5F563", FlashBank.BankA);
+            Assert.Equal(Enumerable.Range(0, 0x2000).Select(word => 0x108000u + (uint)word * 4), bank.Select(word => word.address));
+            Assert.All(bank, word => Assert.Equal(4u, word.size));
             Assert.Equal(new[] { 0x10u, 1u, 0x20u, 2u }, reader.getAllEepromAddressesFromSoftwareID("1000000000000000001").SelectMany(v => new[] { v.address, v.size }));
             Assert.Empty(reader.getAllFlashAddressesFromSoftwareID("1000000000000000001"));
         }

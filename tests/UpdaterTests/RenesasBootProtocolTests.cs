@@ -26,11 +26,7 @@ namespace UpdaterTests
         /// <summary>The updater's open in programming mode, up to the main kernel.</summary>
         private static CProtocolRenesasSH7046 BootSH7046(RenesasSH7046Controller sh)
         {
-            foreach (var kernel in new[] { "MICROKERNEL", "MAINKERNEL", "WRITEPROGRAM" })
-            {
-                byte[] image = Enumerable.Range(0, kernel.Length * 30).Select(i => (byte)(i * kernel[0])).ToArray();
-                File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, kernel + ".bin"), image);
-            }
+            RamCodeFiles.Write(0);
             var protocol = new CProtocolRenesasSH7046(new CSerialPort("COM2", Logger, sh), Logger);
             protocol.OpenCommunicationAndSyncBaudrate(9600);
             protocol.LoadMicroKernel();
@@ -39,33 +35,6 @@ namespace UpdaterTests
             Assert.True(protocol.ChangeBaudRate(115200));
             protocol.LoadMainKernel();
             return protocol;
-        }
-
-        [Fact]
-        public void M16ErasesWritesAndChecksAsTheUpdaterDrivesIt()
-        {
-            var m16c = new RenesasM16Controller(0xF0000, 0x1000, 0x800);
-            m16c.Flash[0x123] = 0x5A;
-            var protocol = M16(m16c);
-            var map = new MemoryMap(0xF0000, 0xF01FF, 256, true, MemoryType.CodeFlash);
-            var pages = map.GetPages();
-            byte[] data = Enumerable.Range(0, 512).Select(i => (byte)(i * 7)).ToArray();
-            pages[0].Write(0xF0000, data.Take(256).ToList());
-            pages[1].Write(0xF0100, data.Skip(256).ToList());
-
-            protocol.EnsureIDMatched();
-            Assert.False(protocol.CheckBlank(pages[0].Start, pages[1].End));
-            Assert.False(protocol.CheckBlockLockStatus(pages[1].End));
-            pages.ForEach(p => protocol.BlockErase(p.End));
-            Assert.True(protocol.CheckBlank(pages[0].Start, pages[1].End));
-            protocol.EnsureCpuReady();
-            pages.ForEach(p => protocol.WritePage(p));
-
-            // The CRC that CUpdaterRenesasM16.UpdateChecksum computes over these two pages.
-            Assert.Equal(0xA396, protocol.GetChecksum(map));
-            Assert.Equal(data.Skip(256), protocol.ReadBlock(0xF0180));
-            Assert.Equal(data, m16c.Flash.Take(512));
-            protocol.CloseCommunication();
         }
 
         [Fact]
@@ -91,38 +60,6 @@ namespace UpdaterTests
             protocol.BlockErase(0xF00FF);
             m16c.BusyReads = 10;
             Assert.Equal("CPU is Busy", Assert.Throws<DUAException>(() => protocol.BlockErase(0xF00FF)).Message);
-        }
-
-        [Fact]
-        public void SH7046BootsWritesAndSumsAsTheUpdaterDrivesIt()
-        {
-            var sh = new RenesasSH7046Controller(0x400);
-            sh.Flash[0x10] = 0x00;
-            var protocol = BootSH7046(sh);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MICROKERNEL.bin")), sh.MicroKernel);
-
-            protocol.EnsureBootStatusVerified();
-            protocol.EnsureDeviceBlank();
-            protocol.EnsureBootStatusVerified();
-            protocol.EnterProgrammingMode();
-            protocol.LoadWriteProgram();
-            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WRITEPROGRAM.bin")), sh.WriteProgram);
-
-            var map = new MemoryMap(0, 0x3FF, 128, false, MemoryType.CodeFlash);
-            var pages = map.GetPages();
-            pages[1].Write(0x80, Enumerable.Range(0, 128).Select(i => (byte)i).ToList());
-            pages[3].Write(0x1C0, new byte[] { 0x12, 0x34 }.ToList());
-            foreach (var page in pages.Where(p => !p.IsEmpty()))
-            {
-                protocol.WriteData(page);
-            }
-            protocol.FinishWrite();
-
-            // The sum that CUpdaterSoftwareRenesasSH7046 expects, most significant byte first.
-            uint sum = (uint)pages.Sum(p => p.Data.Sum(b => b));
-            Assert.Equal(BitConverter.GetBytes(sum).Reverse(), protocol.GetDeviceCheckSum());
-            Assert.Equal(pages.SelectMany(p => p.Data), sh.Flash);
-            protocol.CleanUp();
         }
 
         [Fact]

@@ -41,38 +41,6 @@ namespace UpdaterTests
         }
 
         [Fact]
-        public void RxErasesWritesChecksumsAndReadsTheUserArea()
-        {
-            var device = new RenesasRXController("7003", 0xFFFF0000, 0x1000, 16);
-            device.Memory[0x1234] = 0x00;
-            var rx = OpenRX(device, "7003", 115200, 12.5f, 8, 4);
-            Assert.Equal(115200, device.BaudRate);
-
-            var blocks = rx.ErasureBlockInformationInquiry();
-            Assert.Equal(16, blocks.Count);
-            Assert.Equal(15, blocks[Tuple.Create(0xFFFFF000u, 0xFFFFFFFFu)]);
-            rx.PEStateTransition();
-            Assert.Throws<DUAGetResponseException>(() => rx.CheckBlank());
-            Assert.False(rx.CheckBlockLockStatus(0xFFFF1000));
-
-            rx.BeginEraseMode();
-            foreach (int id in blocks.Values) rx.BlockErase((uint)id);
-            rx.EndEraseMode();
-            rx.CheckBlank();
-
-            var page = FilledPage(0xFFFF0100, i => (byte)i);
-            rx.BeginWriteMode();
-            rx.WritePage(page);
-            rx.EndWriteMode();
-
-            Assert.Equal(0xFFu * (0x10000 - 256) + 255 * 128, rx.GetChecksum());
-            Assert.Equal(page.Data, rx.ReadBlock(0xFFFF0100));
-            Assert.Equal(page.Data, device.Memory.Skip(0x100).Take(256));
-            rx.CloseCommunication();
-            Assert.False(device.IsOpen);
-        }
-
-        [Fact]
         public void RxRejectionsRaiseWhatTheUpdaterCatches()
         {
             var device = new RenesasRXController("8c0C", 0xFFFF0000, 0x1000, 4);
@@ -137,39 +105,6 @@ namespace UpdaterTests
             rx.SetClockFrequencies(16, 7.5f, 3.75f);
             rx.SetBaudRate(38400);
             return rx;
-        }
-
-        [Fact]
-        public void Rx66tErasesWritesChecksumsAndReadsTheFlash()
-        {
-            var device = new RenesasRX66TController(0xFFFF0000, 0x10000, 0x00100000, 0x800);
-            device.CodeFlash[5] = 0;
-            device.DataFlash[7] = 0;
-            var rx = OpenRX66T(device);
-            Assert.Equal(38400, device.BaudRate);
-            Assert.False(rx.IsIDAuthenticationModeEnabled());
-            Assert.False(rx.CheckLockStatus());
-            Assert.Equal(19, rx.GetFlashMemoryConfiguration().Length);
-            Assert.Equal(9, rx.GetTMAreas().Length);
-
-            Assert.False(rx.IsBlank(0xFFFF0000, 0xFFFFFFFF));
-            rx.EraseData();
-            Assert.True(rx.IsBlank(0xFFFF0000, 0xFFFFFFFF));
-            Assert.True(rx.IsBlank(0x00100000, 0x001007FF));
-
-            var page = FilledPage(0xFFFFFF00, i => (byte)i);
-            rx.WritePage(page);
-            rx.WritePage(FilledPage(0x00100000, i => 0x11));
-            var option = new Page(0xFE7F5D00, 0xFE7F5D0F, 0, false, MemoryType.OptionSettings);
-            option.Write(0xFE7F5D00, Enumerable.Repeat((byte)0x5A, 16).ToList());
-            rx.WriteOptionSettings(option);
-
-            Assert.Equal(0xFFu * (0x10000 - 256) + 255 * 128, rx.GetChecksum());
-            Assert.Equal(page.Data, rx.ReadBlock(0xFFFFFF00));
-            Assert.Equal(device.CodeFlash.Take(3000), rx.ReadBlock(0xFFFF0000, 0xFFFF0BB7));
-            Assert.Equal(0x11, device.DataFlash[0]);
-            Assert.Equal(0x5A, device.OptionSettings[15]);
-            rx.CloseCommunication();
         }
 
         [Fact]

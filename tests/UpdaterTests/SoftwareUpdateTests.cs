@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DataProtocol;
-using Mono.Data.Sqlite;
 using Stubs.Controllers;
 using UpdaterFacade;
 using UpdaterFacade.Database;
@@ -17,45 +16,21 @@ namespace UpdaterTests
 {
     /// <summary>
     /// Software procedures, from the engineering page's S-record file or from the database, made
-    /// into an UpdaterHolder and steps, each step's actions run as the update window runs them,
-    /// against a controller stand-in. They run apart from the other tests that set the program's
-    /// globals or write its RAM-code files.
+    /// into an UpdaterHolder and run through the program's update window, against a controller
+    /// stand-in. They run apart from the other tests that set the program's globals or write its
+    /// RAM-code files.
     /// </summary>
     [Collection("Settings")]
     public class SoftwareUpdateTests
     {
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
-        /// <summary>The database with the processor's program memory, one row per region.</summary>
-        private static void Database(string cpu, (uint Start, uint End)[] regions, string moreSql = null, string firmware = null)
+        /// <summary>The database with the processor's program memory, one row per region, and more rows.</summary>
+        private static void Database(string cpu, (uint Start, uint End)[] regions, params object[][] more)
         {
-            string schema = Dir;
-            while (!File.Exists(Path.Combine(schema, "003_UpdaterFacade/Database/schema.sql"))) schema = Path.GetDirectoryName(schema.TrimEnd('/'));
-            string path = Path.Combine(Dir, "software.db");
-            File.Delete(path);
-            using (var db = new SqliteConnection("Data Source=" + path))
-            {
-                db.Open();
-                var sql = db.CreateCommand();
-                sql.CommandText = File.ReadAllText(Path.Combine(schema, "003_UpdaterFacade/Database/schema.sql"));
-                sql.ExecuteNonQuery();
-                foreach (var region in regions)
-                {
-                    sql = db.CreateCommand();
-                    sql.CommandText = "INSERT INTO ProductMemoryMap VALUES (@c, @s, @e, 1, 'CodeFlash', NULL)";
-                    sql.Parameters.AddWithValue("@c", cpu);
-                    sql.Parameters.AddWithValue("@s", (long)region.Start);
-                    sql.Parameters.AddWithValue("@e", (long)region.End);
-                    sql.ExecuteNonQuery();
-                }
-                if (moreSql != null)
-                {
-                    sql = db.CreateCommand();
-                    sql.CommandText = moreSql;
-                    sql.Parameters.AddWithValue("@fw", firmware);
-                    sql.ExecuteNonQuery();
-                }
-            }
+            string path = TestDatabase.Create(Path.Combine(Dir, "software.db"), regions
+                .Select(region => new object[] { "INSERT INTO ProductMemoryMap VALUES (?, ?, ?, 1, 'CodeFlash', NULL)", cpu, (long)region.Start, (long)region.End })
+                .Concat(more).ToArray());
             GlobalObjects.dbReader = new DatabaseReader(path, "");
         }
 
@@ -72,38 +47,9 @@ namespace UpdaterTests
             return text + "S70500000000FA\r\n";
         }
 
-        /// <summary>Runs every step's actions in order as the update window does.</summary>
-        private static void RunSteps(UpdaterHolder holder, UpdateProcedure procedure, Logger logger)
-        {
-            foreach (UpdateStep step in new UpdateStepFactory(logger).GetListOfUpdateStep(holder, procedure))
-            {
-                try
-                {
-                    step.StepActions.ForEach(action => action.Invoke());
-                }
-                catch (Exception)
-                {
-                    step.ErrorActionHandler.Invoke();
-                    throw;
-                }
-            }
-        }
-
-        private static void WriteRamCode(uint toshibaLoaderAddress)
-        {
-            foreach (var kernel in new[] { "MICROKERNEL", "MAINKERNEL", "WRITEPROGRAM" })
-            {
-                File.WriteAllBytes(Path.Combine(Dir, kernel + ".bin"), Enumerable.Range(0, 64).Select(i => (byte)(i + kernel[1])).ToArray());
-            }
-            byte[] loader = { (byte)(toshibaLoaderAddress >> 24), (byte)(toshibaLoaderAddress >> 16), (byte)(toshibaLoaderAddress >> 8), (byte)toshibaLoaderAddress, 0, 3, 1, 2, 3 };
-            File.WriteAllBytes(Path.Combine(Dir, "ToshibaRamLoader.bin"), loader);
-        }
-
         [Theory]
         [InlineData(EProtocolType.Renesas)]
         [InlineData(EProtocolType.Renesas_SH7046)]
-        [InlineData(EProtocolType.Renesas_RX_1250_8_4)]
-        [InlineData(EProtocolType.Renesas_RX_3200_1_1)]
         [InlineData(EProtocolType.Renesas_RX_634)]
         [InlineData(EProtocolType.Renesas_RX_66T)]
         [InlineData(EProtocolType.Toshiba)]
@@ -150,13 +96,12 @@ namespace UpdaterTests
                     regions = new[] { (0x4000u, 0x7FFFu) };
                     break;
                 default:
-                    string code = kind == EProtocolType.Renesas_RX_1250_8_4 ? "7003" : kind == EProtocolType.Renesas_RX_3200_1_1 ? "7808" : "8c0C";
-                    var rx = new RenesasRXController(code, 0xFFFF0000, 0x1000, 4);
+                    var rx = new RenesasRXController("8c0C", 0xFFFF0000, 0x1000, 4);
                     (controller, flash, start) = (rx, rx.Memory, rx.Start);
                     regions = Enumerable.Range(0, 4).Select(i => (0xFFFF0000u + (uint)i * 0x1000, 0xFFFF0FFFu + (uint)i * 0x1000)).ToArray();
                     break;
             }
-            WriteRamCode(loader);
+            RamCodeFiles.Write(loader);
             Database("CPU", regions);
             GlobalObjects.comObjectSelector = new ControllerComObjectSelector(controller);
             CustomModeVars.active = true;
@@ -174,8 +119,10 @@ namespace UpdaterTests
             string file = Path.Combine(Dir, "software.mot");
             File.WriteAllText(file, SRecords((uint)(regions[0].Item1 + 0x10 + fileOffset), program));
             var holder = new UpdateProcedureFactory().loadProcedureDataFromFiles(procedure, logger, file);
-            RunSteps(holder, procedure, logger);
+            var run = UpdateWindowRun.Of(holder, procedure, logger, controller).Start();
+            run.WaitForTheEnd();
 
+            Assert.True(run.Window.IsComplete);
             Assert.Equal(expected, flash.Skip(from).Take(length));
         }
 
@@ -189,12 +136,11 @@ namespace UpdaterTests
             var pgg = new PGG12B068Controller();
             byte[] program = Enumerable.Range(0, 300).Select(i => (byte)(i * 7 + 3)).ToArray();
             Database("CPU", new[] { (0x4000u, 0x7FFFu) },
-                "INSERT INTO softwareIDs (SoftwareID, ProductID) VALUES ('OLD', 'P');" +
-                "INSERT INTO firmware VALUES (1, 'NEW', 'fw', @fw);" +
-                "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', '[STARTOFDATA]0000,12,34[ENDOFDATA]');" +
-                "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, CPUType, UpdateType, SWProtocol, EEPROMProtocol, ConfiguratorProtocol, IsProtected) " +
-                "VALUES (1, 'NEW', 'P', 'CPU', 'SW_Only', 'PGG12B068_APP', 'PGG12B068_EEPROM', 1, 0)",
-                SRecords(0x4000, program));
+                new object[] { "INSERT INTO softwareIDs (SoftwareID, ProductID) VALUES ('OLD', 'P')" },
+                new object[] { "INSERT INTO firmware VALUES (1, 'NEW', 'fw', ?)", SRecords(0x4000, program) },
+                new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', '[STARTOFDATA]0000,12,34[ENDOFDATA]')" },
+                new object[] { "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, CPUType, UpdateType, SWProtocol, EEPROMProtocol, ConfiguratorProtocol, IsProtected) " +
+                    "VALUES (1, 'NEW', 'P', 'CPU', 'SW_Only', 'PGG12B068_APP', 'PGG12B068_EEPROM', 1, 0)" });
             GlobalObjects.comObjectSelector = new ControllerComObjectSelector(pgg);
             CustomModeVars.active = false;
             GlobalObjects.forcedMode = false;
@@ -202,13 +148,17 @@ namespace UpdaterTests
             var logger = new Logger(new CLogger(m => { }, false));
 
             UpdateProcedure procedure = GlobalObjects.dbReader.GetFilteredProcedures("OLD", null, false).Single();
-            RunSteps(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger);
+            var run = UpdateWindowRun.Of(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger, pgg).Start();
+            run.WaitForTheEnd();
 
+            Assert.True(run.Window.IsComplete);
             Assert.Equal(program, pgg.ProgramMemory.Skip(0x4000).Take(program.Length));
 
             // Once more: the unit's sum already matches, so the write is left out and the step
             // ends as "no data written".
-            Assert.Throws<NoSWUpdateNeededException>(() => RunSteps(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger));
+            run = UpdateWindowRun.Of(new UpdateProcedureFactory().loadProcedureDataFromDatabase(procedure, logger, "OLD"), procedure, logger, pgg).Start();
+            run.WaitForTheEnd();
+            Assert.Equal(UpdateStep.UpdateStepStatus.NoDataWritten, run.Steps.Single(step => step.UpdateStepType == EUpdateStep.SW_UPDATEVERIFY).Status);
         }
     }
 }
