@@ -376,8 +376,10 @@ namespace UpdaterTests
             var nvmUnit = (RamMonitorNordaviaController)jobs[1].Unit;
             AssertRan(jobs[0], EUpdateStep.FLASH_DETECTPOWER, EUpdateStep.FLASH_UPDATE, EUpdateStep.FLASH_INITVERIFY, EUpdateStep.FLASH_VERIFY);
             AssertRan(jobs[1], EUpdateStep.NVM_DETECTPOWER, EUpdateStep.NVM_UPDATE, EUpdateStep.NVM_VERIFY);
-            Assert.Equal(new byte[] { 1, 2, 3, 0x77 }, flashUnit.Flash[1].Skip(4).Take(4));
-            Assert.Equal(0x42, flashUnit.Flash[1][0x20]);
+            byte[] bank = Enumerable.Repeat((byte)0xFF, flashUnit.Flash[1].Length).ToArray();
+            new byte[] { 1, 2, 3, 0x77 }.CopyTo(bank, 4);
+            bank[0x20] = 0x42;
+            Assert.Equal(bank, flashUnit.Flash[1]);
             Assert.All(flashUnit.Flash[0], b => Assert.Equal(0xFF, b));
             Assert.Equal(new byte[] { 0xC1, 0xC2 }, nvmUnit.Nvm.Skip(16).Take(2));
             Assert.Equal(0xFF, nvmUnit.Nvm[0x100]);
