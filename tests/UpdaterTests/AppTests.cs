@@ -83,6 +83,16 @@ namespace UpdaterTests
         }
 
         [Fact]
+        public void MenuPageShowsThePortTheSelectorAlreadyHolds()
+        {
+            GlobalObjects.comObjectSelector = new ControllerComObjectSelector(new RamMonitorNordaviaController());
+            GlobalObjects.comObjectSelector.setComSelector(new ComSelector("COM3", null, false) { ComPort = "COM3" }, false);
+            var menu = new MenuPageViewModel();
+            Assert.True(menu.IsAComPortSelected);
+            Assert.Equal("", menu.ErrorText);
+        }
+
+        [Fact]
         public void ScannerFindsTheSoftwareIDOfARamMonitorController()
         {
             var unit = new RamMonitorNordaviaController { SoftwareIdExt = 0x1A2B3C };

@@ -486,6 +486,10 @@ namespace UpdaterTests
                 // The unit's software: its product's procedures, whatever the model, enabled ones first.
                 scanner.Start();
                 Wait.Until(() => Listed(page) == "1+,2+");
+                // A database that can't be read: nothing is listed.
+                GlobalObjects.dbReader = new DatabaseReader(TestDatabase.Create(TempFile(".db"), new object[] { "DROP TABLE updateProcedures" }), "");
+                page.ModelFilter = "X";
+                Wait.Until(() => Listed(page) == "");
             }
         }
 

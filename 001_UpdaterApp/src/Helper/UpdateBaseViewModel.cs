@@ -53,8 +53,7 @@ namespace UpdaterApp.Helper
         }
         protected void OnMessageLogged(string message, bool isNewPage)
         {
-            if (logMessage != null)
-                this.logMessage(message, isNewPage);
+            this.logMessage?.Invoke(message, isNewPage);
         }
         protected void CleanLog()
         {

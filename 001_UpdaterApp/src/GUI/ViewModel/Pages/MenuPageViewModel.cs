@@ -41,11 +41,11 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         public MenuPageViewModel()
         {
             IsAComPortSelected = false;
-            // Starts in the no-port state and leaves it only when the selector later raises a
-            // ComPort change, whatever port it already holds.
+            // Starts from the port the selector already holds; later ComPort changes update it.
             ErrorText = DataProtocol.Resource.Strings.GUI_NoCOMPortSelectedWarning;
             comSelector = GlobalObjects.comObjectSelector.getComSelector();
             comSelector.PropertyChanged += comSelector_PropertyChanged;
+            comSelector_PropertyChanged(comSelector, new PropertyChangedEventArgs("ComPort"));
             Translate();
         }
 

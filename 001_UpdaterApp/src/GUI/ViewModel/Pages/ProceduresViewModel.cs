@@ -352,8 +352,8 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         void fillProcedureListworker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // When the worker was started from the UI thread, this runs on it, so the bound list
-            // can be replaced here.
-            List<UpdateProcedure> procedures = (List<UpdateProcedure>)e.Result;
+            // can be replaced here. A failed database read lists nothing.
+            List<UpdateProcedure> procedures = e.Error == null ? (List<UpdateProcedure>)e.Result : new List<UpdateProcedure>();
 
             foreach (UpdateProcedure procedure in procedures)
             {

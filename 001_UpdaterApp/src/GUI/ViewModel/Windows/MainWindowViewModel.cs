@@ -257,7 +257,6 @@ namespace UpdaterApp.GUI.ViewModel.Windows
 
             // The repository must return at least one page, or indexing the list throws.
             CurrentPageViewModel = PageViewModels[0];
-            CurrentPageViewModel.PropertyChanged += CurrentPageViewModel_PropertyChanged;
 
             // Tell idScanner that the selected COM object changed.
             ComSelector.PropertyChanged += ComSelector_PropertyChanged;
