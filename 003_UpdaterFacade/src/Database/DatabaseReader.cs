@@ -20,10 +20,9 @@ namespace UpdaterFacade.Database
     public class DatabaseReader
     {
         /// <summary>
-        /// Static, so each new DatabaseReader replaces the connection for all instances; an older
-        /// instance's entry reader keeps the connection it was given.
+        /// Each DatabaseReader has its own connection, handed to its entry reader.
         /// </summary>
-        private static OleDbConnection _connection;
+        private OleDbConnection _connection;
 
         /// <summary>
         /// Not read anywhere in this class; the file path always comes from the constructor
@@ -50,8 +49,6 @@ namespace UpdaterFacade.Database
             // The connection string carries the password, so a wrong password only shows up when
             // Open is tried below.
             _connection = getOleDbConnection(databasePath, pw);
-            // Locks on the connection just assigned; another constructor that replaces the static
-            // field will lock a different object.
             lock (_connection)
             {
                 try

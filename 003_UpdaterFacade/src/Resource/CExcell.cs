@@ -341,7 +341,7 @@ namespace UpdaterFacade.Resource {
                     throw new ParseFileException(filename);
                 }
 
-                var connection = new System.Data.OleDb.OleDbConnection(connectionString);
+                using var connection = new System.Data.OleDb.OleDbConnection(connectionString);
                 connection.Open();
                 System.Data.OleDb.OleDbCommand cmd = new System.Data.OleDb.OleDbCommand(connectionString);
                 cmd.Connection = connection;
@@ -395,7 +395,7 @@ namespace UpdaterFacade.Resource {
                 string connectionString = string.Format("Provider=Microsoft.ACE.OLEDB.12.0;" +
                     "Mode=ReadWrite;" + "Data Source={0};" + "Extended Properties=\"Excel 12.0 Xml;HDR=YES;IMEX=0\";", filename);
 
-                var connection = new System.Data.OleDb.OleDbConnection(connectionString);
+                using var connection = new System.Data.OleDb.OleDbConnection(connectionString);
                 connection.Open();
                 System.Data.OleDb.OleDbCommand cmd = new System.Data.OleDb.OleDbCommand(connectionString);
                 cmd.Connection = connection;
@@ -450,7 +450,7 @@ namespace UpdaterFacade.Resource {
                 string connectionString = string.Format("Provider=Microsoft.ACE.OLEDB.12.0;" +
                     "Mode=ReadWrite;" + "Data Source={0};" + "Extended Properties=\"Excel 12.0 Xml;HDR=YES;IMEX=0\";", filename);
 
-                var connection = new System.Data.OleDb.OleDbConnection(connectionString);
+                using var connection = new System.Data.OleDb.OleDbConnection(connectionString);
                 connection.Open();
                 System.Data.OleDb.OleDbCommand cmd = new System.Data.OleDb.OleDbCommand(connectionString);
                 cmd.Connection = connection;

@@ -409,6 +409,7 @@ namespace UpdaterFacade.Updater
             {
                 finish = true;
             };
+            timer.AutoReset = false;
             timer.Start();
 
             while (!finish)
@@ -420,7 +421,7 @@ namespace UpdaterFacade.Updater
                 logger.Log(this, ".", false);
 
                 // The probe runs before the first sleep, so an already matching state returns at
-                // once. The timer is not stopped or disposed on return.
+                // once.
                 if (alive == IsAlive())
                 {
                     return E_RESULT.OK;
@@ -524,15 +525,17 @@ namespace UpdaterFacade.Updater
             E_RESULT result = E_RESULT.OK;
             try
             {
-                // The close after the verify runs only on success or on NotSupportedException.
-                // Other exceptions skip it and propagate to VerifyUpdate.
+                // Other exceptions than NotSupportedException propagate to VerifyUpdate after the
+                // close.
                 DriverOpen(dataBlock.Item1, Mode.Read);
                 result = DriverVerify(dataBlock.Item1, dataBlock.Item2.ToArray());
-                DriverClose();
             }
             catch (NotSupportedException)
             {
                 result = E_RESULT.FALSE;
+            }
+            finally
+            {
                 DriverClose();
             }
 
@@ -635,8 +638,14 @@ namespace UpdaterFacade.Updater
             data = null;
             logger.Log(this, "UPE_ReadingAddress", "0x" + address.ToString("X6"));
             DriverOpen(address, Mode.Read);
-            data = DriverRead();
-            DriverClose();
+            try
+            {
+                data = DriverRead();
+            }
+            finally
+            {
+                DriverClose();
+            }
 
             return E_RESULT.OK;
         }

@@ -302,6 +302,7 @@ namespace UpdaterFacade.Updater
             // in Status.
             System.Timers.Timer timer = new System.Timers.Timer(remainingTimeout);
             timer.Elapsed += (source, evengArgs) => { finish = true; };
+            timer.AutoReset = false;
             timer.Start();
             while (!finish)
             {
@@ -619,9 +620,8 @@ namespace UpdaterFacade.Updater
                 }
                 catch (DataProtocol.Exceptions.DUASpecialValueException)
                 {
-                    // address is not increased on this path, so the following bytes are compared
-                    // one address too low.
                     mismatchAddresses.Add(address);
+                    address++;
                 }
             }
 
@@ -640,10 +640,16 @@ namespace UpdaterFacade.Updater
             logger.Log(this, "UPF_ReadingFlashAddress", "0x" + address.ToString("X6"));
 
             DriverOpen(address / blockSize, Mode.Read);
-            data = DriverRead();
+            try
+            {
+                data = DriverRead();
 
-            data = data.Skip((int)addressOffset).ToArray();
-            DriverClose();
+                data = data.Skip((int)addressOffset).ToArray();
+            }
+            finally
+            {
+                DriverClose();
+            }
 
             return E_RESULT.OK;
         }

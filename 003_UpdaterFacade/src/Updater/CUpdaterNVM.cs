@@ -350,6 +350,7 @@ namespace UpdaterFacade.Updater
             {
                 finish = true;
             };
+            enterTimer.AutoReset = false;
             enterTimer.Start();
 
             while (!finish)
@@ -411,6 +412,7 @@ namespace UpdaterFacade.Updater
             {
                 logger.Log(this, ex.Message, E_DEBUG_LEVEL.DEBUG);
                 res = E_RESULT.FALSE;
+                DriverClose();
             }
 
             // The settle delay runs only after a successful write, and the caller can skip it by
@@ -465,8 +467,7 @@ namespace UpdaterFacade.Updater
 
         /// <summary>
         /// The base DriverVerify throws NotSupportedException, which is mapped to FALSE so the
-        /// caller falls back to readback. Any other exception propagates after DriverOpen, and
-        /// DriverClose is not called in that case.
+        /// caller falls back to readback. Any other exception propagates after DriverClose.
         /// </summary>
         private E_RESULT VerifyUpdateWithDriverChecksumCommand(Tuple<uint, List<byte>> dataBlock)
         {
@@ -475,12 +476,14 @@ namespace UpdaterFacade.Updater
             {
                 DriverOpen(dataBlock.Item1, Mode.Read);
                 res = DriverVerify(dataBlock.Item1, dataBlock.Item2.ToArray());
-                DriverClose();
             }
             catch (NotSupportedException)
             {
                 // Command not supported by driver
                 res = E_RESULT.FALSE;
+            }
+            finally
+            {
                 DriverClose();
             }
 
@@ -580,8 +583,14 @@ namespace UpdaterFacade.Updater
             data = null;
             logger.Log(this, "UPE_ReadingAddress", "0x" + address.ToString("X6"));
             this.DriverOpen(address, Mode.Read);
-            data = DriverRead();
-            this.DriverClose();
+            try
+            {
+                data = DriverRead();
+            }
+            finally
+            {
+                this.DriverClose();
+            }
             return E_RESULT.OK;
         }
 

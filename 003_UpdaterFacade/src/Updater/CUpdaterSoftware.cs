@@ -182,6 +182,7 @@ namespace UpdaterFacade.Updater
             catch (AddressNotInRangeException)
             {
                 Logger.Log(this, "UPT_AddressNotInRange");
+                DriverClose();
                 throw;
             }
             catch (BlankCheckException ex)
@@ -195,8 +196,8 @@ namespace UpdaterFacade.Updater
                 result = E_RESULT.FALSE;
             }
 
-            // Reached on every path except a rethrown AddressNotInRangeException and the early
-            // NO_DATA_WRITTEN return, neither of which passes through here.
+            // Reached on every path except a rethrown AddressNotInRangeException (closed before
+            // the rethrow) and the early NO_DATA_WRITTEN return.
             DriverClose();
 
             return result;
@@ -260,8 +261,10 @@ namespace UpdaterFacade.Updater
                     }
                 }
             }
-
-            DriverClose();
+            finally
+            {
+                DriverClose();
+            }
 
             return result;
         }
@@ -304,6 +307,7 @@ namespace UpdaterFacade.Updater
             catch (AddressNotInRangeException)
             {
                 Logger.Log(this, "UPT_AddressNotInRange");
+                DriverClose();
                 throw;
             }
             catch (Exception e)
