@@ -46,7 +46,7 @@ namespace UpdaterTests
         }
 
         /// <summary>The updater database: schema.sql and the rows the procedures below need, built once;
-        /// each load opens it anew, as other tests open theirs (DatabaseReader's connection is static).</summary>
+        /// each load opens it anew, as other tests open theirs.</summary>
         private static readonly Lazy<string> Database = new Lazy<string>(() =>
         {
             return TestDatabase.Create(TempFile(".db"),
