@@ -63,8 +63,9 @@ namespace UpdaterTests
     }
 
     /// <summary>
-    /// The RAM-code files beside the program: the SH7046 kernels, and the Toshiba loader (address,
-    /// size, then the code) to run at loaderAddress.
+    /// The RAM-code files beside the program: the SH7046 kernels (300 bytes: the micro kernel is
+    /// echoed as two 128-byte blocks and a remainder), and the Toshiba loader (address, size, then
+    /// the code) to run at loaderAddress.
     /// </summary>
     internal static class RamCodeFiles
     {
@@ -72,7 +73,7 @@ namespace UpdaterTests
         {
             foreach (var kernel in new[] { "MICROKERNEL", "MAINKERNEL", "WRITEPROGRAM" })
             {
-                File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, kernel + ".bin"), Enumerable.Range(0, 64).Select(i => (byte)(i + kernel[1])).ToArray());
+                File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, kernel + ".bin"), Enumerable.Range(0, 300).Select(i => (byte)(i + kernel[1])).ToArray());
             }
             byte[] loader = { (byte)(loaderAddress >> 24), (byte)(loaderAddress >> 16), (byte)(loaderAddress >> 8), (byte)loaderAddress, 0, 3, 1, 2, 3 };
             File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ToshibaRamLoader.bin"), loader);

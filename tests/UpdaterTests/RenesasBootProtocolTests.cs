@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DataProtocol;
 using DataProtocol.Communication;
 using DataProtocol.Exceptions;
@@ -78,6 +79,38 @@ namespace UpdaterTests
 
             sh.Noise = true;
             Assert.Equal("Failed to get the checksum from the device", Assert.Throws<DUAGetResponseException>(() => protocol.GetDeviceCheckSum()).Message);
+        }
+
+        /// <summary>
+        /// An SH7046 on a line that fails at the host's given write, counted from 1: the answers to
+        /// it are lost, or it and every later write time out.
+        /// </summary>
+        private class FaultyLineSH7046 : RenesasSH7046Controller, ISerialPort
+        {
+            private int writes;
+            public int LostWrite, StalledWrite;
+
+            void ISerialPort.Write(byte[] buffer, int offset, int count)
+            {
+                if (++writes >= StalledWrite && StalledWrite > 0) throw new TimeoutException();
+                Silent = writes == LostWrite;
+                Write(buffer, offset, count);
+            }
+        }
+
+        /// <summary>Writes 1 to 4 are the sync, 0x55 and the size; 5 and 6 the micro kernel's 128-byte blocks.</summary>
+        [Theory]
+        [InlineData(5, 0)]
+        [InlineData(0, 6)]
+        public void SH7046MicroKernelFailsOnALostEchoOrAStalledWrite(int lostWrite, int stalledWrite)
+        {
+            RamCodeFiles.Write(0);
+            var sh = new FaultyLineSH7046 { LostWrite = lostWrite, StalledWrite = stalledWrite };
+            var protocol = new CProtocolRenesasSH7046(new CSerialPort("COM2", Logger, sh), Logger);
+            protocol.OpenCommunicationAndSyncBaudrate(9600);
+            Task load = Task.Run(() => protocol.LoadMicroKernel());
+            Assert.True(Task.WaitAny(new[] { load }, 10000) == 0, "the transfer hangs");
+            Assert.Equal("Failed to echo", Assert.IsType<DUAGetResponseException>(load.Exception?.InnerException).Message);
         }
 
         [Fact]

@@ -231,13 +231,16 @@ namespace DataProtocol.Protocol
                 if (communicationObj.Write(data, iAlreadyHandled, echoSize) == E_RESULT.OK)
                 {
                     Array.Copy(data, iAlreadyHandled, expectedResponse, 0, echoSize);
-                    // A block is treated as a mismatch only when the read succeeds. A failed read
-                    // does not stop the transfer.
-                    if (communicationObj.Read(actualResponse) == E_RESULT.OK && !actualResponse.SequenceEqual(expectedResponse))
+                    // A failed read, like a mismatch, stops the transfer.
+                    if (communicationObj.Read(actualResponse) != E_RESULT.OK || !actualResponse.SequenceEqual(expectedResponse))
                     {
                         return E_RESULT.FALSE;
                     }
                     iAlreadyHandled = iAlreadyHandled + echoSize;
+                }
+                else
+                {
+                    return E_RESULT.FALSE;
                 }
             }
             //to write the remained bytes
@@ -245,7 +248,8 @@ namespace DataProtocol.Protocol
             byte[] remainData = new byte[remainDataSize];
             byte[] remainActualRep = new byte[remainDataSize];
             Array.Copy(data, iAlreadyHandled, remainData, 0, remainDataSize);
-            // An empty remainder (empty input) writes and reads zero bytes and then reports OK.
+            // A failed write or read of the remainder fails the transfer, as does an empty input,
+            // which leaves nothing to read back.
             if (communicationObj.Write(remainData, 0, remainDataSize) == E_RESULT.OK && communicationObj.Read(remainActualRep) == E_RESULT.OK)
             {
                 if (!remainData.SequenceEqual<byte>(remainActualRep))
@@ -253,6 +257,10 @@ namespace DataProtocol.Protocol
                     return E_RESULT.FALSE;
                 }
             }            
+            else
+            {
+                return E_RESULT.FALSE;
+            }
             return E_RESULT.OK;
         }
 
