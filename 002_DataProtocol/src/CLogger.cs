@@ -23,7 +23,7 @@ namespace DataProtocol {
         /// <summary>
         /// Runs forever: every CALLBACKINTERVAL ms (20) it drains the whole queue into one string
         /// and hands it to fnCB in a single call, so several Log calls can arrive as one callback
-        /// message.
+        /// message. A batch whose callback throws is dropped, and delivery goes on.
         /// </summary>
         private void cbLogMsgToCallback() {
             while (true) {
@@ -37,7 +37,11 @@ namespace DataProtocol {
                 // An empty drain makes no callback, so fnCB is only invoked when at least one
                 // message was queued.
                 if (msgToCallback != string.Empty) {
-                    this.fnCB(msgToCallback);
+                    try {
+                        this.fnCB(msgToCallback);
+                    }
+                    catch (Exception) {
+                    }
                 }
                 
                 Thread.Sleep(CALLBACKINTERVAL);
@@ -60,8 +64,8 @@ namespace DataProtocol {
 
         void init() {
 
-            // Any exception escaping the loop, including one thrown by fnCB, is swallowed and ends
-            // the thread, after which queued messages are no longer delivered.
+            // Any exception escaping the loop, such as the abort from close, is swallowed and ends
+            // the thread. As a background thread it does not keep the process alive.
             threadToCallBack = new Thread(new ThreadStart(()=> {
                 try {
                     cbLogMsgToCallback();
@@ -70,6 +74,7 @@ namespace DataProtocol {
 
                 }
             }));
+            threadToCallBack.IsBackground = true;
             threadToCallBack.Start();
         }
 
@@ -93,7 +98,7 @@ namespace DataProtocol {
                 logFile.Flush();
                 logFile.Close();
             }
-            // The background thread is started by every constructor, so close must run to stop it.
+            // The background thread is started by every constructor; close stops it.
             threadToCallBack.Abort();
         }
         /// <summary>

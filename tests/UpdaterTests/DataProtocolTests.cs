@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using DataProtocol;
 using DataProtocol.Communication;
 using DataProtocol.Exceptions;
@@ -24,6 +25,20 @@ namespace UpdaterTests
             logger.waitForFinish();
             logger.close();
             Assert.Equal("\nOpen Serial PortCOM7\nnot a key", text.ToString());
+        }
+
+        [Fact]
+        public void DeliveryGoesOnAfterTheCallbackThrows()
+        {
+            var text = new StringBuilder();
+            int calls = 0;
+            var logger = new CLogger(m => { lock (text) text.Append(m); if (calls++ == 0) throw new InvalidOperationException(); }, false);
+            logger.Log(this, "a");
+            logger.waitForFinish();
+            logger.Log(this, "b");
+            Assert.True(Task.Run(() => logger.waitForFinish()).Wait(5000), "waitForFinish hangs");
+            logger.close();
+            Assert.Equal("\na\nb", text.ToString());
         }
     }
 
