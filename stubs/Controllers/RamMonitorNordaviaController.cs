@@ -5,6 +5,7 @@
 // Requests are [length][command][subcommand?][data][checksum], replies [command][subcommand?][data][checksum];
 // the checksum is 255 - (byte sum mod 256). Frames with a bad checksum or at other line settings go unanswered.
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 
@@ -233,22 +234,22 @@ namespace Stubs.Controllers
                     Reply(FlashCmd, sub);
                     break;
                 case 0x09:
-                    // The reply carries the request's subcommand 8, a CRC_STATUS and a CRC-16/XMODEM (LE).
+                    // The reply carries the request's subcommand 8, a CRC_STATUS and a CRC-24/OpenPGP (LE).
                     uint start = BitConverter.ToUInt32(data, 0);
                     uint end = BitConverter.ToUInt32(data, 4);
                     if (nvmCrcPolls > 0)
                     {
                         nvmCrcPolls--;
-                        Reply(FlashCmd, 0x08, CrcBusy, 0, 0);
+                        Reply(FlashCmd, 0x08, CrcBusy, 0, 0, 0);
                     }
                     else if (nvmCrcPolls < 0 || start > end || end >= Nvm.Length)
                     {
-                        Reply(FlashCmd, 0x08, CrcAbnormalEnd, 0, 0);
+                        Reply(FlashCmd, 0x08, CrcAbnormalEnd, 0, 0, 0);
                     }
                     else
                     {
-                        ushort crc = PGG12B068Controller.Crc16Xmodem(Nvm.Skip((int)start).Take((int)(end - start + 1)));
-                        Reply(FlashCmd, 0x08, CrcNormal, (byte)crc, (byte)(crc >> 8));
+                        uint crc = Crc24(Nvm.Skip((int)start).Take((int)(end - start + 1)));
+                        Reply(FlashCmd, 0x08, CrcNormal, (byte)crc, (byte)(crc >> 8), (byte)(crc >> 16));
                     }
                     break;
             }
@@ -280,6 +281,17 @@ namespace Stubs.Controllers
                 for (int i = 0; i < 8; i++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
             }
             return ~crc;
+        }
+
+        private static uint Crc24(IEnumerable<byte> data)
+        {
+            uint crc = 0xB704CE;
+            foreach (byte b in data)
+            {
+                crc ^= (uint)b << 16;
+                for (int i = 0; i < 8; i++) crc = (crc & 0x800000) != 0 ? (crc << 1) ^ 0x864CFB : crc << 1;
+            }
+            return crc & 0xFFFFFF;
         }
 
         private static byte[] Blank(int size)

@@ -61,6 +61,18 @@ namespace UpdaterTests
         }
 
         [Fact]
+        public void NordaviaNvmCrcComesAsAStatusAndThreeBytes()
+        {
+            var unit = new RamMonitorNordaviaController { BusyPolls = 0 };
+            Encoding.ASCII.GetBytes("123456789").CopyTo(unit.Nvm, 0x100);
+            var protocol = new CProtocolRamMonitorNordavia(Line(unit), logger);
+            Assert.Equal(E_RESULT.OK, protocol.ProtocolInit());
+            Assert.Equal(E_RESULT.OK, protocol.NVMWriteCRCCommand(1));
+            Assert.Equal(CRC_STATUS.OK, protocol.NVMReadCRCCommand(0x100, 0x108, out byte[] crc, 1));
+            Assert.Equal(new byte[] { 0x02, 0xCF, 0x21 }, crc);
+        }
+
+        [Fact]
         public void ShigaFailsOnNakBadReplyChecksumAndSilence()
         {
             var unit = new RamMonitorShigaController { Eeprom = new byte[0x100] };

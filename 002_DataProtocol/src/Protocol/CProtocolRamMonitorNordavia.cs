@@ -814,7 +814,7 @@ namespace DataProtocol.Protocol
 
       // The reply is matched against crcRequest, not crcResponse, and carries a status byte plus 3
       // CRC bytes. It is read once.
-      if( ReadCommandData( (byte)commands.flashContr, (byte)subCommands.crcRequest, out receivedData, 3, retryTimeout: 1 ) != E_RESULT.OK )
+      if( ReadCommandData( (byte)commands.flashContr, (byte)subCommands.crcRequest, out receivedData, 4, retryTimeout: 1 ) != E_RESULT.OK )
       {
         return CRC_STATUS.FALSE;
       }
