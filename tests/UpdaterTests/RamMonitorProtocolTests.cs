@@ -89,6 +89,31 @@ namespace UpdaterTests
             Assert.Throws<DUAException>(() => protocol.ProtocolInitCompleteCommand());
         }
 
+        /// <summary>A PGG12B068 on a line that puts a stray '!' ahead of the answers to the host's next write.</summary>
+        private class StrayBytePgg : PGG12B068Controller
+        {
+            public bool Stray;
+
+            protected override void OnReceived()
+            {
+                if (Stray) Answer((byte)'!');
+                Stray = false;
+                base.OnReceived();
+            }
+        }
+
+        [Fact]
+        public void PggNegotiationFallsBackToALowerRateAfterAStrayByte()
+        {
+            var unit = new StrayBytePgg { MaxBaudRate = 38400 };
+            var protocol = new CProtocolPGG12B068(Line(unit), logger, DATA_OBJECT_CODE.FIRMWARE, TARGET.MAIN_REMOTE_CONTROLLER);
+            Assert.Equal(E_RESULT.OK, protocol.Init());
+            Assert.Equal(E_RESULT.OK, protocol.WriteBreakCommand());
+            unit.Stray = true;
+            Assert.Equal(E_RESULT.OK, protocol.WriteUCommand(1));
+            Assert.Equal(38400, unit.LineRate);
+        }
+
         [Fact]
         public void PggFailsOnErrorStatusBadChecksumsAndSilence()
         {

@@ -698,10 +698,12 @@ namespace DataProtocol.Protocol.ProtocolInterface
                 {
                     val = E_RESULT.FALSE;
                 }
-
-                // counter < 1 allows exactly one attempt. The reply is 3 bytes: '!', 'a',
-                // checksum.
-                val = ReadAndVerifyResponse(COMMAND_TYPE.a_COMMAND, 3);
+                else
+                {
+                    // counter < 1 allows exactly one attempt. The reply is 3 bytes: '!', 'a',
+                    // checksum.
+                    val = ReadAndVerifyResponse(COMMAND_TYPE.a_COMMAND, 3);
+                }
                 counter++;
             } while (val != E_RESULT.OK && counter < 1);
             return val;
@@ -773,8 +775,8 @@ namespace DataProtocol.Protocol.ProtocolInterface
         {
             
             // Replies start directly with the two command bytes, without the length byte that
-            // requests carry.
-            if (data.Length == 0)
+            // requests carry. A reply too short for them and a checksum fails.
+            if (data.Length <= commands[type].Length)
                 return E_RESULT.FALSE;
 
             E_RESULT result = E_RESULT.OK;
