@@ -46,6 +46,33 @@ namespace UpdaterTests
             Assert.Throws<DUAGetResponseException>(() => protocol.GetRamChecksum());
         }
 
+        /// <summary>A TX03 whose answers to the host's LostWrite-th write from now are lost on the line.</summary>
+        private class LossyTX03 : ToshibaController
+        {
+            public int LostWrite;
+
+            public LossyTX03() : base(0x3F800000, 0x1000, 0x20000000, 0x400) { }
+
+            protected override void OnReceived()
+            {
+                Silent = --LostWrite == 0;
+                base.OnReceived();
+            }
+        }
+
+        [Fact]
+        public void ALostDataBlockAcknowledgeRaisesAnException()
+        {
+            RamCodeFiles.Write(0x20000010);
+            var controller = new LossyTX03();
+            var protocol = new CProtocolToshibaTX03(new CSerialPort("COM1", logger, controller), logger);
+            protocol.OpenCommunicationAndSetBaudrate();
+            protocol.ChipErase();
+            // The command, the fill block, the address and size block, then the code block.
+            controller.LostWrite = 4;
+            Assert.Throws<DUAGetResponseException>(() => protocol.TransferRamProgram());
+        }
+
         [Fact]
         public void Crc16GivesTheCatalogueCheckValue()
         {

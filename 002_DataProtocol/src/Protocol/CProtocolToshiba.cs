@@ -144,7 +144,7 @@ namespace DataProtocol.Protocol
                 GetCommandResponse((byte)E_RAM_COMMANDS.CHECK_BLANK);
                 return true;
             }
-            catch
+            catch (DUACommandException)
             {
                 return false;
             }
@@ -227,11 +227,15 @@ namespace DataProtocol.Protocol
                 if (communicationObj.Read(response) == E_RESULT.OK)
                 {
                     // The device answers a data block with the command byte. Any other byte is
-                    // taken as a checksum rejection. A failed read is not reported here.
+                    // taken as a checksum rejection.
                     if (response[0] != command)
                     {
                         throw new DUAChecksumException("Data sent has wrong checksum");
                     }
+                }
+                else
+                {
+                    throw new DUAGetResponseException("Failed to read");
                 }
             }
             else
