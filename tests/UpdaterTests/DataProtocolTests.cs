@@ -8,6 +8,7 @@ using DataProtocol;
 using DataProtocol.Communication;
 using DataProtocol.Exceptions;
 using DataProtocol.Parser;
+using DataProtocol.Protocol;
 using DataProtocol.Updater;
 using Xunit;
 
@@ -250,6 +251,15 @@ namespace UpdaterTests
             var rx = new byte[3];
             Assert.Equal(E_RESULT.OK, serial.Read(rx));
             Assert.Equal(new byte[] { 2, 3, 4 }, rx);
+        }
+
+        [Fact]
+        public void HelperWritesTheGivenSpan()
+        {
+            port.IsOpen = true;
+            CProtocolHelper.WriteBytes(serial, new byte[] { 1, 2, 3, 4 }, 1, 2);
+            CProtocolHelper.WriteBytes(serial, new byte[] { 5, 6, 7 }, 2);
+            Assert.Equal(new int[] { 2, 3, 7 }, port.Line);
         }
 
         [Theory]

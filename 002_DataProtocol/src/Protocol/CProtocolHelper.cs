@@ -170,8 +170,8 @@ namespace DataProtocol.Protocol
 
     public static void WriteBytes( ICommunication communicationObj, byte[] data, int offset, int length = 0 )
     {
-      // Writes from offset for data.Length bytes; the length argument is not used.
-      if( communicationObj.Write( data, offset, data.Length ) != E_RESULT.OK )
+      // Writes length bytes from offset; a length of 0 writes the rest of data.
+      if( communicationObj.Write( data, offset, length == 0 ? data.Length - offset : length ) != E_RESULT.OK )
       {
         throw new DUASendCommandException( "Cannot write" );
       }
