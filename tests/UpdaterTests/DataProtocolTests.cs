@@ -95,6 +95,7 @@ namespace UpdaterTests
         {
             Page a = NewPage(), b = new Page(0x1000, 0x10FF, 0, true, MemoryType.DataFlash);
             Assert.True(a == b && !(a != b) && a.Equals(b));
+            Assert.Contains(b, new HashSet<Page> { a });
             b.Write(0x1000, new List<byte> { 0 });
             Assert.True(a != b && !(a == b));
             Assert.True(a != null && (Page)null == null);

@@ -155,7 +155,8 @@ namespace DataProtocol.Parser
 			hash = hash * 31 + this.Start.GetHashCode();
 			hash = hash * 31 + this.End.GetHashCode();
 			hash = hash * 31 + this.SerialNumber.GetHashCode();
-			hash = hash * 31 + this.data.GetHashCode();
+			foreach (byte b in this.data)
+				hash = hash * 31 + b;
 			
 			return hash;
         }
