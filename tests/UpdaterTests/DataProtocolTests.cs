@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using DataProtocol;
 using DataProtocol.Communication;
 using DataProtocol.Exceptions;
 using DataProtocol.Parser;
+using DataProtocol.Protocol;
 using DataProtocol.Updater;
 using Xunit;
 
@@ -24,6 +26,20 @@ namespace UpdaterTests
             logger.waitForFinish();
             logger.close();
             Assert.Equal("\nOpen Serial PortCOM7\nnot a key", text.ToString());
+        }
+
+        [Fact]
+        public void DeliveryGoesOnAfterTheCallbackThrows()
+        {
+            var text = new StringBuilder();
+            int calls = 0;
+            var logger = new CLogger(m => { lock (text) text.Append(m); if (calls++ == 0) throw new InvalidOperationException(); }, false);
+            logger.Log(this, "a");
+            logger.waitForFinish();
+            logger.Log(this, "b");
+            Assert.True(Task.Run(() => logger.waitForFinish()).Wait(5000), "waitForFinish hangs");
+            logger.close();
+            Assert.Equal("\na\nb", text.ToString());
         }
     }
 
@@ -79,6 +95,7 @@ namespace UpdaterTests
         {
             Page a = NewPage(), b = new Page(0x1000, 0x10FF, 0, true, MemoryType.DataFlash);
             Assert.True(a == b && !(a != b) && a.Equals(b));
+            Assert.Contains(b, new HashSet<Page> { a });
             b.Write(0x1000, new List<byte> { 0 });
             Assert.True(a != b && !(a == b));
             Assert.True(a != null && (Page)null == null);
@@ -235,6 +252,15 @@ namespace UpdaterTests
             var rx = new byte[3];
             Assert.Equal(E_RESULT.OK, serial.Read(rx));
             Assert.Equal(new byte[] { 2, 3, 4 }, rx);
+        }
+
+        [Fact]
+        public void HelperWritesTheGivenSpan()
+        {
+            port.IsOpen = true;
+            CProtocolHelper.WriteBytes(serial, new byte[] { 1, 2, 3, 4 }, 1, 2);
+            CProtocolHelper.WriteBytes(serial, new byte[] { 5, 6, 7 }, 2);
+            Assert.Equal(new int[] { 2, 3, 7 }, port.Line);
         }
 
         [Theory]

@@ -61,6 +61,18 @@ namespace UpdaterTests
         }
 
         [Fact]
+        public void NordaviaNvmCrcComesAsAStatusAndThreeBytes()
+        {
+            var unit = new RamMonitorNordaviaController { BusyPolls = 0 };
+            Encoding.ASCII.GetBytes("123456789").CopyTo(unit.Nvm, 0x100);
+            var protocol = new CProtocolRamMonitorNordavia(Line(unit), logger);
+            Assert.Equal(E_RESULT.OK, protocol.ProtocolInit());
+            Assert.Equal(E_RESULT.OK, protocol.NVMWriteCRCCommand(1));
+            Assert.Equal(CRC_STATUS.OK, protocol.NVMReadCRCCommand(0x100, 0x108, out byte[] crc, 1));
+            Assert.Equal(new byte[] { 0x02, 0xCF, 0x21 }, crc);
+        }
+
+        [Fact]
         public void ShigaFailsOnNakBadReplyChecksumAndSilence()
         {
             var unit = new RamMonitorShigaController { Eeprom = new byte[0x100] };
@@ -75,6 +87,31 @@ namespace UpdaterTests
             unit.Silent = true;
             Assert.Equal(E_RESULT.FALSE, protocol.ReadInfo(ref id));
             Assert.Throws<DUAException>(() => protocol.ProtocolInitCompleteCommand());
+        }
+
+        /// <summary>A PGG12B068 on a line that puts a stray '!' ahead of the answers to the host's next write.</summary>
+        private class StrayBytePgg : PGG12B068Controller
+        {
+            public bool Stray;
+
+            protected override void OnReceived()
+            {
+                if (Stray) Answer((byte)'!');
+                Stray = false;
+                base.OnReceived();
+            }
+        }
+
+        [Fact]
+        public void PggNegotiationFallsBackToALowerRateAfterAStrayByte()
+        {
+            var unit = new StrayBytePgg { MaxBaudRate = 38400 };
+            var protocol = new CProtocolPGG12B068(Line(unit), logger, DATA_OBJECT_CODE.FIRMWARE, TARGET.MAIN_REMOTE_CONTROLLER);
+            Assert.Equal(E_RESULT.OK, protocol.Init());
+            Assert.Equal(E_RESULT.OK, protocol.WriteBreakCommand());
+            unit.Stray = true;
+            Assert.Equal(E_RESULT.OK, protocol.WriteUCommand(1));
+            Assert.Equal(38400, unit.LineRate);
         }
 
         [Fact]
