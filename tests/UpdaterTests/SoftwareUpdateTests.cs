@@ -84,9 +84,10 @@ namespace UpdaterTests
                     break;
                 case EProtocolType.Toshiba:
                 case EProtocolType.ToshibaTX03:
-                    var toshiba = kind == EProtocolType.Toshiba ? new ToshibaController(0, 0x1000, 0x1000, 0x400) : ToshibaController.TX03(0x1000, 0x400);
+                    var toshiba = kind == EProtocolType.Toshiba ? new ToshibaController(0, 0x80000, 0x1000, 0x400) : ToshibaController.TX03(0x80000, 0x400);
                     (controller, flash, start) = (toshiba, toshiba.Flash, toshiba.FlashStart);
-                    regions = new[] { (start, start + 0xFFF) };
+                    // One row per 2 KB erase block, 256 of them.
+                    regions = Enumerable.Range(0, 256).Select(i => (start + (uint)i * 0x800, start + (uint)i * 0x800 + 0x7FF)).ToArray();
                     fileOffset = kind == EProtocolType.Toshiba ? 0xF70000 : -0x3F800000;
                     loader = toshiba.RamStart + 0x10;
                     break;

@@ -73,9 +73,7 @@ namespace UpdaterFacade.Updater
 
             if (this.protocol.CanEraseChip())
             {
-                // The byte counter limits this loop to 255 pages; with more pages it wraps to zero
-                // and never ends.
-                for (byte page = 0; page < this.MemoryMap.GetPages().Count; page++)
+                for (int page = 0; page < this.MemoryMap.GetPages().Count; page++)
                 {
                     Byte[] address = System.BitConverter.GetBytes(this.MemoryMap.GetPages()[page].Start);
 
