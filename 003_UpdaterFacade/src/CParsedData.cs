@@ -259,9 +259,9 @@ namespace UpdaterFacade
 
         public List<Tuple<uint, List<byte>>> GetDataToVerify()
         {
-            // The new instance wraps the same list, so the removals also change this object's
-            // Data.
-            CParsedData dataToVerify = new CParsedData(Data);
+            // The new instance gets a copy of each block, so the removals leave this object's Data
+            // as it is.
+            CParsedData dataToVerify = new CParsedData(Data.Select(x => new Tuple<uint, List<byte>>(x.Item1, x.Item2.ToList())).ToList());
             if (MemoryValuesNotToVerify != null)
             {
                 dataToVerify.removeAddresses(MemoryValuesNotToVerify);

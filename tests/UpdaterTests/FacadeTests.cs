@@ -188,6 +188,8 @@ namespace UpdaterTests
 
             data.MemoryValuesNotToVerify = new List<MemoryValue> { new MemoryValue(0x11, 1) };
             Assert.Equal("10:01 | 12:03", Blocks(new CParsedData(data.GetDataToVerify())));
+            // The data to write keeps them.
+            Assert.Equal("10:01-02-03", Blocks(data));
         }
 
         // ---- SmartBuffer ----
