@@ -406,15 +406,16 @@ namespace UpdaterTests
             var unit = (RamMonitorNordaviaController)job.Unit;
             AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_FLASH_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_FLASH_VERIFY);
             Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
-            Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
+            Assert.Equal(new byte[] { 0xFF, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
         }
 
-        /// <summary>One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).</summary>
+        /// <summary>One S2 record: 16 bytes at 0x0F0000.</summary>
         private static readonly byte[] Program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
 
         private static Job[] SoftwareEepromJobs()
         {
-            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(Program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
+            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(Program.Select(b => b.ToString("X2")))
+                + ((byte)~(0x14 + 0x0F + Program.Sum(b => b))).ToString("X2") + "\r\nS804000000FB\r\n");
             string eeprom = TempFile(".dat", EepromText(EepromRuns));
             var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
             lock (ProgramLock)

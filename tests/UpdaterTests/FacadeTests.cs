@@ -70,12 +70,12 @@ namespace UpdaterTests
         {
             string path = Write("sw.mot",
                 "S00600004844521B",
-                "S1051000AABB00",
-                "s1051002ccdd00",
-                "S206020000EEFF00",
-                "S30700020002112200",
+                "S1051000AABB85",
+                "s1051002ccdd3f",
+                "S206020000EEFF0A",
+                "S307000200021122C1",
                 "S9030000FC",
-                "S1051100999900");
+                "S1051100999999B7");
 
             CParsedData data = files.GetParsedDataSoftwareFromFile(path, EProtocolType.Renesas);
 
@@ -90,9 +90,11 @@ namespace UpdaterTests
 
             Assert.Equal(E_RESULT.NO_MOTOROLA_FORMAT, parser.Parse("X1051000AABB00", out data));
             // A record whose length disagrees with its count stops parsing; earlier blocks stay.
-            Assert.Equal(E_RESULT.FALSE, parser.Parse("S1051000AABB00S1061002CCDD00", out data));
+            Assert.Equal(E_RESULT.FALSE, parser.Parse("S1051000AABB85S1061002CCDD00", out data));
             Assert.Equal("1000:AA-BB", Blocks(data));
-            Assert.Equal(E_RESULT.SREC_PARSE_ERROR, parser.Parse("S1051000AABB00SX", out data));
+            Assert.Equal(E_RESULT.SREC_PARSE_ERROR, parser.Parse("S1051000AABB85SX", out data));
+            // A byte changed in transit (BB to BC) no longer adds up with the checksum.
+            Assert.Equal(E_RESULT.INCORRECT_CHECKSUM, parser.Parse("S1051000AABC85S9030000FC", out data));
             // No data: an end record makes it OK, reaching the end without one does not.
             Assert.Equal(E_RESULT.FALSE, parser.Parse("S00600004844521B", out data));
             Assert.Equal(E_RESULT.OK, parser.Parse("S00600004844521BS9030000FC", out data));

@@ -94,6 +94,17 @@ namespace UpdaterFacade.Parser
         return E_RESULT.FALSE;
       } // if
 
+      // Count, address, data and checksum bytes add up to 0xFF
+      byte bSum = 0;
+      for (int i = 2; i < srecLine.Length; i += 2)
+      {
+        bSum += Convert.ToByte(srecLine.Substring(i, 2), 16);
+      } // for
+      if (bSum != 0xFF)
+      {
+        return E_RESULT.INCORRECT_CHECKSUM;
+      } // if
+
       // Array filled with 0xFF
       byteLine = Enumerable.Repeat((byte)0xff, dataLength).ToArray();
 
