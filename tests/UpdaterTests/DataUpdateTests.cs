@@ -317,6 +317,19 @@ namespace UpdaterTests
             Assert.Equal(new byte[] { 0x00, 0xFF }, jobs.Select(j => ((PGG12B068UnitController)j.Unit).Eeprom[0x400]).ToArray());
         }
 
+        [Fact]
+        public void PGG12B068EepromReadsTheAskedBlockAfterTheUnitAnswersBusy()
+        {
+            var unit = new PGG12B068UnitController();
+            unit.Eeprom[0x10] = 0x11;
+            var updater = (CUpdaterEeprom)new UpdateProcedureFactory().CreateUpdater(EProtocolType.PGG12B068_EEPROM,
+                new ControllerComObjectSelector(unit).getCommObject(Log), Log, null);
+            Assert.Equal(E_RESULT.OK, updater.Init());
+            // The stand-in answers each block read busy once.
+            updater.GetSmartBuffer().getValue(0x10, out byte value);
+            Assert.Equal(0x11, value);
+        }
+
         private static Job[] OutdoorJobs()
         {
             // Outdoor addresses are three characters, each one address byte: "010" is 0x303130.

@@ -155,15 +155,15 @@ namespace UpdaterFacade.Updater
             do
             {
                ret = this.protocol.WriteRCommand(this.serialNumber, out rwData);
-               // The counter advances on every attempt, BUSY ones included, so a busy retry asks
-               // for the next serial number.
-               ++this.serialNumber;
             } while (ret == R_COMMAND_RESULT.BUSY);
 
             if (ret != R_COMMAND_RESULT.OK)
             {
                 throw new DUAException("WriteRCommand failed in DriverRead of EEPROM PGG12B068");
             }
+            // The counter advances once the block is read, so a busy retry asks for the same
+            // serial number.
+            ++this.serialNumber;
             return rwData;
         }
 
