@@ -546,15 +546,28 @@ namespace UpdaterTests
             }
             var other = new RamMonitorNordaviaController();
             other.Eeprom[0x10] = 0xAB;
-            return new[] { timeOut, FromProceduresPage(other, 1) };
+            // An outdoor unit whose EEPROM init stays busy past the updater's 30 polls.
+            string book = Workbook(new object[] { "Address", "Value" }, new object[] { "010", "11" });
+            var busy = new RamMonitorShigaController { Eeprom = new byte[0x320000], BusyPolls = 100 };
+            var outdoor = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromOutdoor);
+            Job initNeverEnds;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: true);
+                initNeverEnds = Load(busy, outdoor, f => f.loadProcedureDataFromFiles(outdoor, Log, null, book));
+            }
+            return new[] { timeOut, FromProceduresPage(other, 1), initNeverEnds };
         }
 
         [Fact]
-        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAloneUntilAbort()
+        public void AUnitThatStopsAnsweringOrStaysBusyFailsItsStepAndAnIncompatibleUnitIsLeftAloneUntilAbort()
         {
             var jobs = Ran(ErrorJobs);
             Assert.Equal(Status.Failure, jobs[0].Run.Steps[1].Status);
             Assert.False(jobs[0].Unit.IsOpen);
+            // An EEPROM init that never completes fails the update before anything is written.
+            Assert.Equal(Status.Failure, jobs[2].Run.Steps.Single(s => s.UpdateStepType == EUpdateStep.EEPROM_UPDATE).Status);
+            Assert.Equal(0xFF, ((RamMonitorShigaController)jobs[2].Unit).Eeprom[0x303130]);
 
             // The compatibility check fails again on Restart; Abort returns to the main window.
             Job incompatible = jobs[1];

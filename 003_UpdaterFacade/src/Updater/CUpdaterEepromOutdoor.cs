@@ -115,14 +115,15 @@ namespace UpdaterFacade.Updater
             //Wait until eeprom init is ready
             do
             {
-                // Polls about once a second. After 30 polls the loop ends without an error even if
-                // the initialization has not finished.
+                // Polls about once a second. After 30 polls without completion the initialization
+                // fails.
                 blStatus = Protocol.ProtocolInitCompleteCommand();
                 Thread.Sleep(CUpdaterEeprom.logInterval);
                 logger.Log(this, ".", false);
                 intWaitCounter++;
             }
             while (!blStatus && (intWaitCounter < initTimeout));
+            if (!blStatus) { throw new DataProtocol.Exceptions.DUAException("Initializing EEPROM did not complete"); }
         }
 
         protected override E_RESULT ReadInfo(ref ushort readInfoData)
