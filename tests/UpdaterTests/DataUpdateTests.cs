@@ -374,8 +374,8 @@ namespace UpdaterTests
                 EngineeringPage(init: true);
                 return new[]
                 {
-                    Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB),
-                        holder => holder.ChosenFlashBank = FlashBank.BankB),
+                    // The bank given to the load picks the addresses and the bank written.
+                    Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB)),
                     Load(nvmUnit, nvm, f => f.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, nvmBook)),
                 };
             }

@@ -136,10 +136,9 @@ namespace UpdaterFacade.Factory
 
             //  This can be null as Flash does not need to be updated
             UpdaterFlash = (IUpdaterFlash)CreateUpdater(procedure.FlashProtocol, comm, logger, parsedFlashData, null, null);
-            // The bank is forced to BankA even when a different flashBank argument was used to
-            // choose the addresses above.
+            // The updater writes to the bank whose addresses were chosen above.
             if (UpdaterFlash != null)
-                UpdaterFlash.FlashBank = FlashBank.BankA;
+                UpdaterFlash.FlashBank = flashBank;
 
             if (procedure.UpdateType == E_UpdateType.SW_NVM ||
 procedure.UpdateType == E_UpdateType.NVM_ONLY)
@@ -231,7 +230,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                 UpdaterEeprom = (IUpdaterEeprom)CreateUpdater(procedure.EEPROMProtocol, comm, logger, parsedEepromData, procedure.CPUType, null);
             }
             // The flash bank comes from the database per procedure. In the file-based path it is
-            // always set to BankA.
+            // the bank the caller gives.
             if (procedure.UpdateType == E_UpdateType.FLASH_Only ||
                 procedure.UpdateType == E_UpdateType.SW_FLASH ||
                 procedure.UpdateType == E_UpdateType.EEPROM_FLASH ||
