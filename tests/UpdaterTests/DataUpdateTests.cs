@@ -401,7 +401,8 @@ namespace UpdaterTests
         private static Job[] EepromFlashJobs()
         {
             string eeprom = TempFile(".dat", EepromText(EepromRuns));
-            string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 8.0, "0A" }, new object[] { 9.0, "0B" },
+            // No bank is given, so nothing is read back: the word at 8 is written blank but for these bytes.
+            string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 9.0, "0B" },
                 new object[] { 10.0, "0C" }, new object[] { 11.0, "0D" });
             var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash);
             lock (ProgramLock)

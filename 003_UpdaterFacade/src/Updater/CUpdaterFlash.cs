@@ -384,9 +384,9 @@ namespace UpdaterFacade.Updater
                 }
                 if ((i == Data1.Count()) || (ad != Data1[i].Item1))
                 {
-                    // With no entry at this base, the item itself is inserted, with its own
-                    // address and list, and the copy below writes its bytes into that same list.
-                    Data1.Insert(i, item);
+                    // With no entry at this base, a blank word is inserted there, and the copy
+                    // below writes the item's bytes into it from its offset on.
+                    Data1.Insert(i, new Tuple<uint, List<byte>>(ad, Enumerable.Repeat(DataProtocol.Constants.BLANK, blockSize).ToList()));
                 }
 
                 for (int j = 0; j < item.Item2.Count(); ++j)
