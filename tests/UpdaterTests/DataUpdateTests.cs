@@ -62,8 +62,11 @@ namespace UpdaterTests
                 new object[] { "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, Models, CPUType, UpdateType, EEPROMProtocol, IsProtected, EepromMapID) " +
                     "VALUES (1, 'SW1', 'PR1', 'VRV 1', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E2'), (2, 'SW2', 'PR1', 'SKY', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E1'), " +
                     "(3, 'SW3', 'PR2', 'VRV 3', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E1')" },
+                // A flash procedure with no EEPROM protocol.
+                new object[] { "INSERT INTO updateProcedures (ProcedureKey, ProductID, CPUType, UpdateType, FlashProtocol, IsProtected, FlashBank, FlashMapID) " +
+                    "VALUES (4, 'PR9', 'CPU1', 'FLASH_Only', 'Flash', 0, 'BankB', 'F1')" },
                 new object[] { "INSERT INTO eeprom_UpdateProcEnable VALUES (?, 1), (?, 2)", UnitID, UnitID },
-                new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', ?), (2, 'Eeprom', 'DAT', ?)",
+                new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', ?), (2, 'Eeprom', 'DAT', ?), (4, 'Flash', 'FLASH', '0008,0A')",
                     EepromText(new Dictionary<int, byte[]> { { 0x10, new byte[] { 0xAA } }, { 0x30, new byte[] { 0, 0 } }, { 0x40, new byte[] { 0 } }, { 0x60, new byte[] { 0x12, 0x34 } } }),
                     EepromText(new Dictionary<int, byte[]> { { 0x40, new byte[] { 0 } } }) });
         });
@@ -81,6 +84,33 @@ namespace UpdaterTests
                 UpdaterHolder holder = load(new UpdateProcedureFactory());
                 choose?.Invoke(holder);
                 return new Job { Unit = unit, Run = UpdateWindowRun.Of(holder, procedure, Log, unit) };
+            }
+        }
+
+        /// <summary>
+        /// Loads build the updaters a procedure's parts need: a reboot EEPROM asks for the power
+        /// cycle, flash or NVM with no data file leaves its verify file unread, and a database
+        /// flash procedure needs no EEPROM protocol.
+        /// </summary>
+        [Fact]
+        public void LoadsBuildThePartsAProcedureHas()
+        {
+            string eeprom = TempFile(".dat", EepromText(EepromRuns));
+            string verify = Workbook(new object[] { "Constant", "Address", "Size" }, new object[] { "W", 8.0, 4.0 });
+            var reboot = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.PGG12B068_EEPROM_REBOOT);
+            var flash = Procedure(E_UpdateType.FLASH_Only, flash: EProtocolType.Flash, key: 4);
+            var nvm = Procedure(E_UpdateType.NVM_ONLY, nvm: EProtocolType.NVM);
+            lock (ProgramLock)
+            {
+                GlobalObjects.comObjectSelector = new ControllerComObjectSelector(new RamMonitorNordaviaController());
+                GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
+                var factory = new UpdateProcedureFactory();
+                factory.loadProcedureDataFromFiles(reboot, Log, null, eeprom);
+                Assert.True(GlobalObjects.powerOffOn);
+                Assert.NotNull(factory.loadProcedureDataFromFiles(flash, Log, null, null, null, "", verify).FlashUpdater);
+                Assert.NotNull(factory.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, "", verify).NVMUpdater);
+                UpdaterHolder fromDatabase = factory.loadProcedureDataFromDatabase(flash, Log, UnitID);
+                Assert.Equal((false, true), (fromDatabase.EepromUpdater != null, fromDatabase.FlashUpdater != null));
             }
         }
 

@@ -42,6 +42,8 @@ namespace UpdaterFacade.Factory
             IUpdaterNVM UpdaterNVM = null;
 
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
             CParsedData parsedSoftwareData = null;
             CParsedData parsedEepromData = null;
@@ -104,15 +106,14 @@ namespace UpdaterFacade.Factory
                  procedure.UpdateType == E_UpdateType.EEPROM_FLASH)
             {
                 // Only the empty string skips parsing. A null path is passed on to the parser.
-                // When parsing is skipped, parsedFlashData stays null, and a verify path given
-                // later would then dereference null.
+                // When parsing is skipped, parsedFlashData stays null and a verify path is not read.
                 if (flashFilePath != "")
                 {
                     parsedFlashData = GetParsedFlashDataFromFile(flashFilePath, procedure.FlashProtocol);
                     //if getting file flash from file get this from database.
                     parsedFlashData.AddressesToBeDownloaded = GlobalObjects.dbReader.getAllFlashAddressesByCPUAndBank(procedure.CPUType, flashBank);
                 }
-                if (verifyFlashFilePath != null && verifyFlashFilePath != "")
+                if (parsedFlashData != null && verifyFlashFilePath != null && verifyFlashFilePath != "")
                 {
                     if (File.Exists(verifyFlashFilePath))
                     {
@@ -149,7 +150,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                     parsedNVMData = GetParsedNVMDataFromFile(nvmFilePath, procedure.NVMProtocol);
                 }
 
-                if (!string.IsNullOrEmpty(verifyNVMFilePath))
+                if (parsedNVMData != null && !string.IsNullOrEmpty(verifyNVMFilePath))
                 {
                     if (File.Exists(verifyNVMFilePath))
                     {
@@ -183,6 +184,8 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterFlash UpdaterFlash = null;
             IUpdaterNVM UpdaterNVM = null;
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
 
             CParsedData parsedSoftwareData = null;
@@ -204,10 +207,11 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterSoftware UpdaterSoftware = (IUpdaterSoftware)CreateUpdater(procedure.SWProtocol, comm, logger, parsedSoftwareData, procedure.CPUType, null);
 
             // Here EEPROM is loaded for every update type except the NVM ones, including SW_Only
-            // and FLASH_Only. This is wider than the file-based path, which loads it only for the
-            // EEPROM types.
+            // and FLASH_Only, when the procedure has an EEPROM protocol. This is wider than the
+            // file-based path, which loads it only for the EEPROM types.
             if (procedure.UpdateType != E_UpdateType.SW_NVM &&
-                procedure.UpdateType != E_UpdateType.NVM_ONLY
+                procedure.UpdateType != E_UpdateType.NVM_ONLY &&
+                procedure.EEPROMProtocol != EProtocolType.None
                 )
             {
                 // Load EEPROM file from Database
@@ -302,6 +306,8 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterFlash UpdaterFlash = null;
             IUpdaterNVM UpdaterNVM = null;
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
             // Bit mask of the memory kinds actually set up for download: 0x02 EEPROM, 0x04 flash,
             // 0x08 NVM. It is cast to E_UpdateType so the holder reports only the kinds whose
@@ -396,6 +402,8 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterFlash UpdaterFlash = null;
             IUpdaterNVM UpdaterNVM = null;
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
             // Same bit mask as the file-based download: 0x02 EEPROM, 0x04 flash, 0x08 NVM, OR-ed
             // together for each requested kind and cast to E_UpdateType.
@@ -447,10 +455,6 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             // One parameter object per call. Each EEPROM or NVM case changes only the fields it
             // needs, so any field a case leaves alone keeps the default from the constructor.
             NordaviaParameter param = new NordaviaParameter();
-            // Reset on every call so a value set by an earlier PGG12B068_EEPROM_REBOOT updater
-            // does not carry over. Only that case sets it back to true, so the last updater built
-            // decides the global value.
-            GlobalObjects.powerOffOn = false; 
             RenesasRXParameter renesasParameter = null;
 
             switch (protocolType)
