@@ -348,11 +348,12 @@ namespace UpdaterTests
                 EProtocolType.Flash, EProtocolType.NVM, configuratorSW, powerOffOn, "", false);
         }
 
-        private List<UpdateStep> Steps(E_UpdateType type, bool configuratorSW = false, bool pggEeprom = false, bool powerOffOn = false, char mode = 'U', bool skipSW = false)
+        private List<UpdateStep> Steps(E_UpdateType type, bool configuratorSW = false, bool pggEeprom = false, bool powerOffOn = false, char mode = 'U', bool skipSW = false,
+            UpdateStepFactory factory = null)
         {
             GlobalObjects.BackupMode = mode != 'N';
             CustomModeVars.active = mode == 'C';
-            return new UpdateStepFactory(log).GetListOfUpdateStep(Holder(type, mode, skipSW), Procedure(type, configuratorSW, pggEeprom, powerOffOn)).ToList();
+            return (factory ?? new UpdateStepFactory(log)).GetListOfUpdateStep(Holder(type, mode, skipSW), Procedure(type, configuratorSW, pggEeprom, powerOffOn)).ToList();
         }
 
         /// <summary>
@@ -407,10 +408,13 @@ namespace UpdaterTests
         [Fact]
         public void SkippedSoftwareMarksItsStepsAndThePowerDetection()
         {
-            List<UpdateStep> steps = Steps(E_UpdateType.SW_EEPROM, skipSW: true);
+            var factory = new UpdateStepFactory(log);
+            List<UpdateStep> steps = Steps(E_UpdateType.SW_EEPROM, skipSW: true, factory: factory);
 
             Assert.Equal("USER_INTERV SW_UPDATEVERIFY EEPROM_DETECTPOWER", string.Join(" ",
                 steps.Where(s => s.Status == UpdateStep.UpdateStepStatus.Skipped).Select(s => s.UpdateStepType)));
+            // The next list of the same factory has no software to skip.
+            Assert.DoesNotContain(Steps(E_UpdateType.EEPROM_Only, factory: factory), s => s.Status == UpdateStep.UpdateStepStatus.Skipped);
         }
 
         [Fact]

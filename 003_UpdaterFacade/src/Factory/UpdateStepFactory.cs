@@ -42,6 +42,7 @@ namespace UpdaterFacade.Factory {
         public ObservableCollection<UpdateStep> GetListOfUpdateStep(UpdaterHolder updaterHolder, UpdateProcedure updateProcedure) {
             this.updateProcedure = updateProcedure;
             this.updaterHolder = updaterHolder;
+            hasToSkipSoftware = false;
 
             softwareRepo = new StepActionRepository(logger, updaterHolder.SoftwareUpdater);
             eepromRepo = new StepActionRepository(logger, updaterHolder.EepromUpdater);
@@ -310,8 +311,6 @@ namespace UpdaterFacade.Factory {
             if (updaterHolder.ChosenEepromMode != EepromMode.VerifyOnly) {
                 theList.Add(CreateUpdateStep(EUpdateStep.EEPROM_DETECTPOWER, true, Strings.GUI_StartEEPROMUpdate, GetUserInfoText(E_UserTextType.EEPROMUpdate_Startup), Strings.GUI_StartEEPROMUpdateTitle, true, true, isFallThrough));
                 // The power detection step is marked Skipped when SkipSWFlash is set.
-                // hasToSkipSoftware is only assigned in update types that include software, so its
-                // value can be left over from an earlier call on this instance.
                 if (hasToSkipSoftware) {
                     theList.Last().Status = UpdateStep.UpdateStepStatus.Skipped;
                 }
