@@ -217,6 +217,9 @@ namespace UpdaterTests
             string content;
             Assert.Equal(E_RESULT.OK, new CExcell(file).GetData(out content, EParserType.EEPROM_OUTDOOR));
             Assert.Equal("AB1 0f,AB0 12,", content);
+            // Without a parser type the reader's own is used.
+            Assert.Equal(E_RESULT.OK, new CExcell(file, null, EParserType.EEPROM_OUTDOOR).GetData(out content));
+            Assert.Equal("AB1 0f,AB0 12,", content);
             CParsedData data;
             Assert.Equal(E_RESULT.OK, new CParseEEPROMExcell().Parse(content, out data));
             Assert.Equal(new uint[] { 0x414230, 0x414231 }, data.Data.Select(block => block.Item1));
@@ -280,7 +283,7 @@ namespace UpdaterTests
         }
 
         [Fact]
-        public void AVerifyFileWithoutAddressesIsAParseFileException()
+        public void ASheetWithoutAddressesFailsAsVerifyFileAndAsDataFile()
         {
             string file = Path.Combine(folder, "verify.xlsx");
             using (XLWorkbook workbook = new XLWorkbook())
@@ -289,6 +292,7 @@ namespace UpdaterTests
                 workbook.SaveAs(file);
             }
             Assert.Throws<ParseFileException>(() => reader.getAllFlashAddressesFromVerifyExcelFile(file));
+            Assert.Equal(E_RESULT.FALSE, new CExcell(file).GetData(out string content, EParserType.DAT));
         }
     }
 }

@@ -46,7 +46,7 @@ namespace UpdaterFacade.Resource {
         #region component IResource implementation
 
         public E_RESULT GetData(out string _FileContent) {
-            return GetData(out _FileContent, EParserType.END_OF_LIST);
+            return GetData(out _FileContent, parserType);
         }
 
         public E_RESULT GetData(out string _FileContent, EParserType parserTypeToUse) {
@@ -54,8 +54,7 @@ namespace UpdaterFacade.Resource {
                 _FileContent = "";
 
                 // A missing file returns NO_SUCH_FILE with empty content. Any exception after this
-                // point is only written to the console, so the result stays OK and the content may
-                // be empty or partial.
+                // point is written to the console and returns FALSE.
                 if(!File.Exists(filename) )	{
                     returnResult = E_RESULT.NO_SUCH_FILE;
                 }
@@ -201,6 +200,7 @@ namespace UpdaterFacade.Resource {
                     }
                     catch (Exception ee) {
                         Console.WriteLine(ee.ToString());
+                        returnResult = E_RESULT.FALSE;
                     }
                 }
                 return returnResult;
