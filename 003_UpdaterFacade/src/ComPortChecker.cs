@@ -34,9 +34,10 @@ public class ComPortChecker : IComPortChecker
             // Matches any PnP device whose caption contains "(COM", which is also what
             // GetShortSelectedComPort relies on.
             ObjectQuery query = new ObjectQuery("SELECT Caption FROM Win32_PnPEntity WHERE Caption like '%(COM%'");
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-
-            foreach (ManagementObject queryObj in searcher.Get())
+            // Searcher, results and each result hold WMI handles, released here on every scan.
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject queryObj in results)
             {
                 try
                 {
@@ -45,6 +46,10 @@ public class ComPortChecker : IComPortChecker
                 catch (ManagementException e)
                 {
                     Console.WriteLine(e);
+                }
+                finally
+                {
+                    queryObj.Dispose();
                 }
             }
 

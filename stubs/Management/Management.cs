@@ -39,7 +39,7 @@ namespace System.Management
         public string QueryString { get; private set; }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> properties;
 
@@ -60,9 +60,15 @@ namespace System.Management
                 return value;
             }
         }
+
+        /// <summary>Releases the properties, as WMI releases the object.</summary>
+        public void Dispose()
+        {
+            properties.Clear();
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -80,9 +86,14 @@ namespace System.Management
         {
             return objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+            objects.Clear();
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string TtyFolder = "/sys/class/tty";
         private readonly ObjectQuery query;
@@ -90,6 +101,11 @@ namespace System.Management
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
         {
             this.query = query;
+        }
+
+        /// <summary>The searcher holds nothing between queries here.</summary>
+        public void Dispose()
+        {
         }
 
         public ManagementObjectCollection Get()
