@@ -62,8 +62,11 @@ namespace UpdaterTests
                 new object[] { "INSERT INTO updateProcedures (ProcedureKey, SoftwareID, ProductID, Models, CPUType, UpdateType, EEPROMProtocol, IsProtected, EepromMapID) " +
                     "VALUES (1, 'SW1', 'PR1', 'VRV 1', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E2'), (2, 'SW2', 'PR1', 'SKY', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E1'), " +
                     "(3, 'SW3', 'PR2', 'VRV 3', 'CPU1', 'EEPROM_Only', 'EEpromIndoorType2', 0, 'E1')" },
+                // A flash procedure with no EEPROM protocol.
+                new object[] { "INSERT INTO updateProcedures (ProcedureKey, ProductID, CPUType, UpdateType, FlashProtocol, IsProtected, FlashBank, FlashMapID) " +
+                    "VALUES (4, 'PR9', 'CPU1', 'FLASH_Only', 'Flash', 0, 'BankB', 'F1')" },
                 new object[] { "INSERT INTO eeprom_UpdateProcEnable VALUES (?, 1), (?, 2)", UnitID, UnitID },
-                new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', ?), (2, 'Eeprom', 'DAT', ?)",
+                new object[] { "INSERT INTO memoryFiles VALUES (1, 'Eeprom', 'DAT', ?), (2, 'Eeprom', 'DAT', ?), (4, 'Flash', 'FLASH', '0008,0A')",
                     EepromText(new Dictionary<int, byte[]> { { 0x10, new byte[] { 0xAA } }, { 0x30, new byte[] { 0, 0 } }, { 0x40, new byte[] { 0 } }, { 0x60, new byte[] { 0x12, 0x34 } } }),
                     EepromText(new Dictionary<int, byte[]> { { 0x40, new byte[] { 0 } } }) });
         });
@@ -81,6 +84,33 @@ namespace UpdaterTests
                 UpdaterHolder holder = load(new UpdateProcedureFactory());
                 choose?.Invoke(holder);
                 return new Job { Unit = unit, Run = UpdateWindowRun.Of(holder, procedure, Log, unit) };
+            }
+        }
+
+        /// <summary>
+        /// Loads build the updaters a procedure's parts need: a reboot EEPROM asks for the power
+        /// cycle, flash or NVM with no data file leaves its verify file unread, and a database
+        /// flash procedure needs no EEPROM protocol.
+        /// </summary>
+        [Fact]
+        public void LoadsBuildThePartsAProcedureHas()
+        {
+            string eeprom = TempFile(".dat", EepromText(EepromRuns));
+            string verify = Workbook(new object[] { "Constant", "Address", "Size" }, new object[] { "W", 8.0, 4.0 });
+            var reboot = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.PGG12B068_EEPROM_REBOOT);
+            var flash = Procedure(E_UpdateType.FLASH_Only, flash: EProtocolType.Flash, key: 4);
+            var nvm = Procedure(E_UpdateType.NVM_ONLY, nvm: EProtocolType.NVM);
+            lock (ProgramLock)
+            {
+                GlobalObjects.comObjectSelector = new ControllerComObjectSelector(new RamMonitorNordaviaController());
+                GlobalObjects.dbReader = new DatabaseReader(Database.Value, "");
+                var factory = new UpdateProcedureFactory();
+                factory.loadProcedureDataFromFiles(reboot, Log, null, eeprom);
+                Assert.True(GlobalObjects.powerOffOn);
+                Assert.NotNull(factory.loadProcedureDataFromFiles(flash, Log, null, null, null, "", verify).FlashUpdater);
+                Assert.NotNull(factory.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, "", verify).NVMUpdater);
+                UpdaterHolder fromDatabase = factory.loadProcedureDataFromDatabase(flash, Log, UnitID);
+                Assert.Equal((false, true), (fromDatabase.EepromUpdater != null, fromDatabase.FlashUpdater != null));
             }
         }
 
@@ -317,6 +347,19 @@ namespace UpdaterTests
             Assert.Equal(new byte[] { 0x00, 0xFF }, jobs.Select(j => ((PGG12B068UnitController)j.Unit).Eeprom[0x400]).ToArray());
         }
 
+        [Fact]
+        public void PGG12B068EepromReadsTheAskedBlockAfterTheUnitAnswersBusy()
+        {
+            var unit = new PGG12B068UnitController();
+            unit.Eeprom[0x10] = 0x11;
+            var updater = (CUpdaterEeprom)new UpdateProcedureFactory().CreateUpdater(EProtocolType.PGG12B068_EEPROM,
+                new ControllerComObjectSelector(unit).getCommObject(Log), Log, null);
+            Assert.Equal(E_RESULT.OK, updater.Init());
+            // The stand-in answers each block read busy once.
+            updater.GetSmartBuffer().getValue(0x10, out byte value);
+            Assert.Equal(0x11, value);
+        }
+
         private static Job[] OutdoorJobs()
         {
             // Outdoor addresses are three characters, each one address byte: "010" is 0x303130.
@@ -361,8 +404,8 @@ namespace UpdaterTests
                 EngineeringPage(init: true);
                 return new[]
                 {
-                    Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB),
-                        holder => holder.ChosenFlashBank = FlashBank.BankB),
+                    // The bank given to the load picks the addresses and the bank written.
+                    Load(flashUnit, flash, f => f.loadProcedureDataFromFiles(flash, Log, null, null, null, flashBook, null, null, null, FlashBank.BankB)),
                     Load(nvmUnit, nvm, f => f.loadProcedureDataFromFiles(nvm, Log, null, null, null, null, null, nvmBook)),
                 };
             }
@@ -388,7 +431,8 @@ namespace UpdaterTests
         private static Job[] EepromFlashJobs()
         {
             string eeprom = TempFile(".dat", EepromText(EepromRuns));
-            string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 8.0, "0A" }, new object[] { 9.0, "0B" },
+            // No bank is given, so nothing is read back: the word at 8 is written blank but for these bytes.
+            string flashBook = Workbook(new object[] { "Address", "Value" }, new object[] { 9.0, "0B" },
                 new object[] { 10.0, "0C" }, new object[] { 11.0, "0D" });
             var procedure = Procedure(E_UpdateType.EEPROM_FLASH, EProtocolType.EEpromIndoorType2, EProtocolType.Flash);
             lock (ProgramLock)
@@ -406,15 +450,16 @@ namespace UpdaterTests
             var unit = (RamMonitorNordaviaController)job.Unit;
             AssertRan(job, EUpdateStep.EEPROM_DETECTPOWER, EUpdateStep.EEPROM_FLASH_UPDATE, EUpdateStep.EEPROM_INITVERIFY, EUpdateStep.EEPROM_FLASH_VERIFY);
             Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, unit.Eeprom.Skip(0x10).Take(4));
-            Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
+            Assert.Equal(new byte[] { 0xFF, 0x0B, 0x0C, 0x0D }, unit.Flash[1].Skip(8).Take(4));
         }
 
-        /// <summary>One S2 record: 16 bytes at 0x0F0000 (the record checksum is not checked).</summary>
+        /// <summary>One S2 record: 16 bytes at 0x0F0000.</summary>
         private static readonly byte[] Program = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
 
         private static Job[] SoftwareEepromJobs()
         {
-            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(Program.Select(b => b.ToString("X2"))) + "00\r\nS804000000FB\r\n");
+            string srec = TempFile(".mot", "S214" + "0F0000" + string.Concat(Program.Select(b => b.ToString("X2")))
+                + ((byte)~(0x14 + 0x0F + Program.Sum(b => b))).ToString("X2") + "\r\nS804000000FB\r\n");
             string eeprom = TempFile(".dat", EepromText(EepromRuns));
             var procedure = Procedure(E_UpdateType.SW_EEPROM, EProtocolType.EEpromIndoorType2, sw: EProtocolType.Renesas, cpu: "M16");
             lock (ProgramLock)
@@ -536,15 +581,28 @@ namespace UpdaterTests
             }
             var other = new RamMonitorNordaviaController();
             other.Eeprom[0x10] = 0xAB;
-            return new[] { timeOut, FromProceduresPage(other, 1) };
+            // An outdoor unit whose EEPROM init stays busy past the updater's 30 polls.
+            string book = Workbook(new object[] { "Address", "Value" }, new object[] { "010", "11" });
+            var busy = new RamMonitorShigaController { Eeprom = new byte[0x320000], BusyPolls = 100 };
+            var outdoor = Procedure(E_UpdateType.EEPROM_Only, EProtocolType.EEpromOutdoor);
+            Job initNeverEnds;
+            lock (ProgramLock)
+            {
+                EngineeringPage(init: true);
+                initNeverEnds = Load(busy, outdoor, f => f.loadProcedureDataFromFiles(outdoor, Log, null, book));
+            }
+            return new[] { timeOut, FromProceduresPage(other, 1), initNeverEnds };
         }
 
         [Fact]
-        public void AUnitThatStopsAnsweringFailsItsStepAndAnIncompatibleUnitIsLeftAloneUntilAbort()
+        public void AUnitThatStopsAnsweringOrStaysBusyFailsItsStepAndAnIncompatibleUnitIsLeftAloneUntilAbort()
         {
             var jobs = Ran(ErrorJobs);
             Assert.Equal(Status.Failure, jobs[0].Run.Steps[1].Status);
             Assert.False(jobs[0].Unit.IsOpen);
+            // An EEPROM init that never completes fails the update before anything is written.
+            Assert.Equal(Status.Failure, jobs[2].Run.Steps.Single(s => s.UpdateStepType == EUpdateStep.EEPROM_UPDATE).Status);
+            Assert.Equal(0xFF, ((RamMonitorShigaController)jobs[2].Unit).Eeprom[0x303130]);
 
             // The compatibility check fails again on Restart; Abort returns to the main window.
             Job incompatible = jobs[1];

@@ -42,6 +42,8 @@ namespace UpdaterFacade.Factory
             IUpdaterNVM UpdaterNVM = null;
 
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
             CParsedData parsedSoftwareData = null;
             CParsedData parsedEepromData = null;
@@ -104,15 +106,14 @@ namespace UpdaterFacade.Factory
                  procedure.UpdateType == E_UpdateType.EEPROM_FLASH)
             {
                 // Only the empty string skips parsing. A null path is passed on to the parser.
-                // When parsing is skipped, parsedFlashData stays null, and a verify path given
-                // later would then dereference null.
+                // When parsing is skipped, parsedFlashData stays null and a verify path is not read.
                 if (flashFilePath != "")
                 {
                     parsedFlashData = GetParsedFlashDataFromFile(flashFilePath, procedure.FlashProtocol);
                     //if getting file flash from file get this from database.
                     parsedFlashData.AddressesToBeDownloaded = GlobalObjects.dbReader.getAllFlashAddressesByCPUAndBank(procedure.CPUType, flashBank);
                 }
-                if (verifyFlashFilePath != null && verifyFlashFilePath != "")
+                if (parsedFlashData != null && verifyFlashFilePath != null && verifyFlashFilePath != "")
                 {
                     if (File.Exists(verifyFlashFilePath))
                     {
@@ -136,10 +137,9 @@ namespace UpdaterFacade.Factory
 
             //  This can be null as Flash does not need to be updated
             UpdaterFlash = (IUpdaterFlash)CreateUpdater(procedure.FlashProtocol, comm, logger, parsedFlashData, null, null);
-            // The bank is forced to BankA even when a different flashBank argument was used to
-            // choose the addresses above.
+            // The updater writes to the bank whose addresses were chosen above.
             if (UpdaterFlash != null)
-                UpdaterFlash.FlashBank = FlashBank.BankA;
+                UpdaterFlash.FlashBank = flashBank;
 
             if (procedure.UpdateType == E_UpdateType.SW_NVM ||
 procedure.UpdateType == E_UpdateType.NVM_ONLY)
@@ -150,7 +150,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                     parsedNVMData = GetParsedNVMDataFromFile(nvmFilePath, procedure.NVMProtocol);
                 }
 
-                if (!string.IsNullOrEmpty(verifyNVMFilePath))
+                if (parsedNVMData != null && !string.IsNullOrEmpty(verifyNVMFilePath))
                 {
                     if (File.Exists(verifyNVMFilePath))
                     {
@@ -184,6 +184,8 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterFlash UpdaterFlash = null;
             IUpdaterNVM UpdaterNVM = null;
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
 
             CParsedData parsedSoftwareData = null;
@@ -205,10 +207,11 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterSoftware UpdaterSoftware = (IUpdaterSoftware)CreateUpdater(procedure.SWProtocol, comm, logger, parsedSoftwareData, procedure.CPUType, null);
 
             // Here EEPROM is loaded for every update type except the NVM ones, including SW_Only
-            // and FLASH_Only. This is wider than the file-based path, which loads it only for the
-            // EEPROM types.
+            // and FLASH_Only, when the procedure has an EEPROM protocol. This is wider than the
+            // file-based path, which loads it only for the EEPROM types.
             if (procedure.UpdateType != E_UpdateType.SW_NVM &&
-                procedure.UpdateType != E_UpdateType.NVM_ONLY
+                procedure.UpdateType != E_UpdateType.NVM_ONLY &&
+                procedure.EEPROMProtocol != EProtocolType.None
                 )
             {
                 // Load EEPROM file from Database
@@ -231,7 +234,7 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                 UpdaterEeprom = (IUpdaterEeprom)CreateUpdater(procedure.EEPROMProtocol, comm, logger, parsedEepromData, procedure.CPUType, null);
             }
             // The flash bank comes from the database per procedure. In the file-based path it is
-            // always set to BankA.
+            // the bank the caller gives.
             if (procedure.UpdateType == E_UpdateType.FLASH_Only ||
                 procedure.UpdateType == E_UpdateType.SW_FLASH ||
                 procedure.UpdateType == E_UpdateType.EEPROM_FLASH ||
@@ -303,6 +306,8 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterFlash UpdaterFlash = null;
             IUpdaterNVM UpdaterNVM = null;
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
             // Bit mask of the memory kinds actually set up for download: 0x02 EEPROM, 0x04 flash,
             // 0x08 NVM. It is cast to E_UpdateType so the holder reports only the kinds whose
@@ -397,6 +402,8 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             IUpdaterFlash UpdaterFlash = null;
             IUpdaterNVM UpdaterNVM = null;
 
+            // Cleared for each load; only a PGG12B068_EEPROM_REBOOT updater built below sets it.
+            GlobalObjects.powerOffOn = false;
             ICommunication comm = GlobalObjects.comObjectSelector.getCommObject(logger);
             // Same bit mask as the file-based download: 0x02 EEPROM, 0x04 flash, 0x08 NVM, OR-ed
             // together for each requested kind and cast to E_UpdateType.
@@ -448,10 +455,6 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
             // One parameter object per call. Each EEPROM or NVM case changes only the fields it
             // needs, so any field a case leaves alone keeps the default from the constructor.
             NordaviaParameter param = new NordaviaParameter();
-            // Reset on every call so a value set by an earlier PGG12B068_EEPROM_REBOOT updater
-            // does not carry over. Only that case sets it back to true, so the last updater built
-            // decides the global value.
-            GlobalObjects.powerOffOn = false; 
             RenesasRXParameter renesasParameter = null;
 
             switch (protocolType)
