@@ -141,63 +141,72 @@ namespace UpdaterFacade.Parser
       // first 'S'.
       string[] SRecLines = Regex.Split(_input, "(?=S)").Skip(1).ToArray();
 
-      // Parse each line of the Motorola-File
-      for (int i = 0; i < SRecLines.Length; i++)
+      // A record with a character that is not hex, or too short for its fields, is a parse
+      // error like any other failing record.
+      try
       {
-
-        int nRecType;
-        uint nAddress;
-        int nDataLength = 0;
-        byte[] dataBytes;
-
-        // Check the type of the Data-line
-        eRetVal = getRecType(SRecLines[i], out nRecType);
-
-        if (eRetVal == E_RESULT.OK)
+        // Parse each line of the Motorola-File
+        for (int i = 0; i < SRecLines.Length; i++)
         {
-          // Look if it is the Header, a Data-line or the EOF-line
-          if (DATA_TYPE.Contains(nRecType))
+
+          int nRecType;
+          uint nAddress;
+          int nDataLength = 0;
+          byte[] dataBytes;
+
+          // Check the type of the Data-line
+          eRetVal = getRecType(SRecLines[i], out nRecType);
+
+          if (eRetVal == E_RESULT.OK)
           {
-            // Get the memory address
-            eRetVal = getAddress(SRecLines[i], nRecType, out nAddress);
-
-            // Get the length of the raw data
-            if (eRetVal == E_RESULT.OK)
+            // Look if it is the Header, a Data-line or the EOF-line
+            if (DATA_TYPE.Contains(nRecType))
             {
-              eRetVal = getDataLength(SRecLines[i], nRecType, out nDataLength);
-            }
+              // Get the memory address
+              eRetVal = getAddress(SRecLines[i], nRecType, out nAddress);
 
-            // Parse the data of the S-Record
-            if (eRetVal == E_RESULT.OK)
-            {
-              eRetVal = lineToBytes(SRecLines[i], nRecType, nDataLength, out dataBytes);
+              // Get the length of the raw data
               if (eRetVal == E_RESULT.OK)
               {
-                // A record that starts exactly where the previous block ends is appended to that
-                // block, so contiguous records form one block.
-                if(dataList.Count != 0 && nAddress == dataList.Last().Item1 + dataList.Last().Item2.Count)
-                  dataList.Last().Item2.AddRange(dataBytes);
-                else 
-                  dataList.Add(new Tuple<uint, List<byte>>(nAddress, dataBytes.ToList()));
+                eRetVal = getDataLength(SRecLines[i], nRecType, out nDataLength);
+              }
+
+              // Parse the data of the S-Record
+              if (eRetVal == E_RESULT.OK)
+              {
+                eRetVal = lineToBytes(SRecLines[i], nRecType, nDataLength, out dataBytes);
+                if (eRetVal == E_RESULT.OK)
+                {
+                  // A record that starts exactly where the previous block ends is appended to that
+                  // block, so contiguous records form one block.
+                  if(dataList.Count != 0 && nAddress == dataList.Last().Item1 + dataList.Last().Item2.Count)
+                    dataList.Last().Item2.AddRange(dataBytes);
+                  else 
+                    dataList.Add(new Tuple<uint, List<byte>>(nAddress, dataBytes.ToList()));
+                }
               }
             }
-          }
-          else if (END_OF_FILE_TYPE.Contains(nRecType))
+            else if (END_OF_FILE_TYPE.Contains(nRecType))
+            {
+              // An end record stops parsing at once; anything after it is ignored and the result is
+              // OK even with no data.
+              ParsedData = new CParsedData(dataList);
+              return E_RESULT.OK;
+            } // if .. else if
+          } // if
+            // Error message
+          if (eRetVal != E_RESULT.OK)
           {
-            // An end record stops parsing at once; anything after it is ignored and the result is
-            // OK even with no data.
-            ParsedData = new CParsedData(dataList);
-            return E_RESULT.OK;
-          } // if .. else if
-        } // if
-          // Error message
-        if (eRetVal != E_RESULT.OK)
-        {
-          // The first failing record stops parsing and that error is returned with the blocks
-          // collected so far.
-          break;
-        }
-      } // for
+            // The first failing record stops parsing and that error is returned with the blocks
+            // collected so far.
+            break;
+          }
+        } // for
+      }
+      catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException || e is IndexOutOfRangeException)
+      {
+        eRetVal = E_RESULT.SREC_PARSE_ERROR;
+      }
 
       // Return a message that data-files are empty
       if (eRetVal == E_RESULT.OK && dataList.Count == 0)
