@@ -40,9 +40,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
 
         public MenuPageViewModel()
         {
-            IsAComPortSelected = false;
             // Starts from the port the selector already holds; later ComPort changes update it.
-            ErrorText = DataProtocol.Resource.Strings.GUI_NoCOMPortSelectedWarning;
             comSelector = GlobalObjects.comObjectSelector.getComSelector();
             comSelector.PropertyChanged += comSelector_PropertyChanged;
             comSelector_PropertyChanged(comSelector, new PropertyChangedEventArgs("ComPort"));
