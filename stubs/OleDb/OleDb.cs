@@ -6,7 +6,7 @@
 // VALUES(?, ...); a first row of column names (HDR=YES), cell values as double, string or DBNull
 // (a column of numbers and texts reads as texts). A file named .xls is read and written in the
 // .xlsx format, which is all ClosedXML knows. Any other data source is the updater database:
-// an SQLite file (made from 003_UpdaterFacade/Database/schema.sql) that gets the SQL and its ?
+// an SQLite file (made from UpdaterFacade/Database/schema.sql) that gets the SQL and its ?
 // parameters through Mono.Data.Sqlite; the database password is not checked.
 using ClosedXML.Excel;
 using Mono.Data.Sqlite;
