@@ -89,7 +89,7 @@ namespace UpdaterApp
             object invocationList = (value.GetType().GetMethod("GetRoutedEventHandlers", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)).Invoke(value, new object[] { routedEvent });
 
             // The internal call returns an array of handler infos, so the cast holds.
-            RoutedEventHandlerInfo[] routedEventHandlers = (RoutedEventHandlerInfo[])((RoutedEventHandlerInfo[])((Array)invocationList));
+            RoutedEventHandlerInfo[] routedEventHandlers = (RoutedEventHandlerInfo[])invocationList;
 
             //Remove all event handlers
             foreach (RoutedEventHandlerInfo routedEventHandler in routedEventHandlers)

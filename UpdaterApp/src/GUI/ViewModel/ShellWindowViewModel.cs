@@ -99,7 +99,7 @@ namespace UpdaterApp.GUI.ViewModel
             CurrentWindowViewModel = WindowViewModels[0]; //Es startet der MainWindow.
             // Only the main window view model is subscribed here. Each update window view model is
             // subscribed when it is created.
-            WindowViewModels[0].PropertyChanged += ShellWindowViewModel_PropertyChanged;
+            WindowViewModels[0].PropertyChanged += WindowViewModel_PropertyChanged;
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace UpdaterApp.GUI.ViewModel
         /// Listens to the SwitchTo property of the window view models and
         /// displays the requested window.
         /// </summary>
-        private void ShellWindowViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void WindowViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             //Here we listen to the SwitchTo Variable
             if (e.PropertyName == "SwitchTo")
@@ -159,7 +159,7 @@ namespace UpdaterApp.GUI.ViewModel
                         // is attached before StartProcess so that a SwitchTo raised while starting
                         // is still handled.
                         CurrentWindowViewModel = viewModelRepository.GetUpdateWindowVM();
-                        CurrentWindowViewModel.PropertyChanged += ShellWindowViewModel_PropertyChanged;
+                        CurrentWindowViewModel.PropertyChanged += WindowViewModel_PropertyChanged;
                         ((UpdateWindowViewModel)CurrentWindowViewModel).StartProcess();
                         break;
                     default:

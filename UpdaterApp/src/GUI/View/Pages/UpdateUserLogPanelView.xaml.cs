@@ -32,14 +32,14 @@ namespace UpdaterApp.GUI.View.Pages
         protected override void OnRender(DrawingContext drawingContext)
         {
             base.OnRender(drawingContext);
-            ((UpdateBaseViewModel)this.DataContext).LogMessage += UpdateLogPanelView_LogMessage;
+            ((UpdateBaseViewModel)this.DataContext).LogMessage += UpdateUserLogPanelView_LogMessage;
         }
         private delegate void delegateLogMessage(string message, bool isNewPage);
         /// <summary>
         /// Events from other threads are queued to the UI thread with BeginInvoke, so the logging
         /// thread does not wait on the UI.
         /// </summary>
-        private void UpdateLogPanelView_LogMessage(string message, bool isNewPage)
+        private void UpdateUserLogPanelView_LogMessage(string message, bool isNewPage)
         {
             if (GUI_TextBox.Dispatcher.CheckAccess())
             {

@@ -365,12 +365,12 @@ namespace UpdaterApp.GUI.ViewModel.Windows
         }
         public void ChangeViewModel(string viewModelName)
         {
-            StaticUserControlBaseViewModel tmpVM = SeekViewModelByName(viewModelName);
+            StaticUserControlBaseViewModel viewModel = SeekViewModelByName(viewModelName);
 
-            if (!PageViewModels.Contains(tmpVM))
-                PageViewModels.Add(tmpVM);
+            if (!PageViewModels.Contains(viewModel))
+                PageViewModels.Add(viewModel);
 
-            CurrentPageViewModel = PageViewModels.FirstOrDefault(vm => vm == tmpVM);
+            CurrentPageViewModel = PageViewModels.FirstOrDefault(vm => vm == viewModel);
         }
 
         /// <summary>
@@ -405,8 +405,8 @@ namespace UpdaterApp.GUI.ViewModel.Windows
 
         private void UpdateSoftwareIDLabel()
         {
-            // Any value other than "XXXXX" is treated as a detected device.
-            if(idScanner.SoftwareID != "XXXXX")
+            // Any value other than SoftwareIDDeterminator.NoDevice is treated as a detected device.
+            if(idScanner.SoftwareID != SoftwareIDDeterminator.NoDevice)
             {
                 ScannedSoftwareID = idScanner.SoftwareID;
                 ScannedConstantID = idScanner.ConstantId;
