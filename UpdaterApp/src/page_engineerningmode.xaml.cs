@@ -42,7 +42,7 @@ namespace UpdaterApp
             // Only the third mode entry (index 2) writes a file, so it gets a save dialog. Every
             // other entry, and no selection (index -1, giving 0), picks an existing file to read.
             // The flash and NVM handlers below follow the same rule.
-            if(CB_EepromMode.SelectedIndex + 1 == 3)
+            if(CB_EepromMode.SelectedIndex + 1 == (int)EepromMode.Download)
                 ENG_EepromFileBox.Text = GetFileForSave();
             else
                 ENG_EepromFileBox.Text = GetFileForOpen();
@@ -50,7 +50,7 @@ namespace UpdaterApp
 
         private void ENG_SelectFlashFileButton_Click(object sender, RoutedEventArgs e)
         {
-            if (CB_FlashMode.SelectedIndex + 1 == 3)
+            if (CB_FlashMode.SelectedIndex + 1 == (int)FlashMode.Download)
                 ENG_FlashFileBox.Text = GetFileForSave();
             else
                 ENG_FlashFileBox.Text = GetFileForOpen();
@@ -58,7 +58,7 @@ namespace UpdaterApp
 
         private void ENG_SelectNVMFileButton_Click(object sender, RoutedEventArgs e)
         {
-            if (CB_NVMMode.SelectedIndex + 1 == 3)
+            if (CB_NVMMode.SelectedIndex + 1 == (int)NVMMode.Download)
                 ENG_NVMFileBox.Text = GetFileForSave();
             else
                 ENG_NVMFileBox.Text = GetFileForOpen();

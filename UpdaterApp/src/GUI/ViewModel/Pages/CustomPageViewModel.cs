@@ -26,7 +26,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         public CustomPageViewModel(CStateMachine stateMachine, SoftwareIDDeterminator sWIdScanner, ArgsParser argsParser)
         {
             _stateMachine = stateMachine;
-            selectedIndex = argsParser.procedure;
+            procedureIndex = argsParser.procedure;
             comSelector = GlobalObjects.comObjectSelector.getComSelector();
 
             // Assigned before any property setter runs, because most setters below call
@@ -57,9 +57,8 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             FlashCPUTypeList = _FlashCPUTypeList;
 
             // get FlashBank list
-            List<string> _FlashBankList = GlobalObjects.dbReader.getAllFlashBanks().ToList() ;
             // This list has no empty entry, so -flash_bank 1 selects the first bank.
-            FlashBankList = _FlashBankList;
+            FlashBankList = GlobalObjects.dbReader.getAllFlashBanks().ToList();
 
             EepromModeEnabled = true;
             FlashModeEnabled = true;
@@ -109,11 +108,11 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             {
                 // A negative procedure index means no procedure was given. The EEPROM protocol
                 // then stays 0, which selects the blank entry.
-                if (selectedIndex >= 0)
+                if (procedureIndex >= 0)
                 {
-                    eep_protocol = GlobalObjects.Get_EEP_Protocol_ID(selectedIndex);
+                    eep_protocol = GlobalObjects.Get_EEP_Protocol_ID(procedureIndex);
                     // Procedure indices 14 and 16 turn PGG mode on.
-                    if (selectedIndex == 14 || selectedIndex == 16)
+                    if (procedureIndex == 14 || procedureIndex == 16)
                         PGGMode = true;
                 }
             }
@@ -453,7 +452,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         private void setPowerOffOnVisibility()
         {
             PowerOffOnVisibility = Visibility.Hidden;
-            if (this.SelectedIndexEepromMode + 1 == 1 &&
+            if (this.SelectedIndexEepromMode + 1 == (int)EepromMode.Update &&
                 GlobalObjects.protocolMapping.ContainsKey($"EEP_{this.SelectedIndexEEPProtocol}") &&
                 EProtocolType.PGG12B068_EEPROM == GlobalObjects.protocolMapping[$"EEP_{this.SelectedIndexEEPProtocol}"])
             {
@@ -1151,7 +1150,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         private void setEEPROMFileMapLanguage()
         {
             // Index 2 is the third mode, download, which gets download wording on both labels.
-            if (this.SelectedIndexEepromMode + 1 == 3)
+            if (this.SelectedIndexEepromMode + 1 == (int)EepromMode.Download)
             {
                 EepromFileLabelText = DataProtocol.Resource.Strings.ENG_EepromFileTextDownload;
                 EepromVerifyLabelText = DataProtocol.Resource.Strings.ENG_EepromVerifyMapDownload;
@@ -1250,7 +1249,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 setEEPROMFileMapLanguage();
 
                 // The init option is offered only in the first EEPROM mode.
-                if (this.SelectedIndexEepromMode + 1 == 1)
+                if (this.SelectedIndexEepromMode + 1 == (int)EepromMode.Update)
                 {
                     EepromInitEnabled = true;
                 }
@@ -1268,7 +1267,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
 
         private void setFlashFileMapLanguage()
         {
-            if (this.SelectedIndexFlashMode + 1 == 3)
+            if (this.SelectedIndexFlashMode + 1 == (int)FlashMode.Download)
             {
                 FlashFileLabelText = DataProtocol.Resource.Strings.ENG_FLASHFileTextDownload;
                 FlashVerifyLabelText = DataProtocol.Resource.Strings.ENG_FLASHVerifyMapDownload;
@@ -1292,7 +1291,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 setFlashFileMapLanguage();
 
                 //flash init
-                if (this.SelectedIndexFlashMode + 1 == 1)
+                if (this.SelectedIndexFlashMode + 1 == (int)FlashMode.Update)
                 {
                     //flash init
                     FlashInitEnabled = true;
@@ -1309,7 +1308,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
 
         private void setNVMFileMapLanguage()
         {
-            if (this.SelectedIndexNVMMode + 1 == 3)
+            if (this.SelectedIndexNVMMode + 1 == (int)NVMMode.Download)
             {
                 NVMFileLabelText = DataProtocol.Resource.Strings.ENG_NVMFileTextDownload;
                 NVMVerifyLabelText = DataProtocol.Resource.Strings.ENG_NVMVerifyMapDownload;
@@ -1332,7 +1331,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
 
                 setNVMFileMapLanguage();
 
-                if (this.SelectedIndexNVMMode + 1 == 1)
+                if (this.SelectedIndexNVMMode + 1 == (int)NVMMode.Update)
                 {
                     NVMInitEnabled = true;
                 }
@@ -1349,7 +1348,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         /// <summary>
         /// -1 means no procedure; the constructor replaces it with the argument value.
         /// </summary>
-        private int selectedIndex = -1;
+        private int procedureIndex = -1;
         private CStateMachine _stateMachine;
         private ComSelector comSelector;
         private SoftwareIDDeterminator softwareIdScanner;
@@ -1492,7 +1491,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 EepromFileBoxHavingContent = false, EepromVerifyFileBoxHavingContent = false,
                 flashSelected = false, FlashFileBoxHavingContent = false, FlashVerifyFileBoxHavingContent = false,
                 NVMSelected = false, NVMFileBoxHavingContent = false, NVMVerifyFileBoxHavingContent = false,
-                eepromModeX = false, flashModeX = false, nvmModeX = false;
+                eepromComplete = false, flashComplete = false, nvmComplete = false;
 
             if (SelectedIndexCPU > 0)
             {
@@ -1505,7 +1504,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 fileBoxHavingContent = true;
             }
 
-            if (this.SelectedDataMode == 0)
+            if (this.SelectedDataMode == (int)EDataMode.EepromFlash)
             {
                 if (this.SelectedIndexEEPProtocol > 0)
                 {
@@ -1538,7 +1537,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                         EepromVerifyFileBoxHavingContent = true;
 
                 }
-                string flashMode1 = "";
+                string flashMode = "";
                 // With EEPROM protocol index 6 or 7 the flash selection is skipped entirely, so
                 // flash neither blocks nor enables Next.
                 if (this.selectedIndexEEPProtocol != 6 && this.selectedIndexEEPProtocol != 7)
@@ -1551,7 +1550,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                     // check flash mode
                     if (flashSelected)
                     {
-                        flashMode1 = this.selectedValueFlashMode;
+                        flashMode = this.selectedValueFlashMode;
                         if (!string.IsNullOrWhiteSpace(this.flashFileBoxText) || !string.IsNullOrWhiteSpace(this.verifyFlashFileBoxText))
                         {
                             if (!string.IsNullOrWhiteSpace(this.flashFileBoxText))
@@ -1563,7 +1562,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                         // stays false, so flash in download mode cannot count as complete.
                         try
                         {
-                            if (flashMode1 == Strings.ENG_FLASHMode3)//Download from SW
+                            if (flashMode == Strings.ENG_FLASHMode3)//Download from SW
                             {
                                 if (!string.IsNullOrWhiteSpace(VerifyFlashFileBoxText) || !string.IsNullOrWhiteSpace(GlobalObjects.dbReader.getFlashMapIDFromSoftwareID(softwareIdScanner.SoftwareID)))
                                 { FlashVerifyFileBoxHavingContent = true; }
@@ -1580,15 +1579,15 @@ namespace UpdaterApp.GUI.ViewModel.Pages
 
                 // Set 'ok' variables
                 if (eepromSelected && EepromFileBoxHavingContent && EepromVerifyFileBoxHavingContent)
-                    eepromModeX = true;
+                    eepromComplete = true;
                 if (flashSelected && FlashFileBoxHavingContent && FlashVerifyFileBoxHavingContent)
-                    flashModeX = true;
+                    flashComplete = true;
 
                 // flash EEPROM and/or FLASH
-                if ((CPUSelected && fileBoxHavingContent && eepromModeX && flashModeX) ||(CPUSelected && fileBoxHavingContent && eepromModeX && !flashSelected) //fileBox&&eepromMode&&flashMOde
-                    || (!CPUSelected && eepromModeX && flashModeX) || (!CPUSelected && eepromModeX && !flashSelected)//!fileBox&&eepromMode&&flashMOde
-                    || (CPUSelected && fileBoxHavingContent && !eepromSelected && flashModeX || (CPUSelected && fileBoxHavingContent && !eepromSelected && !flashSelected))//fileBox&&!eepromMode&&flashMOde
-                    || (!CPUSelected && !eepromSelected && flashModeX))
+                if ((CPUSelected && fileBoxHavingContent && eepromComplete && flashComplete) ||(CPUSelected && fileBoxHavingContent && eepromComplete && !flashSelected) //fileBox&&eepromMode&&flashMOde
+                    || (!CPUSelected && eepromComplete && flashComplete) || (!CPUSelected && eepromComplete && !flashSelected)//!fileBox&&eepromMode&&flashMOde
+                    || (CPUSelected && fileBoxHavingContent && !eepromSelected && flashComplete || (CPUSelected && fileBoxHavingContent && !eepromSelected && !flashSelected))//fileBox&&!eepromMode&&flashMOde
+                    || (!CPUSelected && !eepromSelected && flashComplete))
                 {
                     // The condition above allows Next when every selected part is complete (a CPU
                     // needs its software file) and at least one part is selected. Example: a CPU
@@ -1600,7 +1599,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                     if (!eepromSelected || eepromMode == Strings.ENG_EepromMode1)
                     {
 
-                        if (!flashSelected || flashMode1 == Strings.ENG_FLASHMode1)
+                        if (!flashSelected || flashMode == Strings.ENG_FLASHMode1)
                         {
                             CanExport = true;
                         }
@@ -1640,11 +1639,11 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                         NVMVerifyFileBoxHavingContent = true;
                 }
                 if (NVMSelected && NVMFileBoxHavingContent && NVMVerifyFileBoxHavingContent)
-                    nvmModeX = true;
+                    nvmComplete = true;
 
                 // Same rule for NVM: every selected part must be complete and at least one part
                 // must be selected.
-                if ((CPUSelected && fileBoxHavingContent && nvmModeX) || (CPUSelected && fileBoxHavingContent && !NVMSelected) || (!CPUSelected && nvmModeX))
+                if ((CPUSelected && fileBoxHavingContent && nvmComplete) || (CPUSelected && fileBoxHavingContent && !NVMSelected) || (!CPUSelected && nvmComplete))
                 {
                     CanGoFurther = true;
                     if (!NVMSelected || nvmMode == Strings.ENG_NVMMode1)
@@ -1806,7 +1805,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         }
         /// <summary>
         /// Builds the update procedure from the current selections and stores it on the state
-        /// machine. x collects the chosen parts as bits: 1 for software, 2 for an EEPROM file, 4
+        /// machine. updateType collects the chosen parts as bits: 1 for software, 2 for an EEPROM file, 4
         /// for a flash file and 8 for an NVM file. The sum is cast to E_UpdateType. For example,
         /// software plus EEPROM gives 3, and EEPROM plus flash gives 6. Every failed check is
         /// thrown as an exception, so the state machine is only updated when all checks pass.
@@ -1816,7 +1815,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             isDownloadFromDb = false;
             UpdateProcedureFactory fac = new UpdateProcedureFactory();
 
-            int x = 0;
+            int updateType = 0;
 
             // Reset on every call so that a part not selected this time does not keep a protocol
             // from an earlier call.
@@ -1852,7 +1851,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 // joined name is replaced by "Configurator" below.
                 protocolList.Add(sW_Protocol);
 
-                x += 1;
+                updateType += (int)E_UpdateType.SW_Only;
             }
 
             EepromMode? eepromMode = null;
@@ -1860,7 +1859,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
             FlashBank flashBank = FlashBank.None;
             NVMMode? nvmMode = null;
 
-            if (this.SelectedDataMode == 0)
+            if (this.SelectedDataMode == (int)EDataMode.EepromFlash)
             {
                 if (this.SelectedIndexEEPProtocol > 0)
                 {
@@ -1871,7 +1870,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                     this.eepromProtocol = GlobalObjects.protocolMapping["EEP_" + SelectedIndexEEPProtocol.ToString()];
                     if (!String.IsNullOrWhiteSpace(eepromFileBoxText))
                     {
-                        x += 2;
+                        updateType += (int)E_UpdateType.EEPROM_Only;
                     }
                     protocolList.Add(SelectedValueEEPProtocol);
                 }
@@ -1880,10 +1879,10 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 // mode lists built in Translate must stay in enum order. The mode is set even when
                 // no EEPROM protocol is chosen.
                 eepromMode = (EepromMode)SelectedIndexEepromMode + 1;
-                // x is compared to exactly 3 here, before the flash bit can be added, so it means
+                // updateType is compared to exactly 3 here, before the flash bit can be added, so it means
                 // software plus an EEPROM file. With PGG checked the software protocol is
                 // PGG12B068_APP, and any EEPROM protocol other than PGG12B068_EEPROM is rejected.
-                if (x == 3 && eepromProtocol != EProtocolType.PGG12B068_EEPROM && swProtocol == EProtocolType.PGG12B068_APP)
+                if (updateType == (int)E_UpdateType.SW_EEPROM && eepromProtocol != EProtocolType.PGG12B068_EEPROM && swProtocol == EProtocolType.PGG12B068_APP)
                 {
                     throw new ProcedureNotExistsException(Strings.ENG_SWEepromNotAlignedProtocol);
                 }
@@ -1924,7 +1923,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                     {
                         throw new EEPProtocolIncorrectException(Strings.ENG_EepromFlashIncorrectProtocol);
                     }
-                    x += 4;
+                    updateType += (int)E_UpdateType.FLASH_Only;
                     this.flashProtocol = EProtocolType.Flash;
                     protocolList.Add("Flash data");
                 }
@@ -1936,7 +1935,7 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                     this.nvmProtocol = GlobalObjects.protocolMapping["NVM_" + SelectedIndexNVMProtocol.ToString()];
                     if (!String.IsNullOrWhiteSpace(nvmFileBoxText))
                     {
-                        x += 8;
+                        updateType += (int)E_UpdateType.NVM_ONLY;
                     }
                     protocolList.Add(SelectedValueNVMProtocol);
                 }
@@ -1947,30 +1946,31 @@ namespace UpdaterApp.GUI.ViewModel.Pages
 
             // Example: software protocol "A", EEPROM protocol "B" and a flash file give the name
             // "A+B+Flash data".
-            var TempCpuName = string.Join("+", protocolList);
-            if (isConfigurator) TempCpuName = "Configurator";
+            var procedureName = string.Join("+", protocolList);
+            if (isConfigurator) procedureName = "Configurator";
 
 
 
-            var row = new UpdateProcedure(TempCpuName, 0, 0, 0, "***", "***", "***", "***", "***", "", false, cpuName, false,
-                (E_UpdateType)x, swProtocol, eepromProtocol, flashProtocol, nvmProtocol, isConfigurator, PowerOffOnChecked, "", false);
+            var row = new UpdateProcedure(procedureName, 0, 0, 0, "***", "***", "***", "***", "***", "", false, cpuName, false,
+                (E_UpdateType)updateType, swProtocol, eepromProtocol, flashProtocol, nvmProtocol, isConfigurator, PowerOffOnChecked, "", false);
 
             UpdaterHolder updaterHolder;
 
             // The download route is taken when EEPROM or flash is in download mode. The database
             // is used only when the EEPROM verify box is empty and the database knows an EEPROM
             // map ID for the current software ID. Otherwise the typed verify maps are passed on.
-            if (this.SelectedDataMode == 0 && (eepromMode == EepromMode.Download || flashMode == FlashMode.Download))
+            if (this.SelectedDataMode == (int)EDataMode.EepromFlash && (eepromMode == EepromMode.Download || flashMode == FlashMode.Download))
             {
                 if (string.IsNullOrWhiteSpace(VerifyFileBoxText) && 
                     !string.IsNullOrWhiteSpace(GlobalObjects.dbReader.getEepromMapIDFromSoftwareID(softwareIdScanner.SoftwareID)))
                 {
                     isDownloadFromDb = true;
                     // The last three flags tell the factory which parts are present, derived from
-                    // x: 2 or 6 includes EEPROM, 4 or 6 includes flash, and 8 is NVM. Any x with
+                    // updateType: 2 or 6 includes EEPROM, 4 or 6 includes flash, and 8 is NVM. Any updateType with
                     // the software bit set, such as 3 or 7, passes false for all of them.
                     updaterHolder = fac.loadProcedureForDownloadFromDatabase(row, this._stateMachine.Logger, softwareIdScanner.SoftwareID,
-                        this.EepromFileBoxText, x == 2 || x == 6, this.FlashFileBoxText, x == 4 || x == 6, this.NVMFileBoxText, x == 8);
+                        this.EepromFileBoxText, updateType == (int)E_UpdateType.EEPROM_Only || updateType == (int)E_UpdateType.EEPROM_FLASH,
+                        this.FlashFileBoxText, updateType == (int)E_UpdateType.FLASH_Only || updateType == (int)E_UpdateType.EEPROM_FLASH, this.NVMFileBoxText, updateType == (int)E_UpdateType.NVM_ONLY);
                 }
                 else
                 {
@@ -1987,7 +1987,8 @@ namespace UpdaterApp.GUI.ViewModel.Pages
                 {
                     isDownloadFromDb = true;
                     updaterHolder = fac.loadProcedureForDownloadFromDatabase(row, this._stateMachine.Logger, softwareIdScanner.SoftwareID, 
-                        this.EepromFileBoxText, x == 2 || x == 6, this.FlashFileBoxText, x == 4 || x == 6, this.NVMFileBoxText, x == 8);
+                        this.EepromFileBoxText, updateType == (int)E_UpdateType.EEPROM_Only || updateType == (int)E_UpdateType.EEPROM_FLASH,
+                        this.FlashFileBoxText, updateType == (int)E_UpdateType.FLASH_Only || updateType == (int)E_UpdateType.EEPROM_FLASH, this.NVMFileBoxText, updateType == (int)E_UpdateType.NVM_ONLY);
 
                 }
                 else
