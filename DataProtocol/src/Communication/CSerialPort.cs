@@ -252,12 +252,12 @@ namespace DataProtocol.Communication
                     int error = 0;
                     while (true)
                     {
-                        int temp = SP.ReadByte();
-                        Logger.Log(this, "SP.ReadByte() returned " + temp, E_DEBUG_LEVEL.DEBUG);
+                        int readValue = SP.ReadByte();
+                        Logger.Log(this, "SP.ReadByte() returned " + readValue, E_DEBUG_LEVEL.DEBUG);
 
-                        if(temp != -1)
+                        if(readValue != -1)
                         {
-                            RxBuffer[readBytes++] = (byte)temp;
+                            RxBuffer[readBytes++] = (byte)readValue;
 
                             if (readBytes >= RxBuffer.Length)
                             {

@@ -48,7 +48,7 @@ namespace DataProtocol.Parser
 
             block.AddRange(data.Skip(dataEnumerator).Take(numToTake));
 
-            Block tmp = new Block(blockEnumerator.Current.Item1 + (uint)dataEnumerator, serialNumber, block.ToArray());
+            Block nextBlock = new Block(blockEnumerator.Current.Item1 + (uint)dataEnumerator, serialNumber, block.ToArray());
 
             dataEnumerator += numToTake;
             if (dataEnumerator >= data.Count)
@@ -59,12 +59,12 @@ namespace DataProtocol.Parser
                 serialNumber = 0;
                 HasMoreContiguousData = false;
 
-                return tmp;
+                return nextBlock;
             }
 
             serialNumber++;
             HasMoreContiguousData = true;
-            return tmp;
+            return nextBlock;
 
         }
 

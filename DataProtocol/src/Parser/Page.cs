@@ -29,7 +29,7 @@ namespace DataProtocol.Parser
             Type = type;
 
             // The range is inclusive: Start 0x1000 and End 0x10FF give 256 bytes.
-            data = Enumerable.Repeat((byte)0xFF, (int)(End - Start) + 1).ToArray();
+            data = Enumerable.Repeat(Constants.BLANK, (int)(End - Start) + 1).ToArray();
         }
 
         public Page(Page otherpage)
@@ -96,7 +96,7 @@ namespace DataProtocol.Parser
 
         public Boolean IsEmpty()
         {
-            return Enumerable.Repeat((byte)0xFF, data.Length).SequenceEqual(data);
+            return Enumerable.Repeat(Constants.BLANK, data.Length).SequenceEqual(data);
         }
 
         /// <summary>

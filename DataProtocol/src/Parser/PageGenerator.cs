@@ -121,27 +121,27 @@ namespace DataProtocol.Parser
                     // Example: a block at 0x2000 with 0x40 bytes already written and an offset of
                     // 0x100 gives 0x2140.
                     UInt32 address = (UInt32)(blockEnumerator.Current.Item1 + dataEnumerator + remappingOffset);
-                    List<byte> remaining = blockEnumerator.Current.Item2;
+                    List<byte> blockData = blockEnumerator.Current.Item2;
 
                     Int32 SpaceLeftOnPage = 0;
                     while (blockEnumerator.Current != null && (SpaceLeftOnPage = p.SizeRemaining(address)) != 0) // == -1 when page not suited, == 0 when page complete
                     { 
-                        int writeSize = Math.Min(remaining.Count - dataEnumerator, SpaceLeftOnPage);
-                        p.Write(address, remaining.GetRange(dataEnumerator, writeSize));
+                        int writeSize = Math.Min(blockData.Count - dataEnumerator, SpaceLeftOnPage);
+                        p.Write(address, blockData.GetRange(dataEnumerator, writeSize));
 
                         address += (uint)writeSize;
                         dataEnumerator += writeSize;
                         // A used-up block hands over to the next one at its own start address, so
                         // the same page can keep filling from it; after the last block Current is
                         // null and writing stops.
-                        if (dataEnumerator >= remaining.Count)
+                        if (dataEnumerator >= blockData.Count)
                         {
                             blockEnumerator.MoveNext();
                             if (blockEnumerator.Current != null)
                             {
                                 dataEnumerator = 0;
                                 address = (UInt32)(blockEnumerator.Current.Item1 + remappingOffset);
-                                remaining = blockEnumerator.Current.Item2;
+                                blockData = blockEnumerator.Current.Item2;
                             }
 
                         }

@@ -156,11 +156,11 @@ namespace DataProtocol.Protocol
             }
             // The reply is a 24-bit address, low byte first, followed by a status byte. The check
             // passes only if this address equals endAddress and the status byte is 0xFF.
-            int i = result[0] + result[1] * 256 + result[2] * 65536;
+            int replyAddress = result[0] + result[1] * 256 + result[2] * 65536;
 
-            if (i != endAddress || result[3] != 255)
+            if (replyAddress != endAddress || result[3] != 255)
             {
-                logger.Log(this, "UPR_BlankCheckFailed", i.ToString("X6"), E_DEBUG_LEVEL.INFO);
+                logger.Log(this, "UPR_BlankCheckFailed", replyAddress.ToString("X6"), E_DEBUG_LEVEL.INFO);
                 return false;
             }
 
