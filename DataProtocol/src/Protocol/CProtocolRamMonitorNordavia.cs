@@ -681,7 +681,7 @@ namespace DataProtocol.Protocol
 
     public E_RESULT ProtocolFlashErase_Send( FLASH_BANK flashBank )
     {
-      byte[] content = new byte[] { (byte)0x00, (byte)flashBank };
+      byte[] content = new byte[] { (byte)FLASH_CTRL.ERASE, (byte)flashBank };
       
       return SendCommand( (byte)commands.flashContr, content );      
     }
@@ -714,7 +714,7 @@ namespace DataProtocol.Protocol
     {
       // Operation code 2 is the read. The block size and a 16-bit little-endian address are
       // truncated to bytes.
-      byte[] content = new byte[] { (byte)0x02, (byte)flashBank, (byte)blockSize, (byte)addr, (byte)( addr >> 8 ) };
+      byte[] content = new byte[] { (byte)FLASH_CTRL.READ, (byte)flashBank, (byte)blockSize, (byte)addr, (byte)( addr >> 8 ) };
       
       return SendCommand( (byte)commands.flashContr, content );      
     }
@@ -732,7 +732,7 @@ namespace DataProtocol.Protocol
         return E_RESULT.FALSE;
       }
 
-      byte[] header = new byte[4] { (byte)0x01, (byte)flashBank, (byte)addr, (byte)( addr >> 8 ) };
+      byte[] header = new byte[4] { (byte)FLASH_CTRL.PROGRAM, (byte)flashBank, (byte)addr, (byte)( addr >> 8 ) };
       byte[] content = header.Concat( data ).ToArray();
 
       return SendCommand( (byte)commands.flashContr, content );
@@ -748,7 +748,7 @@ namespace DataProtocol.Protocol
 
     public E_RESULT ProtocolFlashCRCRead_Send( FLASH_BANK flashBank )
     {
-      byte[] content = new byte[] { (byte)0x03, (byte)flashBank };
+      byte[] content = new byte[] { (byte)FLASH_CTRL.CRCREAD, (byte)flashBank };
 
       return SendCommand( (byte)commands.flashContr, content );
     }

@@ -164,7 +164,7 @@ namespace DataProtocol.Protocol
         }
 
         /// <summary>
-        /// Sends the size as two bytes, low byte first, then echoes the whole image. The device
+        /// Sends the size as two bytes, high byte first, then echoes the whole image. The device
         /// must finish with 0xAA. Only bytes 2 and 3 of the size are used, so the image length must
         /// fit in 16 bits.
         /// </summary>
@@ -173,10 +173,10 @@ namespace DataProtocol.Protocol
             byte[] programmingDataSize = CProtocolHelper.GetDataSizeInBytes(programmingData);
             // This assumes GetDataSizeInBytes returns the size with the least significant byte at
             // index 3, so index 3 is sent as the low byte after index 2.
-            byte programmingDataSizeMSB = programmingDataSize[3];
-            byte programmingDataSizeLSB = programmingDataSize[2];
+            byte programmingDataSizeLSB = programmingDataSize[3];
+            byte programmingDataSizeMSB = programmingDataSize[2];
             byte[] rxBytes = new byte[1];
-            if (Echo(programmingDataSizeLSB) == E_RESULT.OK && Echo(programmingDataSizeMSB) == E_RESULT.OK)
+            if (Echo(programmingDataSizeMSB) == E_RESULT.OK && Echo(programmingDataSizeLSB) == E_RESULT.OK)
             {
                 // Now send the data
                 if (Echo(programmingData) != E_RESULT.OK)
@@ -187,7 +187,7 @@ namespace DataProtocol.Protocol
                 {
                     // 0xAA matches E_BootCommands.ACK, the boot loader's own acknowledge, which
                     // differs from the 0x06 acknowledge of the main command set.
-                    if (communicationObj.Read(rxBytes) != E_RESULT.OK || rxBytes[0] != 0xAA)
+                    if (communicationObj.Read(rxBytes) != E_RESULT.OK || rxBytes[0] != (byte)E_BootCommands.ACK)
                     {
                         throw new DUAGetResponseException("Failed to echo the programming data");
                     }
@@ -314,7 +314,7 @@ namespace DataProtocol.Protocol
             {
                 // 0x80 on its own is a generic command error and is rejected before the kind of
                 // reply is considered.
-                if (rxBytes[0] == 0x80)
+                if (rxBytes[0] == (byte)E_MainCommands.ERROR_COMMAND)
                 {
                     throw new DUASendCommandException($"Command {command} is incorrect or unacceptable");
                 }
@@ -417,8 +417,8 @@ namespace DataProtocol.Protocol
             byte[] rxBytes = new byte[1];
             // 0x55 (E_BootCommands.WRITE) asks the boot loader to accept a program, and 0xAA
             // confirms that it is ready.
-            communicationObj.Write(new byte[] { 0x55 }, 0, 1);
-            if (communicationObj.Read(rxBytes) == E_RESULT.OK && rxBytes[0] == 0xAA)
+            communicationObj.Write(new byte[] { (byte)E_BootCommands.WRITE }, 0, 1);
+            if (communicationObj.Read(rxBytes) == E_RESULT.OK && rxBytes[0] == (byte)E_BootCommands.ACK)
             {
                 TransferProgramDataWithEcho(RenesasSH7046RamCodeFactory.GetRenesasSH7046RamCode(SH7046PRGDATA.MICROKERNEL).Code);
             }
@@ -502,7 +502,7 @@ namespace DataProtocol.Protocol
                 communicationObj.BaudRate = baudrate;
                 byte[] rxBytes = new byte[1];
 
-                if (communicationObj.Write(new byte[] { 0x06 }, 0, 1) == E_RESULT.OK && communicationObj.Read(rxBytes) == E_RESULT.OK && rxBytes[0] == 0x06)
+                if (communicationObj.Write(new byte[] { (byte)E_MainCommands.ACK }, 0, 1) == E_RESULT.OK && communicationObj.Read(rxBytes) == E_RESULT.OK && rxBytes[0] == (byte)E_MainCommands.ACK)
                 {
                     return true;
                 }
@@ -519,7 +519,7 @@ namespace DataProtocol.Protocol
 
             // 0x40 is PROGRAMMING_OR_ERASE. The main kernel image may be sent only after this
             // command is acknowledged.
-            if (communicationObj.Write(new byte[] { 0x40 }, 0, 1) == E_RESULT.OK)
+            if (communicationObj.Write(new byte[] { (byte)E_MainCommands.PROGRAMMING_OR_ERASE }, 0, 1) == E_RESULT.OK)
             {
                 CheckResponse(E_MainCommands.PROGRAMMING_OR_ERASE, out responseBuffer);
             }
@@ -706,7 +706,7 @@ namespace DataProtocol.Protocol
         /// </summary>
         public static byte[] BuildWriteCommand(byte[] address, byte[] data)
         {
-            byte writeMin = 0x50;
+            byte writeMin = (byte)E_MainCommands.WRITE;
             var pack = new byte[] { writeMin }.Concat(address).Concat(data).ToArray();
             byte checkSum = CProtocolHelper.CalculateChecksum(pack);
             return pack.Concat(new byte[] { checkSum }).ToArray();
@@ -714,7 +714,7 @@ namespace DataProtocol.Protocol
 
         public static byte[] BuildWriteCommand(UInt32 address, byte[] data)
         {
-            byte writeMin = 0x50;
+            byte writeMin = (byte)E_MainCommands.WRITE;
             // The 4-byte address comes from CProtocolHelper.IntTo4Bytes. This form assumes the
             // same byte order the device expects in the byte[] overload.
             var bAddress = CProtocolHelper.IntTo4Bytes(address);

@@ -73,7 +73,7 @@ namespace DataProtocol.Protocol
             // any other failure still propagates.
             try
             {
-                SendOperationCommand(0x86); // Set Baud rate command
+                SendOperationCommand((byte)E_ROM_COMMANDS.SET_BAUDRATE); // Set Baud rate command
             }
             catch (DUACommandException)
             {
@@ -87,8 +87,7 @@ namespace DataProtocol.Protocol
             byte[] resultChecksum = ReadChecksumData();
             // The device sends the checksum high byte first. For example, bytes 0x12 0x34 give
             // 0x1234.
-            ushort checksum = (ushort)((resultChecksum[0] << 8) + resultChecksum[1]);
-            return checksum;
+            return (ushort)((resultChecksum[0] << 8) + resultChecksum[1]);
         }
 
         public virtual void ChipErase()
@@ -130,8 +129,7 @@ namespace DataProtocol.Protocol
             SendOperationCommand((byte)E_RAM_COMMANDS.GET_CHECKSUM);
             SendDataCommand(fullAddress, (byte)E_RAM_COMMANDS.GET_CHECKSUM);
             byte[] resultChecksum = ReadChecksumData();
-            ushort checksum = (ushort)((resultChecksum[0] << 8) + resultChecksum[1]);
-            return checksum;
+            return (ushort)((resultChecksum[0] << 8) + resultChecksum[1]);
         }
 
         public virtual bool CheckBlank()
@@ -187,7 +185,7 @@ namespace DataProtocol.Protocol
         {
             byte errorByte = (byte)((commandByte & 0xF0) | 0x01);
             byte otherErrorByte = (byte)((commandByte & 0xF0) | 0x08);
-            if (communicationObj.Write(new byte[] { (byte)commandByte }, 0, 1) == E_RESULT.OK)
+            if (communicationObj.Write(new byte[] { commandByte }, 0, 1) == E_RESULT.OK)
             {
                 byte[] cmdResponse = new byte[1];
                 if (communicationObj.Read(cmdResponse) == E_RESULT.OK)
