@@ -185,7 +185,7 @@ namespace DataProtocol.Protocol
                 {
                     response = ReadAndCheckResponse(commands.softwareID, (uint)AddressConstant.VS_2_Addr);
                     Vx = (ushort)(response[0] + (response[1] << 8));
-                    V |= (uint)Vx;
+                    V |= Vx;
                 }
             }
 
@@ -277,7 +277,6 @@ namespace DataProtocol.Protocol
         /// <returns>E_RESULT.OK if ACK is received, E_RESULT.FALSE if NAK is received.</returns>
         private E_RESULT CheckAck()
 		{
-			E_RESULT _result = E_RESULT.OK;
 			byte[] checkACKResponse = new byte[1];
 
             if (E_RESULT.OK != CommunicationObj.Read(checkACKResponse))
@@ -290,7 +289,7 @@ namespace DataProtocol.Protocol
 				return E_RESULT.FALSE;
 			}
 
-			return _result;
+			return E_RESULT.OK;
 		}
 
         /// <summary>
@@ -340,15 +339,15 @@ namespace DataProtocol.Protocol
         private E_RESULT SendCommandData(commands inputCommand, uint addr, byte data)
 		{
             E_RESULT responseResult;
-            byte[] Response = new byte[9];
+            byte[] Request = new byte[9];
             
-            responseResult = CreateByteFrame(inputCommand, addr, data, ref Response);
+            responseResult = CreateByteFrame(inputCommand, addr, data, ref Request);
             if (E_RESULT.OK != responseResult)
             {
                 return responseResult;
             }
 
-            CProtocolHelper.WriteBytes(CommunicationObj, Response, 0, Response.Length);
+            CProtocolHelper.WriteBytes(CommunicationObj, Request, 0, Request.Length);
 			responseResult = CheckAck();
             
             return responseResult;
@@ -403,15 +402,15 @@ namespace DataProtocol.Protocol
         private E_RESULT SendCommandData(commands inputCommand, uint addr, string data)
         {
             E_RESULT responseResult;
-            byte[] Response = new byte[9];
+            byte[] Request = new byte[9];
 
-            responseResult = CreateByteFrame(inputCommand, addr, data, ref Response);
+            responseResult = CreateByteFrame(inputCommand, addr, data, ref Request);
             if (E_RESULT.OK != responseResult)
             {
                 return responseResult;
             }
 
-            CProtocolHelper.WriteBytes(CommunicationObj, Response, 0, Response.Length);
+            CProtocolHelper.WriteBytes(CommunicationObj, Request, 0, Request.Length);
             responseResult = CheckAck();
 
             return responseResult;
@@ -472,7 +471,7 @@ namespace DataProtocol.Protocol
         /// <param name="byteFrame">Collected data from received byteframe.</param>
         private void CheckByteFrame(commands expectedCommand, ref byte[] byteFrame)
         {
-            if ((0x02 != byteFrame[(int)FrameBitPosition.pos_STX]) || (0x03 != byteFrame[(int)FrameBitPosition.pos_ETX]))
+            if (((byte)commands.STX != byteFrame[(int)FrameBitPosition.pos_STX]) || ((byte)commands.ETX != byteFrame[(int)FrameBitPosition.pos_ETX]))
             {
                 throw new DUAGetResponseException("STX/ETX byte not detected");
             }

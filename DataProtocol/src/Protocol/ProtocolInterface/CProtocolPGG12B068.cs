@@ -260,13 +260,13 @@ namespace DataProtocol.Protocol.ProtocolInterface
             // Byte 0 of every payload ORs the data object code (bits 3–7) with the target (bits
             // 0–1). Replies are checked against the same masks.
             payload[0] = (byte)((byte)dataObjectCode | (byte)target);
-            payload[1] = (byte)0x00;                // Reserved
-            payload[2] = (byte)0x00;                // Reserved
-            payload[3] = (byte)0x00;                // Reserved
-            payload[7] = (byte)0xF0;                // PD0-PD7
-            payload[8] = (byte)0x00;                // PD8-PD15
-            payload[9] = (byte)0x0F;                // PD16-PD23 (CS2-CS0, PM1/PM0, OSC)
-            payload[10] = (byte)0x27;               // PD24-PD31 (Protection, Stop_Code, Secure, BANK)
+            payload[1] = 0x00;                // Reserved
+            payload[2] = 0x00;                // Reserved
+            payload[3] = 0x00;                // Reserved
+            payload[7] = 0xF0;                // PD0-PD7
+            payload[8] = 0x00;                // PD8-PD15
+            payload[9] = 0x0F;                // PD16-PD23 (CS2-CS0, PM1/PM0, OSC)
+            payload[10] = 0x27;               // PD24-PD31 (Protection, Stop_Code, Secure, BANK)
             payload[11] = (((mode == Mode.CHECKER) ? (byte)0x1 :(byte)0x0));     // PD32-PD39 (Mode)
             
             
@@ -312,7 +312,7 @@ namespace DataProtocol.Protocol.ProtocolInterface
 
                 default:
                     // 0xFF means the device is still busy
-                    if (response[3] == 0xFF)
+                    if (response[3] == (byte)O_COMMAND_STATUS.BUSY)
                         logger.Log(this, "CP_Busy", E_DEBUG_LEVEL.INFO);
                     else
                         logger.Log(this, "CP_UnknownError", E_DEBUG_LEVEL.INFO);
@@ -756,13 +756,13 @@ namespace DataProtocol.Protocol.ProtocolInterface
         {
             // Bits 0–1 must equal the target and bits 3–7 the data object code; bit 2 is ignored.
             // This matches only if neither value uses bits outside those masks.
-            if ((b & 0x03) != (byte)target)
+            if ((b & (byte)TARGET.BITMASK) != (byte)target)
             {
                 logger.Log(this, "CP_TargetMismatch", E_DEBUG_LEVEL.INFO);
                 return E_RESULT.FALSE;
             }
 
-            if ((b & 0xF8) != (byte)dataObjectCode)
+            if ((b & (byte)DATA_OBJECT_CODE.BITMASK) != (byte)dataObjectCode)
             {
                 logger.Log(this, "CP_DataObjectCodeMismatch", E_DEBUG_LEVEL.INFO);
                 return E_RESULT.FALSE;
@@ -779,7 +779,6 @@ namespace DataProtocol.Protocol.ProtocolInterface
             if (data.Length <= commands[type].Length)
                 return E_RESULT.FALSE;
 
-            E_RESULT result = E_RESULT.OK;
             for (int i = 0; i < commands[type].Length; i++)
             {
                 if (data[i] != commands[type][i])
@@ -789,10 +788,9 @@ namespace DataProtocol.Protocol.ProtocolInterface
              }
 
             // The last byte is the checksum over all the bytes before it.
-            byte[] tmp = new byte[data.Length - 1];
-            Array.Copy(data, tmp, data.Length - 1);
-            result = (data[data.Length - 1] == CreateChecksum(tmp)) ? E_RESULT.OK : E_RESULT.FALSE_CHECKSUM;
-            return result;
+            byte[] withoutChecksum = new byte[data.Length - 1];
+            Array.Copy(data, withoutChecksum, data.Length - 1);
+            return (data[data.Length - 1] == CreateChecksum(withoutChecksum)) ? E_RESULT.OK : E_RESULT.FALSE_CHECKSUM;
         }
 
         private byte[] CreateCommand(COMMAND_TYPE type, byte[] payload)
@@ -842,12 +840,12 @@ namespace DataProtocol.Protocol.ProtocolInterface
         /// </summary>
         private byte CreateChecksum(byte[] data)
         {
-            uint tmp = 0x00000000;
+            uint sum = 0x00000000;
 
             for (int i = 0; i < data.Length; i++)
-                tmp += data[i];
+                sum += data[i];
 
-            return (byte)(0xFF - (tmp % 0x100));
+            return (byte)(0xFF - (sum % 0x100));
         }
 
         #endregion
