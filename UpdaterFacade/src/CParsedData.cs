@@ -139,12 +139,12 @@ namespace UpdaterFacade
         /// </summary>
         public static byte applyBitmask(byte bitmask, byte backedUp, byte newbyte)
         {
-            byte originalValue = backedUp;
+            byte result = backedUp;
             Console.WriteLine("mask = " + bitmask + " - backedUp = " + backedUp + " new byte = " + newbyte);
             if (bitmask != 0xFF) {
-                originalValue = (byte)((backedUp & bitmask) | (newbyte & ~bitmask));
+                result = (byte)((backedUp & bitmask) | (newbyte & ~bitmask));
             }
-            return originalValue;
+            return result;
         }
 
         public void removeAddresses(List<MemoryValue> list){

@@ -178,7 +178,7 @@ namespace UpdaterFacade.Factory {
             lastSectionTitle = "";
 
 
-            ObservableCollection<UpdateStep> tmpList;
+            ObservableCollection<UpdateStep> memorySteps;
             switch (listToCreate) {
                 case E_StepList.EEPROM_DOWNLOAD:
                     // Union drops duplicate entries, while the other cases use Concat. With
@@ -215,14 +215,14 @@ namespace UpdaterFacade.Factory {
                     break;
                 case E_StepList.SW_EEPROM_UPDATE:
                     steps = new ObservableCollection<UpdateStep>(steps.Concat(GetSoftwareUpdateList()));
-                    tmpList = GetEepromUpdateList();
+                    memorySteps = GetEepromUpdateList();
                     // This condition must match the one in GetEepromUpdateList. When it holds,
                     // index 0 is the EEPROM_COMPAT step, which is removed because
                     // GetSoftwareUpdateList already added one. If the two conditions drift apart,
                     // a different step would be removed.
                     if (GlobalObjects.BackupMode && !CustomModeVars.active && !GlobalObjects.forcedMode)
-                        tmpList.RemoveAt(0);
-                    steps = new ObservableCollection<UpdateStep>(steps.Concat(tmpList));
+                        memorySteps.RemoveAt(0);
+                    steps = new ObservableCollection<UpdateStep>(steps.Concat(memorySteps));
                     break;
                 case E_StepList.FLASH_UPDATE:
                     steps = new ObservableCollection<UpdateStep>(steps.Concat(GetFlashUpdateList()));
@@ -246,12 +246,12 @@ namespace UpdaterFacade.Factory {
                     break;
                 case E_StepList.SW_EEPROM_FLASH_UPDATE:
                     steps = new ObservableCollection<UpdateStep>(steps.Concat(GetSoftwareUpdateList()));
-                    tmpList = GetEepromFlashUpdateList();
+                    memorySteps = GetEepromFlashUpdateList();
                     // Same pairing as above, using the condition in GetEepromFlashUpdateList, so
                     // index 0 is the EEPROM_COMPAT step.
                     if (GlobalObjects.BackupMode && !CustomModeVars.active && !GlobalObjects.forcedMode)
-                        tmpList.RemoveAt(0);
-                    steps = new ObservableCollection<UpdateStep>(steps.Concat(tmpList));
+                        memorySteps.RemoveAt(0);
+                    steps = new ObservableCollection<UpdateStep>(steps.Concat(memorySteps));
                     break;
                 case E_StepList.NVM_DOWNLOAD:
                     // Union is used here for the same reason as in the EEPROM_DOWNLOAD case.
@@ -262,13 +262,13 @@ namespace UpdaterFacade.Factory {
                     break;
                 case E_StepList.SW_NVM_UPDATE:
                     steps = new ObservableCollection<UpdateStep>(steps.Concat(GetNVMSoftwareUpdateList()));
-                    tmpList = GetNVMUpdateList();
+                    memorySteps = GetNVMUpdateList();
                     // Same pairing as above, using the condition in GetNVMUpdateList, so index 0
                     // is the NVM_COMPAT step. GetNVMSoftwareUpdateList already added an NVM
                     // compatibility step before this list.
                     if (GlobalObjects.BackupMode && !CustomModeVars.active && !GlobalObjects.forcedMode)
-                        tmpList.RemoveAt(0);
-                    steps = new ObservableCollection<UpdateStep>(steps.Concat(tmpList));
+                        memorySteps.RemoveAt(0);
+                    steps = new ObservableCollection<UpdateStep>(steps.Concat(memorySteps));
                     break;
             }
 
@@ -604,11 +604,11 @@ namespace UpdaterFacade.Factory {
                 stepNumber = 1;
             }
 
-            string tmpStepTitle = null;
+            string numberedTitle = null;
             // A step with an empty or whitespace-only title gets a null title and does not use up
             // a number. This keeps the info and intervention steps out of the numbering.
             if (!string.IsNullOrWhiteSpace(stepTitle)) {
-                tmpStepTitle = Strings.GUI_Step + " " + stepNumber + ": " + stepTitle;
+                numberedTitle = Strings.GUI_Step + " " + stepNumber + ": " + stepTitle;
                 stepNumber++;
             }
 
@@ -633,7 +633,7 @@ namespace UpdaterFacade.Factory {
                 GetStepActionList(stepType),
                 cleanupCallback,
                 isCheckpoint,
-                tmpStepTitle,
+                numberedTitle,
                 textForUser,
                 sectionTitle,
                 isStepCritical,
@@ -987,23 +987,23 @@ namespace UpdaterFacade.Factory {
 
             // After the first loop, the index points at the first verify step, or at Count when no
             // verify step follows.
-            int tmpIndex = NoDataWrittenStartingIndex;
+            int lastVerifyIndex = NoDataWrittenStartingIndex;
 
             // Finds the last verify step after the first one. For verify steps at 6 and 9,
-            // tmpIndex ends at 9; with only one verify step it stays at 6.
+            // lastVerifyIndex ends at 9; with only one verify step it stays at 6.
             for (int i = NoDataWrittenStartingIndex + 1; i < listToProcess.Count; i++) {
                 if ((listToProcess[i].UpdateStepType == EUpdateStep.EEPROM_VERIFY) || (listToProcess[i].UpdateStepType == EUpdateStep.FLASH_VERIFY) || listToProcess[i].UpdateStepType == EUpdateStep.EEPROM_FLASH_VERIFY) {
-                    tmpIndex = i;
+                    lastVerifyIndex = i;
                 }
             }
 
             // Skips everything between the first and the last verify step, including the first
             // verify step itself. With verify steps at 6 and 9, indexes 6, 7 and 8 are skipped.
-            for (int i = NoDataWrittenStartingIndex; i < tmpIndex; i++) {
+            for (int i = NoDataWrittenStartingIndex; i < lastVerifyIndex; i++) {
                 listToProcess[i].Status = UpdateStep.UpdateStepStatus.Skipped;
             }
 
-            NoDataWrittenStartingIndex = tmpIndex;
+            NoDataWrittenStartingIndex = lastVerifyIndex;
 
             // Handle eeprom verify:
             if (NoDataWrittenStartingIndex < listToProcess.Count)

@@ -17,7 +17,6 @@ namespace UpdaterFacade.Parser
     }
     private E_RESULT getAddress(List<string> elements, out uint nLineAddress)
     {
-      E_RESULT eRetVal = E_RESULT.OK;
       nLineAddress = 0;
       // Array filled with 0xFF
       byte[] address = Enumerable.Repeat((byte)0xff, 2).ToArray();
@@ -30,7 +29,7 @@ namespace UpdaterFacade.Parser
         nLineAddress = (nLineAddress * 256) + address[i];
       } // for
 
-      return eRetVal;
+      return E_RESULT.OK;
     } // method
 
     public E_RESULT Parse(string _input, out CParsedData parsedData) {
@@ -79,7 +78,7 @@ namespace UpdaterFacade.Parser
         if(elements.Count >= 16 && parserType == EParserType.DUI) {
           elements.RemoveAt(8);
           elements.RemoveAt(15);
-          nLineAddress -= (uint)2 * ((uint)nLineAddress / 16);
+          nLineAddress -= 2 * (nLineAddress / 16);
         }
 
         // Check that all pages are filled
@@ -100,12 +99,12 @@ namespace UpdaterFacade.Parser
           nAddress = nLineAddress;
         } // if
 
-        string[] elements2 = elements.Skip(1).ToArray();
-        for (int j = 0; j < elements2.Length; j++)
+        string[] dataFields = elements.Skip(1).ToArray();
+        for (int j = 0; j < dataFields.Length; j++)
         {
           // "--" or an empty field marks a gap: the current block ends and the next begins after
           // this address.
-          if (elements2[j].Equals("--") || elements2[j].Equals(""))
+          if (dataFields[j].Equals("--") || dataFields[j].Equals(""))
           {
             // First page isn't a complete page --> Point added
             if (dataBytes.Count != 0)
@@ -118,7 +117,7 @@ namespace UpdaterFacade.Parser
           }
           else
           {
-            dataBytes.Add(Convert.ToByte(elements2[j], 16));
+            dataBytes.Add(Convert.ToByte(dataFields[j], 16));
           }
           // Prepare the next address
           nAddress += 1;

@@ -52,9 +52,8 @@ namespace UpdaterFacade.Parser
 
                     // Combine the three ASCII values into the address
                     dataAdress = ((uint)adress[0] << 16) + ((uint)adress[1] << 8) + ((uint)adress[2]);
-                    byte[] temp = new byte[] { data[0] };
                     // Each byte becomes its own one-byte block; nothing is merged.
-                    dataList.Add(new Tuple<uint, List<byte>>(dataAdress, temp.ToList()));
+                    dataList.Add(new Tuple<uint, List<byte>>(dataAdress, new byte[] { data[0] }.ToList()));
                   }
               }
           }

@@ -66,8 +66,7 @@ namespace UpdaterFacade.Parser
             nAddressOffset = newAddrHex;
           }
 
-          byte b_test = Convert.ToByte(line.Substring(5, 2), 16);
-          dataBytes.Add(b_test);
+          dataBytes.Add(Convert.ToByte(line.Substring(5, 2), 16));
           nEndAddress += 1;
         } // foreach
 

@@ -49,7 +49,6 @@ namespace UpdaterFacade.Parser
 
     private E_RESULT getDataLength(string srecLine, int nRecType, out int dataLength)
     {
-      E_RESULT eRetVal = E_RESULT.OK;
       dataLength = 0;
       byte bDataLength = 0xFF;
 
@@ -60,12 +59,11 @@ namespace UpdaterFacade.Parser
       // 16 data bytes.
       dataLength = bDataLength - (nRecType + 1) - 1;
 
-      return eRetVal;
+      return E_RESULT.OK;
     } // method
 
     private E_RESULT getAddress(string srecLine, int nRecType, out uint nAddress)
     {
-      E_RESULT eRetVal = E_RESULT.OK;
       nAddress = 0;
       // Array filled with 0xFF
       byte[] bAddress = Enumerable.Repeat((byte)0xff, nRecType + 1).ToArray();
@@ -79,13 +77,12 @@ namespace UpdaterFacade.Parser
         nAddress = (nAddress * 256) + bAddress[i];
       }
 
-      return eRetVal;
+      return E_RESULT.OK;
     } // method
 
     private E_RESULT lineToBytes(string srecLine, int nRecType, int dataLength, out byte[] byteLine)
     {
       
-      E_RESULT eRetVal = E_RESULT.OK;
       byteLine = new byte[] { };
 
       // Checks the length of the S-Record
@@ -114,7 +111,7 @@ namespace UpdaterFacade.Parser
         byteLine[i] = Convert.ToByte(srecLine.Substring((i * 2) + 4 + ((nRecType + 1)*2), 2), 16);
       } // for
 
-      return eRetVal;
+      return E_RESULT.OK;
     } // method
 
 

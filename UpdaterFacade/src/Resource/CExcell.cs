@@ -144,7 +144,7 @@ namespace UpdaterFacade.Resource {
 
                                 // Counts rows that threw. After the eleventh failure reading stops
                                 // and the rows gathered so far are kept.
-                                int unknownAddressMarker = 0;
+                                int failedRows = 0;
                                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                                 if (EParserType.FLASH != parserTypeToUse) {
                                     sb.Append("----[start of data]--------------------------------\n");
@@ -184,8 +184,8 @@ namespace UpdaterFacade.Resource {
                                     }
                                     catch (Exception ee) {
                                         Console.WriteLine(ee.ToString());
-                                        unknownAddressMarker++;
-                                        if (unknownAddressMarker > 10) {
+                                        failedRows++;
+                                        if (failedRows > 10) {
                                             break;
                                         }
                                     }
@@ -255,8 +255,8 @@ namespace UpdaterFacade.Resource {
             var convertedData = new List<Tuple<uint, List<object>>>();
             foreach (var t in data) {
                 var datapart = new List<object>();
-                foreach (var datapart2 in t.Item2) {
-                    datapart.Add(datapart2);
+                foreach (var dataByte in t.Item2) {
+                    datapart.Add(dataByte);
                 }
 
                 convertedData.Add(new Tuple<uint, List<object>>(t.Item1, datapart));
@@ -355,19 +355,19 @@ namespace UpdaterFacade.Resource {
                 cmd.ExecuteNonQuery();
                 foreach (var t in data)
                 {
-                    uint marker = 0;
+                    uint offset = 0;
                     foreach (var val in t.Item2)
                     {
                         // Each byte gets its block start address plus its offset, e.g. start 100
                         // with three bytes gives 100, 101, 102.
-                        String first = GetFormattedAddress((t.Item1) + marker);
+                        String address = GetFormattedAddress((t.Item1) + offset);
                         string value;
                         try
                         {
                             // Only a boxed byte unboxes here. Any other boxed type, even an int,
                             // is written as "<value>".
-                            byte second = (byte)val;
-                            value = second.ToString("X2");
+                            byte dataByte = (byte)val;
+                            value = dataByte.ToString("X2");
                         }
                         catch (InvalidCastException)
                         {
@@ -375,11 +375,11 @@ namespace UpdaterFacade.Resource {
                         }
                         cmd.CommandText = "INSERT INTO [" + sheetName + "$] (" + addressColumnName + ", " + hexvalueColumnName + ") VALUES(?, ?);";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.AddWithValue("@address", first);
+                        cmd.Parameters.AddWithValue("@address", address);
                         cmd.Parameters.AddWithValue("@value", value);
                         cmd.ExecuteNonQuery();
 
-                        marker++;
+                        offset++;
                     }
                 }
                 connection.Close();
@@ -407,17 +407,17 @@ namespace UpdaterFacade.Resource {
                 cmd.ExecuteNonQuery();
                 foreach (var t in data)
                 {
-                    uint marker = 0;
+                    uint offset = 0;
                     foreach (var val in t.Item2)
                     {
                         // Unlike WriteDataToFile, the start address is multiplied by 4 before the
                         // byte offset is added, e.g. start 0x10 gives 0x40, 0x41 and so on.
-                        String first = GetFormattedAddress(t.Item1 * 4 + marker);
+                        String address = GetFormattedAddress(t.Item1 * 4 + offset);
                         string value;
                         try
                         {
-                            byte second = (byte)val;
-                            value = second.ToString("X2");
+                            byte dataByte = (byte)val;
+                            value = dataByte.ToString("X2");
                         }
                         catch (InvalidCastException)
                         {
@@ -425,11 +425,11 @@ namespace UpdaterFacade.Resource {
                         }
                         cmd.CommandText = "INSERT INTO [" + sheetName + "$] (" + addressColumnName + ", " + hexvalueColumnName + ") VALUES(?, ?);";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.AddWithValue("@address", first);
+                        cmd.Parameters.AddWithValue("@address", address);
                         cmd.Parameters.AddWithValue("@value", value);
                         cmd.ExecuteNonQuery();
 
-                        marker++;
+                        offset++;
                     }
                 }
                 connection.Close();
