@@ -468,17 +468,17 @@ procedure.UpdateType == E_UpdateType.NVM_ONLY)
                     updater = new CUpdaterToshiba(
                          new CProtocolToshiba(commObj, logger.GetLogger()),
 
-                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterToshiba.ExclusionFilter)), logger, data, -16187392, 1024);
+                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterToshiba.ExclusionFilter)), logger, data, CUpdaterToshiba.ToshibaRemappingOffset, CUpdaterToshiba.ToshibaPageSize);
                     break;
 
                 case EProtocolType.ToshibaTX03:
                     updater = new CUpdaterToshiba(
                          new CProtocolToshibaTX03(commObj, logger.GetLogger()),
 
-                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterToshiba.ExclusionFilter)), logger, data, 1065353216, 512);
+                         new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterToshiba.ExclusionFilter)), logger, data, CUpdaterToshiba.ToshibaTX03RemappingOffset, CUpdaterToshiba.ToshibaTX03PageSize);
                     break;
                 case EProtocolType.PGG12B068_APP:
-                    updater = new CUpdaterSoftwarePGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.FIRMWARE, TARGET.MAIN_REMOTE_CONTROLLER), new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, "PGG_Firmware")), logger, data);
+                    updater = new CUpdaterSoftwarePGG12B068(new CProtocolPGG12B068(commObj, logger.GetLogger(), DATA_OBJECT_CODE.FIRMWARE, TARGET.MAIN_REMOTE_CONTROLLER), new MemoryMap(GlobalObjects.dbReader.getProcessorMemoryMap(CPU, CUpdaterSoftwarePGG12B068.ExclusionFilter)), logger, data);
                     break;
 
                 case EProtocolType.EEpromIndoor_UCMD:

@@ -196,8 +196,7 @@ namespace UpdaterFacade.Updater
             // the result code.
             try
             {
-                E_RESULT result = DriverSetupCommunication();
-                return result;
+                return DriverSetupCommunication();
             }
             catch (System.Exception e)
             {
@@ -417,7 +416,7 @@ namespace UpdaterFacade.Updater
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
 
-                Status = new UpdaterStatus(StatusType, (int)Math.Round(totalTimeOut / 1000.0));
+                Status = new UpdaterStatus(StatusType, (int)Math.Round(totalTimeOut / logInterval));
                 logger.Log(this, ".", false);
 
                 // The probe runs before the first sleep, so an already matching state returns at
@@ -750,7 +749,7 @@ namespace UpdaterFacade.Updater
         // Download data from EEPROM in an intermediate structure and push it to Resource
         public E_RESULT DownloadData()
         {
-            List<Tuple<UInt32, List<object>>> b1 = new List<Tuple<uint, List<object>>>();
+            List<Tuple<UInt32, List<object>>> downloaded = new List<Tuple<uint, List<object>>>();
             SmartBuffer source = new SmartBuffer(getBuffer);
             try
             {
@@ -762,16 +761,16 @@ namespace UpdaterFacade.Updater
                         {
                             Byte b;
                             source.getValue(address, out b);
-                            List<object> temp1 = new List<object>();
-                            temp1.Add(b);
-                            b1.Add(new Tuple<UInt32, List<object>>(address, temp1));
+                            List<object> values = new List<object>();
+                            values.Add(b);
+                            downloaded.Add(new Tuple<UInt32, List<object>>(address, values));
                         }
                         catch (DataProtocol.Exceptions.DUASpecialValueException e)
                         {
-                            List<object> temp1 = new List<object>();
-                            if (e.Message.Contains("CL")) { temp1.Add("CL"); }
-                            else if (e.Message.Contains("NG")) { temp1.Add("NG"); }
-                            b1.Add(new Tuple<UInt32, List<object>>(address, temp1));
+                            List<object> values = new List<object>();
+                            if (e.Message.Contains("CL")) { values.Add("CL"); }
+                            else if (e.Message.Contains("NG")) { values.Add("NG"); }
+                            downloaded.Add(new Tuple<UInt32, List<object>>(address, values));
                         }
                     }
                 }
@@ -782,7 +781,7 @@ namespace UpdaterFacade.Updater
                 return E_RESULT.FALSE;
             }
 
-            this.downloadedData = b1;
+            this.downloadedData = downloaded;
             if (this.WriteToFile() != E_RESULT.OK)
             {
                 return E_RESULT.FALSE;

@@ -53,17 +53,17 @@ namespace UpdaterFacade.Updater
         /// <param name="logger"></param>
         /// <param name="data"></param>
         /// <param name="writer"></param>
-        public CUpdaterEepromPGG12B068(IProtocolPGG12B068 protocol,IProtocolRamMonitorNordavia eepromInitProtocol,  ICommunication _Communication,Logger logger, CParsedData data, UpdaterFacade.Resource.IResource writer = null) : base(logger, 1000, data, writer)
+        public CUpdaterEepromPGG12B068(IProtocolPGG12B068 protocol,IProtocolRamMonitorNordavia eepromInitProtocol,  ICommunication _Communication,Logger logger, CParsedData data, UpdaterFacade.Resource.IResource writer = null) : base(logger, logInterval, data, writer)
         {
             this.logger = logger;
             this.protocol = protocol;
             this.eepromRamMonitorProtocol = eepromInitProtocol;
             this.driverOpened = false;
-            // These delays replace the values set by the base constructor. The 1000 passed to the
+            // These delays replace the values set by the base constructor. The logInterval passed to the
             // base is not one of them.
             this.WriteDelay = 0;
             this.InitDelay = 0;
-            this.EnforceOnDelay = 10;
+            this.EnforceOnDelay = enforcePowerCycleDelay;
             this.commObj = _Communication;
         }
 
@@ -77,9 +77,9 @@ namespace UpdaterFacade.Updater
         /// <returns></returns>
         protected override int DriverOpen(uint address, Mode mode)
         {
-            ushort usNoOfBlocks = 0;
+            ushort maxRWSize = 0;
             // Enter configuration mode in the PGG12B068
-            if (this.protocol.WriteOCommand(address, out usNoOfBlocks, mode) != E_RESULT.OK)
+            if (this.protocol.WriteOCommand(address, out maxRWSize, mode) != E_RESULT.OK)
             {
                 logger.Log(this, "UPPGG_OCommandFailed", E_DEBUG_LEVEL.INFO);
                 throw new DriverOpenException("WriteOCommand failed");
@@ -88,10 +88,10 @@ namespace UpdaterFacade.Updater
             // driverOpened false.
             this.openAddress = address;
             this.serialNumber = 0;
-            // The block count reported by the device becomes the stride used by Address.
-            this.rwSize = usNoOfBlocks;
+            // The maximum read/write size reported by the device becomes the stride used by Address.
+            this.rwSize = maxRWSize;
             this.driverOpened = true;
-            return usNoOfBlocks;
+            return maxRWSize;
         }
 
         /// <summary>
@@ -139,8 +139,8 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverPrepareWrite()
         {
-            // Waits up to 60 for the device to be powered on before its software is suspended.
-            this.WaitForPowerStatus(PowerStatus.ON, 60);
+            // Waits up to powerOnTimeout for the device to be powered on before its software is suspended.
+            this.WaitForPowerStatus(PowerStatus.ON, powerOnTimeout);
             this.DriverSuspendSoftware();
         }
 
@@ -202,7 +202,7 @@ namespace UpdaterFacade.Updater
                 crc16 = new Crc16(Crc16Mode.STANDARD_XMODEM).ComputeChecksum(data);
                 do
                 {
-                    ret = this.protocol.WritecCommand(address, (uint)(address + data.Length - 1), (uint)crc16);
+                    ret = this.protocol.WritecCommand(address, (uint)(address + data.Length - 1), crc16);
                 } while (ret == c_COMMAND_RESULT.BUSY);
 
                 if (ret == c_COMMAND_RESULT.OK)

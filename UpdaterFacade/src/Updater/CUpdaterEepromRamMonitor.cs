@@ -181,7 +181,7 @@ namespace UpdaterFacade.Updater
                     break;
                 }
 
-                ret = this.readCommandResult(out byteData, 10);
+                ret = this.readCommandResult(out byteData, maxReadingRetry);
                 // Reads use a fixed limit of 5 attempts rather than maxReadingRetry.
                 if (ret != E_RESULT.OK && cycle < 5)
                 {
@@ -309,7 +309,7 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverPrepareWrite()
         {
-            WaitForPowerStatus(PowerStatus.ON, 60);
+            WaitForPowerStatus(PowerStatus.ON, powerOnTimeout);
             // Which suspend command is used comes from the suspendSWForWrite delegate, and the
             // timeout from suspendSWTimeout.
             suspendSWForWrite(suspendSWTimeout);

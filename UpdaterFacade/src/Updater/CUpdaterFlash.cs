@@ -308,7 +308,7 @@ namespace UpdaterFacade.Updater
             {
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start();
-                Status = new UpdaterStatus(StatusType, (int)Math.Round(remainingTimeout / 1000));
+                Status = new UpdaterStatus(StatusType, (int)Math.Round(remainingTimeout / logInterval));
                 logger.Log(this, ".", false);
                 if (alive == IsAlive())
                 {
@@ -367,7 +367,7 @@ namespace UpdaterFacade.Updater
                 DownloadedData = new CParsedData(new List<Tuple<UInt32, List<Byte>>>());
             }
             // A deep copy, so the overlay below does not change DownloadedData's byte lists.
-            List<Tuple<UInt32, List<Byte>>> Data1 = DownloadedData.Data.Select(x => new Tuple<uint, List<byte>>(x.Item1, x.Item2.Select(y => y).ToList())).ToList();
+            List<Tuple<UInt32, List<Byte>>> mergedData = DownloadedData.Data.Select(x => new Tuple<uint, List<byte>>(x.Item1, x.Item2.Select(y => y).ToList())).ToList();
 
             // i only moves forward, which assumes both Data.Data and the downloaded list are
             // sorted by ascending address.
@@ -379,15 +379,15 @@ namespace UpdaterFacade.Updater
                 UInt32 adOffs = item.Item1 % blockSize;
                 UInt32 ad = item.Item1 - adOffs;
 
-                while ((i < Data1.Count()) && (ad > Data1[i].Item1))
+                while ((i < mergedData.Count()) && (ad > mergedData[i].Item1))
                 {
                     ++i;
                 }
-                if ((i == Data1.Count()) || (ad != Data1[i].Item1))
+                if ((i == mergedData.Count()) || (ad != mergedData[i].Item1))
                 {
                     // With no entry at this base, a blank word is inserted there, and the copy
                     // below writes the item's bytes into it from its offset on.
-                    Data1.Insert(i, new Tuple<uint, List<byte>>(ad, Enumerable.Repeat(DataProtocol.Constants.BLANK, blockSize).ToList()));
+                    mergedData.Insert(i, new Tuple<uint, List<byte>>(ad, Enumerable.Repeat(DataProtocol.Constants.BLANK, blockSize).ToList()));
                 }
 
                 for (int j = 0; j < item.Item2.Count(); ++j)
@@ -395,13 +395,13 @@ namespace UpdaterFacade.Updater
                     int newIndex = (j + (int)(adOffs));
                     // Needs the matched entry to hold at least adOffs + item length bytes, or this
                     // throws and the write is never reached.
-                    Data1[i].Item2[newIndex] = item.Item2[j];
+                    mergedData[i].Item2[newIndex] = item.Item2[j];
                 }
             }
             {
                 try
                 {
-                    DataProtocol.Parser.BlockGenerator blockGenerator = new DataProtocol.Parser.BlockGenerator(Data1);
+                    DataProtocol.Parser.BlockGenerator blockGenerator = new DataProtocol.Parser.BlockGenerator(mergedData);
                     while (blockGenerator.HasMoreData)
                     {
                         UInt32 address = blockGenerator.PeekNextAddress();
@@ -411,12 +411,12 @@ namespace UpdaterFacade.Updater
 
                         do
                         {
-                            DataProtocol.Parser.Block noWriteDataBlock = blockGenerator.GetNext(addressShift);
+                            DataProtocol.Parser.Block dataBlock = blockGenerator.GetNext(addressShift);
                             logger.Log(this, "UPF_ProgrammingFLASHBlock",
-                                noWriteDataBlock.Data.Length.ToString(),
-                                "0x" + noWriteDataBlock.StartAddress.ToString("X6"));
+                                dataBlock.Data.Length.ToString(),
+                                "0x" + dataBlock.StartAddress.ToString("X6"));
 
-                            DriverWrite(noWriteDataBlock);
+                            DriverWrite(dataBlock);
 
                         } while (blockGenerator.HasMoreContiguousData);
                     }
@@ -483,8 +483,8 @@ namespace UpdaterFacade.Updater
             {
                 int counter = 0;
 
-                Boolean success = true;
-                while (success)
+                Boolean goOn = true;
+                while (goOn)
                 {
                     try
                     {
@@ -511,7 +511,7 @@ namespace UpdaterFacade.Updater
                             EnforcePowerStatus(PowerStatus.ON, EnforceOnDelay);
                         }
 
-                        success = false;
+                        goOn = false;
                     }
                     catch (DUAPowerDelayException)
                     {
@@ -681,7 +681,7 @@ namespace UpdaterFacade.Updater
         /// </summary>
         public E_RESULT DownloadData()
         {
-            List<Tuple<UInt32, List<byte>>> Data = new List<Tuple<UInt32, List<byte>>>();
+            List<Tuple<UInt32, List<byte>>> downloadedBlocks = new List<Tuple<UInt32, List<byte>>>();
 
             SmartBuffer sb = new SmartBuffer(new SmartBuffer.refreshBuffer(getBuffer));
 
@@ -694,11 +694,11 @@ namespace UpdaterFacade.Updater
 
                     for (UInt32 i = 0; i < memory_element.size; i++)
                     {
-                        sb.getValue((uint)(memory_element.address + i), out readData);
+                        sb.getValue(memory_element.address + i, out readData);
 
                         mem.Add(readData);
                     }
-                    Data.Add(new Tuple<UInt32, List<byte>>(memory_element.address, mem));
+                    downloadedBlocks.Add(new Tuple<UInt32, List<byte>>(memory_element.address, mem));
                     mem = new List<Byte>();
                 }
             }
@@ -708,7 +708,7 @@ namespace UpdaterFacade.Updater
                 return E_RESULT.FALSE;
             }
 
-            DownloadedData = new CParsedData(Data);
+            DownloadedData = new CParsedData(downloadedBlocks);
 
             if (WriteToFile() != E_RESULT.OK)
             {
@@ -725,7 +725,7 @@ namespace UpdaterFacade.Updater
         /// </summary>
         public E_RESULT BackupData()
         {
-            List<Tuple<UInt32, List<byte>>> Data = new List<Tuple<UInt32, List<byte>>>();
+            List<Tuple<UInt32, List<byte>>> backupBlocks = new List<Tuple<UInt32, List<byte>>>();
 
             if (this.Data.AddressesToBeDownloaded != null)
             {
@@ -757,11 +757,11 @@ namespace UpdaterFacade.Updater
                         {
                             for (UInt32 i = 0; i < memory_element.size; i++)
                             {
-                                sb.getValue((uint)(memory_element.address + i), out readData);
+                                sb.getValue(memory_element.address + i, out readData);
 
                                 mem.Add(readData);
                             }
-                            Data.Add(new Tuple<UInt32, List<byte>>(memory_element.address, mem));
+                            backupBlocks.Add(new Tuple<UInt32, List<byte>>(memory_element.address, mem));
                             mem = new List<Byte>();
                         }
                     }
@@ -772,7 +772,7 @@ namespace UpdaterFacade.Updater
                     return E_RESULT.FALSE;
                 }
             }
-            DownloadedData = new CParsedData(Data);
+            DownloadedData = new CParsedData(backupBlocks);
             return E_RESULT.OK;
         }
 

@@ -41,11 +41,11 @@ namespace UpdaterFacade.Updater
         protected delegate void SuspendSW(int timeout);
 
         public CUpdaterFlashRamMonitor(IProtocolRamMonitorNordavia protocol, Logger logger, CParsedData data, IResource writer = null)
-            : base(logger, 1000 /* 1 second */, data, writer)
+            : base(logger, logInterval, data, writer)
         {
             Protocol = protocol;
             // Every power-on must be held for 10 s; see EnforcePowerStatus.
-            this.EnforceOnDelay = 10;     // at least 10s for Flash behavior
+            this.EnforceOnDelay = enforcePowerCycleDelay;     // at least 10s for Flash behavior
             this.WriteDelay = writeDelay;
 
             this.suspendSWForWrite = NoSuspendSW;
@@ -148,9 +148,7 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverSetupCommunication()
         {
-            DataProtocol.E_RESULT result;
-            result = Protocol.ProtocolInit();
-            if (result == DataProtocol.E_RESULT.FALSE)
+            if (Protocol.ProtocolInit() == DataProtocol.E_RESULT.FALSE)
             {
                 throw new DUAException("ProtocolInit failed");
             }
@@ -224,24 +222,24 @@ namespace UpdaterFacade.Updater
         {
             UInt16 readInfoData = 0;
             UInt32 readInfoData32=0;
-            Boolean temp;
+            Boolean isAnswered;
 
             if (Protocol.ReadInfo(ref readInfoData) != DataProtocol.E_RESULT.OK)
             {
                 if (Protocol.ReadInfoExt(ref readInfoData32) != DataProtocol.E_RESULT.OK)
                 {
-                    temp = false;
+                    isAnswered = false;
                 }
                 else
                 {
-                    temp = true;
+                    isAnswered = true;
                 }
             }
             else
             {
-                temp = true;
+                isAnswered = true;
             }
-            return temp;
+            return isAnswered;
         }
         /// <summary>
         /// Only sets the next word to read; the return value is the block size the generator should

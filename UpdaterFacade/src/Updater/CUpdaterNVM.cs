@@ -187,11 +187,11 @@ namespace UpdaterFacade.Updater
             try
             {
                 int delayCounter = 0;
-                bool properDelay = true;
+                bool goOn = true;
                 // Up to five attempts are made. On each DUAPowerDelayException the device is
                 // waited for, the software is suspended, and the enforce step is tried again. The
                 // fifth failure is rethrown and turned into FALSE.
-                while (properDelay)
+                while (goOn)
                 {
                     try
                     {
@@ -205,7 +205,7 @@ namespace UpdaterFacade.Updater
                             DriverSuspendSoftware();
                             EnforcePowerStatus(PowerStatus.ON, EnforceOnDelay);
                         }
-                        properDelay = false;
+                        goOn = false;
                     }
                     catch (Exceptions.DUAPowerDelayException)
                     {
@@ -635,7 +635,7 @@ namespace UpdaterFacade.Updater
             try
             {
                 byte driverValue;
-                byte var_Check;
+                byte intendedValue;
                 foreach (var memory in Data.CompatibilityValues)
                 {
                     for (int i = 0; i < memory.OldSize; i++)
@@ -645,7 +645,7 @@ namespace UpdaterFacade.Updater
                         // data.
                         try
                         {
-                            var_Check = Data.GetByte(memory.NewAddress + (uint)i);
+                            intendedValue = Data.GetByte(memory.NewAddress + (uint)i);
                             address = memory.OldAddress + (uint)i;
                         }
                         catch
@@ -656,7 +656,7 @@ namespace UpdaterFacade.Updater
                         {
                             buffer.getValue(address, out driverValue);
 
-                            if (driverValue != var_Check)
+                            if (driverValue != intendedValue)
                             {
                                 // mismatched values
                                 logger.Log(this, "UPE_DataMismatch", "0x" + address.ToString("X6"), E_DEBUG_LEVEL.DEBUG);
@@ -702,28 +702,28 @@ namespace UpdaterFacade.Updater
                 {
                     try
                     {
-                        List<object> b = new List<object>();
+                        List<object> values = new List<object>();
                         byte value;
                         for (uint i = 0; i < memoryvalue.size; i++)
                         {
                             buffer.getValue(memoryvalue.address + i, out value);
-                            b.Add(value);
+                            values.Add(value);
                         }
 
-                        downloadedInfo.Add(new Tuple<uint, List<object>>(memoryvalue.address, b));
+                        downloadedInfo.Add(new Tuple<uint, List<object>>(memoryvalue.address, values));
                     }
                     catch (DUASpecialValueException dUASV)
                     {
-                        List<object> b = new List<object>();
+                        List<object> values = new List<object>();
                         if (dUASV.Message.Contains("CL"))
                         {
-                            b.Add("CL");
+                            values.Add("CL");
                         }
                         else if (dUASV.Message.Contains("NG"))
                         {
-                            b.Add("NG");
+                            values.Add("NG");
                         }
-                        downloadedInfo.Add(new Tuple<uint, List<object>>(memoryvalue.address, b));
+                        downloadedInfo.Add(new Tuple<uint, List<object>>(memoryvalue.address, values));
                     }
                 }
             } catch 
@@ -779,19 +779,19 @@ namespace UpdaterFacade.Updater
 
         private E_RESULT WriteToFile()
         {
-            ushort res = 0;
-            uint logres = 0x0;
+            ushort readInfoData = 0;
+            uint readInfoDataExt = 0x0;
 
             string filename = "";
             // The extended 32-bit ID is preferred, with the 16-bit one as fallback. For example,
             // 0x1A2B gives the file name "ID1A2B".
-            if (ReadInfoExt(ref logres) == E_RESULT.OK)
+            if (ReadInfoExt(ref readInfoDataExt) == E_RESULT.OK)
             {
-                filename = "ID" + string.Format("{0:X}", logres);
+                filename = "ID" + string.Format("{0:X}", readInfoDataExt);
             }
-            else if(ReadInfo(ref res) == E_RESULT.OK)
+            else if(ReadInfo(ref readInfoData) == E_RESULT.OK)
             {
-                filename = "ID" + string.Format("{0:X}",res);
+                filename = "ID" + string.Format("{0:X}",readInfoData);
             }
             else
             {
@@ -802,12 +802,12 @@ namespace UpdaterFacade.Updater
             // Writer defaults to null in the constructor, so downloading requires a writer to have
             // been supplied. The verification maps are written only after the data was written
             // successfully.
-            var ress = Writer.WriteData(downloadedData, filename);
-            if(ress == E_RESULT.OK)
+            var result = Writer.WriteData(downloadedData, filename);
+            if(result == E_RESULT.OK)
             {
-                ress = Writer.WriteMap(Data.VerificationMaps);
+                result = Writer.WriteMap(Data.VerificationMaps);
             }
-            return ress;
+            return result;
         }
     }
 }

@@ -187,7 +187,7 @@ namespace UpdaterFacade.Updater
                         isRetry = false;
                     }
 
-                    result = this.readCommandSend((uint)NextReadAddress, (byte)size);
+                    result = this.readCommandSend(NextReadAddress, (byte)size);
                     if (result == E_RESULT.OK)
                     {
                         result = this.readCommandResult((byte)size, out bytesRead, maxReadingRetry);
@@ -344,9 +344,9 @@ namespace UpdaterFacade.Updater
 
         protected override void DriverPrepareWrite()
         {
-            // Writing starts only after power status is ON. The 60 is the limit passed to
+            // Writing starts only after power status is ON. powerOnTimeout is the limit passed to
             // WaitForPowerStatus.
-            WaitForPowerStatus(PowerStatus.ON, 60);
+            WaitForPowerStatus(PowerStatus.ON, powerOnTimeout);
         }
 
         protected override void DriverSuspendSoftware()

@@ -133,11 +133,11 @@ namespace UpdaterFacade.Updater
 					if (((chucksum & 0x8000) == 00 && (data_work & 0x01) != 0)
 					|| ((chucksum & 0x8000) != 00 && (data_work & 0x01) == 0))
 					{
-						crcd_buff = (uint)0x01;
+						crcd_buff = 0x01;
 					}
 					else
 					{
-						crcd_buff = (uint)0x00;
+						crcd_buff = 0x00;
 					}
 
 					// Old bits 0 to 3 move to bits 1 to 4, with the feedback bit at bit 0.

@@ -166,7 +166,7 @@ namespace UpdaterFacade.Updater
             UInt32 localChecksum = (UInt32)currentChecksum;
             foreach (byte b in page.Data)
             {
-                localChecksum += (UInt32)b;
+                localChecksum += b;
             }
 
             currentChecksum = localChecksum;
