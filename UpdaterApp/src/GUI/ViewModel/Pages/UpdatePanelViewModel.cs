@@ -428,13 +428,13 @@ namespace UpdaterApp.GUI.ViewModel.Pages
         {
             if (userStatus is UpdaterStatus)
             {
-                UpdaterStatus rptUpdaterStatusType = (UpdaterStatus)userStatus;
-                switch (rptUpdaterStatusType.StatusType)
+                UpdaterStatus updaterStatus = (UpdaterStatus)userStatus;
+                switch (updaterStatus.StatusType)
                 {
                     case E_STATUS.COUNT_DOWN:
                         // Info must be a boxed int, or the unboxing throws InvalidCastException.
                         // For example, Info 30 shows StatusWaitingSeconds formatted with 30.
-                        int seconds = (int)rptUpdaterStatusType.Info;
+                        int seconds = (int)updaterStatus.Info;
                         this.StatusText = string.Format(Strings.StatusWaitingSeconds, seconds);
                         break;
                     default:
