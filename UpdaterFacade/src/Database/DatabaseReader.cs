@@ -13,7 +13,7 @@ using DP = DataProtocol.Updater;
 namespace UpdaterFacade.Database
 {
     /// <summary>
-    /// Thin facade over DatabaseReaderEntry-style reads: every public and internal method forwards
+    /// Thin facade over DatabaseEntryReader reads: every public and internal method forwards
     /// to the one DatabaseEntryReader built in the constructor, so a call is only valid after
     /// construction succeeded.
     /// </summary>
